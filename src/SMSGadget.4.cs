@@ -1,0 +1,936 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
+using System.Data.OleDb;
+using System.Drawing;
+using System.IO;
+using System.IO.Ports;
+using System.Linq;
+using System.Management;
+using System.Resources;
+using System.Security.AccessControl;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using GsmComm.GsmCommunication;
+using GsmComm.PduConverter;
+using GsmComm.PduConverter.SmartMessaging;
+
+namespace SMSGadget
+{
+	public partial class SMSGadget : Form
+	{
+		/// <summary>
+		/// Each control is changed directly or through Invoke, depending on the calling thread, so
+		/// this can be called from worker threads.
+		/// </summary>
+		private void SetControlsEnabled(bool enabled = true)
+		{
+			{
+				bool isEnabled;
+				isEnabled = enabled;
+				// ml gets the opposite of the enabled flag.
+				ml(!isEnabled);
+				if (dj.InvokeRequired)
+				{
+					dj.Invoke((MethodInvoker)delegate
+					{
+						dj.Enabled = isEnabled;
+					});
+				}
+				else
+				{
+					dj.Enabled = isEnabled;
+				}
+				if (cs.InvokeRequired)
+				{
+					cs.Invoke((MethodInvoker)delegate
+					{
+						cs.Enabled = isEnabled;
+					});
+				}
+				else
+				{
+					cs.Enabled = isEnabled;
+				}
+				if (dl.InvokeRequired)
+				{
+					dl.Invoke((MethodInvoker)delegate
+					{
+						dl.Enabled = isEnabled;
+					});
+				}
+				else
+				{
+					dl.Enabled = isEnabled;
+				}
+				if (dm.InvokeRequired)
+				{
+					dm.Invoke((MethodInvoker)delegate
+					{
+						dm.Enabled = isEnabled;
+					});
+				}
+				else
+				{
+					dm.Enabled = isEnabled;
+				}
+				if (B40AA.InvokeRequired)
+				{
+					B40AA.Invoke((MethodInvoker)delegate
+					{
+						B40AA.Enabled = isEnabled;
+					});
+				}
+				else
+				{
+					B40AA.Enabled = isEnabled;
+				}
+				if (ge.InvokeRequired)
+				{
+					ge.Invoke((MethodInvoker)delegate
+					{
+						ge.Enabled = isEnabled;
+					});
+				}
+				else
+				{
+					ge.Enabled = isEnabled;
+				}
+				if (gt.InvokeRequired)
+				{
+					ge.Invoke((MethodInvoker)delegate
+					{
+						gt.Enabled = isEnabled;
+					});
+				}
+				else
+				{
+					gt.Enabled = isEnabled;
+				}
+				// BB0AA is always set opposite to the other buttons in this group. While disabled,
+				// the grid is also read-only and the header checkbox is off.
+				if (isEnabled)
+				{
+					if (cb.InvokeRequired)
+					{
+						cb.Invoke((MethodInvoker)delegate
+						{
+							B90AA.Enabled = true;
+							cc.Enabled = true;
+							gk.Enabled = true;
+							gl.Enabled = true;
+							BB0AA.Enabled = false;
+						});
+					}
+					else
+					{
+						B90AA.Enabled = true;
+						cc.Enabled = true;
+						gk.Enabled = true;
+						gl.Enabled = true;
+						BB0AA.Enabled = false;
+					}
+					if (bd.InvokeRequired)
+					{
+						bd.Invoke((MethodInvoker)delegate
+						{
+							bd.Enabled = true;
+						});
+					}
+					else
+					{
+						bd.Enabled = true;
+					}
+					if (eo.InvokeRequired)
+					{
+						eo.Invoke((MethodInvoker)delegate
+						{
+							eo.ReadOnly = false;
+						});
+					}
+					else
+					{
+						eo.ReadOnly = false;
+					}
+				}
+				else
+				{
+					if (cb.InvokeRequired)
+					{
+						cb.Invoke((MethodInvoker)delegate
+						{
+							B90AA.Enabled = false;
+							cc.Enabled = false;
+							gk.Enabled = false;
+							gl.Enabled = false;
+							BB0AA.Enabled = true;
+						});
+					}
+					else
+					{
+						B90AA.Enabled = false;
+						cc.Enabled = false;
+						gk.Enabled = false;
+						gl.Enabled = false;
+						BB0AA.Enabled = true;
+					}
+					if (bd.InvokeRequired)
+					{
+						bd.Invoke((MethodInvoker)delegate
+						{
+							bd.Enabled = false;
+						});
+					}
+					else
+					{
+						bd.Enabled = false;
+					}
+					if (eo.InvokeRequired)
+					{
+						eo.Invoke((MethodInvoker)delegate
+						{
+							eo.ReadOnly = true;
+						});
+					}
+					else
+					{
+						eo.ReadOnly = true;
+					}
+				}
+				// bq is reset only when the controls are enabled again.
+				if (isEnabled)
+				{
+					bq = 0;
+				}
+			}
+		}
+
+		private void Device_MessageReceived(object sender, MessageReceivedEventArgs e)
+		{
+			return;
+		}
+
+		private void Device_Connected(object sender, EventArgs e)
+		{
+			return;
+		}
+
+		private void Device_Disconnected(object sender, EventArgs e)
+		{
+			MessageBox.Show("Device disconnected." + e.ToString());
+		}
+
+		private void EditDevice_Click(object sender, EventArgs e)
+		{
+			if (ci.SelectedItems.Count <= 0)
+			{
+				MessageBox.Show("Please select the device row you want to edit.", "Information", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+				return;
+			}
+			bu = new Devices();
+			ListViewItem lt = ci.SelectedItems[0];
+			// The PIN is stored in column 11 as Base64 of its UTF-8 bytes, for example "1234" as
+			// "MTIzNA==". An empty cell means no PIN.
+			string b64pincode = lt.SubItems[11].Text.Length > 0 ? Encoding.UTF8.GetString(Convert.FromBase64String(lt.SubItems[11].Text)) : "";
+			bu.EditData(lt.SubItems[10].Text, lt.SubItems[8].Text, lt.SubItems[9].Text, lt.SubItems[4].Text, b64pincode);
+			if (bu.ShowDialog() != DialogResult.OK)
+				return;
+			// Port is kept in both column 0 and column 10.
+			lt.SubItems[0].Text = bu.Port;
+			lt.SubItems[10].Text = bu.Port;
+			lt.SubItems[8].Text = bu.Baud;
+			lt.SubItems[9].Text = bu.Time;
+			lt.SubItems[4].Text = bu.SMSC;
+			b64pincode = bu.pinCode.Length > 0 ? Convert.ToBase64String(Encoding.UTF8.GetBytes(bu.pinCode)) : "";
+			lt.SubItems[11].Text = b64pincode;
+			if (jg(lt.Index, bu.SMSC))
+				MessageBox.Show("Added COM Port GSM Phone/Modem is working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+			else
+				MessageBox.Show("Added COM Port GSM Phone/Modem is not working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+			ja();
+		}
+
+		private void AddDevice_Click(object sender, EventArgs e)
+		{
+			bu = new Devices();
+			if (bu.ShowDialog() != DialogResult.OK)
+				return;
+			ListViewItem lt = new ListViewItem()
+			{
+				Text = bu.Port
+			};
+			ListViewItem.ListViewSubItem item = new ListViewItem.ListViewSubItem()
+			{
+				Text = ""
+			};
+			lt.SubItems.Add(item);
+			item = new ListViewItem.ListViewSubItem()
+			{
+				Text = ""
+			};
+			lt.SubItems.Add(item);
+			item = new ListViewItem.ListViewSubItem()
+			{
+				Text = ""
+			};
+			lt.SubItems.Add(item);
+			item = new ListViewItem.ListViewSubItem()
+			{
+				Text = ""
+			};
+			lt.SubItems.Add(item);
+			item = new ListViewItem.ListViewSubItem()
+			{
+				Text = bu.SMSC
+			};
+			lt.SubItems.Add(item);
+			item = new ListViewItem.ListViewSubItem()
+			{
+				Text = ""
+			};
+			lt.SubItems.Add(item);
+			item = new ListViewItem.ListViewSubItem()
+			{
+				Text = ""
+			};
+			lt.SubItems.Add(item);
+			item = new ListViewItem.ListViewSubItem()
+			{
+				Text = bu.Baud
+			};
+			lt.SubItems.Add(item);
+			item = new ListViewItem.ListViewSubItem()
+			{
+				Text = bu.Time
+			};
+			lt.SubItems.Add(item);
+			// The order of these subitems sets the column indexes EditDevice_Click reads: baud at
+			// 8, time at 9, port at 10, encoded PIN at 11.
+			item = new ListViewItem.ListViewSubItem()
+			{
+				Text = bu.Port
+			};
+			lt.SubItems.Add(item);
+			string b64pincode;
+			b64pincode = bu.pinCode.Length > 0 ? Convert.ToBase64String(Encoding.UTF8.GetBytes(bu.pinCode)) : "";
+			item = new ListViewItem.ListViewSubItem()
+			{
+				Text = b64pincode
+			};
+			lt.SubItems.Add(item);
+			ListViewItem k = ci.Items.Add(lt);
+			if (jg(k.Index, bu.SMSC))
+				MessageBox.Show("Added COM Port GSM Phone/Modem is working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+			else
+				MessageBox.Show("Added COM Port GSM Phone/Modem is not working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+			ja();
+		}
+
+		/// <summary>
+		/// Callers index rows by position, with the check flag at 0, the number at 1 and the phone
+		/// at 3. The column order must not change.
+		/// </summary>
+		private static void AddContactColumns(DataTable table)
+		{
+			table.Columns.Add("chk", typeof(bool));
+			table.Columns.Add("#", typeof(string));
+			table.Columns.Add("Name", typeof(string));
+			table.Columns.Add("Phone", typeof(string));
+			table.Columns.Add("Group", typeof(string));
+			table.Columns.Add("Custom Field1", typeof(string));
+			table.Columns.Add("Custom Field2", typeof(string));
+			table.Columns.Add("Custom Field3", typeof(string));
+			table.Columns.Add("Last Msg Sent", typeof(string));
+			table.Columns.Add("Total Sent", typeof(string));
+		}
+
+		private void ResizeContactColumns()
+		{
+			eo.Size = eo.Parent.Size;
+			eo.Columns[0].Width = 20;
+			eo.Columns[1].Width = 80;
+			// The eight data columns share the width: an 800-pixel grid gives each one 800/8 - 20
+			// = 80.
+			for (int i = 2; i < 10; i++)
+			{
+				eo.Columns[i].Width = eo.Width / 8 - 20;
+			}
+		}
+
+		private void InitializeContactGrid()
+		{
+			AddContactColumns(bb);
+			// Clearing DataSource first makes the grid rebind and rebuild its columns from bb.
+			eo.DataSource = null;
+			eo.DataSource = bb;
+			eo.Columns[0].Width = 20;
+			Rectangle c = eo.GetCellDisplayRectangle(0, -1, true);
+			c.X = c.Location.X + c.Width / 4 + 45;
+			c.Y = c.Y + 2;
+			SMSGadget SMSGadget = this;
+			CheckBox checkBox = new CheckBox()
+			{
+				Name = "checkboxHeader",
+				Size = new Size(18, 18),
+				Location = c.Location
+			};
+			SMSGadget.bd = checkBox;
+			bd.CheckedChanged += new EventHandler(checkboxHeader_CheckedChanged);
+			// The checkbox is a child of the grid, placed over the header of column 0 so it can
+			// act as a header checkbox.
+			eo.Controls.Add(bd);
+			eo.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+		}
+
+		protected void checkboxHeader_CheckedChanged(object sender, EventArgs e)
+		{
+			// The table is rebuilt with every check flag set to the header's state and columns 1
+			// to 9 copied. bb then refers to a new table, so any older reference to it becomes
+			// stale.
+			Cursor.Current = Cursors.WaitCursor;
+			DataTable bbb;
+			bbb = new DataTable();
+			AddContactColumns(bbb);
+			DataRow[] allRows = bb.Select();
+			if (((CheckBox)sender).Checked && bb.Rows.Count > 0)
+			{
+				foreach (DataRow row in allRows)
+				{
+					bbb.Rows.Add(new object[] { true, row[1], row[2], row[3], row[4], row[5], row[6], row[7], row[8], row[9] });
+				}
+			}
+			else
+			{
+				foreach (DataRow row in allRows)
+				{
+					bbb.Rows.Add(new object[] { false, row[1], row[2], row[3], row[4], row[5], row[6], row[7], row[8], row[9] });
+				}
+				// Unticking the header, or ticking it with no rows, leaves every row unchecked.
+				bd.Checked = false;
+			}
+			bb.Clear();
+			bb.AcceptChanges();
+			bb = bbb.Copy();
+			eo.DataSource = bb;
+			Cursor.Current = Cursors.Default;
+		}
+
+		private bool AddOrUpdateContact(string name, string phone, string group, string field1, string field2, string field3, string lastMessageSent = "", int totalSent = 0)
+		{
+			// CEAA1 is -1 in add mode; any other value is the index of the row being edited. BEAAA
+			// holds every phone number in the list, so a number already present adds no row. The
+			// method returns true on every path.
+			if (CEAA1 == -1 && BEAAA.TryAdd(phone, null))
+			{
+				// Both uses of bb.Rows.Count are read before the row is added, so the number and
+				// the default name agree: with 4 rows, an unnamed contact becomes row 5, "<Contact
+				// #5>".
+				bb.Rows.Add(new object[] { false, bb.Rows.Count + 1, (!(name != "") ? string.Concat("<Contact #", (bb.Rows.Count + 1), ">") : name), phone, group, field1, field2, field3, lastMessageSent, totalSent });
+				cd.Nodes[2].Text = string.Concat("Contact List [", bb.Rows.Count, "]").PadRight(35);
+			}
+			else if (CEAA1 != -1)
+			{
+				if (bb.Rows[CEAA1] != null)
+				{
+					bb.Rows[CEAA1][2] = name;
+					bb.Rows[CEAA1][3] = phone;
+					bb.Rows[CEAA1][4] = group;
+					bb.Rows[CEAA1][5] = field1;
+					bb.Rows[CEAA1][6] = field2;
+					bb.Rows[CEAA1][7] = field3;
+				}
+				// Editing handles one save only; the next save adds a new contact.
+				CEAA1 = -1;
+			}
+			if (cd.InvokeRequired)
+			{
+				eo.Invoke((MethodInvoker)delegate
+				{
+					cd.Nodes[2].Text = string.Concat("Contacts  [", bb.Rows.Count, "]").PadRight(35);
+				});
+			}
+			return true;
+		}
+
+		private void SaveContact_Click(object sender, EventArgs e)
+		{
+			if (dx.Text.Trim() == "")
+			{
+				MessageBox.Show("Empty Phone Number. Please enter Name");
+				dx.Focus();
+				return;
+			}
+			if (AddOrUpdateContact(dz.Text, dx.Text, ej.SelectedItem != null ? ej.SelectedItem.ToString() : "", du.Text, ds.Text, dv.Text, "", 0))
+			{
+				dz.Text = "";
+				dx.Text = "";
+				dm.Text = "";
+				du.Text = "";
+				ds.Text = "";
+				dv.Text = "";
+				dr.Text = "Add User";
+				dp.Text = "Add New Contact";
+			}
+			else
+			{
+				MessageBox.Show("Phone Number already exists.");
+			}
+		}
+
+		private void ClearContact_Click(object sender, EventArgs e)
+		{
+			CEAA1 = -1;
+			dz.Text = "";
+			dx.Text = "";
+			dm.Text = "";
+			du.Text = "";
+			ds.Text = "";
+			dv.Text = "";
+			dr.Text = "Add User";
+			dp.Text = "Add New Contact";
+		}
+
+		private void NumericOnly_KeyPress(object sender, KeyPressEventArgs e)
+		{
+			// Typed digits, '.' and control keys such as Backspace are accepted; every other key
+			// is dropped.
+			if (!(char.IsControl(e.KeyChar)) && !(char.IsDigit(e.KeyChar)) && e.KeyChar != '.')
+			{
+				e.Handled = true;
+			}
+		}
+
+		private void EditContact_Click(object sender, EventArgs e)
+		{
+			if (eo.CurrentRow != null)
+			{
+				// AddOrUpdateContact uses this grid row index as an index into bb's rows, so the
+				// two must refer to the same row.
+				CEAA1 = eo.CurrentRow.Index;
+				dz.Text = eo.CurrentRow.Cells[2].Value.ToString();
+				dx.Text = eo.CurrentRow.Cells[3].Value.ToString();
+				dm.Text = eo.CurrentRow.Cells[4].Value.ToString();
+				du.Text = eo.CurrentRow.Cells[5].Value.ToString();
+				ds.Text = eo.CurrentRow.Cells[6].Value.ToString();
+				dv.Text = eo.CurrentRow.Cells[7].Value.ToString();
+				dr.Text = "Edit User";
+				dp.Text = "Edit Contact";
+				return;
+			}
+			MessageBox.Show("Please Select row you want to edit.");
+		}
+
+		private void DeleteContacts_Click(object sender, EventArgs e)
+		{
+			try
+			{
+				Cursor.Current = Cursors.WaitCursor;
+				DataRow[] allRows = bb.Select("chk=true");
+				// Everything is cleared only when the header box is ticked and every row is
+				// checked.
+				if (bd.Checked && bb.Rows.Count == allRows.Count())
+				{
+					BEAAA.Clear();
+					bb.Clear();
+					bb.AcceptChanges();
+					bd.Checked = false;
+					cd.Nodes[2].Text = string.Concat("Contact List [", bb.Rows.Count, "]").PadRight(35);
+				}
+				else
+				{
+					DataView dv = new DataView(bb)
+					{
+						RowFilter = "chk=false"
+					};
+					// When fewer rows survive than are deleted, the survivors are copied and the
+					// table is rebuilt. For example, with 1000 rows and 900 checked, 100 rows are
+					// copied instead of 900 being removed one by one.
+					if (dv.Count < allRows.Count())
+					{
+						foreach (DataRow row in allRows)
+						{
+							object obj;
+							// Freeing the phone numbers lets the same numbers be added again
+							// later.
+							BEAAA.TryRemove(row[3].ToString(), out obj);
+						}
+						DataTable dtt = dv.ToTable();
+						bb.Clear();
+						bb.AcceptChanges();
+						bb.Merge(dtt);
+					}
+					else
+					{
+						foreach (DataRow row in allRows)
+						{
+							object obj;
+							BEAAA.TryRemove(row[3].ToString(), out obj);
+							bb.Rows.Remove(row);
+						}
+					}
+					bd.Checked = false;
+					cd.Nodes[2].Text = string.Concat("Contact List [", bb.Rows.Count, "]").PadRight(35);
+				}
+				if (eo.SelectedRows.Count > 0)
+				{
+					eo.Rows.RemoveAt(eo.SelectedRows[0].Index);
+				}
+			}
+			catch
+			{
+				Cursor.Current = Cursors.Default;
+			}
+			Cursor.Current = Cursors.Default;
+		}
+
+		private void ImportSubscriptions(Import import)
+		{
+			// The condition is always true, so the loop always runs through Invoke on the grid's
+			// thread.
+			if (eo.InvokeRequired || !eo.InvokeRequired)
+			{
+				eo.Invoke((MethodInvoker)delegate
+				{
+					for (int i = 0; i < import.Subscriptions.Count(); i++)
+					{
+						// Phone normalisation: anything longer than 11 characters that starts with
+						// "639" keeps its last 11 characters, and a 10-digit number starting with
+						// 9 gets a leading 0, so "9171234567" becomes "09171234567".
+						string mob = import.Subscriptions[i][import.CustomColumns["MOBILE"]];
+						if (mob.Length > 11 && mob.Substring(0, 3) == "639")
+						{
+							mob = mob.Substring(mob.Length - 11, 11);
+						}
+						if (mob.Length == 10 && mob.Substring(0, 1) == "9")
+						{
+							mob = string.Concat("0", mob);
+						}
+						if (mob[0] != '0' && mob.Length == 11)
+						{
+							AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, "", import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], 0);
+							continue;
+						}
+						if (AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, "", import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], 0))
+						{
+							continue;
+						}
+						// This message shows only when AddOrUpdateContact returns false.
+						MessageBox.Show(string.Concat("Invalid Phone Number ", mob));
+					}
+				});
+			}
+			Application.UseWaitCursor = false;
+		}
+
+		private void ImportContacts_Click(object sender, EventArgs e)
+		{
+			Cursor.Current = Cursors.WaitCursor;
+			Import imp = new Import();
+			if (imp.ShowDialog() != DialogResult.OK)
+			{
+				return;
+			}
+			Application.UseWaitCursor = true;
+			// Reading the file runs on a worker thread. Rows are added to the grid only inside the
+			// Invoke below.
+			az = new Thread(delegate()
+			{
+				if (imp.excelRadio.Checked)
+				{
+					if (!System.IO.File.Exists(imp.filename))
+					{
+						MessageBox.Show("File Not Found");
+						return;
+					}
+					System.Data.OleDb.OleDbConnection MyConnection;
+					DataSet DtSet;
+					OleDbDataAdapter MyCommand;
+					OleDbConnectionStringBuilder connectionBuilder = new OleDbConnectionStringBuilder()
+					{
+						Provider = "Microsoft.Jet.OLEDB.4.0",
+						DataSource = imp.filename
+					};
+					// "Excel 8.0" with the Jet 4.0 provider reads .xls workbooks.
+					connectionBuilder["Extended Properties"] = "Excel 8.0";
+					MyConnection = new OleDbConnection(connectionBuilder.ConnectionString);
+					// The sheet name gets the "$" suffix, and "]" is stripped from names because
+					// they sit inside bracketed identifiers. Rows whose first mapped column is
+					// null are skipped.
+					MyCommand = new OleDbDataAdapter("select * from [" + imp.ws.Replace("]", "") + "$] where not [" + imp.columnList[0].Replace("]", "") + "] is null", MyConnection);
+					DtSet = new DataSet();
+					MyCommand.Fill(DtSet);
+					MyConnection.Close();
+					DataTable Dt = new DataTable();
+					Dt = DtSet.Tables[0];
+					if (Dt.Rows.Count <= 0)
+					{
+						MessageBox.Show("No Data To Import.");
+						Cursor.Current = Cursors.Default;
+						return;
+					}
+					imp.excelList.Clear();
+					for (int i = 0; i < Dt.Rows.Count; i++)
+					{
+						// columnList maps fields to source columns: 0 name, 1 group, 2 phone, 3 to
+						// 5 custom fields, 6 the subscription flag, 7 one more subscription field.
+						// "-1" means the field is not mapped.
+						string mob = Dt.Rows[i][imp.columnList[2]].ToString();
+						if (mob.Length > 11 && mob.Substring(0, 3) == "639")
+						{
+							mob = mob.Substring(mob.Length - 11, 11);
+						}
+						if (mob.Length == 10 && mob.Substring(0, 1) == "9")
+						{
+							mob = string.Concat("0", mob);
+						}
+						if (mob[0] != '0' && mob.Length == 11)
+						{
+							// Each excelList entry holds name, phone, an empty slot, group, three
+							// custom fields and a zero sent count. The final pass reads it by
+							// these positions.
+							imp.excelList.Add(new object[] { Dt.Rows[i][imp.columnList[0]], mob, "", Dt.Rows[i][imp.columnList[1]], (imp.columnList[3] != "-1" ? Dt.Rows[i][imp.columnList[3]] : ""), (imp.columnList[4] != "-1" ? Dt.Rows[i][imp.columnList[4]] : ""), (imp.columnList[5] != "-1" ? Dt.Rows[i][imp.columnList[5]] : ""), 0 });
+							// A row is also recorded as a subscription when its flag column reads
+							// "yes" in any letter case.
+							if ((imp.columnList[6] != "-1" ? Dt.Rows[i][imp.columnList[6]].ToString().ToLower() : "no") == "yes")
+							{
+								imp.subscriptionList.Add(new object[] { Dt.Rows[i][imp.columnList[0]].ToString().Trim(), mob, Dt.Rows[i][imp.columnList[1]].ToString().Trim(), (imp.columnList[3] != "-1" ? Dt.Rows[i][imp.columnList[3]].ToString().Trim() : ""), (imp.columnList[4] != "-1" ? Dt.Rows[i][imp.columnList[4]].ToString().Trim() : ""), (imp.columnList[5] != "-1" ? Dt.Rows[i][imp.columnList[5]].ToString().Trim() : ""), (imp.columnList[6] != "-1" ? Dt.Rows[i][imp.columnList[6]].ToString().Trim() : ""), (imp.columnList[7] != "-1" ? Dt.Rows[i][imp.columnList[7]].ToString().Trim() : "") });
+							}
+						}
+						else
+						{
+							imp.excelList.Add(new object[] { Dt.Rows[i][imp.columnList[0]], mob, "", Dt.Rows[i][imp.columnList[1]], (imp.columnList[3] != "-1" ? Dt.Rows[i][imp.columnList[3]] : ""), (imp.columnList[4] != "-1" ? Dt.Rows[i][imp.columnList[4]] : ""), (imp.columnList[5] != "-1" ? Dt.Rows[i][imp.columnList[5]] : ""), 0 });
+						}
+					}
+				}
+				if (imp.csvRadio.Checked)
+				{
+					string delimiter;
+					if (!System.IO.File.Exists(imp.filename))
+					{
+						MessageBox.Show("File Not Found");
+						Cursor.Current = Cursors.Default;
+						return;
+					}
+					delimiter = (imp.commaRadio.Checked ? "," : "	");
+					string[] s = File.ReadAllLines(imp.filename);
+					if (s.Count() <= 0)
+					{
+						MessageBox.Show("No Data To Import.");
+						Cursor.Current = Cursors.Default;
+						return;
+					}
+					imp.excelList.Clear();
+					// The loop starts at 1, so the first line is treated as a header. Blank lines
+					// are skipped.
+					for (int i = 1; i < s.Count(); i++)
+					{
+						if (s[i] == "")
+						{
+							continue;
+						}
+						// CSV columns are taken by fixed position: name, phone, group, then custom
+						// fields from index 3.
+						string[] ar = s[i].Split(new char[] { Convert.ToChar(delimiter) });
+						string mob = ar[1];
+						if (mob.Length > 11 && mob.Substring(0, 3) == "639")
+						{
+							mob = mob.Substring(mob.Length - 11, 11);
+						}
+						if (mob.Length == 10 && mob.Substring(0, 1) == "9")
+						{
+							mob = string.Concat("0", mob);
+						}
+						if (mob[0] != '0' && mob.Length == 11)
+						{
+							imp.excelList.Add(new object[] { ar[0], mob, "", ar[2], (imp.columnList[3] != "-1" ? ar[3] : ""), (imp.columnList[4] != "-1" ? ar[4] : ""), (imp.columnList[5] != "-1" ? ar[5] : ""), 0 });
+							if ((imp.columnList[6] != "-1" ? ar[6].ToLower() : "no") == "yes")
+							{
+								imp.subscriptionList.Add(new object[] { ar[0].ToString().Trim(), mob, ar[2].ToString().Trim(), (imp.columnList[3] != "-1" ? ar[3].ToString().Trim() : ""), (imp.columnList[4] != "-1" ? ar[4].ToString().Trim() : ""), (imp.columnList[5] != "-1" ? ar[5].ToString().Trim() : ""), (imp.columnList[6] != "-1" ? ar[6].ToString().Trim() : ""), (imp.columnList[7] != "-1" ? ar[7].ToString().Trim() : "") });
+							}
+						}
+						else
+						{
+							imp.excelList.Add(new object[] { ar[0], mob, "", ar[2], (imp.columnList[3] != "-1" ? ar[3] : ""), (imp.columnList[4] != "-1" ? ar[4] : ""), (imp.columnList[5] != "-1" ? ar[5] : ""), 0 });
+						}
+					}
+				}
+				if (eo.InvokeRequired || !eo.InvokeRequired)
+				{
+					eo.Invoke((MethodInvoker)delegate()
+					{
+						for (int i = 0; i < imp.excelList.ToArray().Count(); i++)
+						{
+							string mob = imp.excelList[i][1].ToString();
+							string group = imp.excelList[i][3].ToString();
+							if (group == "(none)")
+							{
+								group = "";
+							}
+							// Running the same normalisation a second time changes nothing,
+							// because its output already passes the checks unchanged.
+							if (mob.Length > 11 && mob.Substring(0, 3) == "639")
+							{
+								mob = mob.Substring(mob.Length - 11, 11);
+							}
+							if (mob.Length == 10 && mob.Substring(0, 1) == "9")
+							{
+								mob = string.Concat("0", mob);
+							}
+							if (mob.ToString()[0] != '0' && mob.Length == 11)
+							{
+								AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, "", group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), 0);
+								// On the last entry, the success message is shown once.
+								if (i == imp.excelList.ToArray().Count() - 1)
+								{
+									MessageBox.Show("Contacts successfully imported.");
+									return;
+								}
+							}
+							else if (AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, "", group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), 0))
+							{
+								if (i == imp.excelList.ToArray().Count() - 1)
+								{
+									MessageBox.Show("Contacts successfully imported.");
+								}
+							}
+							else
+							{
+								MessageBox.Show(string.Concat("Invalid Phone Number ", mob));
+							}
+						}
+					});
+				}
+				Application.UseWaitCursor = false;
+			});
+			az.Start();
+		}
+
+		private void CheckAll_Click(object sender, EventArgs e)
+		{
+			ml(true);
+			if (eo.InvokeRequired || !eo.InvokeRequired)
+			{
+				eo.Invoke((MethodInvoker)delegate
+				{
+					if (ef.Checked && eo.Rows.Count > 0)
+					{
+						eo.SelectAll();
+						ef.Text = "Uncheck";
+						return;
+					}
+					for (int i = 0; i < eo.Rows.Count; i++)
+					{
+						eo.SelectAll();
+					}
+					ef.Text = "Check All";
+					ef.Checked = false;
+				});
+			}
+			ml(false);
+		}
+
+		private void AddToRecipients_Click(object sender, EventArgs e)
+		{
+			try
+			{
+				var d = bb.Select("chk=true");
+				// More than 3000 checked contacts are refused here; groups are meant for larger
+				// sends.
+				if (d.Count() > 3000)
+				{
+					MessageBox.Show("Please note that you cannot select more than 3000 numbers. Please use groups if you want to send more more than 3000 numbers.");
+					return;
+				}
+				StringBuilder stringBuilder = new StringBuilder();
+				bool first = true;
+				ConcurrentDictionary<string, object> sendListDic = new ConcurrentDictionary<string, object>();
+				// Numbers already in the recipient box are seeded first, so only numbers not
+				// listed yet are appended. This also removes duplicates within the selection.
+				string[] sendList = fj.Text.Split(';');
+				foreach (string s in sendList)
+				{
+					sendListDic.TryAdd(s, null);
+				}
+				foreach (var r in d.Where(row => sendListDic.TryAdd((string)row[3], null)))
+				{
+					if (first)
+					{
+						first = false;
+						stringBuilder.Append(r[3]);
+						continue;
+					}
+					stringBuilder.Append(";" + r[3]);
+				}
+				// The highlighted grid row is added as well, even if it is not checked, unless its
+				// number is already listed.
+				if (eo.SelectedRows.Count > 0 && sendListDic.TryAdd(eo.SelectedRows[0].Cells[3].Value.ToString(), null))
+				{
+					if (stringBuilder.Length > 0)
+					{
+						stringBuilder.Append(";" + eo.SelectedRows[0].Cells[3].Value);
+					}
+					else
+					{
+						stringBuilder.Append(eo.SelectedRows[0].Cells[3].Value);
+					}
+				}
+				// Example: with "111;222" in the box and 222 and 333 checked, the box becomes
+				// "111;222;333".
+				fj.Text = fj.Text.Length > 0 ? fj.Text + ";" + stringBuilder : stringBuilder.ToString();
+				cd.SelectedNode = cd.Nodes[1];
+				sendListDic.Clear();
+			}
+			catch (Exception ex)
+			{
+				MessageBox.Show(ex.Message);
+			}
+		}
+
+		private void ShowContacts_Click(object sender, EventArgs e)
+		{
+			cd.SelectedNode = cd.Nodes[2];
+		}
+
+		private void ShowGroups_Click(object sender, EventArgs e)
+		{
+			cd.SelectedNode = cd.Nodes[3];
+		}
+
+		private void AddGroupsToRecipients_Click(object sender, EventArgs e)
+		{
+			ListView.CheckedListViewItemCollection ch = el.CheckedItems;
+			for (int i = 0; i < ch.Count; i++)
+			{
+				if (B60AA.Text == "")
+				{
+					B60AA.Text = ch[i].SubItems[0].Text;
+				}
+				else if (B60AA.Text.IndexOf(ch[i].SubItems[0].Text, StringComparison.Ordinal) != 0)
+				{
+					TextBox b60AA = B60AA;
+					b60AA.Text = string.Concat(b60AA.Text, ";", ch[i].SubItems[0].Text);
+				}
+			}
+			cd.SelectedNode = cd.Nodes[1];
+		}
+
+		private List<string> GetGroupList()
+		{
+			// This returns null, not an empty list, when no groups exist.
+			List<string> groupList = null;
+			if (el.Items.Count > 0)
+			{
+				groupList = new List<string> { };
+				for (int i = 0; i < el.Items.Count; i++)
+				{
+					groupList.Add(el.Items[i].SubItems[0].Text);
+				}
+			}
+			return groupList;
+		}
+	}
+}

@@ -1,0 +1,1135 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+using System.IO.Ports;
+using System.Linq;
+using System.Text;
+using System.Net.NetworkInformation;
+using System.Data;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Collections;
+using System.Globalization;
+using System.ComponentModel;
+using System.Management;
+using System.Runtime.CompilerServices;
+using System.Diagnostics;
+using Microsoft.Win32.SafeHandles;
+using SMSWorkerProcessorLib;
+
+namespace SMSGadget
+{
+    public partial class SMSGadget : Form
+    {
+        /// <summary>
+        /// Refreshes device status, tree node captions, group member counts, the contact grid and
+        /// the inbox grid. It is called from the project loader's DoWork, so every UI step goes
+        /// through Invoke.
+        /// </summary>
+        private void ddLoadDeviceContactGrp()
+        {
+            System.Windows.Forms.MethodInvoker run = null;
+            System.Windows.Forms.MethodInvoker mi = null;
+            System.Windows.Forms.MethodInvoker run0 = null;
+            // This condition is always true, so the block always runs through Invoke. Invoke
+            // blocks until the delegate finishes on the UI thread, which keeps these steps in
+            // order.
+            if (this.ci.InvokeRequired || !this.ci.InvokeRequired)
+            {
+                System.Windows.Forms.ListView obj = this.ci;
+                if (run == null)
+                {
+                    run = delegate()
+                    {
+                        int i;
+                        for (i = 0; i < this.ci.Items.Count; i++)
+                        {
+                            this.cdLoadDeviceStatus(i, "");
+                        }
+                        // Node 0 is selected when no device is connected, otherwise node 1.
+                        // Because this delegate already runs on the UI thread, the nested Invoke
+                        // runs at once.
+                        if (this.cdGetConnectedDevicesCount() == 0)
+                        {
+                            System.Windows.Forms.MessageBox.Show("No device is connected or working. Please check...", "Information", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
+                            System.Windows.Forms.ListView _lv = this.el;
+                            System.Windows.Forms.MethodInvoker del = delegate()
+                            {
+                                this.cd.SelectedNode = this.cd.Nodes[0];
+                            };
+                            _lv.Invoke(del);
+                        }
+                        else
+                        {
+                            System.Windows.Forms.ListView _lv2 = this.el;
+                            System.Windows.Forms.MethodInvoker del2 = delegate()
+                            {
+                                this.cd.SelectedNode = this.cd.Nodes[1];
+                            };
+                            _lv2.Invoke(del2);
+                        }
+                    };
+                }
+                obj.Invoke(run);
+            }
+            if (this.el.InvokeRequired || !this.el.InvokeRequired)
+            {
+                System.Windows.Forms.ListView _lv = this.el;
+                if (mi == null)
+                {
+                    mi = delegate()
+                    {
+                        // Node indexes are fixed: 2 contacts, 3 groups, 4 inbox, 5 outbox, 6 sent.
+                        // trvView_DrawNode splits each caption at the first '[' to draw the count
+                        // in blue. So "Inbox [3]" draws "Inbox " in the normal colour and "[3]"
+                        // plus padding in blue.
+                        this.cd.Nodes[2].Text = ("Contact List [" + this.bb.Rows.Count + "]").PadRight(35);
+                        this.cd.Nodes[3].Text = ("Groups[" + this.el.Items.Count + "]").PadRight(35);
+                        this.cd.Nodes[4].Text = ("Inbox [" + this.bh.Rows.Count + "]").PadRight(35);
+                        this.cd.Nodes[5].Text = ("Outbox [" + this.bg.Rows.Count + "]").PadRight(35);
+                        this.cd.Nodes[6].Text = ("Sent [" + this.bi.Rows.Count + "]").PadRight(35);
+                    };
+                }
+                _lv.Invoke(mi);
+            }
+            if (this.el.InvokeRequired || !this.el.InvokeRequired)
+            {
+                System.Windows.Forms.ListView _lv = this.el;
+                if (run0 == null)
+                {
+                    run0 = delegate()
+                    {
+                        int jjindex;
+                        for (jjindex = 0; jjindex < this.el.Items.Count; jjindex++)
+                        {
+                            // Escapes the group name for a DataTable.Select LIKE pattern. A single
+                            // quote is doubled, and [ ] * % are wrapped in brackets so they match
+                            // literally. For example, O'Neil*A becomes O''Neil[*]A.
+                            string grpName = Regex.Replace(this.el.Items[jjindex].SubItems[0].Text.Replace("'", "''"), @"[\[\]\*%]", "[$0]");
+                            // Counts the contact rows whose Group column contains the escaped name
+                            // anywhere. The result goes into the group's second column.
+                            this.el.Items[jjindex].SubItems[1].Text = this.bb.Select("Group like '%" + grpName + "%'").Count<DataRow>().ToString(CultureInfo.InvariantCulture);
+                        }
+                    };
+                }
+                _lv.Invoke(run0);
+            }
+            if (this.gg.InvokeRequired || !this.gg.InvokeRequired)
+            {
+                this.gg.Invoke(new System.Windows.Forms.MethodInvoker(delegate
+                {
+                    this.dttLoadContactList();
+                }));
+            }
+            if (this.gx.InvokeRequired || !this.gx.InvokeRequired)
+            {
+                this.gx.Invoke(new System.Windows.Forms.MethodInvoker(delegate
+                {
+                    this.dttLoadInbox();
+                }));
+            }
+            this.OnResize(null);
+        }
+
+        /// <summary>
+        /// A non-empty bs means a project file is open. Cancel, or closing the prompt, keeps
+        /// everything as is. After Yes, a new project is started only if the save succeeds.
+        /// </summary>
+        private void tsmiCloseCur_Click(object sender, EventArgs e)
+        {
+            DialogResult dialogResult;
+            if (this.bs != "")
+            {
+                dialogResult = MessageBox.Show("Would you like to save current project", "Save Current Project", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+                DialogResult dialogResult2 = dialogResult;
+                DialogResult dialogResult3 = dialogResult2;
+                switch (dialogResult3)
+                {
+                    case DialogResult.Yes:
+                        {
+                            if (this.dttSaveProject(false))
+                            {
+                                this.dttNewProj();
+                            }
+                            break;
+                        }
+                    case DialogResult.No:
+                        {
+                            this.dttNewProj();
+                            break;
+                        }
+                }
+            }
+            else
+            {
+                // With no project file open, the user is asked only when some list holds data. If
+                // every list is empty, a new project starts at once.
+                if (this.bb.Rows.Count > 0 || this.el.Items.Count > 0 || this.bh.Rows.Count > 0 || this.bg.Rows.Count > 0 || this.bi.Rows.Count > 0)
+                {
+                    dialogResult = MessageBox.Show("Would you like to save current work as a project", "Save Project", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+                    DialogResult dialogResult2 = dialogResult;
+                    DialogResult dialogResult3 = dialogResult2;
+                    switch (dialogResult3)
+                    {
+                        case DialogResult.Yes:
+                            {
+                                if (this.dttSaveProject(false))
+                                {
+                                    this.dttNewProj();
+                                }
+                                break;
+                            }
+                        case DialogResult.No:
+                            {
+                                this.dttNewProj();
+                                break;
+                            }
+                    }
+                }
+                else
+                {
+                    this.dttNewProj();
+                }
+            }
+        }
+
+        private void tsmiOpen_MouseEnter(object sender, EventArgs e)
+        {
+            this.BC0AA.ForeColor = Color.Black;
+        }
+
+        private void tsmiOpen_MouseLeave(object sender, EventArgs e)
+        {
+            this.BC0AA.ForeColor = Color.White;
+        }
+
+        /// <summary>
+        /// The save prompt is the same as for closing the current project.
+        /// </summary>
+        private void tsmiOpen_Click(object sender, EventArgs e)
+        {
+            DialogResult dialogResult;
+            if (this.bs != "")
+            {
+                dialogResult = MessageBox.Show("Would you like to save current project", "Save Current Project", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+                DialogResult dialogResult2 = dialogResult;
+                DialogResult dialogResult3 = dialogResult2;
+                switch (dialogResult3)
+                {
+                    case DialogResult.Yes:
+                        {
+                            if (this.dttSaveProject(false))
+                            {
+                                this.dttNewProj();
+                            }
+                            break;
+                        }
+                    case DialogResult.No:
+                        {
+                            this.dttNewProj();
+                            break;
+                        }
+                }
+            }
+            else
+            {
+                if (this.bb.Rows.Count > 0 || this.el.Items.Count > 0 || this.bh.Rows.Count > 0 || this.bg.Rows.Count > 0 || this.bi.Rows.Count > 0)
+                {
+                    dialogResult = MessageBox.Show("Would you like to save current work as a project", "Save Project", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+                    DialogResult dialogResult2 = dialogResult;
+                    DialogResult dialogResult3 = dialogResult2;
+                    switch (dialogResult3)
+                    {
+                        case DialogResult.Yes:
+                            {
+                                if (this.dttSaveProject(false))
+                                {
+                                    this.dttNewProj();
+                                }
+                                break;
+                            }
+                        case DialogResult.No:
+                            {
+                                this.dttNewProj();
+                                break;
+                            }
+                    }
+                }
+                else
+                {
+                    this.dttNewProj();
+                }
+            }
+            // The file dialog opens after the prompt whatever the answer, including Cancel or a
+            // failed save.
+            OpenFileDialog dlg = new OpenFileDialog();
+            dlg.Filter = "SMS Gadject Project | *.gms;*.GMS;";
+            dlg.FilterIndex = 1;
+            dlg.RestoreDirectory = true;
+            dlg.Title = "Open SMS Gadject Project File";
+            DialogResult testResult = dlg.ShowDialog();
+            if (testResult != DialogResult.OK)
+            {
+                return;
+            }
+            // bs is set before the busy check. If a load is already running, the new path is
+            // stored but no new load starts.
+            this.bs = dlg.FileName;
+            if (this.hm.IsBusy)
+            {
+                return;
+            }
+            this.hm.RunWorkerAsync();
+        }
+
+        private void tsmiSave_Click(object sender, EventArgs e)
+        {
+            this.dttSaveProject(false);
+        }
+
+        /// <summary>
+        /// Passing true queries the processor and false queries the baseboard.
+        /// </summary>
+        private ManagementObjectSearcher objManagementObjectSearcher(bool dv = true)
+        {
+            if (!dv)
+            {
+                return new ManagementObjectSearcher("SELECT * FROM Win32_BaseBoard");
+            }
+            return new ManagementObjectSearcher("Select * From Win32_processor");
+        }
+
+        /// <summary>
+        /// If several processors or boards are reported, the value of the last one wins. The result
+        /// is the board serial followed by the processor ID, keeping only letters, digits, spaces
+        /// and hyphens.
+        /// </summary>
+        private string strGetPCID()
+        {
+            ManagementObjectSearcher cpuSearcher = this.objManagementObjectSearcher(true);
+            ManagementObjectCollection cpuObjects = cpuSearcher.Get();
+            string processorId = "";
+            foreach (ManagementBaseObject cpuObject in cpuObjects)
+            {
+                processorId = cpuObject["ProcessorID"].ToString();
+            }
+            ManagementObjectSearcher boardSearcher = this.objManagementObjectSearcher(false);
+            ManagementObjectCollection boardObjects = boardSearcher.Get();
+            string boardSerial = "";
+            foreach (ManagementBaseObject boardObject in boardObjects)
+            {
+                // A missing serial casts to null, and string concatenation treats null as empty.
+                boardSerial = (string)boardObject["SerialNumber"];
+            }
+            Regex cleaner = new Regex("[^a-zA-Z0-9 -]");
+            return cleaner.Replace(boardSerial + processorId, "");
+        }
+
+        private void tsmiSettings_Click(object sender, EventArgs e)
+        {
+            this.dttSaveProject(true);
+        }
+
+        /// <summary>
+        /// Runs on the BackgroundWorker thread. It reads the project file named by bs, which the
+        /// caller sets before starting the worker.
+        /// </summary>
+        private void bkgrdProLoader_DoWork(object sender, DoWorkEventArgs e)
+        {
+            System.Windows.Forms.MethodInvoker run = null;
+            System.Windows.Forms.MethodInvoker run0 = null;
+            System.Windows.Forms.MethodInvoker run1 = null;
+            System.Windows.Forms.MethodInvoker run2 = null;
+            System.Windows.Forms.Application.UseWaitCursor = false;
+            this.cdLoadProgress(true);
+            // ReadLines reads the file lazily, one line at a time. The file stays open until the
+            // enumerator is disposed at the end of the using block.
+            IEnumerable<string> proCtnt = File.ReadLines(this.bs);
+            // grpType stays -1 until the first section marker is read. Data lines before any
+            // marker match no case and are dropped. No marker sets the value 1.
+            int grpType = -1;
+            string[] delimiter = new string[]
+			{
+				"^!~"
+			};
+            System.Data.DataTable loadedTbl = new System.Data.DataTable();
+            this.dttColsList(loadedTbl);
+            System.Data.DataTable outboxTbl = new System.Data.DataTable();
+            this.dttColsOut(outboxTbl);
+            System.Data.DataTable inboxTbl = new System.Data.DataTable();
+            this.dttColsIn(inboxTbl);
+            System.Data.DataTable sentTbl = new System.Data.DataTable();
+            this.dttColCsSntMg(sentTbl);
+            // Any line that contains a section marker switches the current section and is not
+            // parsed as data. Every later line is parsed under that section until the next marker.
+            using (IEnumerator<string> enumerator = proCtnt.GetEnumerator())
+            {
+                while (enumerator.MoveNext())
+                {
+                    string iniLine = enumerator.Current;
+                    System.Windows.Forms.MethodInvoker run3 = null;
+                    System.Windows.Forms.MethodInvoker run4 = null;
+                    bool isDataLine = true;
+                    if (!iniLine.Contains("***#####([Devices]***#####)"))
+                    {
+                        if (!iniLine.Contains("***#####([ContactList]***#####)"))
+                        {
+                            if (!iniLine.Contains("***#####([Groups]***#####)"))
+                            {
+                                if (!iniLine.Contains("***#####([Inbox]***#####)"))
+                                {
+                                    if (!iniLine.Contains("***#####([Outbox]***#####)"))
+                                    {
+                                        if (iniLine.Contains("***#####([Sent]***#####)"))
+                                        {
+                                            isDataLine = false;
+                                            grpType = 6;
+                                        }
+                                    }
+                                    else
+                                    {
+                                        isDataLine = false;
+                                        grpType = 5;
+                                    }
+                                }
+                                else
+                                {
+                                    isDataLine = false;
+                                    grpType = 4;
+                                }
+                            }
+                            else
+                            {
+                                isDataLine = false;
+                                grpType = 3;
+                            }
+                        }
+                        else
+                        {
+                            isDataLine = false;
+                            grpType = 2;
+                        }
+                    }
+                    else
+                    {
+                        isDataLine = false;
+                        grpType = 0;
+                    }
+                    if (!isDataLine)
+                    {
+                        continue;
+                    }
+                    // StringSplitOptions.None keeps empty fields, so field positions stay fixed.
+                    // In "a^!~^!~c", the third field is still at index 2.
+                    string[] strLineArr = iniLine.Split(delimiter, StringSplitOptions.None);
+                    if (Enumerable.Any<string>(strLineArr))
+                    {
+                        switch (grpType)
+                        {
+                            case 0:
+                                {
+                                    if (this.ci.InvokeRequired || !this.ci.InvokeRequired)
+                                    {
+                                        System.Windows.Forms.ListView _liv = this.ci;
+                                        if (run3 == null)
+                                        {
+                                            run3 = delegate()
+                                            {
+                                                // A device line is added only if it has at least as
+                                                // many fields as ci has columns. Fields 0 to 10 are
+                                                // then read.
+                                                if (Enumerable.Count<string>(strLineArr) >= this.ci.Columns.Count)
+                                                {
+                                                    this.ci.Items.Add(new ListViewItem
+                                                    {
+                                                        Text = strLineArr[0],
+                                                        SubItems = 
+														{
+															new ListViewItem.ListViewSubItem
+															{
+																Text = strLineArr[1]
+															},
+															new ListViewItem.ListViewSubItem
+															{
+																Text = strLineArr[2]
+															},
+															new ListViewItem.ListViewSubItem
+															{
+																Text = strLineArr[3]
+															},
+															new ListViewItem.ListViewSubItem
+															{
+																Text = strLineArr[4]
+															},
+															new ListViewItem.ListViewSubItem
+															{
+																Text = strLineArr[5]
+															},
+															new ListViewItem.ListViewSubItem
+															{
+																Text = strLineArr[6]
+															},
+															new ListViewItem.ListViewSubItem
+															{
+																Text = strLineArr[7]
+															},
+															new ListViewItem.ListViewSubItem
+															{
+																Text = (strLineArr[8] != null) ? strLineArr[8] : "115200"
+															},
+															new ListViewItem.ListViewSubItem
+															{
+																Text = strLineArr[9]
+															},
+															new ListViewItem.ListViewSubItem
+															{
+																Text = (strLineArr[10] != null) ? strLineArr[10] : ""
+															}
+														}
+                                                    });
+                                                }
+                                            };
+                                        }
+                                        _liv.Invoke(run3);
+                                    }
+                                    break;
+                                }
+                            case 2:
+                                {
+                                    // A line with fewer fields than the table's columns is skipped
+                                    // without notice, and extra fields are ignored. The first cell
+                                    // is always false, and field 0 of the line is not used.
+                                    if (strLineArr.Length >= loadedTbl.Columns.Count)
+                                    {
+                                        loadedTbl.Rows.Add(new object[]
+										{
+											false,
+											strLineArr[1],
+											strLineArr[2],
+											strLineArr[3],
+											strLineArr[4],
+											strLineArr[5],
+											strLineArr[6],
+											strLineArr[7],
+											strLineArr[8],
+											strLineArr[9]
+										});
+                                    }
+                                    break;
+                                }
+                            case 3:
+                                {
+                                    if (this.el.InvokeRequired || !this.el.InvokeRequired)
+                                    {
+                                        System.Windows.Forms.ListView _livgrp = this.el;
+                                        if (run4 == null)
+                                        {
+                                            run4 = delegate()
+                                            {
+                                                // No field count is checked here; a group line is
+                                                // expected to hold a name and a second field.
+                                                this.el.Items.Add(new ListViewItem
+                                                {
+                                                    Text = strLineArr[0],
+                                                    SubItems = 
+													{
+														new ListViewItem.ListViewSubItem
+														{
+															Text = strLineArr[1]
+														}
+													}
+                                                });
+                                            };
+                                        }
+                                        _livgrp.Invoke(run4);
+                                    }
+                                    break;
+                                }
+                            case 4:
+                                {
+                                    // Field 5 is parsed with Convert.ToDateTime under the current
+                                    // culture and stored as a short date string. A value that
+                                    // can't be parsed throws, which ends DoWork. BackgroundWorker
+                                    // then passes the exception to RunWorkerCompleted.
+                                    if (strLineArr.Length >= inboxTbl.Columns.Count)
+                                    {
+                                        inboxTbl.Rows.Add(new object[]
+										{
+											strLineArr[0],
+											strLineArr[1],
+											strLineArr[2],
+											strLineArr[3],
+											strLineArr[4],
+											Convert.ToDateTime(strLineArr[5]).ToShortDateString()
+										});
+                                    }
+                                    break;
+                                }
+                            case 5:
+                                {
+                                    if (strLineArr.Length >= outboxTbl.Columns.Count)
+                                    {
+                                        outboxTbl.Rows.Add(new object[]
+										{
+											strLineArr[0],
+											strLineArr[1],
+											strLineArr[2],
+											strLineArr[3],
+											strLineArr[4],
+											strLineArr[5],
+											strLineArr[6]
+										});
+                                    }
+                                    break;
+                                }
+                            case 6:
+                                {
+                                    if (strLineArr.Length >= sentTbl.Columns.Count)
+                                    {
+                                        sentTbl.Rows.Add(new object[]
+										{
+											strLineArr[0],
+											strLineArr[1],
+											strLineArr[2],
+											strLineArr[3],
+											strLineArr[4],
+											strLineArr[5],
+											strLineArr[6]
+										});
+                                    }
+                                    break;
+                                }
+                        }
+                    }
+                }
+            }
+            // Rows are collected in local tables first, then swapped into the shared tables on the
+            // UI thread, because the grids are bound to those tables.
+            if (this.eo.InvokeRequired || !this.eo.InvokeRequired)
+            {
+                System.Windows.Forms.DataGridView obj = this.eo;
+                if (run == null)
+                {
+                    run = delegate()
+                    {
+                        // The old table is cleared and then replaced by a copy. Any code still
+                        // holding the previous bb reference sees the emptied table. Rebinding
+                        // DataSource makes the grid show the new one.
+                        this.bb.Clear();
+                        this.bb.AcceptChanges();
+                        this.bb = loadedTbl.Copy();
+                        // Copy returns an independent table, so clearing the local one leaves bb
+                        // untouched.
+                        loadedTbl.Clear();
+                        this.eo.DataSource = this.bb;
+                        this.eo.ScrollBars = System.Windows.Forms.ScrollBars.Both;
+                    };
+                }
+                obj.Invoke(run);
+            }
+            if (this.gx.InvokeRequired || !this.gx.InvokeRequired)
+            {
+                System.Windows.Forms.DataGridView obj2 = this.gx;
+                if (run0 == null)
+                {
+                    run0 = delegate()
+                    {
+                        this.bh.Clear();
+                        this.bh.AcceptChanges();
+                        this.bh = inboxTbl.Copy();
+                        inboxTbl.Clear();
+                        this.gx.DataSource = this.bh;
+                        this.gx.ScrollBars = System.Windows.Forms.ScrollBars.Both;
+                    };
+                }
+                obj2.Invoke(run0);
+            }
+            if (this.gg.InvokeRequired || !this.gg.InvokeRequired)
+            {
+                System.Windows.Forms.DataGridView obj3 = this.gg;
+                if (run1 == null)
+                {
+                    run1 = delegate()
+                    {
+                        this.bg.Clear();
+                        this.bg.AcceptChanges();
+                        this.bg = outboxTbl.Copy();
+                        outboxTbl.Clear();
+                        this.gg.DataSource = this.bg;
+                        this.gg.ScrollBars = System.Windows.Forms.ScrollBars.Both;
+                    };
+                }
+                obj3.Invoke(run1);
+            }
+            if (this.gs.InvokeRequired || !this.gs.InvokeRequired)
+            {
+                System.Windows.Forms.DataGridView obj4 = this.gs;
+                if (run2 == null)
+                {
+                    run2 = delegate()
+                    {
+                        this.bi.Clear();
+                        this.bi.AcceptChanges();
+                        this.bi = sentTbl.Copy();
+                        sentTbl.Clear();
+                        this.gs.DataSource = this.bi;
+                        this.gs.ScrollBars = System.Windows.Forms.ScrollBars.Both;
+                    };
+                }
+                obj4.Invoke(run2);
+            }
+            // This must follow the table swaps, because the node captions and group counts are
+            // read from bb, bh, bg and bi.
+            this.ddLoadDeviceContactGrp();
+            System.Windows.Forms.Application.UseWaitCursor = false;
+        }
+
+        private void bkgrdProLoader_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        {
+        }
+
+        /// <summary>
+        /// This can be called from the worker or the UI thread, so it marshals only when needed.
+        /// Hiding the loader also resets the cursor to the default.
+        /// </summary>
+        private void cdLoadProgress(bool showLoader = true)
+        {
+            System.Windows.Forms.MethodInvoker run = null;
+            bool show = showLoader;
+            if (this.hn.InvokeRequired)
+            {
+                System.Windows.Forms.PictureBox _pic = this.hn;
+                if (run == null)
+                {
+                    run = delegate()
+                    {
+                        this.hn.Visible = show;
+                    };
+                }
+                _pic.Invoke(run);
+            }
+            else
+            {
+                this.hn.Visible = show;
+            }
+            if (show)
+            {
+                return;
+            }
+            Cursor.Current = Cursors.Default;
+        }
+
+        /// <summary>
+        /// This runs on the UI thread after DoWork ends, whether or not DoWork threw, so the loader
+        /// is always hidden.
+        /// </summary>
+        private void bkgrdProLoader_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            this.cdLoadProgress(false);
+        }
+
+        private void tsmiCloseCur_MouseEnter(object sender, EventArgs e)
+        {
+            this.ho.ForeColor = Color.Black;
+        }
+
+        private void tsmiCloseCur_MouseLeave(object sender, EventArgs e)
+        {
+            this.ho.ForeColor = Color.White;
+        }
+
+        private void tsmiSave_MouseEnter(object sender, EventArgs e)
+        {
+            this.hp.ForeColor = Color.Black;
+        }
+
+        private void tsmiSave_MouseLeave(object sender, EventArgs e)
+        {
+            this.hp.ForeColor = Color.White;
+        }
+
+        private void tsmiSettings_MouseEnter(object sender, EventArgs e)
+        {
+            this.CE0A1.ForeColor = Color.Black;
+        }
+
+        private void tsmiSettings_MouseLeave(object sender, EventArgs e)
+        {
+            this.CE0A1.ForeColor = Color.White;
+        }
+
+        /// <summary>
+        /// Applies the settings dialog values to the message font, the encoding choice and the
+        /// long-SMS option. The encoding list is set to index 2 for UCS2 and 0 otherwise; index 1
+        /// is never chosen here.
+        /// </summary>
+        private void ddLoadSettingsAndFonts()
+        {
+            this.fr.Font = new Font(this.bt.setFontName, (float)this.bt.setFontSize, FontStyle.Regular, GraphicsUnit.Point, 0);
+            this.fo.SelectedIndex = (!this.bt.setUCS2) ? 0 : 2;
+            this.B50AA.Checked = this.bt.setLongSMS;
+            this.drwInitializeStatusBar();
+        }
+
+        private void tsmiSettings_Click_1(object sender, EventArgs e)
+        {
+            if (this.bt.ShowDialog() != DialogResult.OK)
+            {
+                return;
+            }
+            this.ddLoadSettingsAndFonts();
+        }
+
+        private void btnRefreshContact_Click(object sender, EventArgs e)
+        {
+            this.dttLoadContactList(null, null);
+        }
+
+        private void btnRefreshGroups_Click(object sender, EventArgs e)
+        {
+            this.dttLoadGroupList(null, null);
+        }
+
+        private void btnRefreshInbox_Click(object sender, EventArgs e)
+        {
+            this.dttLoadInbox(null, null);
+        }
+
+        private void btnRefreshOutbox_Click(object sender, EventArgs e)
+        {
+            this.dttLoadOutbox(null, null);
+        }
+
+        private void btnRefreshSent_Click(object sender, EventArgs e)
+        {
+            this.dttLoadInbox(null, null);
+        }
+
+        /// <summary>
+        /// setProjectSaveType 0 never saves, 1 asks, and 2 always saves. This returns false only
+        /// when a save is attempted and fails. Any other value returns true.
+        /// </summary>
+        private bool dttProjSaveOnQuit()
+        {
+            switch (this.bt.setProjectSaveType)
+            {
+                case 0:
+                    {
+                        break;
+                    }
+                case 1:
+                    {
+                        if (MessageBox.Show("Would you like to save the project?", "Save prompt", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk) == DialogResult.Yes)
+                        {
+                            return this.dttSaveProject(false);
+                        }
+                        break;
+                    }
+                case 2:
+                    {
+                        return this.dttSaveProject(false);
+                    }
+            }
+            return true;
+        }
+
+        private void SMSGadget_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            if (!this.dttProjSaveOnQuit())
+            {
+                this.Close();
+            }
+            // The current file is stored as the last project only when one is set. Settings are
+            // saved on every close.
+            if (this.bs != "")
+            {
+                this.bt.setLastSavedProjectFile = this.bs;
+            }
+            this.bt.SaveSettings();
+            this.CGAA1 = true;
+            this.BGAAA.Stop();
+        }
+
+        private void quitSMSGadgetToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            this.Close();
+        }
+
+        /// <summary>
+        /// Text up to the first '[' is drawn in the window text colour. The part from that '[' up
+        /// to the next '[' is drawn in blue right after it. An empty caption draws nothing.
+        /// </summary>
+        private void trvView_DrawNode(object sender, DrawTreeNodeEventArgs nodexe)
+        {
+            string nodeTxt = nodexe.Node.Text;
+            if (nodeTxt != "")
+            {
+                string[] actTxt = nodeTxt.Split(new char[]
+                {
+                    '['
+                });
+                if (actTxt.Length > 1)
+                {
+                    string txt = actTxt[0];
+                    string count = "[" + actTxt[1];
+                    Font font = nodexe.Node.TreeView.Font;
+                    // The blue part is placed using the name's width measured with the tree's own
+                    // font. Both parts are drawn 11 pixels below the node's top.
+                    float widthofstring = nodexe.Graphics.MeasureString(txt, font).Width;
+                    nodexe.Graphics.DrawString(txt, new Font("Segoe UI", 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0), SystemBrushes.WindowText, (float)(nodexe.Bounds.X + 2), (float)(nodexe.Bounds.Y + 11));
+                    using (Font font2 = new Font("Segoe UI", 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0))
+                    {
+                        using (SolidBrush blueBrush = new SolidBrush(Color.Blue))
+                        {
+                            nodexe.Graphics.DrawString(count, font2, blueBrush, (float)nodexe.Bounds.Left + widthofstring, (float)(nodexe.Bounds.Top + 11));
+                        }
+                    }
+                }
+                else
+                {
+                    nodexe.Graphics.DrawString(nodexe.Node.Text, new Font("Segoe UI", 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0), SystemBrushes.WindowText, (float)nodexe.Bounds.X, (float)(nodexe.Bounds.Y + 11));
+                }
+            }
+        }
+
+        /// <summary>
+        /// A node is selected only when the click lands inside its widened text bounds, not
+        /// anywhere on its row.
+        /// </summary>
+        private void trvView_MouseDown(object sender, MouseEventArgs e)
+        {
+            TreeNode node = this.cd.GetNodeAt(e.X, e.Y);
+            if (node == null)
+            {
+                return;
+            }
+            Rectangle hitTestBounds = this.GetNodeTextBound(node);
+            if (hitTestBounds.Contains(e.X, e.Y))
+            {
+                this.cd.SelectedNode = node;
+            }
+        }
+
+        /// <summary>
+        /// When a node has a Tag, the hit area grows to the right by the Tag text's width plus 6,
+        /// and the left edge stays put. For example, with X=10, Width=100 and a Tag width of 34 (so
+        /// 40 in all), the offset gives X=30. Inflating by 20 then gives X=10 and Width=140.
+        /// </summary>
+        private Rectangle GetNodeTextBound(TreeNode node)
+        {
+            Rectangle hitTestBounds = node.Bounds;
+            if (node.Tag != null)
+            {
+                Graphics g = this.cd.CreateGraphics();
+                int imageSize = (int)g.MeasureString(node.Tag.ToString(), this.bx).Width + 6;
+                hitTestBounds.Offset(imageSize / 2, 0);
+                hitTestBounds = Rectangle.Inflate(hitTestBounds, imageSize / 2, 0);
+                g.Dispose();
+            }
+            return hitTestBounds;
+        }
+
+        /// <summary>
+        /// These menu items select tree nodes by their fixed indexes, 0 to 6.
+        /// </summary>
+        private void cntcntlistToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            this.cd.SelectedNode = this.cd.Nodes[0];
+        }
+
+        private void mirgroupsToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            this.cd.SelectedNode = this.cd.Nodes[1];
+        }
+
+        private void contactListToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            this.cd.SelectedNode = this.cd.Nodes[2];
+        }
+
+        private void groupsToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            this.cd.SelectedNode = this.cd.Nodes[3];
+        }
+
+        private void inboxToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            this.cd.SelectedNode = this.cd.Nodes[4];
+        }
+
+        private void outboxToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            this.cd.SelectedNode = this.cd.Nodes[5];
+        }
+
+        private void sentToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            this.cd.SelectedNode = this.cd.Nodes[6];
+        }
+
+        private void btnExport_Click(object sender, EventArgs e)
+        {
+            this.dttExportContactsList(null, null);
+        }
+
+        /// <summary>
+        /// Fewer than two contact rows shows the "empty" message, so a single contact is not
+        /// exported. FileMode.Create overwrites an existing file.
+        /// </summary>
+        private void dttExportContactsList(object sender, EventArgs e)
+        {
+            if (this.bb.Rows.Count >= 2)
+            {
+                SaveFileDialog sfileDlg = new SaveFileDialog();
+                sfileDlg.Filter = "Save as csv file(.csv)|*.csv | Save as text file(.txt)|*.txt";
+                sfileDlg.FilterIndex = 1;
+                sfileDlg.RestoreDirectory = true;
+                if (sfileDlg.ShowDialog() != DialogResult.OK)
+                {
+                    return;
+                }
+                StringBuilder strBuild = new StringBuilder();
+                // Only a name ending in lowercase ".txt" gets the padded text layout. Any other
+                // name is written as comma-separated.
+                if (sfileDlg.FileName.EndsWith(".txt"))
+                {
+                    StreamWriter strWrtr = new StreamWriter(File.Open(sfileDlg.FileName, FileMode.Create), Encoding.UTF8);
+                    // Both layouts start with an empty line before the header.
+                    strBuild.AppendLine("");
+                    for (int i = 0; i < this.bb.Columns.Count; i++)
+                    {
+                        // The text layout leaves out column 0, in both the header and the rows.
+                        // The CSV layout includes it.
+                        if (i != 0)
+                        {
+                            strBuild.Append(this.bb.Columns[i].ColumnName.PadRight(20));
+                            if (i < this.bb.Columns.Count - 1)
+                            {
+                                strBuild.Append("\t");
+                            }
+                        }
+                    }
+                    strBuild.AppendLine("");
+                    strWrtr.Write(strBuild);
+                    strBuild.Clear();
+                    int interruptNumb = 0;
+                    int stringlength = 0;
+                    if (this.bb.Rows.Count > 0)
+                    {
+                        interruptNumb = Enumerable.Count<object>(this.bb.Rows[0].ItemArray);
+                    }
+                    for (int j = 0; j < this.bb.Rows.Count; j++)
+                    {
+                        stringlength = 0;
+                        int itmNumb = 0;
+                        foreach (object item in this.bb.Rows[j].ItemArray)
+                        {
+                            if (itmNumb == 0)
+                            {
+                                itmNumb++;
+                            }
+                            else
+                            {
+                                strBuild.Append(item.ToString().Trim().PadRight(20));
+                                // interruptNumb is the full column count, and the counter only
+                                // reaches count minus 2. So every value, the last included, is
+                                // followed by a tab.
+                                if (stringlength++ < interruptNumb)
+                                {
+                                    strBuild.Append("\t");
+                                }
+                            }
+                        }
+                        strBuild.AppendLine("");
+                        // Before row index 5001 the buffer only grows. From then on, it is written
+                        // out and cleared after every row.
+                        if (j > 5000)
+                        {
+                            strWrtr.Write(strBuild);
+                            strBuild.Clear();
+                        }
+                    }
+                    strWrtr.Write(strBuild);
+                    strBuild.Clear();
+                    strWrtr.Close();
+                    return;
+                }
+                StreamWriter sw = new StreamWriter(File.Open(sfileDlg.FileName, FileMode.Create), Encoding.UTF8);
+                strBuild.AppendLine("");
+                int interruptNumb2 = 0;
+                int stringlength2 = 0;
+                for (int k = 0; k < this.bb.Columns.Count; k++)
+                {
+                    strBuild.Append(this.bb.Columns[k].ColumnName);
+                    if (k < this.bb.Columns.Count - 1)
+                    {
+                        strBuild.Append(",");
+                    }
+                }
+                strBuild.AppendLine("");
+                sw.Write(strBuild);
+                strBuild.Clear();
+                interruptNumb2 = 0;
+                stringlength2 = 0;
+                if (this.bb.Rows.Count > 0)
+                {
+                    interruptNumb2 = Enumerable.Count<object>(this.bb.Rows[0].ItemArray);
+                }
+                for (int l = 0; l < this.bb.Rows.Count; l++)
+                {
+                    stringlength2 = 0;
+                    foreach (object item2 in this.bb.Rows[l].ItemArray)
+                    {
+                        strBuild.Append(item2.ToString().Trim());
+                        // The counter never reaches the column count, so each row ends with a
+                        // trailing comma. Three values a, b and c give "a,b,c,". Values are
+                        // written unquoted.
+                        if (stringlength2++ < interruptNumb2)
+                        {
+                            strBuild.Append(",");
+                        }
+                    }
+                    strBuild.AppendLine("");
+                    if (l > 5000)
+                    {
+                        sw.Write(strBuild);
+                        strBuild.Clear();
+                    }
+                }
+                sw.Write(strBuild);
+                strBuild.Clear();
+                sw.Write(strBuild);
+                sw.Close();
+                return;
+            }
+            MessageBox.Show("Contact list is empty.");
+        }
+
+        /// <summary>
+        /// Only one list is cleared: gq when cj is visible, otherwise gr when de is visible.
+        /// </summary>
+        private void newMessageToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            if (this.cj.Visible)
+            {
+                this.gq.Items.Clear();
+                return;
+            }
+            if (this.de.Visible)
+            {
+                this.gr.Items.Clear();
+            }
+        }
+
+        private void mnuHelp_Click(object sender, EventArgs e)
+        {
+            // The help file is looked up next to the executable and opened through the shell. If
+            // it is absent, nothing happens.
+            if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "SMSGadget help.chm"))
+            {
+                Process.Start(AppDomain.CurrentDomain.BaseDirectory + "SMSGadget help.chm");
+            }
+        }
+    }
+}

@@ -1,0 +1,316 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Management;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using PDUConverter;
+
+namespace SMSGadget
+{
+	// Token: 0x0200000F RID: 15
+	public partial class SMSGadget : Form
+	{
+		// Token: 0x0600006D RID: 109 RVA: 0x0021FB50 File Offset: 0x0021FB50
+		private static void WriteLog(string message, SMSGadget.LogType logType)
+		{
+			if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "Logs"))
+			{
+				Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "Logs");
+			}
+			// Month and day are not zero-padded, so month 3 and day 5 give a name ending in
+			// "35.log". FileMode.Append creates the file if it is missing.
+			StreamWriter streamWriter = new StreamWriter(File.Open(string.Concat(new object[]
+			{
+				AppDomain.CurrentDomain.BaseDirectory,
+				"Logs\\",
+				DateTime.Now.Year,
+				DateTime.Now.Month,
+				DateTime.Now.Day,
+				".log"
+			}), FileMode.Append));
+			SMSGadget.LogType type = logType;
+			// NORMALMESSAGE has no case, so it opens the file but writes nothing.
+			switch (type)
+			{
+			case SMSGadget.LogType.ERRORMESSAGE:
+				streamWriter.Write(string.Concat(new object[]
+				{
+					"[ ",
+					DateTime.Now,
+					" ][ERROR]  ",
+					message,
+					Environment.NewLine
+				}));
+				break;
+			case SMSGadget.LogType.WARNING:
+				streamWriter.Write(string.Concat(new object[]
+				{
+					"[ ",
+					DateTime.Now,
+					" ][WARNING]  ",
+					message,
+					Environment.NewLine
+				}));
+				break;
+			// HAPPYMESSAGE is accepted but never written to the log.
+			case SMSGadget.LogType.HAPPYMESSAGE:
+				break;
+			}
+			streamWriter.Close();
+		}
+
+		// Token: 0x0600006E RID: 110 RVA: 0x000FFDF1 File Offset: 0x000FFDF1
+		private static bool IsNotBlank(string s)
+		{
+			return s.Trim().Length > 0;
+		}
+
+		// Token: 0x0600006F RID: 111 RVA: 0x000FFE04 File Offset: 0x000FFE04
+		private static bool HasPhoneNumber(DataRow row)
+		{
+			// Column 3 is "Phone" in the contact table schema built by ImportContacts.
+			return row[3].ToString().Trim().Length > 0;
+		}
+
+		// Token: 0x02000115 RID: 277
+		private sealed class DeviceCounter
+		{
+			// Token: 0x06000397 RID: 919 RVA: 0x0000220A File Offset: 0x0000220A
+			public DeviceCounter()
+			{
+			}
+
+			// Token: 0x06000398 RID: 920 RVA: 0x003198FC File Offset: 0x003198FC
+			public void UpdateDeviceNode()
+			{
+				for (int i = 0; i < this.owner.ci.Items.Count; i++)
+				{
+					// Only devices whose status column reads exactly "Ready" count as working.
+					if (this.owner.ci.Items[i].SubItems[1].Text == "Ready")
+					{
+						this.workingDevices++;
+					}
+				}
+				// PadRight(35) keeps the tree label at a fixed width.
+				this.owner.cd.Nodes[0].Text = ("GSM Phone/Modem [" + this.workingDevices.ToString(CultureInfo.InvariantCulture) + "/" + this.owner.ci.Items.Count.ToString(CultureInfo.InvariantCulture) + "]").PadRight(35);
+			}
+
+			// Token: 0x0400019C RID: 412
+			public int workingDevices;
+
+			// Token: 0x0400019D RID: 413
+			public SMSGadget owner;
+		}
+
+		// Token: 0x02000119 RID: 281
+		private sealed class ContactImporter
+		{
+			// Token: 0x0600039C RID: 924 RVA: 0x0000220A File Offset: 0x0000220A
+			public ContactImporter()
+			{
+			}
+
+			// Token: 0x0600039D RID: 925 RVA: 0x00319EFC File Offset: 0x00319EFC
+			public void ImportContacts()
+			{
+				// These columns match the contact list in bb, so the Merge below lines up by
+				// column name.
+				DataTable dataTable = new DataTable();
+				dataTable.Columns.Add("chk", typeof(bool));
+				dataTable.Columns.Add("#", typeof(string));
+				dataTable.Columns.Add("Name", typeof(string));
+				dataTable.Columns.Add("Phone", typeof(string));
+				dataTable.Columns.Add("Group", typeof(string));
+				dataTable.Columns.Add("Custom Field1", typeof(string));
+				dataTable.Columns.Add("Custom Field2", typeof(string));
+				dataTable.Columns.Add("Custom Field3", typeof(string));
+				dataTable.Columns.Add("Last Msg Sent", typeof(string));
+				dataTable.Columns.Add("Total Sent", typeof(string));
+				int num = 0;
+				int num2 = 0;
+				int num3 = 0;
+				int num4 = 0;
+				int num5 = 0;
+				int num6 = 0;
+				// Maps each source column to its field by where the user dragged it: display
+				// position 0 is the name, 1 the phone, 2 the group, 3 to 5 the custom fields. A
+				// position left unused keeps index 0.
+				for (int i = 0; i < 8; i++)
+				{
+					switch (this.imp.gridViewContacts.Columns[i].DisplayIndex)
+					{
+					case 0:
+						num = i;
+						break;
+					case 1:
+						num2 = i;
+						break;
+					case 2:
+						num3 = i;
+						break;
+					case 3:
+						num4 = i;
+						break;
+					case 4:
+						num5 = i;
+						break;
+					case 5:
+						num6 = i;
+						break;
+					}
+				}
+				List<string> list = new List<string>();
+				list.Add("0");
+				// The last two grid rows are never imported.
+				for (int j = 0; j < this.imp.gridViewContacts.Rows.Count - 2; j++)
+				{
+					string phoneNo = this.imp.gridViewContacts.Rows[j].Cells[num2].Value.ToString();
+					// Rows with an empty phone cell are skipped.
+					if (phoneNo.Length >= 1)
+					{
+						if (this.imp.RemoveNonDigits)
+						{
+							// Strips everything except digits and dots.
+							phoneNo = Regex.Replace(phoneNo, "[^.0-9]", "");
+						}
+						// Mode 1 adds a "0" when missing and mode 2 strips one leading "0". Any
+						// other mode leaves the number as is.
+						int addLeadingZero = this.imp.AddLeadingZero;
+						if (addLeadingZero != 1)
+						{
+							if (addLeadingZero == 2)
+							{
+								if (list.Any((string filter) => phoneNo.StartsWith(filter)))
+								{
+									phoneNo = phoneNo.Substring(1, phoneNo.Length - 1);
+								}
+							}
+						}
+						else if (!list.Any((string filter) => phoneNo.StartsWith(filter)))
+						{
+							phoneNo = "0" + phoneNo;
+						}
+						// The country code goes on after zero handling. For example, "0712" in
+						// mode 2 with code "44" becomes "44712".
+						if (this.imp.CountryCode.Length > 0)
+						{
+							phoneNo = this.imp.CountryCode + phoneNo;
+						}
+						// Duplicates are detected on the raw cell text, not the cleaned number. A
+						// number already in BEAAA is skipped.
+						if (this.owner.CEAA1 == -1 && this.owner.BEAAA.TryAdd(this.imp.gridViewContacts.Rows[j].Cells[num2].Value.ToString(), null))
+						{
+							// "#" continues after the existing list and the rows staged so far. A
+							// blank name becomes "<Contact #n>" with that same number.
+							dataTable.Rows.Add(new object[]
+							{
+								false,
+								this.owner.bb.Rows.Count + 1 + dataTable.Rows.Count,
+								(this.imp.gridViewContacts.Rows[j].Cells[num].Value.ToString() != "") ? this.imp.gridViewContacts.Rows[j].Cells[num].Value.ToString() : ("<Contact #" + (this.owner.bb.Rows.Count + 1 + dataTable.Rows.Count) + ">"),
+								phoneNo,
+								this.imp.gridViewContacts.Rows[j].Cells[num3].Value.ToString(),
+								this.imp.gridViewContacts.Rows[j].Cells[num4].Value.ToString(),
+								this.imp.gridViewContacts.Rows[j].Cells[num5].Value.ToString(),
+								this.imp.gridViewContacts.Rows[j].Cells[num6].Value.ToString(),
+								"",
+								0
+							});
+						}
+					}
+				}
+				this.owner.bb.Merge(dataTable);
+				this.owner.cd.Nodes[2].Text = ("Contact List [" + this.owner.bb.Rows.Count + "]").PadRight(35);
+			}
+
+			// Token: 0x0400019F RID: 415
+			public SMSGadget owner;
+
+			// Token: 0x040001A0 RID: 416
+			public Import imp;
+		}
+
+		// Token: 0x0200011A RID: 282
+		private sealed class ImportRunner
+		{
+			// Token: 0x0600039F RID: 927 RVA: 0x0000220A File Offset: 0x0000220A
+			public ImportRunner()
+			{
+			}
+
+			// Token: 0x060003A0 RID: 928 RVA: 0x00032546 File Offset: 0x00032546
+			public void Run()
+			{
+				this.owner.km(this.imp);
+			}
+
+			// Token: 0x040001A2 RID: 418
+			public Import imp;
+
+			// Token: 0x040001A3 RID: 419
+			public SMSGadget owner;
+		}
+
+		// Token: 0x0200011B RID: 283
+		private sealed class SendListRowFilter
+		{
+			// Token: 0x060003A2 RID: 930 RVA: 0x0000220A File Offset: 0x0000220A
+			public SendListRowFilter()
+			{
+			}
+
+			// Token: 0x060003A3 RID: 931 RVA: 0x00031B98 File Offset: 0x00031B98
+			public bool AddNumber(DataRow number)
+			{
+				// Returns false for a phone number already seen, so it can act as a filter that
+				// drops repeats.
+				return this.sendListDic.TryAdd(number[3].ToString(), null);
+			}
+
+			// Token: 0x040001A4 RID: 420
+			public ConcurrentDictionary<string, object> sendListDic;
+		}
+
+		// Token: 0x0200011C RID: 284
+		private sealed class SendListFilter
+		{
+			// Token: 0x060003A5 RID: 933 RVA: 0x0000220A File Offset: 0x0000220A
+			public SendListFilter()
+			{
+			}
+
+			// Token: 0x060003A6 RID: 934 RVA: 0x00031B98 File Offset: 0x00031B98
+			public bool AddNumber(string s)
+			{
+				return this.sendListDic.TryAdd(s, null);
+			}
+
+			// Token: 0x060003A7 RID: 935 RVA: 0x00031B98 File Offset: 0x00031B98
+			public bool AddRow(DataRow row)
+			{
+				return this.sendListDic.TryAdd(row[3].ToString(), null);
+			}
+
+			// Token: 0x040001A5 RID: 421
+			public ConcurrentDictionary<string, object> sendListDic;
+		}
+
+		// Token: 0x02000114 RID: 276
+		private enum LogType
+		{
+			// Token: 0x04000198 RID: 408
+			NORMALMESSAGE,
+			// Token: 0x04000199 RID: 409
+			HAPPYMESSAGE,
+			// Token: 0x0400019A RID: 410
+			WARNING,
+			// Token: 0x0400019B RID: 411
+			ERRORMESSAGE
+		}
+	}
+}
