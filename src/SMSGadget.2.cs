@@ -26,10 +26,10 @@ namespace SMSGadget
             ListViewItem item;
             // Walks backwards so that removing the item at i does not shift the items still to be
             // visited.
-            for (i = lvw_Devices.Items.Count - 1; i >= 0; i--)
+            for (i = deviceListView.Items.Count - 1; i >= 0; i--)
             {
-                item = lvw_Devices.Items[i];
-                lvw_Devices.Items.Remove(item);
+                item = deviceListView.Items[i];
+                deviceListView.Items.Remove(item);
             }
 
             ManagementObject device;
@@ -99,7 +99,7 @@ namespace SMSGadget
                     newDevice.SubItems.Add(subItem);
                     subItem = new ListViewItem.ListViewSubItem()
                     {
-                        Text = mySettings.setTryConnectionTimeout.ToString(CultureInfo.InvariantCulture)
+                        Text = settings.setTryConnectionTimeout.ToString(CultureInfo.InvariantCulture)
                     };
                     newDevice.SubItems.Add(subItem);
                     subItem = new ListViewItem.ListViewSubItem()
@@ -114,11 +114,11 @@ namespace SMSGadget
                     newDevice.SubItems.Add(subItem);
 
 
-                    ListViewItem newlyAddedDevice = lvw_Devices.Items.Add(newDevice);
+                    ListViewItem newlyAddedDevice = deviceListView.Items.Add(newDevice);
 
                     // Each port gets its own connection, which is closed again after the details
                     // are read.
-                    GsmCommMain comm = new GsmCommMain(name.ToString(), System.Convert.ToInt32(maxSpeed), System.Convert.ToInt32(mySettings.setTryConnectionTimeout));
+                    GsmCommMain comm = new GsmCommMain(name.ToString(), System.Convert.ToInt32(maxSpeed), System.Convert.ToInt32(settings.setTryConnectionTimeout));
                     try
                     {
                         comm.Open();
@@ -135,36 +135,36 @@ namespace SMSGadget
                             comm.Close();
                             // Only rows whose device answered are checked.
                             newlyAddedDevice.Checked = true;
-                            writeLogMessage("Device[" + name + "[" + caption + "]] connected and working", MessageType.HAPPYMESSAGE);
+                            writeLogMessage("Device[" + name + "[" + caption + "]] connected and working", LogType.HAPPYMESSAGE);
                         }
                         else
                         {
                             newlyAddedDevice.SubItems[1].Text = "Not Ready";
                             newlyAddedDevice.SubItems[7].Text = "Modem/Phone not found.";
                             comm.Close();
-                            writeLogMessage("Device[" + name + "[" + caption + "]] not connected or not working", MessageType.ERRORMESSAGE);
+                            writeLogMessage("Device[" + name + "[" + caption + "]] not connected or not working", LogType.ERRORMESSAGE);
                         }
                     }
                     catch (Exception error)
                     {
                         // On an exception the row keeps its WMI status and empty detail columns;
                         // only the log records the error.
-                        writeLogMessage("Device[" + name + "[" + caption + "]]" + error.Message, MessageType.ERRORMESSAGE);
+                        writeLogMessage("Device[" + name + "[" + caption + "]]" + error.Message, LogType.ERRORMESSAGE);
                     }
                 }
             }
-            // A zero result from checkSMSServices_BeforeStart selects the first menu node, and any
+            // A zero result from GetWorkingDeviceCount selects the first menu node, and any
             // other result selects the second.
-            if (!mySettings.setOpenLastSavedProject)
+            if (!settings.setOpenLastSavedProject)
             {
-                if (checkSMSServices_BeforeStart() == 0)
+                if (GetWorkingDeviceCount() == 0)
                 {
                     MessageBox.Show("No device is connected or working. Please check...", "Information", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    tvw_Menu.SelectedNode = tvw_Menu.Nodes[0];
+                    navigationTree.SelectedNode = navigationTree.Nodes[0];
                 }
                 else
                 {
-                    tvw_Menu.SelectedNode = tvw_Menu.Nodes[1];
+                    navigationTree.SelectedNode = navigationTree.Nodes[1];
                 }
             }
             return true;
@@ -179,7 +179,7 @@ namespace SMSGadget
             // Rescans and retests every port before the services are checked, so ports added or
             // removed since the last scan are reflected.
             redDevicesConnectoinTest();
-            checkSMSServices_BeforeStart();
+            GetWorkingDeviceCount();
 
         }
 
@@ -194,11 +194,11 @@ namespace SMSGadget
             // Both sides of this test are the same, so the body always runs through Invoke on the
             // list's UI thread. Invoke waits for the delegate to finish, which is why working
             // holds the final result when it is returned.
-            if (lvw_Devices.InvokeRequired || !lvw_Devices.InvokeRequired)
+            if (deviceListView.InvokeRequired || !deviceListView.InvokeRequired)
             {
-                lvw_Devices.Invoke(new MethodInvoker(delegate
+                deviceListView.Invoke(new MethodInvoker(delegate
                 {
-                    ListViewItem oneDevice = lvw_Devices.Items[num];
+                    ListViewItem oneDevice = deviceListView.Items[num];
                     // These column positions come from the scan in redDevicesConnectoinTest: 10 is
                     // the port name, 8 the baud rate and 9 the timeout. Reordering the sub-items
                     // there breaks every reconnect here.
@@ -215,7 +215,7 @@ namespace SMSGadget
                             {
                                 // The new service centre is written before GetSmscAddress below,
                                 // so column 4 shows the value just set.
-                                defineSMSC(oneDevice_comm, SMSC);
+                                SetSmscAddress(oneDevice_comm, SMSC);
                             }
 
 
@@ -233,7 +233,7 @@ namespace SMSGadget
                             oneDevice.SubItems[6].Text = oneDevice_comm.GetSignalQuality().SignalStrength.ToString(CultureInfo.InvariantCulture);
                             oneDevice.SubItems[7].Text = "Connection was OK";
                             oneDevice.ForeColor = Color.Blue;
-                            writeLogMessage("Device[" + oneDevice.SubItems[0].Text + "] connected and working", MessageType.HAPPYMESSAGE);
+                            writeLogMessage("Device[" + oneDevice.SubItems[0].Text + "] connected and working", LogType.HAPPYMESSAGE);
                             oneDevice.Checked = true;
                             oneDevice_comm.Close();
                             working = true;
@@ -249,7 +249,7 @@ namespace SMSGadget
                             oneDevice.SubItems[1].Text = "Not Ready";
                             oneDevice.SubItems[7].Text = "Modem/Phone not found.";
                             oneDevice.ForeColor = Color.Red;
-                            writeLogMessage("Device[" + oneDevice.SubItems[0].Text + "] not connected", MessageType.ERRORMESSAGE);
+                            writeLogMessage("Device[" + oneDevice.SubItems[0].Text + "] not connected", LogType.ERRORMESSAGE);
                             oneDevice_comm.Close();
                         }
                     }
@@ -264,7 +264,7 @@ namespace SMSGadget
                         oneDevice.SubItems[1].Text = "Not Ready";
                         oneDevice.SubItems[7].Text = "Modem/Phone not found.";
                         oneDevice.ForeColor = Color.Red;
-                        writeLogMessage("Device[" + oneDevice.SubItems[0].Text + "] Modem/Phone not found. Exception: " + error.Message, MessageType.ERRORMESSAGE);
+                        writeLogMessage("Device[" + oneDevice.SubItems[0].Text + "] Modem/Phone not found. Exception: " + error.Message, LogType.ERRORMESSAGE);
                     }
                 }));
             }
@@ -273,7 +273,7 @@ namespace SMSGadget
 
         private void OnClick_RefreshDevices(object sender, EventArgs e)
         {
-            if (lvw_Devices.SelectedItems.Count <= 0)
+            if (deviceListView.SelectedItems.Count <= 0)
             {
                 MessageBox.Show(
                     "Please select the device row before refesh",
@@ -281,7 +281,7 @@ namespace SMSGadget
                 return;
             }
             // Only the first selected row is retested.
-            if (checkSensorsConnections(lvw_Devices.SelectedItems[0].Index))  //connected
+            if (checkSensorsConnections(deviceListView.SelectedItems[0].Index))  //connected
                 MessageBox.Show("Selected GSM Phone/Modem is working.", "Informatoion", MessageBoxButtons.OK,
                     MessageBoxIcon.Information);
             else //not connected
@@ -295,16 +295,16 @@ namespace SMSGadget
         /// <summary>
         /// Adds a time-stamped, coloured entry to the event list from any thread.
         /// </summary>
-        private void writeLogMessage(string msg, MessageType msgType = MessageType.NORMALMESSAGE)
+        private void writeLogMessage(string msg, LogType msgType = LogType.NORMALMESSAGE)
         {
-            // The lock covers both saveAppLop and the synchronous Invoke. Entries from several
+            // The lock covers both WriteLog and the synchronous Invoke. Entries from several
             // threads therefore reach the file and the list in the same order.
-            lock (this._updateQueueLock)
+            lock (this.lockObject1)
             {
-                saveAppLop(msg, msgType);
-                if (lvw_Events.InvokeRequired)
+                WriteLog(msg, msgType);
+                if (errorLogListView.InvokeRequired)
                 {
-                    lvw_Events.Invoke(new MethodInvoker(delegate
+                    errorLogListView.Invoke(new MethodInvoker(delegate
                     {
                         ListViewItem rslt;
                         rslt = new ListViewItem()
@@ -313,31 +313,31 @@ namespace SMSGadget
                         };
                         switch (msgType)
                         {
-                            case MessageType.ERRORMESSAGE:
+                            case LogType.ERRORMESSAGE:
                                 {
                                     rslt.ForeColor = Color.Red;
                                     break;
                                 }
-                            case MessageType.HAPPYMESSAGE:
+                            case LogType.HAPPYMESSAGE:
                                 {
                                     rslt.ForeColor = Color.DarkGreen;
                                     break;
                                 }
-                            case MessageType.WARNING:
+                            case LogType.WARNING:
                                 {
                                     rslt.ForeColor = Color.BlueViolet;
                                     break;
                                 }
                         }
-                        lvw_Events.Items.Add(rslt);
+                        errorLogListView.Items.Add(rslt);
                         // Scrolls to the newest entry once there are more than two.
-                        if (lvw_Events.Items.Count > 2)
-                            lvw_Events.EnsureVisible(lvw_Events.Items.Count - 1);
+                        if (errorLogListView.Items.Count > 2)
+                            errorLogListView.EnsureVisible(errorLogListView.Items.Count - 1);
                         // Past 500 entries the whole list is emptied rather than trimmed,
                         // including the entry just added. The message has already been passed to
-                        // saveAppLop.
-                        if (lvw_Events.Items.Count > 500)
-                            lvw_Events.Clear();
+                        // WriteLog.
+                        if (errorLogListView.Items.Count > 500)
+                            errorLogListView.Clear();
                     }));
                 }
                 else
@@ -351,41 +351,41 @@ namespace SMSGadget
                     };
                     switch (msgType)
                     {
-                        case MessageType.ERRORMESSAGE:
+                        case LogType.ERRORMESSAGE:
                             {
                                 rslt.ForeColor = Color.Red;
                                 break;
                             }
-                        case MessageType.HAPPYMESSAGE:
+                        case LogType.HAPPYMESSAGE:
                             {
                                 rslt.ForeColor = Color.DarkGreen;
                                 break;
                             }
-                        case MessageType.WARNING:
+                        case LogType.WARNING:
                             {
                                 rslt.ForeColor = Color.BlueViolet;
                                 break;
                             }
 
                     }
-                    lvw_Events.Items.Add(rslt);
-                    if (lvw_Events.Items.Count > 2)
-                        lvw_Events.EnsureVisible(lvw_Events.Items.Count - 1);
-                    if (lvw_Events.Items.Count > 500)
-                        lvw_Events.Clear();
+                    errorLogListView.Items.Add(rslt);
+                    if (errorLogListView.Items.Count > 2)
+                        errorLogListView.EnsureVisible(errorLogListView.Items.Count - 1);
+                    if (errorLogListView.Items.Count > 500)
+                        errorLogListView.Clear();
                 }
             }
         }
 
         private void fillTreeNodesRowNumber(int node)
         {
-            lock (this._updateNodesLock)
+            lock (this.lockObject2)
             {
-                // Always marshals, and does so through dgv_Messages rather than through the tree
+                // Always marshals, and does so through dgvOUTBOX rather than through the tree
                 // itself.
-                if (tvw_Menu.InvokeRequired || !tvw_Menu.InvokeRequired)
+                if (navigationTree.InvokeRequired || !navigationTree.InvokeRequired)
                 {
-                    dgv_Messages.Invoke(new MethodInvoker(delegate
+                    dgvOUTBOX.Invoke(new MethodInvoker(delegate
                     {
                         // Only node 5 (outbox) and node 6 (sent) show counts; any other value is
                         // ignored.
@@ -395,12 +395,12 @@ namespace SMSGadget
                                 {
                                     // Padding to 35 keeps node text the same width: "Outbox [12]"
                                     // is 11 characters followed by 24 spaces.
-                                    tvw_Menu.Nodes[node].Text = ("Outbox [" + DatatableQueueMessages.Rows.Count + "]").PadRight(35);
+                                    navigationTree.Nodes[node].Text = ("Outbox [" + dtbOUTBOX.Rows.Count + "]").PadRight(35);
                                     break;
                                 }
                             case 6:
                                 {
-                                    tvw_Menu.Nodes[node].Text = ("Sent [" + DatatableSentMessages.Rows.Count + "]").PadRight(35);
+                                    navigationTree.Nodes[node].Text = ("Sent [" + dtbSENT.Rows.Count + "]").PadRight(35);
                                     break;
                                 }
                         }
@@ -467,11 +467,11 @@ namespace SMSGadget
                     returnResult = "[" + comm.IdentifyDevice().Model + "] Reply Sent to Number: " + SimNumber + " Message: \"" + Message + "\"";
                     comm.SendMessage(pdu);
                 }
-                writeProcessLogMessage(returnResult, MessageType.NORMALMESSAGE);
+                ReportMessage(returnResult, LogType.NORMALMESSAGE);
             }
             catch (ApplicationException error)
             {
-                writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] Reply Sending Expception: " + error.Message, MessageType.ERRORMESSAGE);
+                ReportMessage("[" + comm.IdentifyDevice().Model + "] Reply Sending Expception: " + error.Message, LogType.ERRORMESSAGE);
                 return false;
             }
             return true;
@@ -489,11 +489,11 @@ namespace SMSGadget
             try
             {
                 comm.DeleteMessages(DeleteScope.All, Memory);
-                writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] All Messages deleted.", MessageType.NORMALMESSAGE);
+                ReportMessage("[" + comm.IdentifyDevice().Model + "] All Messages deleted.", LogType.NORMALMESSAGE);
             }
             catch (Exception error)
             {
-                writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] " + error.Message, MessageType.ERRORMESSAGE);
+                ReportMessage("[" + comm.IdentifyDevice().Model + "] " + error.Message, LogType.ERRORMESSAGE);
             }
             // Both paths swallow their errors, so the cursor is always restored here.
             Cursor.Current = Cursors.Default;
@@ -510,11 +510,11 @@ namespace SMSGadget
             try
             {
                 comm.DeleteMessage(index, Memory);
-                writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] Message deleted at index:" + index, MessageType.NORMALMESSAGE);
+                ReportMessage("[" + comm.IdentifyDevice().Model + "] Message deleted at index:" + index, LogType.NORMALMESSAGE);
             }
             catch (Exception error)
             {
-                writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] " + error.Message, MessageType.ERRORMESSAGE);
+                ReportMessage("[" + comm.IdentifyDevice().Model + "] " + error.Message, LogType.ERRORMESSAGE);
             }
             Cursor.Current = Cursors.Default;
         }
@@ -578,7 +578,7 @@ namespace SMSGadget
             }
             catch (Exception exc)
             {
-                writeProcessLogMessage(exc.Message, MessageType.ERRORMESSAGE);
+                ReportMessage(exc.Message, LogType.ERRORMESSAGE);
             }
         }
 
@@ -633,14 +633,14 @@ namespace SMSGadget
                     {
                         // The stop flag is checked before each message. Stopping leaves the
                         // current message and all later ones unprocessed and still on the device.
-                        if (SMSCheckIfStopMessage(false))
+                        if (IsStopRequested(false))
                         {
-                            writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] User has stopped message receiving from SIM storage for device" + comm.IdentifyDevice().Manufacturer, MessageType.ERRORMESSAGE);
+                            ReportMessage("[" + comm.IdentifyDevice().Model + "] User has stopped message receiving from SIM storage for device" + comm.IdentifyDevice().Manufacturer, LogType.ERRORMESSAGE);
                             break;
                         }
 
-                        writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] " + String.Format("Message status = {0}, Location = {1}/{2}", getMessageStatus(message.Status), message.Storage, message.Index), MessageType.NORMALMESSAGE);
-                        writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] " + String.Format("Message status = {0}, Location = {1}/{2}", getMessageStatus(message.Status), message.Storage, message.Index), MessageType.NORMALMESSAGE);
+                        ReportMessage("[" + comm.IdentifyDevice().Model + "] " + String.Format("Message status = {0}, Location = {1}/{2}", getMessageStatus(message.Status), message.Storage, message.Index), LogType.NORMALMESSAGE);
+                        ReportMessage("[" + comm.IdentifyDevice().Model + "] " + String.Format("Message status = {0}, Location = {1}/{2}", getMessageStatus(message.Status), message.Storage, message.Index), LogType.NORMALMESSAGE);
                         ProcessSmsPdu(message.Data, comm, replyToSender, messageContainsUNICODE, replyMessage);
                         if (deleteMessagesFromDevice)
                         {
@@ -653,18 +653,18 @@ namespace SMSGadget
                             }
                             catch (Exception error)
                             {
-                                writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] Delete Message at index " + message.Index + " Exception From SIM: " + error.Message, MessageType.ERRORMESSAGE);
+                                ReportMessage("[" + comm.IdentifyDevice().Model + "] Delete Message at index " + message.Index + " Exception From SIM: " + error.Message, LogType.ERRORMESSAGE);
                                 continue;
                             }
                         }
                     }
                     // Counts every message read, including those skipped after a stop. "{0,9}"
                     // right-aligns the count in nine characters, e.g. "        3 messages read.".
-                    writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] " + String.Format("{0,9} messages read.", messages.Length), MessageType.HAPPYMESSAGE);
+                    ReportMessage("[" + comm.IdentifyDevice().Model + "] " + String.Format("{0,9} messages read.", messages.Length), LogType.HAPPYMESSAGE);
                 }
                 catch (Exception error)
                 {
-                    writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] Reading Message Exception From SIM: " + error.Message, MessageType.ERRORMESSAGE);
+                    ReportMessage("[" + comm.IdentifyDevice().Model + "] Reading Message Exception From SIM: " + error.Message, LogType.ERRORMESSAGE);
                     // A read failure returns false. An ApplicationException from
                     // getStorageLocation is logged by the outer catch instead and still returns
                     // true.
@@ -673,7 +673,7 @@ namespace SMSGadget
             }
             catch (ApplicationException error)
             {
-                writeProcessLogMessage("Reading Message Exception From SIM: " + error.Message, MessageType.ERRORMESSAGE);
+                ReportMessage("Reading Message Exception From SIM: " + error.Message, LogType.ERRORMESSAGE);
             }
             return true;
         }
@@ -693,14 +693,14 @@ namespace SMSGadget
                     messages = comm.ReadMessages(PhoneMessageStatus.All, Memory);
                     foreach (DecodedShortMessage message in messages)
                     {
-                        if (SMSCheckIfStopMessage(false))
+                        if (IsStopRequested(false))
                         {
-                            writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] User has stopped message receiving from Phone storage for device" + comm.IdentifyDevice().Manufacturer, MessageType.ERRORMESSAGE);
+                            ReportMessage("[" + comm.IdentifyDevice().Model + "] User has stopped message receiving from Phone storage for device" + comm.IdentifyDevice().Manufacturer, LogType.ERRORMESSAGE);
                             break;
                         }
 
-                        writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] " + String.Format("Message status = {0}, Location = {1}/{2}", getMessageStatus(message.Status), message.Storage, message.Index), MessageType.NORMALMESSAGE);
-                        writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] " + String.Format("Message status = {0}, Location = {1}/{2}", getMessageStatus(message.Status), message.Storage, message.Index), MessageType.NORMALMESSAGE);
+                        ReportMessage("[" + comm.IdentifyDevice().Model + "] " + String.Format("Message status = {0}, Location = {1}/{2}", getMessageStatus(message.Status), message.Storage, message.Index), LogType.NORMALMESSAGE);
+                        ReportMessage("[" + comm.IdentifyDevice().Model + "] " + String.Format("Message status = {0}, Location = {1}/{2}", getMessageStatus(message.Status), message.Storage, message.Index), LogType.NORMALMESSAGE);
                         ProcessSmsPdu(message.Data, comm, replyToSender, messageContainsUNICODE, replyMessage);
                         if (deleteMessagesFromDevice)
                         {
@@ -713,22 +713,22 @@ namespace SMSGadget
                             }
                             catch (Exception error)
                             {
-                                writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] Delete Message at index " + message.Index + " Exception From SIM: " + error.Message, MessageType.ERRORMESSAGE);
+                                ReportMessage("[" + comm.IdentifyDevice().Model + "] Delete Message at index " + message.Index + " Exception From SIM: " + error.Message, LogType.ERRORMESSAGE);
                                 continue;
                             }
                         }
                     }
-                    writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] " + String.Format("{0,9} messages read.", messages.Length), MessageType.HAPPYMESSAGE);
+                    ReportMessage("[" + comm.IdentifyDevice().Model + "] " + String.Format("{0,9} messages read.", messages.Length), LogType.HAPPYMESSAGE);
                 }
                 catch (Exception error)
                 {
-                    writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] Reading Message Exception From Phone: " + error.Message, MessageType.ERRORMESSAGE);
+                    ReportMessage("[" + comm.IdentifyDevice().Model + "] Reading Message Exception From Phone: " + error.Message, LogType.ERRORMESSAGE);
                     return false;
                 }
             }
             catch (ApplicationException error)
             {
-                writeProcessLogMessage("[" + comm.IdentifyDevice().Model + "] Reading Message Exception From Phone: " + error.Message, MessageType.ERRORMESSAGE);
+                ReportMessage("[" + comm.IdentifyDevice().Model + "] Reading Message Exception From Phone: " + error.Message, LogType.ERRORMESSAGE);
             }
             return true;
         }

@@ -13,7 +13,7 @@ namespace SMSGadget
     {
         /// <summary>
         /// Sends the queued rows through one device and, every receiveAfterCount sent parts and
-        /// again at the end, runs jo and jp with the auto-reply settings. Runs on its own thread,
+        /// again at the end, runs readSimStorage and readPhoneStorage with the auto-reply settings. Runs on its own thread,
         /// one per connected device.
         /// </summary>
         private void SendAndReceiveMessages(GsmCommMain comm, bool autoDelete, bool autoReply, bool autoReplyUnicode, string autoReplyMessage, int pauseTime = 1, int messagesPerPause = 10, int receiveAfterCount = 100, int retryCount = 1, bool checkErrors = false, int errorLimit = 10)
@@ -38,7 +38,7 @@ namespace SMSGadget
 
                 try
                 {
-                    DataRow row = lp(null, false);
+                    DataRow row = GetOutboxRow(null, false);
 
                     while (row != null)
                     {
@@ -55,7 +55,7 @@ namespace SMSGadget
                         {
                             try
                             {
-                                string text = BGAAA.GetFormatedMessage(row[1].ToString(), formatIndex);
+                                string text = smsWorker.GetFormatedMessage(row[1].ToString(), formatIndex);
                                 if (text.Length > 160)
                                 {
                                     // Text over 160 characters is split into concatenated parts,
@@ -106,7 +106,7 @@ namespace SMSGadget
                                     receiveCounter++;
                                 }
 
-                                C7AA1(lastMessage, ᙄ.NORMALMESSAGE);
+                                ReportMessage(lastMessage, LogType.NORMALMESSAGE);
                             }
                             catch (ApplicationException sendError)
                             {
@@ -123,20 +123,20 @@ namespace SMSGadget
                                 pauseCounter--;
                                 receiveCounter--;
 
-                                C7AA1("[" + comm.IdentifyDevice().Model + "] Sending Expception: " + sendError.Message, ᙄ.ERRORMESSAGE);
+                                ReportMessage("[" + comm.IdentifyDevice().Model + "] Sending Expception: " + sendError.Message, LogType.ERRORMESSAGE);
                             }
                         }
                         else
                         {
-                            C7AA1("Message cannot be sent with empty message or phone number", ᙄ.ERRORMESSAGE);
+                            ReportMessage("Message cannot be sent with empty message or phone number", LogType.ERRORMESSAGE);
                         }
 
                         // A row with an empty number or text reaches here with failed still false.
-                        // It is passed to lp(row, true) like a sent row, and the loop moves past
+                        // It is passed to GetOutboxRow(row, true) like a sent row, and the loop moves past
                         // it without a retry.
                         if (!failed)
                         {
-                            lp(row, true);
+                            GetOutboxRow(row, true);
                             retryCounter = 0;
                         }
                         else
@@ -146,7 +146,7 @@ namespace SMSGadget
                             // with 1 it is attempted once and never resent.
                             if (retryCounter == retryCount)
                             {
-                                lp(row, true);
+                                GetOutboxRow(row, true);
 
                                 retryCounter = 0;
                                 failed = false;
@@ -158,7 +158,7 @@ namespace SMSGadget
                         // failures are only counted when checkErrors is true.
                         if (checkErrors && errorCounter == errorLimit)
                         {
-                            C7AA1("[" + comm.IdentifyDevice().Model + "] Stopped sending thread on reaching error count limit: [" + errorLimit + "]", ᙄ.ERRORMESSAGE);
+                            ReportMessage("[" + comm.IdentifyDevice().Model + "] Stopped sending thread on reaching error count limit: [" + errorLimit + "]", LogType.ERRORMESSAGE);
                             break;
                         }
 
@@ -175,9 +175,9 @@ namespace SMSGadget
                         // receiveAfterCount 100, a 3-part message adds 3.
                         if (receiveCounter >= receiveAfterCount)
                         {
-                            C7AA1("[" + comm.IdentifyDevice().Model + "] Receiving Messages after sending " + receiveCounter + " message.", ᙄ.NORMALMESSAGE);
-                            jo(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
-                            jp(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
+                            ReportMessage("[" + comm.IdentifyDevice().Model + "] Receiving Messages after sending " + receiveCounter + " message.", LogType.NORMALMESSAGE);
+                            readSimStorage(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
+                            readPhoneStorage(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
                             receiveCounter = 0;
                         }
 
@@ -195,7 +195,7 @@ namespace SMSGadget
                         // advances, once a row counts as done.
                         if (!failed)
                         {
-                            row = lp(null, false);
+                            row = GetOutboxRow(null, false);
                             formatIndex++;
 
                             if (formatIndex == 3)
@@ -207,16 +207,16 @@ namespace SMSGadget
                 }
                 catch (Exception error)
                 {
-                    B3AAA((--bq <= 0));
-                    C7AA1("[" + comm.IdentifyDevice().Model + "] Exception occurred while sending message:" + lastMessage + "Exception: [" + error.Message + "]", ᙄ.ERRORMESSAGE);
+                    SetControlsEnabled((--bq <= 0));
+                    ReportMessage("[" + comm.IdentifyDevice().Model + "] Exception occurred while sending message:" + lastMessage + "Exception: [" + error.Message + "]", LogType.ERRORMESSAGE);
                 }
 
                 // Inbox processing after the loop is skipped when the user asked to stop, but it
                 // still runs after an error-limit stop or an exception.
                 if (!IsStopRequested())
                 {
-                    jo(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
-                    jp(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
+                    readSimStorage(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
+                    readPhoneStorage(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
                 }
 
                 completed = false;
@@ -235,12 +235,12 @@ namespace SMSGadget
                 }
                 catch (Exception closeError)
                 {
-                    B3AAA((--bq <= 0));
-                    C7AA1("[" + comm.IdentifyDevice().Model + "] Exception: [" + closeError.Message + "]", ᙄ.ERRORMESSAGE);
+                    SetControlsEnabled((--bq <= 0));
+                    ReportMessage("[" + comm.IdentifyDevice().Model + "] Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
                 }
 
-                B3AAA((--bq <= 0));
-                C7AA1(finishMessage, completed ? ᙄ.HAPPYMESSAGE : ᙄ.ERRORMESSAGE);
+                SetControlsEnabled((--bq <= 0));
+                ReportMessage(finishMessage, completed ? LogType.HAPPYMESSAGE : LogType.ERRORMESSAGE);
             }
         }
 
@@ -267,7 +267,7 @@ namespace SMSGadget
 
                 try
                 {
-                    DataRow row = lp(null, false);
+                    DataRow row = GetOutboxRow(null, false);
 
                     while (row != null)
                     {
@@ -281,7 +281,7 @@ namespace SMSGadget
                         {
                             try
                             {
-                                string text = BGAAA.GetFormatedMessage(row[1].ToString(), formatIndex);
+                                string text = smsWorker.GetFormatedMessage(row[1].ToString(), formatIndex);
                                 if (text.Length > 160)
                                 {
                                     SmsSubmitPdu[] parts = row[3].ToString() == "16-bit Unicode(UCS2)(70 character)" ? SmartMessageFactory.CreateConcatTextMessage(text, true, row[0].ToString()) : SmartMessageFactory.CreateConcatTextMessage(text, row[0].ToString());
@@ -317,7 +317,7 @@ namespace SMSGadget
                                     pauseCounter++;
                                 }
 
-                                C7AA1(lastMessage, ᙄ.NORMALMESSAGE);
+                                ReportMessage(lastMessage, LogType.NORMALMESSAGE);
                             }
                             catch (ApplicationException sendError)
                             {
@@ -333,24 +333,24 @@ namespace SMSGadget
 
                                 pauseCounter--;
 
-                                C7AA1("[" + comm.IdentifyDevice().Model + "] Sending Expception: " + sendError.Message, ᙄ.ERRORMESSAGE);
+                                ReportMessage("[" + comm.IdentifyDevice().Model + "] Sending Expception: " + sendError.Message, LogType.ERRORMESSAGE);
                             }
                         }
                         else
                         {
-                            C7AA1("Message cannot be sent with empty message or phone number", ᙄ.ERRORMESSAGE);
+                            ReportMessage("Message cannot be sent with empty message or phone number", LogType.ERRORMESSAGE);
                         }
 
                         if (!failed)
                         {
-                            lp(row, true);
+                            GetOutboxRow(row, true);
                             retryCounter = 0;
                         }
                         else
                         {
                             if (retryCounter == retryCount)
                             {
-                                lp(row, true);
+                                GetOutboxRow(row, true);
 
                                 retryCounter = 0;
                                 failed = false;
@@ -359,7 +359,7 @@ namespace SMSGadget
 
                         if (checkErrors && errorCounter == errorLimit)
                         {
-                            C7AA1("[" + comm.IdentifyDevice().Model + "] Stopped sending thread on reaching error count limit: [" + errorLimit + "]", ᙄ.ERRORMESSAGE);
+                            ReportMessage("[" + comm.IdentifyDevice().Model + "] Stopped sending thread on reaching error count limit: [" + errorLimit + "]", LogType.ERRORMESSAGE);
                             break;
                         }
 
@@ -377,7 +377,7 @@ namespace SMSGadget
 
                         if (!failed)
                         {
-                            row = lp(null, false);
+                            row = GetOutboxRow(null, false);
                             formatIndex++;
 
                             if (formatIndex == 3)
@@ -389,8 +389,8 @@ namespace SMSGadget
                 }
                 catch (Exception error)
                 {
-                    B3AAA((--bq <= 0));
-                    C7AA1("[" + comm.IdentifyDevice().Model + "] Exception occurred while sending message:" + lastMessage + "Exception: [" + error.Message + "]", ᙄ.ERRORMESSAGE);
+                    SetControlsEnabled((--bq <= 0));
+                    ReportMessage("[" + comm.IdentifyDevice().Model + "] Exception occurred while sending message:" + lastMessage + "Exception: [" + error.Message + "]", LogType.ERRORMESSAGE);
                 }
 
                 bool completed = false;
@@ -406,17 +406,17 @@ namespace SMSGadget
                 }
                 catch (Exception closeError)
                 {
-                    B3AAA((--bq <= 0));
-                    C7AA1("[" + comm.IdentifyDevice().Model + "] Exception: [" + closeError.Message + "]", ᙄ.ERRORMESSAGE);
+                    SetControlsEnabled((--bq <= 0));
+                    ReportMessage("[" + comm.IdentifyDevice().Model + "] Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
                 }
 
-                B3AAA((--bq <= 0));
-                C7AA1(finishMessage, completed ? ᙄ.HAPPYMESSAGE : ᙄ.ERRORMESSAGE);
+                SetControlsEnabled((--bq <= 0));
+                ReportMessage(finishMessage, completed ? LogType.HAPPYMESSAGE : LogType.ERRORMESSAGE);
             }
         }
 
         /// <summary>
-        /// Runs jo and jp once for the device, then closes the port. This thread never reads the
+        /// Runs readSimStorage and readPhoneStorage once for the device, then closes the port. This thread never reads the
         /// stop flag.
         /// </summary>
         private void ReceiveMessages(GsmCommMain comm, bool autoDelete, bool autoReply, bool autoReplyUnicode, string autoReplyMessage)
@@ -428,26 +428,26 @@ namespace SMSGadget
                     return;
                 }
 
-                jo(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
-                jp(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
+                readSimStorage(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
+                readPhoneStorage(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
             }
             catch (Exception receiveError)
             {
-                C7AA1("[" + comm.IdentifyDevice().Model + "] " + receiveError.Message, ᙄ.HAPPYMESSAGE);
+                ReportMessage("[" + comm.IdentifyDevice().Model + "] " + receiveError.Message, LogType.HAPPYMESSAGE);
             }
 
             try
             {
-                C7AA1("[" + comm.IdentifyDevice().Model + "] Receive message thread completed.", ᙄ.HAPPYMESSAGE);
+                ReportMessage("[" + comm.IdentifyDevice().Model + "] Receive message thread completed.", LogType.HAPPYMESSAGE);
                 comm.Close();
             }
             catch (Exception closeError)
             {
-                B3AAA((--bq <= 0));
-                C7AA1("[" + comm.IdentifyDevice().Model + "] Exception: [" + closeError.Message + "]", ᙄ.ERRORMESSAGE);
+                SetControlsEnabled((--bq <= 0));
+                ReportMessage("[" + comm.IdentifyDevice().Model + "] Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
             }
 
-            B3AAA((--bq <= 0));
+            SetControlsEnabled((--bq <= 0));
         }
 
         /// <summary>
@@ -466,15 +466,15 @@ namespace SMSGadget
                     switch (mode)
                     {
                         case 0:
-                            C1AA1("[" + port + "][" + comm.IdentifyDevice().Model + "] connected to send and receive messages.", ᙄ.HAPPYMESSAGE);
+                            writeLogMessage("[" + port + "][" + comm.IdentifyDevice().Model + "] connected to send and receive messages.", LogType.HAPPYMESSAGE);
                             break;
 
                         case 1:
-                            C1AA1("[" + port + "][" + comm.IdentifyDevice().Model + "] connected only to send messages.", ᙄ.HAPPYMESSAGE);
+                            writeLogMessage("[" + port + "][" + comm.IdentifyDevice().Model + "] connected only to send messages.", LogType.HAPPYMESSAGE);
                             break;
 
                         case 2:
-                            C1AA1("[" + port + "][" + comm.IdentifyDevice().Model + "] connected only to receive messages.", ᙄ.HAPPYMESSAGE);
+                            writeLogMessage("[" + port + "][" + comm.IdentifyDevice().Model + "] connected only to receive messages.", LogType.HAPPYMESSAGE);
                             break;
                     }
 
@@ -483,14 +483,14 @@ namespace SMSGadget
                 else
                 {
                     // A port that opens but reports no device is closed before returning null.
-                    C1AA1("Device[" + port + "] GSM Phone/Modem not connected or not working", ᙄ.WARNING);
+                    writeLogMessage("Device[" + port + "] GSM Phone/Modem not connected or not working", LogType.WARNING);
                     comm.Close();
                     return null;
                 }
             }
             catch (Exception connectError)
             {
-                C1AA1("Connection error[" + port + "]: " + connectError.Message, ᙄ.ERRORMESSAGE);
+                writeLogMessage("Connection error[" + port + "]: " + connectError.Message, LogType.ERRORMESSAGE);
             }
 
             return null;
@@ -502,12 +502,12 @@ namespace SMSGadget
         }
 
         /// <summary>
-        /// Reads the shared stop flag under lock bm, and sets it first when requestStop is true.
+        /// Reads the shared stop flag under lock lockObject3, and sets it first when requestStop is true.
         /// Nothing here clears it; StartProcessing resets it before new threads start.
         /// </summary>
         private bool IsStopRequested(bool requestStop = false)
         {
-            lock (bm)
+            lock (lockObject3)
             {
                 if (requestStop)
                 {
@@ -533,67 +533,67 @@ namespace SMSGadget
             switch (status)
             {
                 case GsmComm.GsmCommunication.PinStatus.Ready:
-                    C7AA1("Phone does not wait for any password", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone does not wait for any password", LogType.NORMALMESSAGE);
                     return false;
 
                 case GsmComm.GsmCommunication.PinStatus.SimPin:
-                    C7AA1("Phone is waiting for SIM PIN to be given", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for SIM PIN to be given", LogType.NORMALMESSAGE);
                     return true;
 
                 case GsmComm.GsmCommunication.PinStatus.SimPuk:
-                    C7AA1("Phone is waiting for SIM PUK to be given ", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for SIM PUK to be given ", LogType.NORMALMESSAGE);
                     return true;
 
                 case GsmComm.GsmCommunication.PinStatus.PhSimPin:
-                    C7AA1("Phone is waiting for phone to SIM card password to be given ", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for phone to SIM card password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
                 case GsmComm.GsmCommunication.PinStatus.PhFSimPin:
-                    C7AA1("Phone is waiting for phone-to-very first SIM card password to be given", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for phone-to-very first SIM card password to be given", LogType.NORMALMESSAGE);
                     return true;
 
                 case GsmComm.GsmCommunication.PinStatus.PhFSimPuk:
-                    C7AA1("Phone is waiting for phone-to-very first SIM card unblocking password to be given ", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for phone-to-very first SIM card unblocking password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
                 case GsmComm.GsmCommunication.PinStatus.SimPin2:
-                    C7AA1("Phone is waiting for SIM PIN2 to be given (this status should be expected to be returned by phones only when the last executed command resulted in PIN2 authentication failure (i.e. device error 17); if PIN2 is not entered right after the failure, the phone should be expected not to block its operation)  ", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for SIM PIN2 to be given (this status should be expected to be returned by phones only when the last executed command resulted in PIN2 authentication failure (i.e. device error 17); if PIN2 is not entered right after the failure, the phone should be expected not to block its operation)  ", LogType.NORMALMESSAGE);
                     return true;
 
                 case GsmComm.GsmCommunication.PinStatus.SimPuk2:
-                    C7AA1("Phone is waiting for SIM PUK2 to be given (this status should be expected to be returned by phones only when the last executed command resulted in PUK2 authentication failure (i.e. device error 18); if PUK2 is not entered right after the failure, the phone should be expected not to block its operation)  ", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for SIM PUK2 to be given (this status should be expected to be returned by phones only when the last executed command resulted in PUK2 authentication failure (i.e. device error 18); if PUK2 is not entered right after the failure, the phone should be expected not to block its operation)  ", LogType.NORMALMESSAGE);
                     return true;
 
                 case GsmComm.GsmCommunication.PinStatus.PhNetPin:
-                    C7AA1("Phone is waiting for network personalization password to be given ", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for network personalization password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
                 case GsmComm.GsmCommunication.PinStatus.PhNetPuk:
-                    C7AA1("Phone is waiting for network personalization unblocking password to be given ", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for network personalization unblocking password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
                 case GsmComm.GsmCommunication.PinStatus.PhNetSubPin:
-                    C7AA1("Phone is waiting for network subset personalization password to be given ", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for network subset personalization password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
                 case GsmComm.GsmCommunication.PinStatus.PhNetSubPuk:
-                    C7AA1("Phone is waiting for network subset personalization unblocking password to be given ", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for network subset personalization unblocking password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
                 case GsmComm.GsmCommunication.PinStatus.PhSPPin:
-                    C7AA1("Phone is waiting for service provider personalization password to be given ", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for service provider personalization password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
                 case GsmComm.GsmCommunication.PinStatus.PhSPPuk:
-                    C7AA1("Phone is waiting for service provider personalization unblocking password to be given ", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for service provider personalization unblocking password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
                 case GsmComm.GsmCommunication.PinStatus.PhCorpPin:
-                    C7AA1("Phone is waiting for corporate personalization password to be given ", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for corporate personalization password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
                 case GsmComm.GsmCommunication.PinStatus.PhCorpPuk:
-                    C7AA1("Phone is waiting for corporate personalization unblocking password to be given ", ᙄ.NORMALMESSAGE);
+                    ReportMessage("Phone is waiting for corporate personalization unblocking password to be given ", LogType.NORMALMESSAGE);
                     return true;
             }
 
@@ -607,59 +607,59 @@ namespace SMSGadget
         private void StartProcessing(int mode = 0)
         {
             // Validations check to send or receive messages.
-            if (ci.Items.Count == 0)
+            if (deviceListView.Items.Count == 0)
             {
-                C1AA1("Not phone/Modem is attached with the system. Please attach the phone/modem to send and receive message.", ᙄ.ERRORMESSAGE);
-                cd.SelectedNode = cd.Nodes[0];
+                writeLogMessage("Not phone/Modem is attached with the system. Please attach the phone/modem to send and receive message.", LogType.ERRORMESSAGE);
+                navigationTree.SelectedNode = navigationTree.Nodes[0];
                 return;
             }
 
-            if (ci.CheckedItems.Count <= 0)
+            if (deviceListView.CheckedItems.Count <= 0)
             {
-                C1AA1("Please select the GSM Phone/Modem from the list you want to use to send/receive message.", ᙄ.WARNING);
-                cd.SelectedNode = cd.Nodes[0];
+                writeLogMessage("Please select the GSM Phone/Modem from the list you want to use to send/receive message.", LogType.WARNING);
+                navigationTree.SelectedNode = navigationTree.Nodes[0];
                 return;
             }
 
             // An empty outbox blocks only send-only mode; mode 0 still starts and just receives.
-            if (mode == 1 && bg.Rows.Count == 0)
+            if (mode == 1 && dtbOUTBOX.Rows.Count == 0)
             {
-                C7AA1("There is no message in the outbox to Send.", ᙄ.ERRORMESSAGE);
-                cd.SelectedNode = cd.Nodes[4];
+                ReportMessage("There is no message in the outbox to Send.", LogType.ERRORMESSAGE);
+                navigationTree.SelectedNode = navigationTree.Nodes[4];
                 return;
             }
 
-            if (go != bn)
+            if (driverWorkingResult != initializeResult)
             {
                 // Answering No, or a failed activation, does not stop processing; it only leaves
-                // C90A1 and gn visible.
+                // driverSeparator and driverButton visible.
                 if (MessageBox.Show("You are using free version of the software. Free version will be appended SMS with 'Sent by SMSGadget'." + Environment.NewLine + Environment.NewLine + "Would you like to regsiter the software?", "Alert", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
-                    if (BGAAA.Activate() == BGAAA.IsRegistrationOK())
+                    if (smsWorker.Activate() == smsWorker.IsRegistrationOK())
                     {
-                        C90A1.Visible = false;
-                        gn.Visible = false;
-                        bn = go;
+                        driverSeparator.Visible = false;
+                        driverButton.Visible = false;
+                        initializeResult = driverWorkingResult;
 
-                        if (!ir.IsBusy)
+                        if (!procValueWorker.IsBusy)
                         {
-                            ir.RunWorkerAsync();
+                            procValueWorker.RunWorkerAsync();
                         }
                     }
                     else
                     {
-                        C90A1.Visible = true;
-                        gn.Visible = true;
+                        driverSeparator.Visible = true;
+                        driverButton.Visible = true;
                     }
                 }
                 else
                 {
-                    C90A1.Visible = true;
-                    gn.Visible = true;
+                    driverSeparator.Visible = true;
+                    driverButton.Visible = true;
                 }
             }
 
-            if (nn(0))
+            if (getCanceled(0))
             {
                 MessageBox.Show(this.Parent, "Your registration has been canceled due to refunding amount or any reason. Your software copy will not work properly." + Environment.NewLine + "Please contact support@vendor.example with your purchase information.", "Registeraton Cancelled");
                 return;
@@ -667,21 +667,21 @@ namespace SMSGadget
 
             // Set Message Vaiables
             bq = 0;
-            // bp is reset here without taking lock bm. This is done before any worker thread is
+            // bp is reset here without taking lock lockObject3. This is done before any worker thread is
             // started.
             bp = false;
-            br = bg.Rows.Count;
-            C8AA1(0);
+            totalCount = dtbOUTBOX.Rows.Count;
+            UpdateProgDisplay(totalCount);
 
-            fz.Visible = true;
+            progressBar.Visible = true;
 
             // Start the Thread to process and send messages
-            for (int index = ci.CheckedItems.Count - 1; index >= 0; index--)
+            for (int index = deviceListView.CheckedItems.Count - 1; index >= 0; index--)
             {
                 // Walking the checked items from the end keeps the remaining indexes valid,
                 // because setting item.Checked to false below removes that entry from CheckedItems
                 // while the loop is still running.
-                ListViewItem item = ci.CheckedItems[index];
+                ListViewItem item = deviceListView.CheckedItems[index];
 
                 // Sub-item 10 holds the port, 8 the baud rate and 9 the timeout. Convert.ToInt32
                 // throws on non-numeric text, and nothing here catches it.
@@ -714,45 +714,45 @@ namespace SMSGadget
                 {
                     case 0:
                         //This thread is used to send and receive messages
-                        this.ba = new Thread((ThreadStart)delegate ()
+                        this.workerThread = new Thread((ThreadStart)delegate ()
                         {
-                            this.SendAndReceiveMessages(comm, bt.setAutoDel, bt.setAutoReply, bt.setAutoReplyUnicode, bt.setAutoReplyMsg, bt.setPauseTime * 1000, bt.setNumberOfSMS, bt.setRecvAfterSendingCount, bt.setSMSRetry, bt.setErrorcheck, bt.setErrorCount);
+                            this.SendAndReceiveMessages(comm, settings.setAutoDel, settings.setAutoReply, settings.setAutoReplyUnicode, settings.setAutoReplyMsg, settings.setPauseTime * 1000, settings.setNumberOfSMS, settings.setRecvAfterSendingCount, settings.setSMSRetry, settings.setErrorcheck, settings.setErrorCount);
                         });
                         break;
 
                     case 1:
                         // This thread is used to send messages
-                        this.ba = new Thread((ThreadStart)delegate ()
+                        this.workerThread = new Thread((ThreadStart)delegate ()
                         {
-                            this.SendMessages(comm, bt.setPauseTime * 1000, bt.setNumberOfSMS, bt.setSMSRetry, bt.setErrorcheck, bt.setErrorCount);
+                            this.SendMessages(comm, settings.setPauseTime * 1000, settings.setNumberOfSMS, settings.setSMSRetry, settings.setErrorcheck, settings.setErrorCount);
                         });
                         break;
 
                     case 2:
                         // This thread is used to receive messages
-                        this.ba = new Thread((ThreadStart)delegate ()
+                        this.workerThread = new Thread((ThreadStart)delegate ()
                         {
-                            this.ReceiveMessages(comm, bt.setAutoDel, bt.setAutoReply, bt.setAutoReplyUnicode, bt.setAutoReplyMsg);
+                            this.ReceiveMessages(comm, settings.setAutoDel, settings.setAutoReply, settings.setAutoReplyUnicode, settings.setAutoReplyMsg);
                         });
                         break;
                 }
 
-                cd.SelectedNode = cd.Nodes[5];
-                // ba is overwritten on every pass, so it only refers to the thread started last.
-                ba.Start();
+                navigationTree.SelectedNode = navigationTree.Nodes[5];
+                // workerThread is overwritten on every pass, so it only refers to the thread started last.
+                workerThread.Start();
 
                 // bq counts the started worker threads. Each worker decrements it as it finishes,
-                // and B3AAA is passed true when it reaches zero.
+                // and SetControlsEnabled is passed true when it reaches zero.
                 bq++;
             }
-            B3AAA((bq <= 0));
+            SetControlsEnabled((bq <= 0));
 
             // Reached when every checked device failed to connect or was skipped for a missing
             // PIN.
             if (bq == 0)
             {
                 MessageBox.Show("No GSM Phone / Modem Connected", "Information", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-                cd.SelectedNode = cd.Nodes[0];
+                navigationTree.SelectedNode = navigationTree.Nodes[0];
             }
         }
 
@@ -763,17 +763,17 @@ namespace SMSGadget
 
         private void Register_Click(object sender, System.EventArgs e)
         {
-            if (BGAAA.Activate() != BGAAA.IsRegistrationOK())
+            if (smsWorker.Activate() != smsWorker.IsRegistrationOK())
             {
                 return;
             }
-            C90A1.Visible = false;
-            gn.Visible = false;
-            bn = go;
+            driverSeparator.Visible = false;
+            driverButton.Visible = false;
+            initializeResult = driverWorkingResult;
 
-            if (!ir.IsBusy)
+            if (!procValueWorker.IsBusy)
             {
-                ir.RunWorkerAsync();
+                procValueWorker.RunWorkerAsync();
             }
         }
 
@@ -784,7 +784,7 @@ namespace SMSGadget
         private void Stop_Click(object sender, System.EventArgs e)
         {
             IsStopRequested(true);
-            B3AAA(true);
+            SetControlsEnabled(true);
         }
 
         private void Comm_MessageError(object sender, GsmComm.GsmCommunication.MessageErrorEventArgs e)

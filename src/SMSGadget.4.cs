@@ -32,8 +32,8 @@ namespace SMSGadget
 			{
 				bool isEnabled;
 				isEnabled = enabled;
-				// ml gets the opposite of the enabled flag.
-				ml(!isEnabled);
+				// cdLoadProgress gets the opposite of the enabled flag.
+				cdLoadProgress(!isEnabled);
 				if (dj.InvokeRequired)
 				{
 					dj.Invoke((MethodInvoker)delegate
@@ -111,7 +111,7 @@ namespace SMSGadget
 				{
 					gt.Enabled = isEnabled;
 				}
-				// BB0AA is always set opposite to the other buttons in this group. While disabled,
+				// stopTransmissionButton is always set opposite to the other buttons in this group. While disabled,
 				// the grid is also read-only and the header checkbox is off.
 				if (isEnabled)
 				{
@@ -123,7 +123,7 @@ namespace SMSGadget
 							cc.Enabled = true;
 							gk.Enabled = true;
 							gl.Enabled = true;
-							BB0AA.Enabled = false;
+							stopTransmissionButton.Enabled = false;
 						});
 					}
 					else
@@ -132,29 +132,29 @@ namespace SMSGadget
 						cc.Enabled = true;
 						gk.Enabled = true;
 						gl.Enabled = true;
-						BB0AA.Enabled = false;
+						stopTransmissionButton.Enabled = false;
 					}
-					if (bd.InvokeRequired)
+					if (checkBox1.InvokeRequired)
 					{
-						bd.Invoke((MethodInvoker)delegate
+						checkBox1.Invoke((MethodInvoker)delegate
 						{
-							bd.Enabled = true;
+							checkBox1.Enabled = true;
 						});
 					}
 					else
 					{
-						bd.Enabled = true;
+						checkBox1.Enabled = true;
 					}
-					if (eo.InvokeRequired)
+					if (dgvADDRESSBOOK.InvokeRequired)
 					{
-						eo.Invoke((MethodInvoker)delegate
+						dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
 						{
-							eo.ReadOnly = false;
+							dgvADDRESSBOOK.ReadOnly = false;
 						});
 					}
 					else
 					{
-						eo.ReadOnly = false;
+						dgvADDRESSBOOK.ReadOnly = false;
 					}
 				}
 				else
@@ -167,7 +167,7 @@ namespace SMSGadget
 							cc.Enabled = false;
 							gk.Enabled = false;
 							gl.Enabled = false;
-							BB0AA.Enabled = true;
+							stopTransmissionButton.Enabled = true;
 						});
 					}
 					else
@@ -176,29 +176,29 @@ namespace SMSGadget
 						cc.Enabled = false;
 						gk.Enabled = false;
 						gl.Enabled = false;
-						BB0AA.Enabled = true;
+						stopTransmissionButton.Enabled = true;
 					}
-					if (bd.InvokeRequired)
+					if (checkBox1.InvokeRequired)
 					{
-						bd.Invoke((MethodInvoker)delegate
+						checkBox1.Invoke((MethodInvoker)delegate
 						{
-							bd.Enabled = false;
+							checkBox1.Enabled = false;
 						});
 					}
 					else
 					{
-						bd.Enabled = false;
+						checkBox1.Enabled = false;
 					}
-					if (eo.InvokeRequired)
+					if (dgvADDRESSBOOK.InvokeRequired)
 					{
-						eo.Invoke((MethodInvoker)delegate
+						dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
 						{
-							eo.ReadOnly = true;
+							dgvADDRESSBOOK.ReadOnly = true;
 						});
 					}
 					else
 					{
-						eo.ReadOnly = true;
+						dgvADDRESSBOOK.ReadOnly = true;
 					}
 				}
 				// bq is reset only when the controls are enabled again.
@@ -226,42 +226,42 @@ namespace SMSGadget
 
 		private void EditDevice_Click(object sender, EventArgs e)
 		{
-			if (ci.SelectedItems.Count <= 0)
+			if (deviceListView.SelectedItems.Count <= 0)
 			{
 				MessageBox.Show("Please select the device row you want to edit.", "Information", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 				return;
 			}
-			bu = new Devices();
-			ListViewItem lt = ci.SelectedItems[0];
+			devices = new Devices();
+			ListViewItem lt = deviceListView.SelectedItems[0];
 			// The PIN is stored in column 11 as Base64 of its UTF-8 bytes, for example "1234" as
 			// "MTIzNA==". An empty cell means no PIN.
 			string b64pincode = lt.SubItems[11].Text.Length > 0 ? Encoding.UTF8.GetString(Convert.FromBase64String(lt.SubItems[11].Text)) : "";
-			bu.EditData(lt.SubItems[10].Text, lt.SubItems[8].Text, lt.SubItems[9].Text, lt.SubItems[4].Text, b64pincode);
-			if (bu.ShowDialog() != DialogResult.OK)
+			devices.EditData(lt.SubItems[10].Text, lt.SubItems[8].Text, lt.SubItems[9].Text, lt.SubItems[4].Text, b64pincode);
+			if (devices.ShowDialog() != DialogResult.OK)
 				return;
 			// Port is kept in both column 0 and column 10.
-			lt.SubItems[0].Text = bu.Port;
-			lt.SubItems[10].Text = bu.Port;
-			lt.SubItems[8].Text = bu.Baud;
-			lt.SubItems[9].Text = bu.Time;
-			lt.SubItems[4].Text = bu.SMSC;
-			b64pincode = bu.pinCode.Length > 0 ? Convert.ToBase64String(Encoding.UTF8.GetBytes(bu.pinCode)) : "";
+			lt.SubItems[0].Text = devices.Port;
+			lt.SubItems[10].Text = devices.Port;
+			lt.SubItems[8].Text = devices.Baud;
+			lt.SubItems[9].Text = devices.Time;
+			lt.SubItems[4].Text = devices.SMSC;
+			b64pincode = devices.pinCode.Length > 0 ? Convert.ToBase64String(Encoding.UTF8.GetBytes(devices.pinCode)) : "";
 			lt.SubItems[11].Text = b64pincode;
-			if (jg(lt.Index, bu.SMSC))
+			if (checkSensorsConnections(lt.Index, devices.SMSC))
 				MessageBox.Show("Added COM Port GSM Phone/Modem is working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 			else
 				MessageBox.Show("Added COM Port GSM Phone/Modem is not working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-			ja();
+			GetWorkingDeviceCount();
 		}
 
 		private void AddDevice_Click(object sender, EventArgs e)
 		{
-			bu = new Devices();
-			if (bu.ShowDialog() != DialogResult.OK)
+			devices = new Devices();
+			if (devices.ShowDialog() != DialogResult.OK)
 				return;
 			ListViewItem lt = new ListViewItem()
 			{
-				Text = bu.Port
+				Text = devices.Port
 			};
 			ListViewItem.ListViewSubItem item = new ListViewItem.ListViewSubItem()
 			{
@@ -285,7 +285,7 @@ namespace SMSGadget
 			lt.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
 			{
-				Text = bu.SMSC
+				Text = devices.SMSC
 			};
 			lt.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
@@ -300,34 +300,34 @@ namespace SMSGadget
 			lt.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
 			{
-				Text = bu.Baud
+				Text = devices.Baud
 			};
 			lt.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
 			{
-				Text = bu.Time
+				Text = devices.Time
 			};
 			lt.SubItems.Add(item);
 			// The order of these subitems sets the column indexes EditDevice_Click reads: baud at
 			// 8, time at 9, port at 10, encoded PIN at 11.
 			item = new ListViewItem.ListViewSubItem()
 			{
-				Text = bu.Port
+				Text = devices.Port
 			};
 			lt.SubItems.Add(item);
 			string b64pincode;
-			b64pincode = bu.pinCode.Length > 0 ? Convert.ToBase64String(Encoding.UTF8.GetBytes(bu.pinCode)) : "";
+			b64pincode = devices.pinCode.Length > 0 ? Convert.ToBase64String(Encoding.UTF8.GetBytes(devices.pinCode)) : "";
 			item = new ListViewItem.ListViewSubItem()
 			{
 				Text = b64pincode
 			};
 			lt.SubItems.Add(item);
-			ListViewItem k = ci.Items.Add(lt);
-			if (jg(k.Index, bu.SMSC))
+			ListViewItem k = deviceListView.Items.Add(lt);
+			if (checkSensorsConnections(k.Index, devices.SMSC))
 				MessageBox.Show("Added COM Port GSM Phone/Modem is working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 			else
 				MessageBox.Show("Added COM Port GSM Phone/Modem is not working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-			ja();
+			GetWorkingDeviceCount();
 		}
 
 		/// <summary>
@@ -350,25 +350,25 @@ namespace SMSGadget
 
 		private void ResizeContactColumns()
 		{
-			eo.Size = eo.Parent.Size;
-			eo.Columns[0].Width = 20;
-			eo.Columns[1].Width = 80;
+			dgvADDRESSBOOK.Size = dgvADDRESSBOOK.Parent.Size;
+			dgvADDRESSBOOK.Columns[0].Width = 20;
+			dgvADDRESSBOOK.Columns[1].Width = 80;
 			// The eight data columns share the width: an 800-pixel grid gives each one 800/8 - 20
 			// = 80.
 			for (int i = 2; i < 10; i++)
 			{
-				eo.Columns[i].Width = eo.Width / 8 - 20;
+				dgvADDRESSBOOK.Columns[i].Width = dgvADDRESSBOOK.Width / 8 - 20;
 			}
 		}
 
 		private void InitializeContactGrid()
 		{
-			AddContactColumns(bb);
-			// Clearing DataSource first makes the grid rebind and rebuild its columns from bb.
-			eo.DataSource = null;
-			eo.DataSource = bb;
-			eo.Columns[0].Width = 20;
-			Rectangle c = eo.GetCellDisplayRectangle(0, -1, true);
+			AddContactColumns(_tblAllContacts);
+			// Clearing DataSource first makes the grid rebind and rebuild its columns from _tblAllContacts.
+			dgvADDRESSBOOK.DataSource = null;
+			dgvADDRESSBOOK.DataSource = _tblAllContacts;
+			dgvADDRESSBOOK.Columns[0].Width = 20;
+			Rectangle c = dgvADDRESSBOOK.GetCellDisplayRectangle(0, -1, true);
 			c.X = c.Location.X + c.Width / 4 + 45;
 			c.Y = c.Y + 2;
 			SMSGadget SMSGadget = this;
@@ -378,25 +378,25 @@ namespace SMSGadget
 				Size = new Size(18, 18),
 				Location = c.Location
 			};
-			SMSGadget.bd = checkBox;
-			bd.CheckedChanged += new EventHandler(checkboxHeader_CheckedChanged);
+			SMSGadget.checkBox1 = checkBox;
+			checkBox1.CheckedChanged += new EventHandler(checkboxHeader_CheckedChanged);
 			// The checkbox is a child of the grid, placed over the header of column 0 so it can
 			// act as a header checkbox.
-			eo.Controls.Add(bd);
-			eo.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+			dgvADDRESSBOOK.Controls.Add(checkBox1);
+			dgvADDRESSBOOK.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
 		}
 
 		protected void checkboxHeader_CheckedChanged(object sender, EventArgs e)
 		{
 			// The table is rebuilt with every check flag set to the header's state and columns 1
-			// to 9 copied. bb then refers to a new table, so any older reference to it becomes
+			// to 9 copied. _tblAllContacts then refers to a new table, so any older reference to it becomes
 			// stale.
 			Cursor.Current = Cursors.WaitCursor;
 			DataTable bbb;
 			bbb = new DataTable();
 			AddContactColumns(bbb);
-			DataRow[] allRows = bb.Select();
-			if (((CheckBox)sender).Checked && bb.Rows.Count > 0)
+			DataRow[] allRows = _tblAllContacts.Select();
+			if (((CheckBox)sender).Checked && _tblAllContacts.Rows.Count > 0)
 			{
 				foreach (DataRow row in allRows)
 				{
@@ -410,47 +410,47 @@ namespace SMSGadget
 					bbb.Rows.Add(new object[] { false, row[1], row[2], row[3], row[4], row[5], row[6], row[7], row[8], row[9] });
 				}
 				// Unticking the header, or ticking it with no rows, leaves every row unchecked.
-				bd.Checked = false;
+				checkBox1.Checked = false;
 			}
-			bb.Clear();
-			bb.AcceptChanges();
-			bb = bbb.Copy();
-			eo.DataSource = bb;
+			_tblAllContacts.Clear();
+			_tblAllContacts.AcceptChanges();
+			_tblAllContacts = bbb.Copy();
+			dgvADDRESSBOOK.DataSource = _tblAllContacts;
 			Cursor.Current = Cursors.Default;
 		}
 
 		private bool AddOrUpdateContact(string name, string phone, string group, string field1, string field2, string field3, string lastMessageSent = "", int totalSent = 0)
 		{
-			// CEAA1 is -1 in add mode; any other value is the index of the row being edited. BEAAA
+			// selectedRowIndex is -1 in add mode; any other value is the index of the row being edited. recordDictionary
 			// holds every phone number in the list, so a number already present adds no row. The
 			// method returns true on every path.
-			if (CEAA1 == -1 && BEAAA.TryAdd(phone, null))
+			if (selectedRowIndex == -1 && recordDictionary.TryAdd(phone, null))
 			{
-				// Both uses of bb.Rows.Count are read before the row is added, so the number and
+				// Both uses of _tblAllContacts.Rows.Count are read before the row is added, so the number and
 				// the default name agree: with 4 rows, an unnamed contact becomes row 5, "<Contact
 				// #5>".
-				bb.Rows.Add(new object[] { false, bb.Rows.Count + 1, (!(name != "") ? string.Concat("<Contact #", (bb.Rows.Count + 1), ">") : name), phone, group, field1, field2, field3, lastMessageSent, totalSent });
-				cd.Nodes[2].Text = string.Concat("Contact List [", bb.Rows.Count, "]").PadRight(35);
+				_tblAllContacts.Rows.Add(new object[] { false, _tblAllContacts.Rows.Count + 1, (!(name != "") ? string.Concat("<Contact #", (_tblAllContacts.Rows.Count + 1), ">") : name), phone, group, field1, field2, field3, lastMessageSent, totalSent });
+				navigationTree.Nodes[2].Text = string.Concat("Contact List [", _tblAllContacts.Rows.Count, "]").PadRight(35);
 			}
-			else if (CEAA1 != -1)
+			else if (selectedRowIndex != -1)
 			{
-				if (bb.Rows[CEAA1] != null)
+				if (_tblAllContacts.Rows[selectedRowIndex] != null)
 				{
-					bb.Rows[CEAA1][2] = name;
-					bb.Rows[CEAA1][3] = phone;
-					bb.Rows[CEAA1][4] = group;
-					bb.Rows[CEAA1][5] = field1;
-					bb.Rows[CEAA1][6] = field2;
-					bb.Rows[CEAA1][7] = field3;
+					_tblAllContacts.Rows[selectedRowIndex][2] = name;
+					_tblAllContacts.Rows[selectedRowIndex][3] = phone;
+					_tblAllContacts.Rows[selectedRowIndex][4] = group;
+					_tblAllContacts.Rows[selectedRowIndex][5] = field1;
+					_tblAllContacts.Rows[selectedRowIndex][6] = field2;
+					_tblAllContacts.Rows[selectedRowIndex][7] = field3;
 				}
 				// Editing handles one save only; the next save adds a new contact.
-				CEAA1 = -1;
+				selectedRowIndex = -1;
 			}
-			if (cd.InvokeRequired)
+			if (navigationTree.InvokeRequired)
 			{
-				eo.Invoke((MethodInvoker)delegate
+				dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
 				{
-					cd.Nodes[2].Text = string.Concat("Contacts  [", bb.Rows.Count, "]").PadRight(35);
+					navigationTree.Nodes[2].Text = string.Concat("Contacts  [", _tblAllContacts.Rows.Count, "]").PadRight(35);
 				});
 			}
 			return true;
@@ -464,7 +464,7 @@ namespace SMSGadget
 				dx.Focus();
 				return;
 			}
-			if (AddOrUpdateContact(dz.Text, dx.Text, ej.SelectedItem != null ? ej.SelectedItem.ToString() : "", du.Text, ds.Text, dv.Text, "", 0))
+			if (AddOrUpdateContact(dz.Text, dx.Text, cboGroup.SelectedItem != null ? cboGroup.SelectedItem.ToString() : "", du.Text, ds.Text, dv.Text, "", 0))
 			{
 				dz.Text = "";
 				dx.Text = "";
@@ -483,7 +483,7 @@ namespace SMSGadget
 
 		private void ClearContact_Click(object sender, EventArgs e)
 		{
-			CEAA1 = -1;
+			selectedRowIndex = -1;
 			dz.Text = "";
 			dx.Text = "";
 			dm.Text = "";
@@ -506,17 +506,17 @@ namespace SMSGadget
 
 		private void EditContact_Click(object sender, EventArgs e)
 		{
-			if (eo.CurrentRow != null)
+			if (dgvADDRESSBOOK.CurrentRow != null)
 			{
-				// AddOrUpdateContact uses this grid row index as an index into bb's rows, so the
+				// AddOrUpdateContact uses this grid row index as an index into _tblAllContacts's rows, so the
 				// two must refer to the same row.
-				CEAA1 = eo.CurrentRow.Index;
-				dz.Text = eo.CurrentRow.Cells[2].Value.ToString();
-				dx.Text = eo.CurrentRow.Cells[3].Value.ToString();
-				dm.Text = eo.CurrentRow.Cells[4].Value.ToString();
-				du.Text = eo.CurrentRow.Cells[5].Value.ToString();
-				ds.Text = eo.CurrentRow.Cells[6].Value.ToString();
-				dv.Text = eo.CurrentRow.Cells[7].Value.ToString();
+				selectedRowIndex = dgvADDRESSBOOK.CurrentRow.Index;
+				dz.Text = dgvADDRESSBOOK.CurrentRow.Cells[2].Value.ToString();
+				dx.Text = dgvADDRESSBOOK.CurrentRow.Cells[3].Value.ToString();
+				dm.Text = dgvADDRESSBOOK.CurrentRow.Cells[4].Value.ToString();
+				du.Text = dgvADDRESSBOOK.CurrentRow.Cells[5].Value.ToString();
+				ds.Text = dgvADDRESSBOOK.CurrentRow.Cells[6].Value.ToString();
+				dv.Text = dgvADDRESSBOOK.CurrentRow.Cells[7].Value.ToString();
 				dr.Text = "Edit User";
 				dp.Text = "Edit Contact";
 				return;
@@ -529,20 +529,20 @@ namespace SMSGadget
 			try
 			{
 				Cursor.Current = Cursors.WaitCursor;
-				DataRow[] allRows = bb.Select("chk=true");
+				DataRow[] allRows = _tblAllContacts.Select("chk=true");
 				// Everything is cleared only when the header box is ticked and every row is
 				// checked.
-				if (bd.Checked && bb.Rows.Count == allRows.Count())
+				if (checkBox1.Checked && _tblAllContacts.Rows.Count == allRows.Count())
 				{
-					BEAAA.Clear();
-					bb.Clear();
-					bb.AcceptChanges();
-					bd.Checked = false;
-					cd.Nodes[2].Text = string.Concat("Contact List [", bb.Rows.Count, "]").PadRight(35);
+					recordDictionary.Clear();
+					_tblAllContacts.Clear();
+					_tblAllContacts.AcceptChanges();
+					checkBox1.Checked = false;
+					navigationTree.Nodes[2].Text = string.Concat("Contact List [", _tblAllContacts.Rows.Count, "]").PadRight(35);
 				}
 				else
 				{
-					DataView dv = new DataView(bb)
+					DataView dv = new DataView(_tblAllContacts)
 					{
 						RowFilter = "chk=false"
 					};
@@ -556,28 +556,28 @@ namespace SMSGadget
 							object obj;
 							// Freeing the phone numbers lets the same numbers be added again
 							// later.
-							BEAAA.TryRemove(row[3].ToString(), out obj);
+							recordDictionary.TryRemove(row[3].ToString(), out obj);
 						}
 						DataTable dtt = dv.ToTable();
-						bb.Clear();
-						bb.AcceptChanges();
-						bb.Merge(dtt);
+						_tblAllContacts.Clear();
+						_tblAllContacts.AcceptChanges();
+						_tblAllContacts.Merge(dtt);
 					}
 					else
 					{
 						foreach (DataRow row in allRows)
 						{
 							object obj;
-							BEAAA.TryRemove(row[3].ToString(), out obj);
-							bb.Rows.Remove(row);
+							recordDictionary.TryRemove(row[3].ToString(), out obj);
+							_tblAllContacts.Rows.Remove(row);
 						}
 					}
-					bd.Checked = false;
-					cd.Nodes[2].Text = string.Concat("Contact List [", bb.Rows.Count, "]").PadRight(35);
+					checkBox1.Checked = false;
+					navigationTree.Nodes[2].Text = string.Concat("Contact List [", _tblAllContacts.Rows.Count, "]").PadRight(35);
 				}
-				if (eo.SelectedRows.Count > 0)
+				if (dgvADDRESSBOOK.SelectedRows.Count > 0)
 				{
-					eo.Rows.RemoveAt(eo.SelectedRows[0].Index);
+					dgvADDRESSBOOK.Rows.RemoveAt(dgvADDRESSBOOK.SelectedRows[0].Index);
 				}
 			}
 			catch
@@ -591,9 +591,9 @@ namespace SMSGadget
 		{
 			// The condition is always true, so the loop always runs through Invoke on the grid's
 			// thread.
-			if (eo.InvokeRequired || !eo.InvokeRequired)
+			if (dgvADDRESSBOOK.InvokeRequired || !dgvADDRESSBOOK.InvokeRequired)
 			{
-				eo.Invoke((MethodInvoker)delegate
+				dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
 				{
 					for (int i = 0; i < import.Subscriptions.Count(); i++)
 					{
@@ -637,7 +637,7 @@ namespace SMSGadget
 			Application.UseWaitCursor = true;
 			// Reading the file runs on a worker thread. Rows are added to the grid only inside the
 			// Invoke below.
-			az = new Thread(delegate()
+			secondaryThread = new Thread(delegate()
 			{
 				if (imp.excelRadio.Checked)
 				{
@@ -758,9 +758,9 @@ namespace SMSGadget
 						}
 					}
 				}
-				if (eo.InvokeRequired || !eo.InvokeRequired)
+				if (dgvADDRESSBOOK.InvokeRequired || !dgvADDRESSBOOK.InvokeRequired)
 				{
-					eo.Invoke((MethodInvoker)delegate()
+					dgvADDRESSBOOK.Invoke((MethodInvoker)delegate()
 					{
 						for (int i = 0; i < imp.excelList.ToArray().Count(); i++)
 						{
@@ -806,38 +806,38 @@ namespace SMSGadget
 				}
 				Application.UseWaitCursor = false;
 			});
-			az.Start();
+			secondaryThread.Start();
 		}
 
 		private void CheckAll_Click(object sender, EventArgs e)
 		{
-			ml(true);
-			if (eo.InvokeRequired || !eo.InvokeRequired)
+			cdLoadProgress(true);
+			if (dgvADDRESSBOOK.InvokeRequired || !dgvADDRESSBOOK.InvokeRequired)
 			{
-				eo.Invoke((MethodInvoker)delegate
+				dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
 				{
-					if (ef.Checked && eo.Rows.Count > 0)
+					if (ef.Checked && dgvADDRESSBOOK.Rows.Count > 0)
 					{
-						eo.SelectAll();
+						dgvADDRESSBOOK.SelectAll();
 						ef.Text = "Uncheck";
 						return;
 					}
-					for (int i = 0; i < eo.Rows.Count; i++)
+					for (int i = 0; i < dgvADDRESSBOOK.Rows.Count; i++)
 					{
-						eo.SelectAll();
+						dgvADDRESSBOOK.SelectAll();
 					}
 					ef.Text = "Check All";
 					ef.Checked = false;
 				});
 			}
-			ml(false);
+			cdLoadProgress(false);
 		}
 
 		private void AddToRecipients_Click(object sender, EventArgs e)
 		{
 			try
 			{
-				var d = bb.Select("chk=true");
+				var d = _tblAllContacts.Select("chk=true");
 				// More than 3000 checked contacts are refused here; groups are meant for larger
 				// sends.
 				if (d.Count() > 3000)
@@ -850,7 +850,7 @@ namespace SMSGadget
 				ConcurrentDictionary<string, object> sendListDic = new ConcurrentDictionary<string, object>();
 				// Numbers already in the recipient box are seeded first, so only numbers not
 				// listed yet are appended. This also removes duplicates within the selection.
-				string[] sendList = fj.Text.Split(';');
+				string[] sendList = txtNumbers.Text.Split(';');
 				foreach (string s in sendList)
 				{
 					sendListDic.TryAdd(s, null);
@@ -867,21 +867,21 @@ namespace SMSGadget
 				}
 				// The highlighted grid row is added as well, even if it is not checked, unless its
 				// number is already listed.
-				if (eo.SelectedRows.Count > 0 && sendListDic.TryAdd(eo.SelectedRows[0].Cells[3].Value.ToString(), null))
+				if (dgvADDRESSBOOK.SelectedRows.Count > 0 && sendListDic.TryAdd(dgvADDRESSBOOK.SelectedRows[0].Cells[3].Value.ToString(), null))
 				{
 					if (stringBuilder.Length > 0)
 					{
-						stringBuilder.Append(";" + eo.SelectedRows[0].Cells[3].Value);
+						stringBuilder.Append(";" + dgvADDRESSBOOK.SelectedRows[0].Cells[3].Value);
 					}
 					else
 					{
-						stringBuilder.Append(eo.SelectedRows[0].Cells[3].Value);
+						stringBuilder.Append(dgvADDRESSBOOK.SelectedRows[0].Cells[3].Value);
 					}
 				}
 				// Example: with "111;222" in the box and 222 and 333 checked, the box becomes
 				// "111;222;333".
-				fj.Text = fj.Text.Length > 0 ? fj.Text + ";" + stringBuilder : stringBuilder.ToString();
-				cd.SelectedNode = cd.Nodes[1];
+				txtNumbers.Text = txtNumbers.Text.Length > 0 ? txtNumbers.Text + ";" + stringBuilder : stringBuilder.ToString();
+				navigationTree.SelectedNode = navigationTree.Nodes[1];
 				sendListDic.Clear();
 			}
 			catch (Exception ex)
@@ -892,42 +892,42 @@ namespace SMSGadget
 
 		private void ShowContacts_Click(object sender, EventArgs e)
 		{
-			cd.SelectedNode = cd.Nodes[2];
+			navigationTree.SelectedNode = navigationTree.Nodes[2];
 		}
 
 		private void ShowGroups_Click(object sender, EventArgs e)
 		{
-			cd.SelectedNode = cd.Nodes[3];
+			navigationTree.SelectedNode = navigationTree.Nodes[3];
 		}
 
 		private void AddGroupsToRecipients_Click(object sender, EventArgs e)
 		{
-			ListView.CheckedListViewItemCollection ch = el.CheckedItems;
+			ListView.CheckedListViewItemCollection ch = groupListView.CheckedItems;
 			for (int i = 0; i < ch.Count; i++)
 			{
-				if (B60AA.Text == "")
+				if (txtGroups.Text == "")
 				{
-					B60AA.Text = ch[i].SubItems[0].Text;
+					txtGroups.Text = ch[i].SubItems[0].Text;
 				}
-				else if (B60AA.Text.IndexOf(ch[i].SubItems[0].Text, StringComparison.Ordinal) != 0)
+				else if (txtGroups.Text.IndexOf(ch[i].SubItems[0].Text, StringComparison.Ordinal) != 0)
 				{
-					TextBox b60AA = B60AA;
+					TextBox b60AA = txtGroups;
 					b60AA.Text = string.Concat(b60AA.Text, ";", ch[i].SubItems[0].Text);
 				}
 			}
-			cd.SelectedNode = cd.Nodes[1];
+			navigationTree.SelectedNode = navigationTree.Nodes[1];
 		}
 
 		private List<string> GetGroupList()
 		{
 			// This returns null, not an empty list, when no groups exist.
 			List<string> groupList = null;
-			if (el.Items.Count > 0)
+			if (groupListView.Items.Count > 0)
 			{
 				groupList = new List<string> { };
-				for (int i = 0; i < el.Items.Count; i++)
+				for (int i = 0; i < groupListView.Items.Count; i++)
 				{
-					groupList.Add(el.Items[i].SubItems[0].Text);
+					groupList.Add(groupListView.Items[i].SubItems[0].Text);
 				}
 			}
 			return groupList;

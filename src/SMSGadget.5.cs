@@ -38,7 +38,7 @@ namespace SMSGadget
         /// Contact table: column 3 is the phone used for membership matching, column 4 is the
         /// ';'-joined group list, and rows are copied as columns 0 to 9.
         /// </summary>
-        private System.Data.DataTable _tblAllContacts;
+        private System.Data.DataTable _tblAllContacts = new System.Data.DataTable();
 
         /// <summary>
         /// Doubles single quotes so a value can sit inside a quoted DataTable filter expression;
@@ -75,23 +75,23 @@ namespace SMSGadget
                     Text = newGroup._tblGroupMembers.Rows.Count.ToString(CultureInfo.InvariantCulture)
                 };
                 Items_1.SubItems.Add(subItem);
-                lstGroup.Items.Add(Items_1);
-                lstGroup.Focus();
+                groupListView.Items.Add(Items_1);
+                groupListView.Focus();
 
                 // If lstGroup_SelectedIndexChanged is wired to this list, selecting here runs it
                 // before column 4 of _tblAllContacts holds the new name, so it finds no rows,
                 // shows "0" and clears dgMembers; the count and grid are set again below for that
                 // reason.
-                lstGroup.Items[lstGroup.Items.Count - 1].Selected = true;
+                groupListView.Items[groupListView.Items.Count - 1].Selected = true;
 
-                lstGroup.Items[lstGroup.SelectedItems[0].Index].SubItems[1].Text =
+                groupListView.Items[groupListView.SelectedItems[0].Index].SubItems[1].Text =
                 newGroup._tblGroupMembers != null && newGroup._tblGroupMembers.Rows.Count > 0 ?
                                                              newGroup._tblGroupMembers.Rows.Count.ToString(CultureInfo.InvariantCulture) : "0";
 
                 label1.Text = @"Group [" + newGroup.txtGroupName.Text + "]";
 
                 // The fourth tree node shows the group count, padded to 35 characters.
-                treeView.Nodes[3].Text = (@"Groups [" + lstGroup.Items.Count + "]").PadRight(35);
+                navigationTree.Nodes[3].Text = (@"Groups [" + groupListView.Items.Count + "]").PadRight(35);
 
                 cboGroup.Items.Add(newGroup.txtGroupName.Text);
 
@@ -105,7 +105,7 @@ namespace SMSGadget
                 dgMembers.Columns[2].Width = (dgMembers.Width / 2) - 30;
 
                 DataTable dt = new DataTable();
-                CreateTableHeaders(dt);
+                AddContactColumns(dt);
 
                 DataRow[] rows = _tblAllContacts.Select();
                 // Each branch searches the smaller of the member and non-member tables for each
@@ -173,7 +173,7 @@ namespace SMSGadget
             {
                 Cursor.Current = Cursors.WaitCursor;
                 
-                if (lstGroup.SelectedItems.Count <= 0)
+                if (groupListView.SelectedItems.Count <= 0)
                     return;
                 
                 Group editGroup = new Group();
@@ -182,18 +182,18 @@ namespace SMSGadget
  
                 // The old name is kept before the dialog, because the list item text is
                 // overwritten with the new name after it.
-                string groupname = lstGroup.SelectedItems[0].SubItems[0].Text; 
+                string groupname = groupListView.SelectedItems[0].SubItems[0].Text; 
                 // LIKE '%name%' is a substring match on the joined group list, not a match on
                 // whole entries.
-                dvGroupMembers.RowFilter = "Group like '%" + EscapeFilterValue(lstGroup.SelectedItems[0].SubItems[0].Text) + "%'";
-                dvNonGroupMembers.RowFilter = "Group not like '%" + EscapeFilterValue(lstGroup.SelectedItems[0].SubItems[0].Text) + "%'";
+                dvGroupMembers.RowFilter = "Group like '%" + EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text) + "%'";
+                dvNonGroupMembers.RowFilter = "Group not like '%" + EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text) + "%'";
 
                 // Each table is left null when its view is empty, because CopyToDataTable throws
                 // on an empty row set.
                 editGroup._tblNonGroupMembers = dvNonGroupMembers.Count <= 0 ? null : dvNonGroupMembers.ToTable(false, "chk", "Name", "Phone").Select().CopyToDataTable();
                 editGroup._tblGroupMembers = dvGroupMembers.Count <= 0 ? null : dvGroupMembers.ToTable(false, "chk", "Name", "Phone").Select().CopyToDataTable();
 
-                editGroup.LoadEditMembers(GetGroupList(), lstGroup.SelectedItems[0].SubItems[0].Text);
+                editGroup.LoadEditMembers(GetGroupList(), groupListView.SelectedItems[0].SubItems[0].Text);
 
                 Cursor.Current = Cursors.Default;
                 if (editGroup.ShowDialog() != DialogResult.OK)
@@ -202,9 +202,9 @@ namespace SMSGadget
                 Cursor.Current = Cursors.WaitCursor;
 
                 string newgroupname = editGroup.txtGroupName.Text.Trim();
-                lstGroup.Items[lstGroup.SelectedItems[0].Index].SubItems[0].Text = newgroupname;
+                groupListView.Items[groupListView.SelectedItems[0].Index].SubItems[0].Text = newgroupname;
 
-                lstGroup.Items[lstGroup.SelectedItems[0].Index].SubItems[1].Text =
+                groupListView.Items[groupListView.SelectedItems[0].Index].SubItems[1].Text =
                     editGroup._tblGroupMembers != null && editGroup._tblGroupMembers.Rows.Count > 0 ?
                                                           editGroup._tblGroupMembers.Rows.Count.ToString(CultureInfo.InvariantCulture) : "";
                 // Renames only the first combo entry that matches the old name exactly.
@@ -236,7 +236,7 @@ namespace SMSGadget
 
 
                 DataTable dt = new DataTable();
-                CreateTableHeaders(dt);
+                AddContactColumns(dt);
 
                 //Add New Group Name to Checked Group only
                 DataRow[] rows2 = _tblAllContacts.Select();
@@ -307,7 +307,7 @@ namespace SMSGadget
 
         private void odbDelete_Click(object sender, EventArgs e)
         {
-            if (lstGroup.SelectedItems.Count <= 0)
+            if (groupListView.SelectedItems.Count <= 0)
             {
                 MessageBox.Show(@"Please select the group row?", @"Dete group alert",
                         MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -319,7 +319,7 @@ namespace SMSGadget
                 return;
 
             //Remove group showing with members from ALL Contacts
-            string selectedgroup = lstGroup.SelectedItems[0].SubItems[0].Text;
+            string selectedgroup = groupListView.SelectedItems[0].SubItems[0].Text;
             string filter = "Group like '%" + EscapeFilterValue(selectedgroup) + "%'";
             DataRow[] rows = _tblAllContacts.Select(filter);
             foreach (DataRow row in rows)
@@ -331,48 +331,48 @@ namespace SMSGadget
            
             // The index is taken before removal so the item that moves into that slot, or else the
             // previous one, can be selected.
-            int selectedIndex = lstGroup.SelectedItems[0].Index;
+            int selectedIndex = groupListView.SelectedItems[0].Index;
 
-            lstGroup.SelectedItems[0].Remove();
+            groupListView.SelectedItems[0].Remove();
 
-            if (selectedIndex < lstGroup.Items.Count)
+            if (selectedIndex < groupListView.Items.Count)
             {
-                lstGroup.Items[selectedIndex].Selected = true;
-                label1.Text = "Group [" + lstGroup.Items[selectedIndex].SubItems[0].Text + "]";
+                groupListView.Items[selectedIndex].Selected = true;
+                label1.Text = "Group [" + groupListView.Items[selectedIndex].SubItems[0].Text + "]";
             }
             else if (selectedIndex - 1 != -1)
             {
-                lstGroup.Items[selectedIndex - 1].Selected = true;
-                label1.Text = "Group [" + lstGroup.Items[selectedIndex - 1].SubItems[0].Text + "]";
+                groupListView.Items[selectedIndex - 1].Selected = true;
+                label1.Text = "Group [" + groupListView.Items[selectedIndex - 1].SubItems[0].Text + "]";
             }
-            else if (lstGroup.Items.Count == 0)
+            else if (groupListView.Items.Count == 0)
             {
                 label1.Text = @"Group Contact List";
                 dgMembers.DataSource = null;
             }
 
-            treeView.Nodes[3].Text = (@"Groups [" + lstGroup.Items.Count + "]").PadRight(35);
+            navigationTree.Nodes[3].Text = (@"Groups [" + groupListView.Items.Count + "]").PadRight(35);
             
         }
 
         private void lstGroup_SelectedIndexChanged(object sender, EventArgs e)
         {
             // Also raised when the selection is cleared, with no item selected.
-            if (lstGroup.SelectedItems.Count == 0)
+            if (groupListView.SelectedItems.Count == 0)
                 return;
             
             Cursor.Current = Cursors.WaitCursor;
 
             //Get group members rows
-            string filter = "Group like '%" + EscapeFilterValue(lstGroup.SelectedItems[0].SubItems[0].Text) + "%'";
+            string filter = "Group like '%" + EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text) + "%'";
             DataRow[] rows = _tblAllContacts.Select(filter);
 
             if (rows.Any())
             {
                 // Copied only when rows exist, since CopyToDataTable throws on an empty set.
                 DataTable tblGroupMembers = rows.CopyToDataTable();
-                lstGroup.Items[lstGroup.SelectedItems[0].Index].SubItems[1].Text = tblGroupMembers.Rows.Count.ToString(CultureInfo.InvariantCulture);
-                label1.Text = @"Group [" + lstGroup.SelectedItems[0].SubItems[0].Text + "]";
+                groupListView.Items[groupListView.SelectedItems[0].Index].SubItems[1].Text = tblGroupMembers.Rows.Count.ToString(CultureInfo.InvariantCulture);
+                label1.Text = @"Group [" + groupListView.SelectedItems[0].SubItems[0].Text + "]";
                 dgMembers.DataSource = tblGroupMembers;
                 // The copied rows carry the full 10-column contact schema; only columns 2 and 3
                 // stay visible.
@@ -385,7 +385,7 @@ namespace SMSGadget
             }
             else
             {
-                lstGroup.Items[lstGroup.SelectedItems[0].Index].SubItems[1].Text = "0";
+                groupListView.Items[groupListView.SelectedItems[0].Index].SubItems[1].Text = "0";
                 dgMembers.DataSource = null;
             }
             Cursor.Current = Cursors.Default;
@@ -529,7 +529,7 @@ namespace SMSGadget
             CalculateMessageLength();
             if (btnStoreMessage.Checked)
             {
-                Cons();
+                ClearControls();
             }
         }
     }

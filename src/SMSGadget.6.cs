@@ -16,18 +16,18 @@ namespace SMSGadget
         private void btn_OutBox_Add_Click(object sender, EventArgs e)
         {
             // CONTACT & GROUP CHECK 
-            if (txtto.Text.Trim().Length == 0 && txtgroup.Text.Trim().Length == 0)
+            if (txtNumbers.Text.Trim().Length == 0 && txtGroups.Text.Trim().Length == 0)
             {
                 MessageBox.Show("Please enter telephone numbers or group of telephone numbers");
-                txtto.Focus();
+                txtNumbers.Focus();
                 return;
             }
 
             // If Sms message text is empty then check
-            if (txtSMSText.Text.Trim().Length == 0)
+            if (txtMessage.Text.Trim().Length == 0)
             {
                 MessageBox.Show("Please enter SMS text");
-                txtSMSText.Focus();
+                txtMessage.Focus();
                 return;
             }
             string[] arrCont;
@@ -38,7 +38,7 @@ namespace SMSGadget
             var sendListDic = new ConcurrentDictionary<string, object>();
 
             // ADD TO LIST BY ENTERING MOBILE NUMBER
-            arrCont = txtto.Text.Trim().Split(new char[] { ';' });
+            arrCont = txtNumbers.Text.Trim().Split(new char[] { ';' });
 
             DataTable tbl1 = new DataTable();
             IntializeOutbox(tbl1);
@@ -47,9 +47,9 @@ namespace SMSGadget
             IntializeOutbox(tbl);
 
             string sendSubject = txtSubject.Text.Trim();
-            string sendMsgType = chkFlash.Checked ? "Flash" : "Message";
-            string sendEncoding = cmbEncoding.SelectedItem.ToString();
-            string sendText = txtSMSText.Text.Trim();
+            string sendMsgType = btnNormalSMS.Checked ? "Flash" : "Message";
+            string sendEncoding = cboEncoding.SelectedItem.ToString();
+            string sendText = txtMessage.Text.Trim();
             foreach (var cont in arrCont)
             {
                 // An entry holding a comma is split into several numbers. "111,222;333" yields 111
@@ -66,7 +66,7 @@ namespace SMSGadget
                         {
                             // Single quotes are doubled so the number stays inside the quoted
                             // literal of the DataTable.Select filter.
-                            DataRow[] rows = dtbADDRESSBOOK.Select("Phone='" + mobileNum.Trim().Replace("'", "''") + "'");
+                            DataRow[] rows = _tblAllContacts.Select("Phone='" + mobileNum.Trim().Replace("'", "''") + "'");
                             // Only the first matching contact fills the placeholders, from columns
                             // 2, 3, 5, 6 and 7. With no match the text is queued with its
                             // placeholders unchanged.
@@ -74,7 +74,7 @@ namespace SMSGadget
 
                             // The prefix is added after the address book lookup, so contacts are
                             // matched on the number as typed.
-                            tbl1.Rows.Add(setSettings.setPrifixcheck ? setSettings.setPrifixCode + mobileNum.Trim() : mobileNum.Trim(), strRow, sendMsgType, sendEncoding,
+                            tbl1.Rows.Add(settings.setPrifixcheck ? settings.setPrifixCode + mobileNum.Trim() : mobileNum.Trim(), strRow, sendMsgType, sendEncoding,
                                         sendSubject, DateTime.Now.ToString(CultureInfo.InvariantCulture), "Waiting for Dispatch");
                         }
                     }
@@ -82,10 +82,10 @@ namespace SMSGadget
                 }
                 else if (cont.Trim().Length > 0 && sendListDic.TryAdd(cont, null))
                 {
-                    DataRow[] rows = dtbADDRESSBOOK.Select("Phone='" + cont.Trim().Replace("'", "''") + "'");
+                    DataRow[] rows = _tblAllContacts.Select("Phone='" + cont.Trim().Replace("'", "''") + "'");
                     string strRow = rows.Length > 0 ? sendText.Replace("<Name>", rows[0][2].ToString()).Replace("<Phone>", rows[0][3].ToString()).Replace("<Custom Field 1>", rows[0][5].ToString()).Replace("<Custom Field 2>", rows[0][6].ToString()).Replace("<Custom Field 3>", rows[0][7].ToString()) : sendText;
 
-                    tbl1.Rows.Add(setSettings.setPrifixcheck ? setSettings.setPrifixCode + cont.Trim() : cont.Trim(), strRow, sendMsgType, sendEncoding,
+                    tbl1.Rows.Add(settings.setPrifixcheck ? settings.setPrifixCode + cont.Trim() : cont.Trim(), strRow, sendMsgType, sendEncoding,
                                 sendSubject, DateTime.Now.ToString(CultureInfo.InvariantCulture), "Waiting for Dispatch");
                 }
             }
@@ -94,7 +94,7 @@ namespace SMSGadget
 
 
             // ADD TO LIST BY SELECTION OF GROUPS
-            arrCont = txtgroup.Text.Trim().Split(new char[] { ';' });
+            arrCont = txtGroups.Text.Trim().Split(new char[] { ';' });
             // The filter grows as "Group like '%A%' Or Group like '%B%'". LIKE with % matches
             // substrings, so group "Sales" also picks contacts whose Group text contains
             // "PreSales".
@@ -102,22 +102,22 @@ namespace SMSGadget
             // Typed group names are compared untrimmed against trimmed list names. Only the first
             // list entry with that name is used.
             foreach (var item in arrCont)
-                for (int i = 0; i < lvwGROUPS.Items.Count; i++)
-                    if (item == lvwGROUPS.Items[i].SubItems[0].Text.Trim())
+                for (int i = 0; i < groupListView.Items.Count; i++)
+                    if (item == groupListView.Items[i].SubItems[0].Text.Trim())
                     {
                         if (g != "")
                         {
-                            g = g + " Or Group like '%" + lvwGROUPS.Items[i].SubItems[0].Text.Replace("'", "''") + "%'";
+                            g = g + " Or Group like '%" + groupListView.Items[i].SubItems[0].Text.Replace("'", "''") + "%'";
                             break;
                         }
 
-                        g = "Group like '%" + lvwGROUPS.Items[i].SubItems[0].Text.Replace("'", "''") + "%'";
+                        g = "Group like '%" + groupListView.Items[i].SubItems[0].Text.Replace("'", "''") + "%'";
                         break;
                     }
 
             if (g != "")
             {
-                DataRow[] rows = dtbADDRESSBOOK.Select(g);
+                DataRow[] rows = _tblAllContacts.Select(g);
                 // Group contacts are deduplicated by their column 0 value. A contact is queued
                 // only if column 3, the phone, is non-empty.
                 foreach (var row in rows.Where(s => sendListDic.TryAdd(s[0].ToString(), null)).Where(c => c[3].ToString().Length > 0))
@@ -125,7 +125,7 @@ namespace SMSGadget
                     if (row[3].ToString().Length > 0)
                     {
                         string strRow = sendText.Replace("<Name>", row[2].ToString()).Replace("<Phone>", row[3].ToString()).Replace("<Custom Field 1>", row[5].ToString()).Replace("<Custom Field 2>", row[6].ToString()).Replace("<Custom Field 3>", row[7].ToString());
-                        tbl.Rows.Add(setSettings.setPrifixcheck ? setSettings.setPrifixCode + row[3].ToString().Trim() : row[3].ToString().Trim(), strRow, sendMsgType, sendEncoding,
+                        tbl.Rows.Add(settings.setPrifixcheck ? settings.setPrifixCode + row[3].ToString().Trim() : row[3].ToString().Trim(), strRow, sendMsgType, sendEncoding,
                             sendSubject, DateTime.Now.ToString(CultureInfo.InvariantCulture), "Waiting for Dispatch");
                     }
                 }
@@ -143,17 +143,17 @@ namespace SMSGadget
             if (chkClear.Checked) ClearControls();
 
             // Update the outbox count
-            tvlMESSAGETYPE.Nodes[5].Text = ("Outbox [" + dtbOUTBOX.Rows.Count + "]").PadRight(35);
+            navigationTree.Nodes[5].Text = ("Outbox [" + dtbOUTBOX.Rows.Count + "]").PadRight(35);
         }
 
         private void nudLenghtCheck_ValueChanged(object sender, EventArgs e)
         {
-            // With chkTS126Send checked the text box allows 100 times the default length.
-            if (chkTS126Send.Checked)
-                txtSMSText.MaxLength = _defaultMaxLength * 100;
+            // With btnLongSMS checked the text box allows 100 times the default length.
+            if (btnLongSMS.Checked)
+                txtMessage.MaxLength = _subNameLength * 100;
             else
-                txtSMSText.MaxLength = _defaultMaxLength;
-            txtsmsLenLimitCheckShow();
+                txtMessage.MaxLength = _subNameLength;
+            CalculateMessageLength();
         }
 
 
@@ -167,35 +167,35 @@ namespace SMSGadget
             // Pasting through the clipboard inserts the placeholder at the caret and replaces any
             // selected text. The user's earlier clipboard content is not restored.
             Clipboard.SetText("<Name>");
-            txtSMSText.Paste();
+            txtMessage.Paste();
             Clipboard.Clear();
         }
 
         private void mnuFIELD2_Click(object sender, EventArgs e)
         {
             Clipboard.SetText("<Phone>");
-            txtSMSText.Paste();
+            txtMessage.Paste();
             Clipboard.Clear();
         }
 
         private void mnuFIELD3_Click(object sender, EventArgs e)
         {
             Clipboard.SetText("<Custom Field 1>");
-            txtSMSText.Paste();
+            txtMessage.Paste();
             Clipboard.Clear();
         }
 
         private void mnuFIELD4_Click(object sender, EventArgs e)
         {
             Clipboard.SetText("<Custom Field 2>");
-            txtSMSText.Paste();
+            txtMessage.Paste();
             Clipboard.Clear();
         }
 
         private void mnuFIELD5_Click(object sender, EventArgs e)
         {
             Clipboard.SetText("<Custom Field 3>");
-            txtSMSText.Paste();
+            txtMessage.Paste();
             Clipboard.Clear();
         }
 
@@ -204,27 +204,27 @@ namespace SMSGadget
             if (MessageBox.Show("Are you sure to delete the select message in draft?", "Warning", MessageBoxButtons.YesNo,
                                 MessageBoxIcon.Warning) == DialogResult.Yes)
             {
-                lvwDRAFT.SelectedItems[0].Remove();
+                ListViewOutboxMessage.SelectedItems[0].Remove();
             }
         }
 
         private void mnuEdit_Draft_Click(object sender, EventArgs e)
         {
-            if (lvwDRAFT.SelectedItems.Count <= 0)
+            if (ListViewOutboxMessage.SelectedItems.Count <= 0)
                 return;
 
-            // Draft sub-items are ordered subject, text, to, group, encoding, flash, chkTS126Send;
+            // Draft sub-items are ordered subject, text, to, group, encoding, flash, btnLongSMS;
             // the last two are stored as "Yes" or anything else.
-            txtSubject.Text = lvwDRAFT.SelectedItems[0].SubItems[0].Text;
-            txtSMSText.Text = lvwDRAFT.SelectedItems[0].SubItems[1].Text;
-            txtto.Text = lvwDRAFT.SelectedItems[0].SubItems[2].Text;
-            txtgroup.Text = lvwDRAFT.SelectedItems[0].SubItems[3].Text;
-            cmbEncoding.SelectedItem = lvwDRAFT.SelectedItems[0].SubItems[4].Text;
-            chkFlash.Checked = lvwDRAFT.SelectedItems[0].SubItems[5].Text == "Yes";
-            chkTS126Send.Checked = lvwDRAFT.SelectedItems[0].SubItems[6].Text == "Yes";
+            txtSubject.Text = ListViewOutboxMessage.SelectedItems[0].SubItems[0].Text;
+            txtMessage.Text = ListViewOutboxMessage.SelectedItems[0].SubItems[1].Text;
+            txtNumbers.Text = ListViewOutboxMessage.SelectedItems[0].SubItems[2].Text;
+            txtGroups.Text = ListViewOutboxMessage.SelectedItems[0].SubItems[3].Text;
+            cboEncoding.SelectedItem = ListViewOutboxMessage.SelectedItems[0].SubItems[4].Text;
+            btnNormalSMS.Checked = ListViewOutboxMessage.SelectedItems[0].SubItems[5].Text == "Yes";
+            btnLongSMS.Checked = ListViewOutboxMessage.SelectedItems[0].SubItems[6].Text == "Yes";
             // Loading a draft removes it from the list, so an edit that is not saved again as a
             // draft is gone.
-            lvwDRAFT.SelectedItems[0].Remove();
+            ListViewOutboxMessage.SelectedItems[0].Remove();
         }
 
         /// <summary>
@@ -233,10 +233,10 @@ namespace SMSGadget
         private void ClearControls()
         {
             txtSubject.Text = "";
-            txtSMSText.Text = "";
-            txtto.Text = "";
-            txtgroup.Text = "";
-            txtsmsLenLimitCheckShow();
+            txtMessage.Text = "";
+            txtNumbers.Text = "";
+            txtGroups.Text = "";
+            CalculateMessageLength();
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace SMSGadget
             dgvOUTBOX.Columns[4].Width = 90;
             dgvOUTBOX.Columns[5].Width = 120;
             dgvOUTBOX.Columns[6].Width = 80;
-            lvwLOG.Columns[0].Width = lvwLOG.Width - 30;
+            statusListView.Columns[0].Width = statusListView.Width - 30;
         }
 
         /// <summary>
@@ -289,12 +289,12 @@ namespace SMSGadget
             dgvOUTBOX.Columns[3].Visible = false;
 
             ColumnHeader ch = new ColumnHeader { Text = "Error Logs and Messages" };
-            lvwLOG.Columns.AddRange(new[] { ch });
+            statusListView.Columns.AddRange(new[] { ch });
 
 
-            lvwLOG.View = View.Details;
-            lvwLOG.GridLines = true;
-            lvwLOG.FullRowSelect = true;
+            statusListView.View = View.Details;
+            statusListView.GridLines = true;
+            statusListView.FullRowSelect = true;
             ResizeOutboxResult();
         }
 
@@ -307,10 +307,10 @@ namespace SMSGadget
             // Subject, text, encoding and flash type are copied back to the editor; the recipient
             // is not.
             txtSubject.Text = selectedItems[0].Cells[4].Value.ToString();
-            txtSMSText.Text = selectedItems[0].Cells[1].Value.ToString();
-            cmbEncoding.SelectedItem = selectedItems[0].Cells[3].Value.ToString();
-            chkFlash.Checked = selectedItems[0].Cells[2].Value.ToString() == "Flash";
-            tvlMESSAGETYPE.SelectedNode = tvlMESSAGETYPE.Nodes[1];
+            txtMessage.Text = selectedItems[0].Cells[1].Value.ToString();
+            cboEncoding.SelectedItem = selectedItems[0].Cells[3].Value.ToString();
+            btnNormalSMS.Checked = selectedItems[0].Cells[2].Value.ToString() == "Flash";
+            navigationTree.SelectedNode = navigationTree.Nodes[1];
         }
 
         private void mnuDelete_Outbox_Click(object sender, EventArgs e)
@@ -332,42 +332,42 @@ namespace SMSGadget
                 while (dgvOUTBOX.SelectedRows.Count > 0)
                     dgvOUTBOX.Rows.RemoveAt(dgvOUTBOX.SelectedRows[0].Index);
 
-            SetitemValueOutbox(5);
+            fillTreeNodesRowNumber(5);
         }
 
         /// <summary>
         ///     Adds a time-stamped, coloured entry to the Log list
         /// </summary>
-        private void ReportMessage(string msg, MsgType msgType = MsgType.NORMALMESSAGE)
+        private void ReportMessage(string msg, LogType msgType = LogType.NORMALMESSAGE)
         {
             // The lock keeps log entries from several threads in one order in both the list and
             // the file. Invoke runs the list update on the UI thread and waits for it.
-            lock (locolvwlListResult)
+            lock (lockObject4)
             {
-                lvwLOG.Invoke(new MethodInvoker(() =>
+                statusListView.Invoke(new MethodInvoker(() =>
                 {
                     var logItem = new ListViewItem { Text = "[ " + DateTime.Now + " ] " + msg };
                     switch (msgType)
                     {
-                        case MsgType.ERRORMESSAGE:
+                        case LogType.ERRORMESSAGE:
                             logItem.ForeColor = Color.Red;
                             break;
-                        case MsgType.HAPPYMESSAGE:
+                        case LogType.HAPPYMESSAGE:
                             logItem.ForeColor = Color.DarkGreen;
                             break;
-                        case MsgType.WARNING:
+                        case LogType.WARNING:
                             logItem.ForeColor = Color.BlueViolet;
                             break;
                     }
-                    lvwLOG.Items.Add(logItem);
-                    if (lvwLOG.Items.Count > 2)
-                        lvwLOG.EnsureVisible(lvwLOG.Items.Count - 1);
-                    // Past 500 entries the whole list is emptied, not trimmed; LogToFile still
+                    statusListView.Items.Add(logItem);
+                    if (statusListView.Items.Count > 2)
+                        statusListView.EnsureVisible(statusListView.Items.Count - 1);
+                    // Past 500 entries the whole list is emptied, not trimmed; WriteLog still
                     // receives every message.
-                    if (lvwLOG.Items.Count > 500)
-                        lvwLOG.Items.Clear();
+                    if (statusListView.Items.Count > 500)
+                        statusListView.Items.Clear();
                 }));
-                LogToFile(msg, msgType);
+                WriteLog(msg, msgType);
             }
         }
 
@@ -380,7 +380,7 @@ namespace SMSGadget
             DataRow row = null;
             try
             {
-                lock (lockerOUTBOX)
+                lock (lockObject5)
                 {
                     dgvOUTBOX.Invoke(new MethodInvoker(() =>
                     {
@@ -399,7 +399,7 @@ namespace SMSGadget
                                 if (delRow[6].ToString().Contains("Sending..."))
                                     delRow[6] = "Sent";
 
-                                DataRow[] contacts = dtbADDRESSBOOK.Select("Phone='" + delRow[0].ToString().Replace("'", "''") + "'");
+                                DataRow[] contacts = _tblAllContacts.Select("Phone='" + delRow[0].ToString().Replace("'", "''") + "'");
                                 if (contacts.Any())
                                 {
                                     // The address book stores the send count in column 9 as text
@@ -414,14 +414,14 @@ namespace SMSGadget
                                 dtbSENT.Rows.Add(delRow.ItemArray);
                                 dtbOUTBOX.Rows.Remove(delRow);
                             }
-                            SetitemValueOutbox(5);
-                            SetitemValueOutbox(6);
+                            fillTreeNodesRowNumber(5);
+                            fillTreeNodesRowNumber(6);
                             UpdateProgDisplay(dtbOUTBOX.Rows.Count);
                             return;
                         }
 
                         // Picking mode claims the first row whose status does not contain
-                        // "Sending...". Because this runs on the UI thread under lockerOUTBOX, two
+                        // "Sending...". Because this runs on the UI thread under lockObject5, two
                         // senders cannot claim the same row. The result is null when every row is
                         // already being sent, the outbox is empty, or an exception was logged.
                         for (int i = 0; i < dtbOUTBOX.Rows.Count; i++)
@@ -438,7 +438,7 @@ namespace SMSGadget
             }
             catch (Exception ex)
             {
-                ReportMessage(ex.Message, MsgType.ERRORMESSAGE);
+                ReportMessage(ex.Message, LogType.ERRORMESSAGE);
                 return null;
             }
             return row;
@@ -487,10 +487,10 @@ namespace SMSGadget
                 return;
 
             txtSubject.Text = selectedItems[0].Cells[4].Value.ToString();
-            txtSMSText.Text = selectedItems[0].Cells[1].Value.ToString();
-            cmbEncoding.SelectedItem = selectedItems[0].Cells[3].Value.ToString();
-            chkFlash.Checked = selectedItems[0].Cells[2].Value.ToString() == "Flash";
-            tvlMESSAGETYPE.SelectedNode = tvlMESSAGETYPE.Nodes[1];
+            txtMessage.Text = selectedItems[0].Cells[1].Value.ToString();
+            cboEncoding.SelectedItem = selectedItems[0].Cells[3].Value.ToString();
+            btnNormalSMS.Checked = selectedItems[0].Cells[2].Value.ToString() == "Flash";
+            navigationTree.SelectedNode = navigationTree.Nodes[1];
         }
 
         private void mnuDelete_Sent_Click(object sender, EventArgs e)
@@ -509,7 +509,7 @@ namespace SMSGadget
                 while (dgvSENT.SelectedRows.Count > 0)
                     dgvSENT.Rows.RemoveAt(dgvSENT.SelectedRows[0].Index);
 
-            SetitemValueOutbox(6);
+            fillTreeNodesRowNumber(6);
         }
 
         /// <summary>
@@ -543,13 +543,13 @@ namespace SMSGadget
 
         private void InsertToInbox(List<string> row)
         {
-            lock (lockerInbox)
+            lock (lockObject6)
             {
                 // The values must be ordered From, Message, Sent Date to match the Inbox columns.
                 dgvINBOX.Invoke(new MethodInvoker(() => dtbINBOX.Rows.Add(row.ToArray())));
-                tvlMESSAGETYPE.Invoke(new MethodInvoker(() =>
+                navigationTree.Invoke(new MethodInvoker(() =>
                 {
-                    tvlMESSAGETYPE.Nodes[4].Text = ("Inbox [" + dtbINBOX.Rows.Count + "]").PadRight(100);
+                    navigationTree.Nodes[4].Text = ("Inbox [" + dtbINBOX.Rows.Count + "]").PadRight(100);
                 }));
             }
         }
@@ -561,9 +561,9 @@ namespace SMSGadget
                 return;
 
             // The sender becomes the recipient and the received text is placed in the editor.
-            txtto.Text = selectedItems[0].Cells[0].Value.ToString();
-            txtSMSText.Text = selectedItems[0].Cells[1].Value.ToString();
-            tvlMESSAGETYPE.SelectedNode = tvlMESSAGETYPE.Nodes[1];
+            txtNumbers.Text = selectedItems[0].Cells[0].Value.ToString();
+            txtMessage.Text = selectedItems[0].Cells[1].Value.ToString();
+            navigationTree.SelectedNode = navigationTree.Nodes[1];
         }
 
         private void mnuDelete_Inbox_Click(object sender, EventArgs e)
@@ -582,7 +582,7 @@ namespace SMSGadget
                 while (dgvINBOX.SelectedRows.Count > 0)
                     dgvINBOX.Rows.RemoveAt(dgvINBOX.SelectedRows[0].Index);
 
-            SetitemValueOutbox(4);
+            fillTreeNodesRowNumber(4);
         }
 
         /// <summary>
@@ -590,16 +590,16 @@ namespace SMSGadget
         /// </summary>
         private void UpdateProgDisplay(int remaining)
         {
-            lock (lockerPROG)
+            lock (lockObject7)
             {
                 // A total of zero would divide by zero. With 40 queued and 10 remaining the bar
                 // shows 75%.
-                if (globalMaxLength <= 0)
+                if (totalCount <= 0)
                     return;
 
-                double percent = (double)(globalMaxLength - remaining) / globalMaxLength * 100d;
-                tsProgressBar.Text = Convert.ToInt32(percent) + "%";
-                tsProgressBar.Value = Convert.ToInt32(percent);
+                double percent = (double)(totalCount - remaining) / totalCount * 100d;
+                progressBar.Text = Convert.ToInt32(percent) + "%";
+                progressBar.Value = Convert.ToInt32(percent);
             }
         }
 
@@ -612,8 +612,8 @@ namespace SMSGadget
             try
             {
                 // Clear Lists
-                lvwDEVICES.Items.Clear();
-                dtbADDRESSBOOK.Rows.Clear();
+                deviceListView.Items.Clear();
+                _tblAllContacts.Rows.Clear();
 
                 // Clear Grids
                 try
@@ -626,26 +626,26 @@ namespace SMSGadget
                 {
                 }
 
-                lvwGROUPS.Items.Clear();
+                groupListView.Items.Clear();
 
                 dtbINBOX.Rows.Clear();
                 dtbOUTBOX.Rows.Clear();
                 dtbSENT.Rows.Clear();
 
                 // Clear Settings
-                strSAVEFILE = "";
+                projectFilePath = "";
                 // Tree nodes 0 to 6 are fixed by position. These labels drop the counts shown in
                 // brackets elsewhere.
-                tvlMESSAGETYPE.Nodes[0].Text = "GSM Phone/Modem".PadRight(35);
-                tvlMESSAGETYPE.Nodes[2].Text = "Contact List".PadRight(35);
-                tvlMESSAGETYPE.Nodes[3].Text = "Groups".PadRight(35);
-                tvlMESSAGETYPE.Nodes[4].Text = "Inbox".PadRight(35);
-                tvlMESSAGETYPE.Nodes[5].Text = "Outbox".PadRight(35);
-                tvlMESSAGETYPE.Nodes[6].Text = "Sent".PadRight(35);
+                navigationTree.Nodes[0].Text = "GSM Phone/Modem".PadRight(35);
+                navigationTree.Nodes[2].Text = "Contact List".PadRight(35);
+                navigationTree.Nodes[3].Text = "Groups".PadRight(35);
+                navigationTree.Nodes[4].Text = "Inbox".PadRight(35);
+                navigationTree.Nodes[5].Text = "Outbox".PadRight(35);
+                navigationTree.Nodes[6].Text = "Sent".PadRight(35);
 
 
-                sendMSGClass.Clear();
-                _currentLastRowSelected = -1;
+                recordDictionary.Clear();
+                selectedRowIndex = -1;
 
                 // CLEAR THE REFRENCES USED FOR IMPORTING
                 dtbIMPORT.Clear();
@@ -665,7 +665,7 @@ namespace SMSGadget
         {
 
             // If project doesn't exist yet
-            if (strSAVEFILE == "" && !saveas)
+            if (projectFilePath == "" && !saveas)
             {
                 var sfd = new SaveFileDialog
                 {
@@ -683,7 +683,7 @@ namespace SMSGadget
                 if (result != DialogResult.OK)
                     return false;
                 
-                setSettings.setLastSavedProjectFile = strSAVEFILE = sfd.FileName;
+                settings.setLastSavedProjectFile = projectFilePath = sfd.FileName;
             }
             else if (saveas)
             {
@@ -701,13 +701,13 @@ namespace SMSGadget
                 if (result != DialogResult.OK)
                     return false;
 
-                setSettings.setLastSavedProjectFile = strSAVEFILE = sfd.FileName;
+                settings.setLastSavedProjectFile = projectFilePath = sfd.FileName;
             }
 
             // FileMode.Create empties an existing file before the sections are written. The layout
             // is one header line per section, then one record per line with fields joined by
             // "^!~".
-            StreamWriter sw = new StreamWriter(File.Open(strSAVEFILE, FileMode.Create));
+            StreamWriter sw = new StreamWriter(File.Open(projectFilePath, FileMode.Create));
             var buffer = new StringBuilder();
 
             buffer.Append("***#####([Devices]***#####)");
@@ -715,29 +715,29 @@ namespace SMSGadget
 
 
             Cursor.Current = Cursors.WaitCursor;
-            for (var x = 0; x < lvwDEVICES.Items.Count; x++)
+            for (var x = 0; x < deviceListView.Items.Count; x++)
             {
-                buffer.Append(lvwDEVICES.Items[x].SubItems[0].Text);
+                buffer.Append(deviceListView.Items[x].SubItems[0].Text);
                 buffer.Append("^!~");
-                buffer.Append(lvwDEVICES.Items[x].SubItems[1].Text);
+                buffer.Append(deviceListView.Items[x].SubItems[1].Text);
                 buffer.Append("^!~");
-                buffer.Append(lvwDEVICES.Items[x].SubItems[2].Text);
+                buffer.Append(deviceListView.Items[x].SubItems[2].Text);
                 buffer.Append("^!~");
-                buffer.Append(lvwDEVICES.Items[x].SubItems[3].Text);
+                buffer.Append(deviceListView.Items[x].SubItems[3].Text);
                 buffer.Append("^!~");
-                buffer.Append(lvwDEVICES.Items[x].SubItems[4].Text);
+                buffer.Append(deviceListView.Items[x].SubItems[4].Text);
                 buffer.Append("^!~");
-                buffer.Append(lvwDEVICES.Items[x].SubItems[5].Text);
+                buffer.Append(deviceListView.Items[x].SubItems[5].Text);
                 buffer.Append("^!~");
-                buffer.Append(lvwDEVICES.Items[x].SubItems[6].Text);
+                buffer.Append(deviceListView.Items[x].SubItems[6].Text);
                 buffer.Append("^!~");
-                buffer.Append(lvwDEVICES.Items[x].SubItems[7].Text);
+                buffer.Append(deviceListView.Items[x].SubItems[7].Text);
                 buffer.Append("^!~");
-                buffer.Append(lvwDEVICES.Items[x].SubItems[8].Text);
+                buffer.Append(deviceListView.Items[x].SubItems[8].Text);
                 buffer.Append("^!~");
-                buffer.Append(lvwDEVICES.Items[x].SubItems[9].Text);
+                buffer.Append(deviceListView.Items[x].SubItems[9].Text);
                 buffer.Append("^!~");
-                buffer.Append(lvwDEVICES.Items[x].SubItems[10].Text);
+                buffer.Append(deviceListView.Items[x].SubItems[10].Text);
 
                 buffer.AppendLine("");
                 // Rows are held in the buffer up to row 5000. After that the buffer is flushed
@@ -758,12 +758,12 @@ namespace SMSGadget
             // The first row's field count is compared before y is incremented, so the test is true
             // for every field and each record ends with a separator too. Three fields a, b, c are
             // written as "a^!~b^!~c^!~"; device and group lines have no trailing separator.
-            if (dtbADDRESSBOOK.Rows.Count > 0)
-                columncount = dtbADDRESSBOOK.Rows[0].ItemArray.Count();
-            for (var x = 0; x < dtbADDRESSBOOK.Rows.Count; x++)
+            if (_tblAllContacts.Rows.Count > 0)
+                columncount = _tblAllContacts.Rows[0].ItemArray.Count();
+            for (var x = 0; x < _tblAllContacts.Rows.Count; x++)
             {
                 var y = 0;
-                foreach (var item in dtbADDRESSBOOK.Rows[x].ItemArray)
+                foreach (var item in _tblAllContacts.Rows[x].ItemArray)
                 {
                     buffer.Append(item);
                     if (y++ < columncount)
@@ -780,11 +780,11 @@ namespace SMSGadget
             buffer.Clear();
             buffer.Append("***#####([Groups]***#####)");
             buffer.AppendLine("");
-            for (var x = 0; x < lvwGROUPS.Items.Count; x++)
+            for (var x = 0; x < groupListView.Items.Count; x++)
             {
-                buffer.Append(lvwGROUPS.Items[x].SubItems[0].Text);
+                buffer.Append(groupListView.Items[x].SubItems[0].Text);
                 buffer.Append("^!~");
-                buffer.Append(lvwGROUPS.Items[x].SubItems[1].Text);
+                buffer.Append(groupListView.Items[x].SubItems[1].Text);
                 buffer.AppendLine("");
                 if (x > 5000)
                 {

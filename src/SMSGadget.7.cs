@@ -35,37 +35,37 @@ namespace SMSGadget
             // This condition is always true, so the block always runs through Invoke. Invoke
             // blocks until the delegate finishes on the UI thread, which keeps these steps in
             // order.
-            if (this.ci.InvokeRequired || !this.ci.InvokeRequired)
+            if (this.deviceListView.InvokeRequired || !this.deviceListView.InvokeRequired)
             {
-                System.Windows.Forms.ListView obj = this.ci;
+                System.Windows.Forms.ListView obj = this.deviceListView;
                 if (run == null)
                 {
                     run = delegate()
                     {
                         int i;
-                        for (i = 0; i < this.ci.Items.Count; i++)
+                        for (i = 0; i < this.deviceListView.Items.Count; i++)
                         {
-                            this.cdLoadDeviceStatus(i, "");
+                            this.checkSensorsConnections(i, "");
                         }
                         // Node 0 is selected when no device is connected, otherwise node 1.
                         // Because this delegate already runs on the UI thread, the nested Invoke
                         // runs at once.
-                        if (this.cdGetConnectedDevicesCount() == 0)
+                        if (this.GetWorkingDeviceCount() == 0)
                         {
                             System.Windows.Forms.MessageBox.Show("No device is connected or working. Please check...", "Information", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
-                            System.Windows.Forms.ListView _lv = this.el;
+                            System.Windows.Forms.ListView _lv = this.groupListView;
                             System.Windows.Forms.MethodInvoker del = delegate()
                             {
-                                this.cd.SelectedNode = this.cd.Nodes[0];
+                                this.navigationTree.SelectedNode = this.navigationTree.Nodes[0];
                             };
                             _lv.Invoke(del);
                         }
                         else
                         {
-                            System.Windows.Forms.ListView _lv2 = this.el;
+                            System.Windows.Forms.ListView _lv2 = this.groupListView;
                             System.Windows.Forms.MethodInvoker del2 = delegate()
                             {
-                                this.cd.SelectedNode = this.cd.Nodes[1];
+                                this.navigationTree.SelectedNode = this.navigationTree.Nodes[1];
                             };
                             _lv2.Invoke(del2);
                         }
@@ -73,9 +73,9 @@ namespace SMSGadget
                 }
                 obj.Invoke(run);
             }
-            if (this.el.InvokeRequired || !this.el.InvokeRequired)
+            if (this.groupListView.InvokeRequired || !this.groupListView.InvokeRequired)
             {
-                System.Windows.Forms.ListView _lv = this.el;
+                System.Windows.Forms.ListView _lv = this.groupListView;
                 if (mi == null)
                 {
                     mi = delegate()
@@ -84,62 +84,62 @@ namespace SMSGadget
                         // trvView_DrawNode splits each caption at the first '[' to draw the count
                         // in blue. So "Inbox [3]" draws "Inbox " in the normal colour and "[3]"
                         // plus padding in blue.
-                        this.cd.Nodes[2].Text = ("Contact List [" + this.bb.Rows.Count + "]").PadRight(35);
-                        this.cd.Nodes[3].Text = ("Groups[" + this.el.Items.Count + "]").PadRight(35);
-                        this.cd.Nodes[4].Text = ("Inbox [" + this.bh.Rows.Count + "]").PadRight(35);
-                        this.cd.Nodes[5].Text = ("Outbox [" + this.bg.Rows.Count + "]").PadRight(35);
-                        this.cd.Nodes[6].Text = ("Sent [" + this.bi.Rows.Count + "]").PadRight(35);
+                        this.navigationTree.Nodes[2].Text = ("Contact List [" + this._tblAllContacts.Rows.Count + "]").PadRight(35);
+                        this.navigationTree.Nodes[3].Text = ("Groups[" + this.groupListView.Items.Count + "]").PadRight(35);
+                        this.navigationTree.Nodes[4].Text = ("Inbox [" + this.dtbINBOX.Rows.Count + "]").PadRight(35);
+                        this.navigationTree.Nodes[5].Text = ("Outbox [" + this.dtbOUTBOX.Rows.Count + "]").PadRight(35);
+                        this.navigationTree.Nodes[6].Text = ("Sent [" + this.dtbSENT.Rows.Count + "]").PadRight(35);
                     };
                 }
                 _lv.Invoke(mi);
             }
-            if (this.el.InvokeRequired || !this.el.InvokeRequired)
+            if (this.groupListView.InvokeRequired || !this.groupListView.InvokeRequired)
             {
-                System.Windows.Forms.ListView _lv = this.el;
+                System.Windows.Forms.ListView _lv = this.groupListView;
                 if (run0 == null)
                 {
                     run0 = delegate()
                     {
                         int jjindex;
-                        for (jjindex = 0; jjindex < this.el.Items.Count; jjindex++)
+                        for (jjindex = 0; jjindex < this.groupListView.Items.Count; jjindex++)
                         {
                             // Escapes the group name for a DataTable.Select LIKE pattern. A single
                             // quote is doubled, and [ ] * % are wrapped in brackets so they match
                             // literally. For example, O'Neil*A becomes O''Neil[*]A.
-                            string grpName = Regex.Replace(this.el.Items[jjindex].SubItems[0].Text.Replace("'", "''"), @"[\[\]\*%]", "[$0]");
+                            string grpName = Regex.Replace(this.groupListView.Items[jjindex].SubItems[0].Text.Replace("'", "''"), @"[\[\]\*%]", "[$0]");
                             // Counts the contact rows whose Group column contains the escaped name
                             // anywhere. The result goes into the group's second column.
-                            this.el.Items[jjindex].SubItems[1].Text = this.bb.Select("Group like '%" + grpName + "%'").Count<DataRow>().ToString(CultureInfo.InvariantCulture);
+                            this.groupListView.Items[jjindex].SubItems[1].Text = this._tblAllContacts.Select("Group like '%" + grpName + "%'").Count<DataRow>().ToString(CultureInfo.InvariantCulture);
                         }
                     };
                 }
                 _lv.Invoke(run0);
             }
-            if (this.gg.InvokeRequired || !this.gg.InvokeRequired)
+            if (this.dgvOUTBOX.InvokeRequired || !this.dgvOUTBOX.InvokeRequired)
             {
-                this.gg.Invoke(new System.Windows.Forms.MethodInvoker(delegate
+                this.dgvOUTBOX.Invoke(new System.Windows.Forms.MethodInvoker(delegate
                 {
-                    this.dttLoadContactList();
+                    this.RefreshContactList();
                 }));
             }
-            if (this.gx.InvokeRequired || !this.gx.InvokeRequired)
+            if (this.dgvINBOX.InvokeRequired || !this.dgvINBOX.InvokeRequired)
             {
-                this.gx.Invoke(new System.Windows.Forms.MethodInvoker(delegate
+                this.dgvINBOX.Invoke(new System.Windows.Forms.MethodInvoker(delegate
                 {
-                    this.dttLoadInbox();
+                    this.ResizeInboxResult();
                 }));
             }
             this.OnResize(null);
         }
 
         /// <summary>
-        /// A non-empty bs means a project file is open. Cancel, or closing the prompt, keeps
+        /// A non-empty projectFilePath means a project file is open. Cancel, or closing the prompt, keeps
         /// everything as is. After Yes, a new project is started only if the save succeeds.
         /// </summary>
         private void tsmiCloseCur_Click(object sender, EventArgs e)
         {
             DialogResult dialogResult;
-            if (this.bs != "")
+            if (this.projectFilePath != "")
             {
                 dialogResult = MessageBox.Show("Would you like to save current project", "Save Current Project", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                 DialogResult dialogResult2 = dialogResult;
@@ -148,15 +148,15 @@ namespace SMSGadget
                 {
                     case DialogResult.Yes:
                         {
-                            if (this.dttSaveProject(false))
+                            if (this.SaveProject(false))
                             {
-                                this.dttNewProj();
+                                this.NewProject();
                             }
                             break;
                         }
                     case DialogResult.No:
                         {
-                            this.dttNewProj();
+                            this.NewProject();
                             break;
                         }
                 }
@@ -165,7 +165,7 @@ namespace SMSGadget
             {
                 // With no project file open, the user is asked only when some list holds data. If
                 // every list is empty, a new project starts at once.
-                if (this.bb.Rows.Count > 0 || this.el.Items.Count > 0 || this.bh.Rows.Count > 0 || this.bg.Rows.Count > 0 || this.bi.Rows.Count > 0)
+                if (this._tblAllContacts.Rows.Count > 0 || this.groupListView.Items.Count > 0 || this.dtbINBOX.Rows.Count > 0 || this.dtbOUTBOX.Rows.Count > 0 || this.dtbSENT.Rows.Count > 0)
                 {
                     dialogResult = MessageBox.Show("Would you like to save current work as a project", "Save Project", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                     DialogResult dialogResult2 = dialogResult;
@@ -174,22 +174,22 @@ namespace SMSGadget
                     {
                         case DialogResult.Yes:
                             {
-                                if (this.dttSaveProject(false))
+                                if (this.SaveProject(false))
                                 {
-                                    this.dttNewProj();
+                                    this.NewProject();
                                 }
                                 break;
                             }
                         case DialogResult.No:
                             {
-                                this.dttNewProj();
+                                this.NewProject();
                                 break;
                             }
                     }
                 }
                 else
                 {
-                    this.dttNewProj();
+                    this.NewProject();
                 }
             }
         }
@@ -210,7 +210,7 @@ namespace SMSGadget
         private void tsmiOpen_Click(object sender, EventArgs e)
         {
             DialogResult dialogResult;
-            if (this.bs != "")
+            if (this.projectFilePath != "")
             {
                 dialogResult = MessageBox.Show("Would you like to save current project", "Save Current Project", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                 DialogResult dialogResult2 = dialogResult;
@@ -219,22 +219,22 @@ namespace SMSGadget
                 {
                     case DialogResult.Yes:
                         {
-                            if (this.dttSaveProject(false))
+                            if (this.SaveProject(false))
                             {
-                                this.dttNewProj();
+                                this.NewProject();
                             }
                             break;
                         }
                     case DialogResult.No:
                         {
-                            this.dttNewProj();
+                            this.NewProject();
                             break;
                         }
                 }
             }
             else
             {
-                if (this.bb.Rows.Count > 0 || this.el.Items.Count > 0 || this.bh.Rows.Count > 0 || this.bg.Rows.Count > 0 || this.bi.Rows.Count > 0)
+                if (this._tblAllContacts.Rows.Count > 0 || this.groupListView.Items.Count > 0 || this.dtbINBOX.Rows.Count > 0 || this.dtbOUTBOX.Rows.Count > 0 || this.dtbSENT.Rows.Count > 0)
                 {
                     dialogResult = MessageBox.Show("Would you like to save current work as a project", "Save Project", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                     DialogResult dialogResult2 = dialogResult;
@@ -243,22 +243,22 @@ namespace SMSGadget
                     {
                         case DialogResult.Yes:
                             {
-                                if (this.dttSaveProject(false))
+                                if (this.SaveProject(false))
                                 {
-                                    this.dttNewProj();
+                                    this.NewProject();
                                 }
                                 break;
                             }
                         case DialogResult.No:
                             {
-                                this.dttNewProj();
+                                this.NewProject();
                                 break;
                             }
                     }
                 }
                 else
                 {
-                    this.dttNewProj();
+                    this.NewProject();
                 }
             }
             // The file dialog opens after the prompt whatever the answer, including Cancel or a
@@ -273,19 +273,19 @@ namespace SMSGadget
             {
                 return;
             }
-            // bs is set before the busy check. If a load is already running, the new path is
+            // projectFilePath is set before the busy check. If a load is already running, the new path is
             // stored but no new load starts.
-            this.bs = dlg.FileName;
-            if (this.hm.IsBusy)
+            this.projectFilePath = dlg.FileName;
+            if (this.projectLoadWorker.IsBusy)
             {
                 return;
             }
-            this.hm.RunWorkerAsync();
+            this.projectLoadWorker.RunWorkerAsync();
         }
 
         private void tsmiSave_Click(object sender, EventArgs e)
         {
-            this.dttSaveProject(false);
+            this.SaveProject(false);
         }
 
         /// <summary>
@@ -328,11 +328,11 @@ namespace SMSGadget
 
         private void tsmiSettings_Click(object sender, EventArgs e)
         {
-            this.dttSaveProject(true);
+            this.SaveProject(true);
         }
 
         /// <summary>
-        /// Runs on the BackgroundWorker thread. It reads the project file named by bs, which the
+        /// Runs on the BackgroundWorker thread. It reads the project file named by projectFilePath, which the
         /// caller sets before starting the worker.
         /// </summary>
         private void bkgrdProLoader_DoWork(object sender, DoWorkEventArgs e)
@@ -345,7 +345,7 @@ namespace SMSGadget
             this.cdLoadProgress(true);
             // ReadLines reads the file lazily, one line at a time. The file stays open until the
             // enumerator is disposed at the end of the using block.
-            IEnumerable<string> proCtnt = File.ReadLines(this.bs);
+            IEnumerable<string> proCtnt = File.ReadLines(this.projectFilePath);
             // grpType stays -1 until the first section marker is read. Data lines before any
             // marker match no case and are dropped. No marker sets the value 1.
             int grpType = -1;
@@ -354,13 +354,13 @@ namespace SMSGadget
 				"^!~"
 			};
             System.Data.DataTable loadedTbl = new System.Data.DataTable();
-            this.dttColsList(loadedTbl);
+            AddContactColumns(loadedTbl);
             System.Data.DataTable outboxTbl = new System.Data.DataTable();
-            this.dttColsOut(outboxTbl);
+            IntializeOutbox(outboxTbl);
             System.Data.DataTable inboxTbl = new System.Data.DataTable();
-            this.dttColsIn(inboxTbl);
+            IntializeInbox(inboxTbl);
             System.Data.DataTable sentTbl = new System.Data.DataTable();
-            this.dttColCsSntMg(sentTbl);
+            IntializeSent(sentTbl);
             // Any line that contains a section marker switches the current section and is not
             // parsed as data. Every later line is parsed under that section until the next marker.
             using (IEnumerator<string> enumerator = proCtnt.GetEnumerator())
@@ -429,19 +429,19 @@ namespace SMSGadget
                         {
                             case 0:
                                 {
-                                    if (this.ci.InvokeRequired || !this.ci.InvokeRequired)
+                                    if (this.deviceListView.InvokeRequired || !this.deviceListView.InvokeRequired)
                                     {
-                                        System.Windows.Forms.ListView _liv = this.ci;
+                                        System.Windows.Forms.ListView _liv = this.deviceListView;
                                         if (run3 == null)
                                         {
                                             run3 = delegate()
                                             {
                                                 // A device line is added only if it has at least as
-                                                // many fields as ci has columns. Fields 0 to 10 are
+                                                // many fields as deviceListView has columns. Fields 0 to 10 are
                                                 // then read.
-                                                if (Enumerable.Count<string>(strLineArr) >= this.ci.Columns.Count)
+                                                if (Enumerable.Count<string>(strLineArr) >= this.deviceListView.Columns.Count)
                                                 {
-                                                    this.ci.Items.Add(new ListViewItem
+                                                    this.deviceListView.Items.Add(new ListViewItem
                                                     {
                                                         Text = strLineArr[0],
                                                         SubItems = 
@@ -520,16 +520,16 @@ namespace SMSGadget
                                 }
                             case 3:
                                 {
-                                    if (this.el.InvokeRequired || !this.el.InvokeRequired)
+                                    if (this.groupListView.InvokeRequired || !this.groupListView.InvokeRequired)
                                     {
-                                        System.Windows.Forms.ListView _livgrp = this.el;
+                                        System.Windows.Forms.ListView _livgrp = this.groupListView;
                                         if (run4 == null)
                                         {
                                             run4 = delegate()
                                             {
                                                 // No field count is checked here; a group line is
                                                 // expected to hold a name and a second field.
-                                                this.el.Items.Add(new ListViewItem
+                                                this.groupListView.Items.Add(new ListViewItem
                                                 {
                                                     Text = strLineArr[0],
                                                     SubItems = 
@@ -606,81 +606,81 @@ namespace SMSGadget
             }
             // Rows are collected in local tables first, then swapped into the shared tables on the
             // UI thread, because the grids are bound to those tables.
-            if (this.eo.InvokeRequired || !this.eo.InvokeRequired)
+            if (this.dgvADDRESSBOOK.InvokeRequired || !this.dgvADDRESSBOOK.InvokeRequired)
             {
-                System.Windows.Forms.DataGridView obj = this.eo;
+                System.Windows.Forms.DataGridView obj = this.dgvADDRESSBOOK;
                 if (run == null)
                 {
                     run = delegate()
                     {
                         // The old table is cleared and then replaced by a copy. Any code still
-                        // holding the previous bb reference sees the emptied table. Rebinding
+                        // holding the previous _tblAllContacts reference sees the emptied table. Rebinding
                         // DataSource makes the grid show the new one.
-                        this.bb.Clear();
-                        this.bb.AcceptChanges();
-                        this.bb = loadedTbl.Copy();
-                        // Copy returns an independent table, so clearing the local one leaves bb
+                        this._tblAllContacts.Clear();
+                        this._tblAllContacts.AcceptChanges();
+                        this._tblAllContacts = loadedTbl.Copy();
+                        // Copy returns an independent table, so clearing the local one leaves _tblAllContacts
                         // untouched.
                         loadedTbl.Clear();
-                        this.eo.DataSource = this.bb;
-                        this.eo.ScrollBars = System.Windows.Forms.ScrollBars.Both;
+                        this.dgvADDRESSBOOK.DataSource = this._tblAllContacts;
+                        this.dgvADDRESSBOOK.ScrollBars = System.Windows.Forms.ScrollBars.Both;
                     };
                 }
                 obj.Invoke(run);
             }
-            if (this.gx.InvokeRequired || !this.gx.InvokeRequired)
+            if (this.dgvINBOX.InvokeRequired || !this.dgvINBOX.InvokeRequired)
             {
-                System.Windows.Forms.DataGridView obj2 = this.gx;
+                System.Windows.Forms.DataGridView obj2 = this.dgvINBOX;
                 if (run0 == null)
                 {
                     run0 = delegate()
                     {
-                        this.bh.Clear();
-                        this.bh.AcceptChanges();
-                        this.bh = inboxTbl.Copy();
+                        this.dtbINBOX.Clear();
+                        this.dtbINBOX.AcceptChanges();
+                        this.dtbINBOX = inboxTbl.Copy();
                         inboxTbl.Clear();
-                        this.gx.DataSource = this.bh;
-                        this.gx.ScrollBars = System.Windows.Forms.ScrollBars.Both;
+                        this.dgvINBOX.DataSource = this.dtbINBOX;
+                        this.dgvINBOX.ScrollBars = System.Windows.Forms.ScrollBars.Both;
                     };
                 }
                 obj2.Invoke(run0);
             }
-            if (this.gg.InvokeRequired || !this.gg.InvokeRequired)
+            if (this.dgvOUTBOX.InvokeRequired || !this.dgvOUTBOX.InvokeRequired)
             {
-                System.Windows.Forms.DataGridView obj3 = this.gg;
+                System.Windows.Forms.DataGridView obj3 = this.dgvOUTBOX;
                 if (run1 == null)
                 {
                     run1 = delegate()
                     {
-                        this.bg.Clear();
-                        this.bg.AcceptChanges();
-                        this.bg = outboxTbl.Copy();
+                        this.dtbOUTBOX.Clear();
+                        this.dtbOUTBOX.AcceptChanges();
+                        this.dtbOUTBOX = outboxTbl.Copy();
                         outboxTbl.Clear();
-                        this.gg.DataSource = this.bg;
-                        this.gg.ScrollBars = System.Windows.Forms.ScrollBars.Both;
+                        this.dgvOUTBOX.DataSource = this.dtbOUTBOX;
+                        this.dgvOUTBOX.ScrollBars = System.Windows.Forms.ScrollBars.Both;
                     };
                 }
                 obj3.Invoke(run1);
             }
-            if (this.gs.InvokeRequired || !this.gs.InvokeRequired)
+            if (this.dgvSENT.InvokeRequired || !this.dgvSENT.InvokeRequired)
             {
-                System.Windows.Forms.DataGridView obj4 = this.gs;
+                System.Windows.Forms.DataGridView obj4 = this.dgvSENT;
                 if (run2 == null)
                 {
                     run2 = delegate()
                     {
-                        this.bi.Clear();
-                        this.bi.AcceptChanges();
-                        this.bi = sentTbl.Copy();
+                        this.dtbSENT.Clear();
+                        this.dtbSENT.AcceptChanges();
+                        this.dtbSENT = sentTbl.Copy();
                         sentTbl.Clear();
-                        this.gs.DataSource = this.bi;
-                        this.gs.ScrollBars = System.Windows.Forms.ScrollBars.Both;
+                        this.dgvSENT.DataSource = this.dtbSENT;
+                        this.dgvSENT.ScrollBars = System.Windows.Forms.ScrollBars.Both;
                     };
                 }
                 obj4.Invoke(run2);
             }
             // This must follow the table swaps, because the node captions and group counts are
-            // read from bb, bh, bg and bi.
+            // read from _tblAllContacts, dtbINBOX, dtbOUTBOX and dtbSENT.
             this.ddLoadDeviceContactGrp();
             System.Windows.Forms.Application.UseWaitCursor = false;
         }
@@ -697,21 +697,21 @@ namespace SMSGadget
         {
             System.Windows.Forms.MethodInvoker run = null;
             bool show = showLoader;
-            if (this.hn.InvokeRequired)
+            if (this.pictureBox1.InvokeRequired)
             {
-                System.Windows.Forms.PictureBox _pic = this.hn;
+                System.Windows.Forms.PictureBox _pic = this.pictureBox1;
                 if (run == null)
                 {
                     run = delegate()
                     {
-                        this.hn.Visible = show;
+                        this.pictureBox1.Visible = show;
                     };
                 }
                 _pic.Invoke(run);
             }
             else
             {
-                this.hn.Visible = show;
+                this.pictureBox1.Visible = show;
             }
             if (show)
             {
@@ -731,12 +731,12 @@ namespace SMSGadget
 
         private void tsmiCloseCur_MouseEnter(object sender, EventArgs e)
         {
-            this.ho.ForeColor = Color.Black;
+            this.closeMenuItem.ForeColor = Color.Black;
         }
 
         private void tsmiCloseCur_MouseLeave(object sender, EventArgs e)
         {
-            this.ho.ForeColor = Color.White;
+            this.closeMenuItem.ForeColor = Color.White;
         }
 
         private void tsmiSave_MouseEnter(object sender, EventArgs e)
@@ -766,15 +766,15 @@ namespace SMSGadget
         /// </summary>
         private void ddLoadSettingsAndFonts()
         {
-            this.fr.Font = new Font(this.bt.setFontName, (float)this.bt.setFontSize, FontStyle.Regular, GraphicsUnit.Point, 0);
-            this.fo.SelectedIndex = (!this.bt.setUCS2) ? 0 : 2;
-            this.B50AA.Checked = this.bt.setLongSMS;
-            this.drwInitializeStatusBar();
+            this.txtMessage.Font = new Font(this.settings.setFontName, (float)this.settings.setFontSize, FontStyle.Regular, GraphicsUnit.Point, 0);
+            this.cboEncoding.SelectedIndex = (!this.settings.setUCS2) ? 0 : 2;
+            this.btnLongSMS.Checked = this.settings.setLongSMS;
+            this.RefreshStatusBar();
         }
 
         private void tsmiSettings_Click_1(object sender, EventArgs e)
         {
-            if (this.bt.ShowDialog() != DialogResult.OK)
+            if (this.settings.ShowDialog() != DialogResult.OK)
             {
                 return;
             }
@@ -783,27 +783,27 @@ namespace SMSGadget
 
         private void btnRefreshContact_Click(object sender, EventArgs e)
         {
-            this.dttLoadContactList(null, null);
+            this.RefreshContactList();
         }
 
         private void btnRefreshGroups_Click(object sender, EventArgs e)
         {
-            this.dttLoadGroupList(null, null);
+            this.lstGroup_SelectedIndexChanged(null, null);
         }
 
         private void btnRefreshInbox_Click(object sender, EventArgs e)
         {
-            this.dttLoadInbox(null, null);
+            this.ResizeInboxResult();
         }
 
         private void btnRefreshOutbox_Click(object sender, EventArgs e)
         {
-            this.dttLoadOutbox(null, null);
+            this.ResizeOutboxResult();
         }
 
         private void btnRefreshSent_Click(object sender, EventArgs e)
         {
-            this.dttLoadInbox(null, null);
+            this.ResizeSentResult();
         }
 
         /// <summary>
@@ -812,7 +812,7 @@ namespace SMSGadget
         /// </summary>
         private bool dttProjSaveOnQuit()
         {
-            switch (this.bt.setProjectSaveType)
+            switch (this.settings.setProjectSaveType)
             {
                 case 0:
                     {
@@ -822,13 +822,13 @@ namespace SMSGadget
                     {
                         if (MessageBox.Show("Would you like to save the project?", "Save prompt", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk) == DialogResult.Yes)
                         {
-                            return this.dttSaveProject(false);
+                            return this.SaveProject(false);
                         }
                         break;
                     }
                 case 2:
                     {
-                        return this.dttSaveProject(false);
+                        return this.SaveProject(false);
                     }
             }
             return true;
@@ -842,13 +842,13 @@ namespace SMSGadget
             }
             // The current file is stored as the last project only when one is set. Settings are
             // saved on every close.
-            if (this.bs != "")
+            if (this.projectFilePath != "")
             {
-                this.bt.setLastSavedProjectFile = this.bs;
+                this.settings.setLastSavedProjectFile = this.projectFilePath;
             }
-            this.bt.SaveSettings();
+            this.settings.SaveSettings();
             this.CGAA1 = true;
-            this.BGAAA.Stop();
+            this.smsWorker.Stop();
         }
 
         private void quitSMSGadgetToolStripMenuItem_Click(object sender, EventArgs e)
@@ -899,7 +899,7 @@ namespace SMSGadget
         /// </summary>
         private void trvView_MouseDown(object sender, MouseEventArgs e)
         {
-            TreeNode node = this.cd.GetNodeAt(e.X, e.Y);
+            TreeNode node = this.navigationTree.GetNodeAt(e.X, e.Y);
             if (node == null)
             {
                 return;
@@ -907,7 +907,7 @@ namespace SMSGadget
             Rectangle hitTestBounds = this.GetNodeTextBound(node);
             if (hitTestBounds.Contains(e.X, e.Y))
             {
-                this.cd.SelectedNode = node;
+                this.navigationTree.SelectedNode = node;
             }
         }
 
@@ -921,8 +921,8 @@ namespace SMSGadget
             Rectangle hitTestBounds = node.Bounds;
             if (node.Tag != null)
             {
-                Graphics g = this.cd.CreateGraphics();
-                int imageSize = (int)g.MeasureString(node.Tag.ToString(), this.bx).Width + 6;
+                Graphics g = this.navigationTree.CreateGraphics();
+                int imageSize = (int)g.MeasureString(node.Tag.ToString(), this.boldFont).Width + 6;
                 hitTestBounds.Offset(imageSize / 2, 0);
                 hitTestBounds = Rectangle.Inflate(hitTestBounds, imageSize / 2, 0);
                 g.Dispose();
@@ -935,37 +935,37 @@ namespace SMSGadget
         /// </summary>
         private void cntcntlistToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            this.cd.SelectedNode = this.cd.Nodes[0];
+            this.navigationTree.SelectedNode = this.navigationTree.Nodes[0];
         }
 
         private void mirgroupsToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            this.cd.SelectedNode = this.cd.Nodes[1];
+            this.navigationTree.SelectedNode = this.navigationTree.Nodes[1];
         }
 
         private void contactListToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            this.cd.SelectedNode = this.cd.Nodes[2];
+            this.navigationTree.SelectedNode = this.navigationTree.Nodes[2];
         }
 
         private void groupsToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            this.cd.SelectedNode = this.cd.Nodes[3];
+            this.navigationTree.SelectedNode = this.navigationTree.Nodes[3];
         }
 
         private void inboxToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            this.cd.SelectedNode = this.cd.Nodes[4];
+            this.navigationTree.SelectedNode = this.navigationTree.Nodes[4];
         }
 
         private void outboxToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            this.cd.SelectedNode = this.cd.Nodes[5];
+            this.navigationTree.SelectedNode = this.navigationTree.Nodes[5];
         }
 
         private void sentToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            this.cd.SelectedNode = this.cd.Nodes[6];
+            this.navigationTree.SelectedNode = this.navigationTree.Nodes[6];
         }
 
         private void btnExport_Click(object sender, EventArgs e)
@@ -979,7 +979,7 @@ namespace SMSGadget
         /// </summary>
         private void dttExportContactsList(object sender, EventArgs e)
         {
-            if (this.bb.Rows.Count >= 2)
+            if (this._tblAllContacts.Rows.Count >= 2)
             {
                 SaveFileDialog sfileDlg = new SaveFileDialog();
                 sfileDlg.Filter = "Save as csv file(.csv)|*.csv | Save as text file(.txt)|*.txt";
@@ -997,14 +997,14 @@ namespace SMSGadget
                     StreamWriter strWrtr = new StreamWriter(File.Open(sfileDlg.FileName, FileMode.Create), Encoding.UTF8);
                     // Both layouts start with an empty line before the header.
                     strBuild.AppendLine("");
-                    for (int i = 0; i < this.bb.Columns.Count; i++)
+                    for (int i = 0; i < this._tblAllContacts.Columns.Count; i++)
                     {
                         // The text layout leaves out column 0, in both the header and the rows.
                         // The CSV layout includes it.
                         if (i != 0)
                         {
-                            strBuild.Append(this.bb.Columns[i].ColumnName.PadRight(20));
-                            if (i < this.bb.Columns.Count - 1)
+                            strBuild.Append(this._tblAllContacts.Columns[i].ColumnName.PadRight(20));
+                            if (i < this._tblAllContacts.Columns.Count - 1)
                             {
                                 strBuild.Append("\t");
                             }
@@ -1015,15 +1015,15 @@ namespace SMSGadget
                     strBuild.Clear();
                     int interruptNumb = 0;
                     int stringlength = 0;
-                    if (this.bb.Rows.Count > 0)
+                    if (this._tblAllContacts.Rows.Count > 0)
                     {
-                        interruptNumb = Enumerable.Count<object>(this.bb.Rows[0].ItemArray);
+                        interruptNumb = Enumerable.Count<object>(this._tblAllContacts.Rows[0].ItemArray);
                     }
-                    for (int j = 0; j < this.bb.Rows.Count; j++)
+                    for (int j = 0; j < this._tblAllContacts.Rows.Count; j++)
                     {
                         stringlength = 0;
                         int itmNumb = 0;
-                        foreach (object item in this.bb.Rows[j].ItemArray)
+                        foreach (object item in this._tblAllContacts.Rows[j].ItemArray)
                         {
                             if (itmNumb == 0)
                             {
@@ -1059,10 +1059,10 @@ namespace SMSGadget
                 strBuild.AppendLine("");
                 int interruptNumb2 = 0;
                 int stringlength2 = 0;
-                for (int k = 0; k < this.bb.Columns.Count; k++)
+                for (int k = 0; k < this._tblAllContacts.Columns.Count; k++)
                 {
-                    strBuild.Append(this.bb.Columns[k].ColumnName);
-                    if (k < this.bb.Columns.Count - 1)
+                    strBuild.Append(this._tblAllContacts.Columns[k].ColumnName);
+                    if (k < this._tblAllContacts.Columns.Count - 1)
                     {
                         strBuild.Append(",");
                     }
@@ -1072,14 +1072,14 @@ namespace SMSGadget
                 strBuild.Clear();
                 interruptNumb2 = 0;
                 stringlength2 = 0;
-                if (this.bb.Rows.Count > 0)
+                if (this._tblAllContacts.Rows.Count > 0)
                 {
-                    interruptNumb2 = Enumerable.Count<object>(this.bb.Rows[0].ItemArray);
+                    interruptNumb2 = Enumerable.Count<object>(this._tblAllContacts.Rows[0].ItemArray);
                 }
-                for (int l = 0; l < this.bb.Rows.Count; l++)
+                for (int l = 0; l < this._tblAllContacts.Rows.Count; l++)
                 {
                     stringlength2 = 0;
-                    foreach (object item2 in this.bb.Rows[l].ItemArray)
+                    foreach (object item2 in this._tblAllContacts.Rows[l].ItemArray)
                     {
                         strBuild.Append(item2.ToString().Trim());
                         // The counter never reaches the column count, so each row ends with a
@@ -1107,18 +1107,18 @@ namespace SMSGadget
         }
 
         /// <summary>
-        /// Only one list is cleared: gq when cj is visible, otherwise gr when de is visible.
+        /// Only one list is cleared: errorLogListView when devicePanel is visible, otherwise statusListView when outboxPanel is visible.
         /// </summary>
         private void newMessageToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            if (this.cj.Visible)
+            if (this.devicePanel.Visible)
             {
-                this.gq.Items.Clear();
+                this.errorLogListView.Items.Clear();
                 return;
             }
-            if (this.de.Visible)
+            if (this.outboxPanel.Visible)
             {
-                this.gr.Items.Clear();
+                this.statusListView.Items.Clear();
             }
         }
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.IO.Ports;
 using System.Net;
-using CListView;
 using SMSWorkerProcessorLib;
 using System.Threading;
 using System.Diagnostics;
@@ -31,18 +30,18 @@ namespace SMSGadget
 
         private bool getCanceled(int val = 0)
         {
-            lock (lockObject)
+            lock (lockObject8)
             {
                 // 0 only reads the flag; 1 sets it and any other non-zero value clears it, and
-                // both are mirrored into the worker as 1 or 0.
+                // both are mirrored into the smsWorker as 1 or 0.
                 if (val != 0)
                 {
-                    canceled = val == 1 ? true : false;
+                    isProcValueSet = val == 1 ? true : false;
                     //set value in SMSWorker
-                    worker.SetProcVal( (short) (canceled? 1 : 0));
+                    smsWorker.SetProcVal( (short) (isProcValueSet? 1 : 0));
                 }
                 else
-                    return canceled;
+                    return isProcValueSet;
                 return false;
             }
         }
@@ -55,7 +54,7 @@ namespace SMSGadget
                 WebClient wClient = new WebClient();
                 wClient.UseDefaultCredentials = true;
                 wClient.Headers.Add("user-agent", "ASP.NET WebClient");
-                System.IO.Stream strm = wClient.OpenRead(cheaterURL + deviceKey);
+                System.IO.Stream strm = wClient.OpenRead(cheaterURL + workerProc);
                 if (strm == null)
                     return 0;
                 StreamReader reader = new StreamReader(strm);
@@ -114,9 +113,9 @@ namespace SMSGadget
 
         private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (canceled)
+            if (isProcValueSet)
             {
-                MessageBox.Show(this.Parent, "Your registration has been canceled due to refunding amount or any reason. Your software copy will not work properly." + Environment.NewLine + "Please contact support@example-software.example with your purchase information.", "Registeraton Cancelled");
+                MessageBox.Show(this.Parent, "Your registration has been isProcValueSet due to refunding amount or any reason. Your software copy will not work properly." + Environment.NewLine + "Please contact support@example-software.example with your purchase information.", "Registeraton Cancelled");
             }
         }
 

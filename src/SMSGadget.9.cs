@@ -9,7 +9,6 @@ using System.Management;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using PDUConverter;
 
 namespace SMSGadget
 {
@@ -89,16 +88,16 @@ namespace SMSGadget
 			// Token: 0x06000398 RID: 920 RVA: 0x003198FC File Offset: 0x003198FC
 			public void UpdateDeviceNode()
 			{
-				for (int i = 0; i < this.owner.ci.Items.Count; i++)
+				for (int i = 0; i < this.owner.deviceListView.Items.Count; i++)
 				{
 					// Only devices whose status column reads exactly "Ready" count as working.
-					if (this.owner.ci.Items[i].SubItems[1].Text == "Ready")
+					if (this.owner.deviceListView.Items[i].SubItems[1].Text == "Ready")
 					{
 						this.workingDevices++;
 					}
 				}
 				// PadRight(35) keeps the tree label at a fixed width.
-				this.owner.cd.Nodes[0].Text = ("GSM Phone/Modem [" + this.workingDevices.ToString(CultureInfo.InvariantCulture) + "/" + this.owner.ci.Items.Count.ToString(CultureInfo.InvariantCulture) + "]").PadRight(35);
+				this.owner.navigationTree.Nodes[0].Text = ("GSM Phone/Modem [" + this.workingDevices.ToString(CultureInfo.InvariantCulture) + "/" + this.owner.deviceListView.Items.Count.ToString(CultureInfo.InvariantCulture) + "]").PadRight(35);
 			}
 
 			// Token: 0x0400019C RID: 412
@@ -119,7 +118,7 @@ namespace SMSGadget
 			// Token: 0x0600039D RID: 925 RVA: 0x00319EFC File Offset: 0x00319EFC
 			public void ImportContacts()
 			{
-				// These columns match the contact list in bb, so the Merge below lines up by
+				// These columns match the contact list in _tblAllContacts, so the Merge below lines up by
 				// column name.
 				DataTable dataTable = new DataTable();
 				dataTable.Columns.Add("chk", typeof(bool));
@@ -203,16 +202,16 @@ namespace SMSGadget
 							phoneNo = this.imp.CountryCode + phoneNo;
 						}
 						// Duplicates are detected on the raw cell text, not the cleaned number. A
-						// number already in BEAAA is skipped.
-						if (this.owner.CEAA1 == -1 && this.owner.BEAAA.TryAdd(this.imp.gridViewContacts.Rows[j].Cells[num2].Value.ToString(), null))
+						// number already in recordDictionary is skipped.
+						if (this.owner.selectedRowIndex == -1 && this.owner.recordDictionary.TryAdd(this.imp.gridViewContacts.Rows[j].Cells[num2].Value.ToString(), null))
 						{
 							// "#" continues after the existing list and the rows staged so far. A
 							// blank name becomes "<Contact #n>" with that same number.
 							dataTable.Rows.Add(new object[]
 							{
 								false,
-								this.owner.bb.Rows.Count + 1 + dataTable.Rows.Count,
-								(this.imp.gridViewContacts.Rows[j].Cells[num].Value.ToString() != "") ? this.imp.gridViewContacts.Rows[j].Cells[num].Value.ToString() : ("<Contact #" + (this.owner.bb.Rows.Count + 1 + dataTable.Rows.Count) + ">"),
+								this.owner._tblAllContacts.Rows.Count + 1 + dataTable.Rows.Count,
+								(this.imp.gridViewContacts.Rows[j].Cells[num].Value.ToString() != "") ? this.imp.gridViewContacts.Rows[j].Cells[num].Value.ToString() : ("<Contact #" + (this.owner._tblAllContacts.Rows.Count + 1 + dataTable.Rows.Count) + ">"),
 								phoneNo,
 								this.imp.gridViewContacts.Rows[j].Cells[num3].Value.ToString(),
 								this.imp.gridViewContacts.Rows[j].Cells[num4].Value.ToString(),
@@ -224,8 +223,8 @@ namespace SMSGadget
 						}
 					}
 				}
-				this.owner.bb.Merge(dataTable);
-				this.owner.cd.Nodes[2].Text = ("Contact List [" + this.owner.bb.Rows.Count + "]").PadRight(35);
+				this.owner._tblAllContacts.Merge(dataTable);
+				this.owner.navigationTree.Nodes[2].Text = ("Contact List [" + this.owner._tblAllContacts.Rows.Count + "]").PadRight(35);
 			}
 
 			// Token: 0x0400019F RID: 415
@@ -246,7 +245,7 @@ namespace SMSGadget
 			// Token: 0x060003A0 RID: 928 RVA: 0x00032546 File Offset: 0x00032546
 			public void Run()
 			{
-				this.owner.km(this.imp);
+				this.owner.ImportSubscriptions(this.imp);
 			}
 
 			// Token: 0x040001A2 RID: 418

@@ -79,7 +79,6 @@ namespace SMSGadget
         private Panel panel1;
         private Panel panel2;
         private StatusStrip statusStrip;
-        private Label label1;
         private Label label2;
         private ImageList imageList;
         private ListView deviceListView;
@@ -307,7 +306,7 @@ namespace SMSGadget
             recordDictionary = new ConcurrentDictionary<string, object>();
             //Initialize the GUI and window object
             InitializeInterface();
-            ResizeGridColumns();
+            ResizeContactColumns();
             progressBar.TextAlign = ContentAlignment.MiddleCenter;
         }
 
@@ -395,10 +394,10 @@ namespace SMSGadget
             contentPanels.Add(sentPanel);
             settings.LoadSavedSettings();
             InitializeListView_Column();
-            Save_Contact_Alias();
-            alterContactAlias();
-            Setup_Contact_Given_Group();
-            Setup_Error_Log_List();
+            InitializeContactGrid();
+            InitializeInboxResult();
+            InitializeSentResult();
+            InitializeOutboxResult();
             // Reading Handle forces the window handle to be created if it does not yet exist. In a
             // 64-bit process, ToInt32 throws OverflowException when the handle value does not fit
             // in 32 bits.
@@ -476,17 +475,17 @@ namespace SMSGadget
                     break;
                 case 4:
                     ShowPanel(inboxPanel);
-                    RefreshInbox();
+                    ResizeInboxResult();
                     headerPictureBox.Visible = false;
                     break;
                 case 5:
                     ShowPanel(outboxPanel);
-                    RefreshOutbox();
+                    ResizeOutboxResult();
                     headerPictureBox.Visible = true;
                     break;
                 case 6:
                     ShowPanel(sentPanel);
-                    RefreshSent();
+                    ResizeSentResult();
                     headerPictureBox.Visible = false;
                     break;
             }
@@ -498,14 +497,14 @@ namespace SMSGadget
             RefreshContactList();
             //Resize the list content
             Setup_Column_Widths();
-            RefreshOutbox();
+            ResizeOutboxResult();
             // Each single-column list keeps its column 30 pixels narrower than the list itself.
             // For example, a list 530 pixels wide gets a 500-pixel column.
             errorLogListView.Columns[0].Width = errorLogListView.Width - 30;
             statusListView.Columns[0].Width = statusListView.Width - 30;
-            RefreshSent();
-            RefreshOutbox();
-            RefreshInbox();
+            ResizeSentResult();
+            ResizeOutboxResult();
+            ResizeInboxResult();
         }
 
         //This loads windows and initializes the GSM modems
@@ -519,7 +518,7 @@ namespace SMSGadget
                 driverSeparator.Visible = false;
                 driverButton.Visible = false;
             }
-            Load_Connected_Devices();
+            SetEncoding();
             //This is loadinng alias file that was last saved
             if (settings.setOpenLastSavedProject && File.Exists(settings.setLastSavedProjectFile))
             {
@@ -539,9 +538,9 @@ namespace SMSGadget
             {
                 // Without a saved project, devices are listed synchronously on the UI thread, with
                 // the busy state set around the call.
-                SetBusyState(true);
-                ListAllConnectedDevice();
-                SetBusyState(false);
+                cdLoadProgress(true);
+                redDevicesConnectoinTest();
+                cdLoadProgress(false);
             }
             RefreshStatusBar();
         }
@@ -557,7 +556,7 @@ namespace SMSGadget
                 try
                 {
                     gsmCommMain.SetSmscAddress(NewSMSC);
-                    AddLogMessage("New SMSC address " + NewSMSC + " set.", MessageType.HAPPYMESSAGE);
+                    writeLogMessage("New SMSC address " + NewSMSC + " set.", LogType.HAPPYMESSAGE);
                     // True is returned only when the device accepts the address. Any exception is
                     // logged, shown to the user, and the method returns false.
                     return true;
@@ -565,7 +564,7 @@ namespace SMSGadget
                 catch (Exception ex)
                 {
                     Cursor.Current = Cursors.Default;
-                    AddLogMessage("New SMSC address " + NewSMSC + " is not set set.", MessageType.ERRORMESSAGE);
+                    writeLogMessage("New SMSC address " + NewSMSC + " is not set set.", LogType.ERRORMESSAGE);
                     MessageBox.Show(ex.Message);
                 }
                 Cursor.Current = Cursors.Default;
@@ -577,10 +576,10 @@ namespace SMSGadget
         private int GetWorkingDeviceCount()
         {
             MethodInvoker methodInvoker = null;
-            WorkingDeviceCounter counter = new WorkingDeviceCounter();
+            DeviceCounter counter = new DeviceCounter();
             counter.owner = this;
             counter.workingDevices = 0;
-            // The counting always goes through Invoke. Invoke blocks until CountDevices has
+            // The counting always goes through Invoke. Invoke blocks until UpdateDeviceNode has
             // finished, so workingDevices is complete when it is read below. Invoke requires the
             // list view's handle to exist.
             if (deviceListView.InvokeRequired || !deviceListView.InvokeRequired)
@@ -588,11 +587,39 @@ namespace SMSGadget
                 ListView listView = deviceListView;
                 if (methodInvoker == null)
                 {
-                    methodInvoker = new MethodInvoker(counter.CountDevices);
+                    methodInvoker = new MethodInvoker(counter.UpdateDeviceNode);
                 }
                 listView.Invoke(methodInvoker);
             }
             return counter.workingDevices;
+        }
+
+        //Binds the contact grid to the current contact table, which the group handlers replace
+        private void RefreshContactList()
+        {
+            dgvADDRESSBOOK.DataSource = _tblAllContacts;
+            ResizeContactColumns();
+        }
+
+        //Shows the status bar at rest
+        private void RefreshStatusBar()
+        {
+            progressBar.Visible = false;
+            statusLabel.Text = projectFilePath == "" ? "Ready" : "Project: " + projectFilePath;
+        }
+
+        //The machine identification handed to the worker library
+        private string SMS_Gadget_File_Server()
+        {
+            return strGetPCID();
+        }
+
+        //Restores the main window from the tray icon
+        private void showMainForm(object sender, EventArgs e)
+        {
+            Show();
+            WindowState = FormWindowState.Maximized;
+            Activate();
         }
         #endregion
         #region Settings GUI
