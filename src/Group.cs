@@ -207,6 +207,7 @@ namespace SMSGadget
             grid.AllowUserToDeleteRows = false;
             grid.AllowUserToResizeRows = false;
             grid.RowHeadersVisible = false;
+            grid.BackgroundColor = SystemColors.Window;
             grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "chk", DataPropertyName = "chk", HeaderText = "", Width = 30 });
             grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Name", DataPropertyName = "Name", HeaderText = "Name", Width = 110, ReadOnly = true });

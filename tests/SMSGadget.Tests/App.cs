@@ -1,0 +1,227 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SMSGadget.Tests
+{
+    /// <summary>
+    /// The modem stand-in joined to a pseudo-terminal at a serial-port path by socat.
+    /// </summary>
+    internal sealed class Modem : IDisposable
+    {
+        public readonly string Port;
+        public readonly string SentFile = Path.GetTempFileName();
+        private readonly Process socat;
+
+        public Modem(string port = "/dev/ttyUSB9", string options = "")
+        {
+            Port = port;
+            string modem = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Modem.exe");
+            string messages = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "messages.txt");
+            socat = Process.Start(new ProcessStartInfo("socat", "PTY,raw,echo=0,link=" + port + " EXEC:\"mono " + modem + " --messages " + messages + (" --sent " + SentFile + " " + options).TrimEnd() + "\"") { UseShellExecute = false });
+            for (int i = 0; i < 100 && !File.Exists(port); i++)
+            {
+                Thread.Sleep(50);
+            }
+        }
+
+        public string[] Sent
+        {
+            get { return File.ReadAllLines(SentFile); }
+        }
+
+        public void Dispose()
+        {
+            if (!socat.HasExited)
+            {
+                socat.Kill();
+                socat.WaitForExit();
+            }
+            File.Delete(SentFile);
+        }
+    }
+
+    /// <summary>
+    /// The main window run as Main runs it, on its own UI thread. Handlers are called on that thread;
+    /// the dialogs and message boxes they open are answered from the queue, or closed with OK/No/Cancel.
+    /// </summary>
+    internal sealed class App : IDisposable
+    {
+        public readonly List<string> Messages = new List<string>();
+        public SMSGadget Form;
+        private readonly Queue<Action<Form>> answers = new Queue<Action<Form>>();
+        private readonly Thread thread;
+
+        public App(params string[] settings)
+        {
+            File.WriteAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings.txt"), new[] { "setTryConnectionTimeout=1000", "setProjectSaveType=0" }.Concat(settings));
+            var shown = new ManualResetEvent(false);
+            thread = new Thread(() =>
+            {
+                Form = new SMSGadget();
+                Form.Shown += (s, e) => shown.Set();
+                Application.Run(Form);
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            while (Form == null || !Form.IsHandleCreated)
+            {
+                Thread.Sleep(20);
+            }
+            Pump(shown);
+        }
+
+        /// <summary>The next dialog or message box is answered by this action.</summary>
+        public void Answer(Action<Form> answer)
+        {
+            answers.Enqueue(answer);
+        }
+
+        /// <summary>The next message box is answered with the button of this text.</summary>
+        public void Answer(string button)
+        {
+            Answer(dialog => Click(dialog, button));
+        }
+
+        /// <summary>Calls a private handler of the form with (null, EventArgs.Empty), as a click does.</summary>
+        public void Click(string handler)
+        {
+            Do(() => Form.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, new object[] { null, EventArgs.Empty }));
+        }
+
+        public void Do(Action action)
+        {
+            var done = new ManualResetEvent(false);
+            Exception error = null;
+            Form.BeginInvoke((MethodInvoker)delegate
+            {
+                try
+                {
+                    action();
+                }
+                catch (TargetInvocationException e)
+                {
+                    error = e.InnerException;
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+                done.Set();
+            });
+            Pump(done);
+            if (error != null)
+            {
+                throw new Exception("on the UI thread: " + error.Message, error);
+            }
+        }
+
+        public T Get<T>(Func<T> read)
+        {
+            T value = default(T);
+            Do(() => value = read());
+            return value;
+        }
+
+        /// <summary>A private field of the form, read on the UI thread.</summary>
+        public T Field<T>(string name)
+        {
+            return Get(() => (T)Form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(Form));
+        }
+
+        /// <summary>Waits on the test thread until the condition, read on the UI thread, holds.</summary>
+        public void WaitFor(Func<bool> condition, int seconds = 30)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!Get(condition))
+            {
+                Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out waiting");
+                Thread.Sleep(100);
+            }
+        }
+
+        public static void Click(Form dialog, string button)
+        {
+            Find<Button>(dialog, b => b.Text.Replace("&", "") == button).PerformClick();
+        }
+
+        public static T Find<T>(Control parent, Func<T, bool> match) where T : Control
+        {
+            foreach (Control child in parent.Controls)
+            {
+                T found = child as T != null && match((T)child) ? (T)child : Find(child, match);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        public static T Find<T>(Control parent, string name) where T : Control
+        {
+            return Find<T>(parent, c => c.Name == name);
+        }
+
+        public void Dispose()
+        {
+            Do(() => Form.Close());
+            thread.Join(10000);
+        }
+
+        private void Pump(WaitHandle done)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done.WaitOne(50))
+            {
+                Form.Invoke((MethodInvoker)AnswerDialogs);
+                if (watch.Elapsed.TotalSeconds > 120)
+                {
+                    throw new TimeoutException("the UI thread did not finish");
+                }
+            }
+        }
+
+        private void AnswerDialogs()
+        {
+            foreach (Form dialog in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (dialog == Form || !dialog.Visible || !dialog.Modal)
+                {
+                    continue;
+                }
+                FieldInfo text = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                if (text != null)
+                {
+                    Messages.Add((string)text.GetValue(dialog));
+                }
+                if (answers.Count > 0)
+                {
+                    answers.Dequeue()(dialog);
+                }
+                else
+                {
+                    Button close = Find<Button>(dialog, b => new[] { "OK", "No", "Cancel" }.Contains(b.Text.Replace("&", "")));
+                    if (close != null)
+                    {
+                        close.PerformClick();
+                    }
+                    else
+                    {
+                        dialog.Close();
+                    }
+                }
+                return;
+            }
+        }
+    }
+}
