@@ -705,7 +705,9 @@ namespace SMSGadget
                     else
                     {
                         MessageBox.Show("Password/PIN code is required for: " + item.SubItems[0].Text);
-                        // The device is skipped without starting a thread or counting it in bq.
+                        // The device is skipped without starting a thread or counting it in bq;
+                        // its port is closed so that it can be opened again.
+                        comm.Close();
                         continue;
                     }
                 }

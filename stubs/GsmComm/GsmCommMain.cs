@@ -163,9 +163,8 @@ namespace GsmComm.GsmCommunication
 
         private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
-        // The connection that has each device file open. Windows lets one handle have a serial port;
-        // here a later Open takes the port over, so that a connection never closed (the form skips
-        // Close when a command throws) cannot go on reading the answers meant for the new one.
+        // The connection that has each device file open. As on Windows, one handle at a time has a
+        // serial port: opening it again before it is closed is refused.
         private static readonly Dictionary<string, GsmCommMain> OpenPorts = new Dictionary<string, GsmCommMain>();
 
         private readonly string portName;
@@ -221,7 +220,7 @@ namespace GsmComm.GsmCommunication
 
             if (previous != null && previous != this)
             {
-                previous.Close();
+                throw new UnauthorizedAccessException("Access to the port '" + path + "' is denied.");
             }
 
             lock (commandLock)

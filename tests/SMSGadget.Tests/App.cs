@@ -21,12 +21,14 @@ namespace SMSGadget.Tests
         public readonly string SentFile = Path.GetTempFileName();
         private readonly Process socat;
 
-        public Modem(string port = "/dev/ttyUSB9", string options = "")
+        /// <summary>The modem with these options; with answers false, a port where nothing answers.</summary>
+        public Modem(string port = "/dev/ttyUSB9", string options = "", bool answers = true)
         {
             Port = port;
             string modem = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Modem.exe");
             string messages = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "messages.txt");
-            socat = Process.Start(new ProcessStartInfo("socat", "PTY,raw,echo=0,link=" + port + " EXEC:\"mono " + modem + " --messages " + messages + (" --sent " + SentFile + " " + options).TrimEnd() + "\"") { UseShellExecute = false });
+            string program = answers ? "EXEC:\"" + ("mono " + modem + " --messages " + messages + " --sent " + SentFile + " " + options).TrimEnd() : "SYSTEM:\"cat >/dev/null";
+            socat = Process.Start(new ProcessStartInfo("socat", "PTY,raw,echo=0,link=" + port + " " + program + "\"") { UseShellExecute = false });
             for (int i = 0; i < 100 && !File.Exists(port); i++)
             {
                 Thread.Sleep(50);
@@ -40,11 +42,9 @@ namespace SMSGadget.Tests
 
         public void Dispose()
         {
-            if (!socat.HasExited)
-            {
-                socat.Kill();
-                socat.WaitForExit();
-            }
+            // Terminated, not killed, socat removes its link and ends the modem.
+            Process.Start("kill", socat.Id.ToString()).WaitForExit();
+            socat.WaitForExit();
             File.Delete(SentFile);
         }
     }
@@ -102,6 +102,11 @@ namespace SMSGadget.Tests
         {
             var done = new ManualResetEvent(false);
             Exception error = null;
+            if (!Form.InvokeRequired)
+            {
+                action();
+                return;
+            }
             Form.BeginInvoke((MethodInvoker)delegate
             {
                 try
@@ -174,6 +179,9 @@ namespace SMSGadget.Tests
 
         public void Dispose()
         {
+            // Send and receive threads end with a log line through Invoke: let them finish first.
+            WaitFor(() => Field<int>("bq") <= 0);
+            Thread.Sleep(500);
             Do(() => Form.Close());
             thread.Join(10000);
         }
