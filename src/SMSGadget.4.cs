@@ -611,10 +611,10 @@ namespace SMSGadget
 						}
 						if (mob[0] != '0' && mob.Length == 11)
 						{
-							AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, "", import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], 0);
+							AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], "", 0);
 							continue;
 						}
-						if (AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, "", import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], 0))
+						if (AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], "", 0))
 						{
 							continue;
 						}
@@ -782,7 +782,7 @@ namespace SMSGadget
 							}
 							if (mob.ToString()[0] != '0' && mob.Length == 11)
 							{
-								AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, "", group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), 0);
+								AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), "", 0);
 								// On the last entry, the success message is shown once.
 								if (i == imp.excelList.ToArray().Count() - 1)
 								{
@@ -790,7 +790,7 @@ namespace SMSGadget
 									return;
 								}
 							}
-							else if (AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, "", group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), 0))
+							else if (AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), "", 0))
 							{
 								if (i == imp.excelList.ToArray().Count() - 1)
 								{

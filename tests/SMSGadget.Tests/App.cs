@@ -154,6 +154,82 @@ namespace SMSGadget.Tests
             }
         }
 
+        /// <summary>Adds a device through the Devices dialog, as the Add Device button does.</summary>
+        public void AddDevice(string port, string smsc = "", string pin = "")
+        {
+            Answer(dialog =>
+            {
+                Find<TextBox>(dialog, "txtPort").Text = port;
+                Find<TextBox>(dialog, "txtSMSC").Text = smsc;
+                Find<TextBox>(dialog, "txtPinCode").Text = pin;
+                Click(dialog, "OK");
+            });
+            Click("AddDevice_Click");
+        }
+
+        /// <summary>The last device row of this port.</summary>
+        public ListViewItem Row(string port)
+        {
+            return Get(() => Field<ListView>("deviceListView").Items.Cast<ListViewItem>().Last(item => item.SubItems[10].Text == port));
+        }
+
+        /// <summary>Checks the device rows of this port only, as the user ticks them.</summary>
+        public void CheckOnly(string port)
+        {
+            Do(() => Field<ListView>("deviceListView").Items.Cast<ListViewItem>().ToList().ForEach(item => item.Checked = item.SubItems[10].Text == port));
+        }
+
+        public void Select(ListViewItem row)
+        {
+            Do(() =>
+            {
+                row.ListView.SelectedItems.Clear();
+                row.Selected = true;
+            });
+        }
+
+        /// <summary>Types into a text box of the form.</summary>
+        public void Type(string textBox, string text)
+        {
+            Do(() => Field<TextBoxBase>(textBox).Text = text);
+        }
+
+        /// <summary>Adds the typed numbers and text to the outbox through the composer.</summary>
+        public void QueueMessage(string numbers, string text, string groups = "")
+        {
+            Type("txtNumbers", numbers);
+            Type("txtGroups", groups);
+            Type("txtMessage", text);
+            Click("btn_OutBox_Add_Click");
+        }
+
+        /// <summary>Adds a contact through the contact form.</summary>
+        public void AddContact(string name, string phone, string field1 = "", string field2 = "", string field3 = "")
+        {
+            Type("dz", name);
+            Type("dx", phone);
+            Type("du", field1);
+            Type("ds", field2);
+            Type("dv", field3);
+            Click("SaveContact_Click");
+        }
+
+        /// <summary>The rows of a table of the form, each as its values' text.</summary>
+        public string[][] Rows(string table)
+        {
+            return Get(() => Field<System.Data.DataTable>(table).Rows.Cast<System.Data.DataRow>().Select(row => row.ItemArray.Select(value => value.ToString()).ToArray()).ToArray());
+        }
+
+        /// <summary>Answers a file dialog with this path.</summary>
+        public void ChooseFile(string path)
+        {
+            Answer(dialog =>
+            {
+                Find<ComboBox>(dialog, box => box.GetType() == typeof(ComboBox) && box.DropDownStyle != ComboBoxStyle.DropDownList).Text = path;
+                Find<Button>(dialog, button => button.Text.Replace("&", "") == "Save" || button.Text.Replace("&", "") == "Open").PerformClick();
+            });
+        }
+
         public static void Click(Form dialog, string button)
         {
             Find<Button>(dialog, b => b.Text.Replace("&", "") == button).PerformClick();
@@ -189,7 +265,7 @@ namespace SMSGadget.Tests
         private void Pump(WaitHandle done)
         {
             var watch = Stopwatch.StartNew();
-            while (!done.WaitOne(50))
+            do
             {
                 Form.Invoke((MethodInvoker)AnswerDialogs);
                 if (watch.Elapsed.TotalSeconds > 120)
@@ -197,6 +273,7 @@ namespace SMSGadget.Tests
                     throw new TimeoutException("the UI thread did not finish");
                 }
             }
+            while (!done.WaitOne(50));
         }
 
         private void AnswerDialogs()
