@@ -118,9 +118,9 @@ namespace SMSGadget
             if (g != "")
             {
                 DataRow[] rows = _tblAllContacts.Select(g);
-                // Group contacts are deduplicated by their column 0 value. A contact is queued
-                // only if column 3, the phone, is non-empty.
-                foreach (var row in rows.Where(s => sendListDic.TryAdd(s[0].ToString(), null)).Where(c => c[3].ToString().Length > 0))
+                // Group contacts are deduplicated by their column 3 value, the phone. A contact is
+                // queued only if the phone is non-empty.
+                foreach (var row in rows.Where(s => sendListDic.TryAdd(s[3].ToString(), null)).Where(c => c[3].ToString().Length > 0))
                 {
                     if (row[3].ToString().Length > 0)
                     {
@@ -323,14 +323,14 @@ namespace SMSGadget
                                 MessageBoxIcon.Warning) != DialogResult.Yes)
                 return;
 
-            // When every row is selected the table is cleared at once. Otherwise the first
-            // selected row is removed repeatedly, because each removal shrinks SelectedRows and
-            // shifts indexes.
+            // When every row is selected the table is cleared at once. Otherwise each selected
+            // row is removed from the table; the list is taken first, because each removal moves
+            // the grid's current row and so its selection.
             if (dgvOUTBOX.SelectedRows.Count == dtbOUTBOX.Rows.Count)
                 dtbOUTBOX.Clear();
             else
-                while (dgvOUTBOX.SelectedRows.Count > 0)
-                    dgvOUTBOX.Rows.RemoveAt(dgvOUTBOX.SelectedRows[0].Index);
+                foreach (DataGridViewRow selectedRow in dgvOUTBOX.SelectedRows.Cast<DataGridViewRow>().ToList())
+                    dtbOUTBOX.Rows.Remove(((DataRowView)selectedRow.DataBoundItem).Row);
 
             fillTreeNodesRowNumber(5);
         }
@@ -506,8 +506,8 @@ namespace SMSGadget
             if (dgvSENT.SelectedRows.Count == dgvSENT.Rows.Count)
                 dtbSENT.Clear();
             else
-                while (dgvSENT.SelectedRows.Count > 0)
-                    dgvSENT.Rows.RemoveAt(dgvSENT.SelectedRows[0].Index);
+                foreach (DataGridViewRow selectedRow in dgvSENT.SelectedRows.Cast<DataGridViewRow>().ToList())
+                    dtbSENT.Rows.Remove(((DataRowView)selectedRow.DataBoundItem).Row);
 
             fillTreeNodesRowNumber(6);
         }
@@ -579,8 +579,8 @@ namespace SMSGadget
             if (dgvINBOX.SelectedRows.Count == dtbINBOX.Rows.Count)
                 dtbINBOX.Clear();
             else
-                while (dgvINBOX.SelectedRows.Count > 0)
-                    dgvINBOX.Rows.RemoveAt(dgvINBOX.SelectedRows[0].Index);
+                foreach (DataGridViewRow selectedRow in dgvINBOX.SelectedRows.Cast<DataGridViewRow>().ToList())
+                    dtbINBOX.Rows.Remove(((DataRowView)selectedRow.DataBoundItem).Row);
 
             fillTreeNodesRowNumber(4);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -214,10 +215,26 @@ namespace SMSGadget.Tests
             Click("SaveContact_Click");
         }
 
+        /// <summary>Answers the Group dialog: its name, and the contacts (by phone) moved into it.</summary>
+        public void GroupDialog(string name, params string[] phones)
+        {
+            Answer(dialog =>
+            {
+                var group = (Group)dialog;
+                group.txtGroupName.Text = name;
+                foreach (DataRow row in group._tblNonGroupMembers.Rows)
+                {
+                    row["chk"] = phones.Contains((string)row["Phone"]);
+                }
+                Click(dialog, "Add >>");
+                Click(dialog, "OK");
+            });
+        }
+
         /// <summary>The rows of a table of the form, each as its values' text.</summary>
         public string[][] Rows(string table)
         {
-            return Get(() => Field<System.Data.DataTable>(table).Rows.Cast<System.Data.DataRow>().Select(row => row.ItemArray.Select(value => value.ToString()).ToArray()).ToArray());
+            return Get(() => Field<DataTable>(table).Rows.Cast<DataRow>().Select(row => row.ItemArray.Select(value => value.ToString()).ToArray()).ToArray());
         }
 
         /// <summary>Answers a file dialog with this path.</summary>

@@ -7,22 +7,6 @@ namespace SMSGadget.Tests
 {
     public class GroupTests
     {
-        /// <summary>Answers the Group dialog: its name, and the contacts (by phone) moved into it.</summary>
-        private static void GroupDialog(App app, string name, params string[] phones)
-        {
-            app.Answer(dialog =>
-            {
-                var group = (Group)dialog;
-                group.txtGroupName.Text = name;
-                foreach (DataRow row in group._tblNonGroupMembers.Rows)
-                {
-                    row["chk"] = phones.Contains((string)row["Phone"]);
-                }
-                App.Click(dialog, "Add >>");
-                App.Click(dialog, "OK");
-            });
-        }
-
         private static string[] Groups(App app)
         {
             return app.Rows("_tblAllContacts").Select(row => row[4]).ToArray();
@@ -50,7 +34,7 @@ namespace SMSGadget.Tests
                 AddThreeContacts(app);
                 var list = app.Field<ListView>("groupListView");
                 var tree = app.Field<TreeView>("navigationTree");
-                GroupDialog(app, "Friends", "01711111111", "01722222222");
+                app.GroupDialog("Friends", "01711111111", "01722222222");
                 app.Click("odbGroups_Click");
                 Assert.Equal(new[] { "Friends", "2" }, app.Get(() => new[] { list.Items[0].Text, list.Items[0].SubItems[1].Text }));
                 Assert.Equal(new[] { "Friends", "Friends", "" }, Groups(app));
@@ -58,7 +42,7 @@ namespace SMSGadget.Tests
                 Assert.Contains("Friends", app.Get(() => app.Field<ComboBox>("cboGroup").Items.Cast<string>().ToList()));
 
                 SelectGroup(app, 0);
-                GroupDialog(app, "Pals", "01733333333");
+                app.GroupDialog("Pals", "01733333333");
                 app.Click("odbEdit_Click");
                 Assert.Equal(new[] { "Pals", "Pals", "Pals" }, Groups(app));
                 Assert.Equal(new[] { "Pals", "3" }, app.Get(() => new[] { list.Items[0].Text, list.Items[0].SubItems[1].Text }));
@@ -82,9 +66,9 @@ namespace SMSGadget.Tests
             using (var app = new App())
             {
                 AddThreeContacts(app);
-                GroupDialog(app, "A", "01711111111", "01722222222");
+                app.GroupDialog("A", "01711111111", "01722222222");
                 app.Click("odbGroups_Click");
-                GroupDialog(app, "B", "01711111111");
+                app.GroupDialog("B", "01711111111");
                 app.Click("odbGroups_Click");
                 Assert.Equal(new[] { "A;B", "A", "" }, Groups(app));
                 SelectGroup(app, 0);
@@ -112,9 +96,9 @@ namespace SMSGadget.Tests
             using (var app = new App())
             {
                 AddThreeContacts(app);
-                GroupDialog(app, "A", "01711111111");
+                app.GroupDialog("A", "01711111111");
                 app.Click("odbGroups_Click");
-                GroupDialog(app, "B", "01722222222");
+                app.GroupDialog("B", "01722222222");
                 app.Click("odbGroups_Click");
                 app.Do(() => app.Field<ListView>("groupListView").Items.Cast<ListViewItem>().ToList().ForEach(item => item.Checked = true));
                 app.Click("AddGroupsToRecipients_Click");

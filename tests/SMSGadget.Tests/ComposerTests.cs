@@ -1,0 +1,128 @@
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace SMSGadget.Tests
+{
+    public class ComposerTests
+    {
+        private static string Counter(App app)
+        {
+            return app.Get(() => app.Field<ToolStripLabel>("lblEncodingStatus").Text);
+        }
+
+        private static void Key(App app)
+        {
+            app.Do(() => app.Form.GetType().GetMethod("TxtMessage_KeyUp", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(app.Form, new object[] { null, null }));
+        }
+
+        [Fact]
+        public void CounterFollowsTheEncodingAndLongSmsCountsParts()
+        {
+            using (new Modem())
+            using (var app = new App())
+            {
+                var encoding = app.Field<ToolStripComboBox>("cboEncoding");
+                Assert.Equal("0/160 (160 left)", Counter(app));
+                app.Do(() => encoding.SelectedIndex = 1);
+                Assert.Equal("0/140(140 left)", Counter(app));
+                app.Do(() => encoding.SelectedIndex = 2);
+                Assert.Equal("0/70(70 left)", Counter(app));
+                app.Type("txtMessage", new string('x', 100));
+                Key(app);
+                Assert.Equal(70, app.Get(() => app.Field<RichTextBox>("txtMessage").TextLength));
+                Assert.Equal("70/70(0 left)", Counter(app));
+                app.Do(() => app.Field<ToolStripButton>("btnLongSMS").Checked = true);
+                app.Type("txtMessage", new string('x', 150));
+                Key(app);
+                Assert.Equal("Total SMS: 3", Counter(app));
+            }
+        }
+
+        [Fact]
+        public void PlaceholdersGoInAtTheCaret()
+        {
+            using (new Modem())
+            using (var app = new App())
+            {
+                var text = app.Field<RichTextBox>("txtMessage");
+                app.Do(() =>
+                {
+                    text.Text = "Dear , bye";
+                    text.SelectionStart = 5;
+                });
+                app.Click("mnuFIELD1_Click");
+                app.Click("mnuFIELD3_Click");
+                Assert.Equal("Dear <Name><Custom Field 1>, bye", app.Get(() => text.Text));
+            }
+        }
+
+        [Fact]
+        public void DraftIsStoredWithAllItsColumnsAndComesBackByEdit()
+        {
+            using (new Modem())
+            using (var app = new App())
+            {
+                app.Type("txtSubject", "Hello");
+                app.Type("txtNumbers", "01711111111");
+                app.Type("txtGroups", "Friends");
+                app.Type("txtMessage", "Draft text");
+                app.Do(() =>
+                {
+                    app.Field<ToolStripComboBox>("cboEncoding").SelectedIndex = 2;
+                    app.Field<ToolStripButton>("btnNormalSMS").Checked = true;
+                });
+                app.Click("BtnStoreMessage_Click");
+                var drafts = app.Field<ListView>("ListViewOutboxMessage");
+                Assert.Equal(new[] { "Hello", "Draft text", "01711111111", "Friends", "16-bit Unicode(UCS2)(70 character)", "Yes", "No" }, app.Get(() => drafts.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()));
+                Assert.Equal("", app.Get(() => app.Field<TextBox>("txtSubject").Text));
+
+                app.Do(() =>
+                {
+                    app.Field<ToolStripComboBox>("cboEncoding").SelectedIndex = 0;
+                    app.Field<ToolStripButton>("btnNormalSMS").Checked = false;
+                    drafts.Items[0].Selected = true;
+                });
+                app.Click("mnuEdit_Draft_Click");
+                Assert.Equal(new[] { "Hello", "Draft text", "01711111111", "Friends", "16-bit Unicode(UCS2)(70 character)", "True" }, app.Get(() => new[] { app.Field<TextBox>("txtSubject").Text, app.Field<RichTextBox>("txtMessage").Text, app.Field<TextBox>("txtNumbers").Text, app.Field<TextBox>("txtGroups").Text, app.Field<ToolStripComboBox>("cboEncoding").SelectedItem.ToString(), app.Field<ToolStripButton>("btnNormalSMS").Checked.ToString() }));
+                Assert.Equal(0, app.Get(() => drafts.Items.Count));
+            }
+        }
+
+        [Fact]
+        public void OutboxGetsOneRowPerNumberWithPlaceholdersAndPrefix()
+        {
+            using (new Modem())
+            using (var app = new App("setPrifixcheck=True", "setPrifixCode=+49"))
+            {
+                app.AddContact("Alice", "01711111111", "a1");
+                app.AddContact("Bob", "01722222222", "b1");
+                app.AddContact("Carol", "01733333333", "c1");
+                app.GroupDialog("Friends", "01722222222", "01733333333");
+                app.Click("odbGroups_Click");
+                app.Do(() => app.Field<CheckBox>("chkClear").Checked = true);
+                app.QueueMessage("01711111111;01744444444;01711111111;01755555555,01766666666;01722222222", "Hi <Name> <Custom Field 1>", "Friends");
+                var rows = app.Rows("dtbOUTBOX");
+                Assert.Equal(new[] { "+4901733333333", "+4901711111111", "+4901744444444", "+4901755555555", "+4901766666666", "+4901722222222" }, rows.Select(r => r[0]));
+                Assert.Equal(new[] { "Hi Carol c1", "Hi Alice a1", "Hi <Name> <Custom Field 1>", "Hi <Name> <Custom Field 1>", "Hi <Name> <Custom Field 1>", "Hi Bob b1" }, rows.Select(r => r[1]));
+                Assert.Equal(new[] { "Message", "7-bit GSM Alphabets(160 character)", "Waiting for Dispatch" }, new[] { rows[0][2], rows[0][3], rows[0][6] });
+                Assert.Equal("Outbox [6]", app.Get(() => app.Field<TreeView>("navigationTree").Nodes[5].Text.Trim()));
+                Assert.Equal("", app.Get(() => app.Field<RichTextBox>("txtMessage").Text));
+            }
+        }
+
+        [Fact]
+        public void OutboxRefusesNoRecipientsAndNoText()
+        {
+            using (new Modem())
+            using (var app = new App())
+            {
+                app.QueueMessage("", "Text");
+                Assert.Equal("Please enter telephone numbers or group of telephone numbers", app.Messages.Last());
+                app.QueueMessage("01711111111", " ");
+                Assert.Equal("Please enter SMS text", app.Messages.Last());
+                Assert.Empty(app.Rows("dtbOUTBOX"));
+            }
+        }
+    }
+}
