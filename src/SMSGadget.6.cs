@@ -738,6 +738,8 @@ namespace SMSGadget
                 buffer.Append(deviceListView.Items[x].SubItems[9].Text);
                 buffer.Append("^!~");
                 buffer.Append(deviceListView.Items[x].SubItems[10].Text);
+                buffer.Append("^!~");
+                buffer.Append(deviceListView.Items[x].SubItems[11].Text);
 
                 buffer.AppendLine("");
                 // Rows are held in the buffer up to row 5000. After that the buffer is flushed

@@ -437,7 +437,7 @@ namespace SMSGadget
                                             run3 = delegate()
                                             {
                                                 // A device line is added only if it has at least as
-                                                // many fields as deviceListView has columns. Fields 0 to 10 are
+                                                // many fields as deviceListView has columns. Fields 0 to 11 are
                                                 // then read.
                                                 if (Enumerable.Count<string>(strLineArr) >= this.deviceListView.Columns.Count)
                                                 {
@@ -485,6 +485,10 @@ namespace SMSGadget
 															new ListViewItem.ListViewSubItem
 															{
 																Text = (strLineArr[10] != null) ? strLineArr[10] : ""
+															},
+															new ListViewItem.ListViewSubItem
+															{
+																Text = strLineArr[11]
 															}
 														}
                                                     });
@@ -548,20 +552,15 @@ namespace SMSGadget
                                 }
                             case 4:
                                 {
-                                    // Field 5 is parsed with Convert.ToDateTime under the current
-                                    // culture and stored as a short date string. A value that
-                                    // can't be parsed throws, which ends DoWork. BackgroundWorker
-                                    // then passes the exception to RunWorkerCompleted.
+                                    // An inbox line holds the three inbox fields: from, message
+                                    // and date.
                                     if (strLineArr.Length >= inboxTbl.Columns.Count)
                                     {
                                         inboxTbl.Rows.Add(new object[]
 										{
 											strLineArr[0],
 											strLineArr[1],
-											strLineArr[2],
-											strLineArr[3],
-											strLineArr[4],
-											Convert.ToDateTime(strLineArr[5]).ToShortDateString()
+											strLineArr[2]
 										});
                                     }
                                     break;
@@ -690,14 +689,16 @@ namespace SMSGadget
         }
 
         /// <summary>
-        /// This can be called from the worker or the UI thread, so it marshals only when needed.
+        /// This can be called from the worker or the UI thread, so it marshals only when needed,
+        /// asking the form, whose handle always exists: the hidden loader may have none yet, and
+        /// touching it from the worker would create it on that thread.
         /// Hiding the loader also resets the cursor to the default.
         /// </summary>
         private void cdLoadProgress(bool showLoader = true)
         {
             System.Windows.Forms.MethodInvoker run = null;
             bool show = showLoader;
-            if (this.pictureBox1.InvokeRequired)
+            if (this.InvokeRequired)
             {
                 System.Windows.Forms.PictureBox _pic = this.pictureBox1;
                 if (run == null)

@@ -51,7 +51,7 @@ namespace SMSGadget.Tests
     }
 
     /// <summary>
-    /// The main window run as Main runs it, on its own UI thread. Handlers are called on that thread;
+    /// The main window as Main creates it, on the UI thread. Handlers are called on that thread;
     /// the dialogs and message boxes they open are answered from the queue, or closed with OK/No/Cancel.
     /// </summary>
     internal sealed class App : IDisposable
@@ -59,21 +59,59 @@ namespace SMSGadget.Tests
         public readonly List<string> Messages = new List<string>();
         public SMSGadget Form;
         private readonly Queue<Action<Form>> answers = new Queue<Action<Form>>();
-        private readonly Thread thread;
 
-        public App(params string[] settings)
+        /// <summary>Starts with these settings (name=value lines) over the tests' defaults.</summary>
+        public App(params string[] settings) : this(false)
         {
-            File.WriteAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings.txt"), new[] { "setTryConnectionTimeout=1000", "setProjectSaveType=0" }.Concat(settings));
+            File.WriteAllLines(SettingsFile, new[] { "setTryConnectionTimeout=1000", "setProjectSaveType=0" }.Concat(settings));
+            Start();
+        }
+
+        /// <summary>Starts again with the settings the last run kept.</summary>
+        public App(bool restart)
+        {
+            if (restart)
+            {
+                Start();
+            }
+        }
+
+        public static string SettingsFile
+        {
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings.txt"); }
+        }
+
+        /// <summary>
+        /// One UI thread serves every window of the test run, as in the program: Mono's WinForms
+        /// synchronization context (which brings BackgroundWorker's completion back) is bound to the
+        /// first thread that makes one.
+        /// </summary>
+        private static Control uiThread;
+
+        private void Start()
+        {
+            if (uiThread == null)
+            {
+                var ready = new ManualResetEvent(false);
+                var thread = new Thread(() =>
+                {
+                    uiThread = new Control();
+                    uiThread.CreateControl();
+                    ready.Set();
+                    Application.Run();
+                });
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.IsBackground = true;
+                thread.Start();
+                ready.WaitOne();
+            }
             var shown = new ManualResetEvent(false);
-            thread = new Thread(() =>
+            uiThread.BeginInvoke((MethodInvoker)delegate
             {
                 Form = new SMSGadget();
                 Form.Shown += (s, e) => shown.Set();
-                Application.Run(Form);
+                Form.Show();
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
             while (Form == null || !Form.IsHandleCreated)
             {
                 Thread.Sleep(20);
@@ -237,7 +275,7 @@ namespace SMSGadget.Tests
             return Get(() => Field<DataTable>(table).Rows.Cast<DataRow>().Select(row => row.ItemArray.Select(value => value.ToString()).ToArray()).ToArray());
         }
 
-        /// <summary>Answers a file dialog with this path.</summary>
+        /// <summary>Answers a file dialog with this path (a file to save must not exist yet).</summary>
         public void ChooseFile(string path)
         {
             Answer(dialog =>
@@ -276,7 +314,6 @@ namespace SMSGadget.Tests
             WaitFor(() => Field<int>("bq") <= 0);
             Thread.Sleep(500);
             Do(() => Form.Close());
-            thread.Join(10000);
         }
 
         private void Pump(WaitHandle done)

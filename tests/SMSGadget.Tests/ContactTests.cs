@@ -123,6 +123,8 @@ namespace SMSGadget.Tests
         {
             string csv = Path.Combine(Path.GetTempPath(), "contacts-export.csv");
             string text = Path.Combine(Path.GetTempPath(), "contacts-export.txt");
+            File.Delete(csv);
+            File.Delete(text);
             using (new Modem())
             using (var app = new App())
             {
