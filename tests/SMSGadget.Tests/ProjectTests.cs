@@ -28,7 +28,16 @@ namespace SMSGadget.Tests
             return app.Get(() => app.Field<TreeView>("navigationTree").Nodes.Cast<TreeNode>().Select(node => node.Text.Trim()).ToArray());
         }
 
-        /// <summary>Two devices, one with a PIN; three contacts in two groups; inbox, outbox and sent rows.</summary>
+        /// <summary>Saves two devices, one with a PIN; three contacts in two groups; inbox, outbox and sent rows.</summary>
+        private static void SaveProject(Modem modem)
+        {
+            using (var app = new App())
+            {
+                MakeProject(app, modem);
+                Save(app);
+            }
+        }
+
         private static void MakeProject(App app, Modem modem)
         {
             app.AddDevice("/dev/ttyUSB8", pin: "1234");
@@ -49,15 +58,10 @@ namespace SMSGadget.Tests
         [Fact]
         public void SavedDevicesComeBackWithTheirPin()
         {
-            File.Delete(Project);
-            using (var second = new Modem("/dev/ttyUSB8", "--pin 1234"))
+            using (new Modem("/dev/ttyUSB8", "--pin 1234"))
             using (var modem = new Modem())
             {
-                using (var app = new App())
-                {
-                    MakeProject(app, modem);
-                    Save(app);
-                }
+                SaveProject(modem);
                 using (var app = new App())
                 {
                     Open(app, Project);
@@ -71,15 +75,10 @@ namespace SMSGadget.Tests
         [Fact]
         public void SavedProjectOpensWholeAndNewEmptiesIt()
         {
-            File.Delete(Project);
             using (new Modem("/dev/ttyUSB8", "--pin 1234"))
             using (var modem = new Modem())
             {
-                using (var app = new App())
-                {
-                    MakeProject(app, modem);
-                    Save(app);
-                }
+                SaveProject(modem);
                 using (var app = new App())
                 {
                     Open(app, Project);
