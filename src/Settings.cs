@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace SMSGadget
@@ -121,13 +120,13 @@ namespace SMSGadget
             {
                 "setAutoDel=" + setAutoDel,
                 "setAutoReply=" + setAutoReply,
-                "setAutoReplyMsg=" + Escape(setAutoReplyMsg),
+                "setAutoReplyMsg=" + setAutoReplyMsg,
                 "setAutoReplyUnicode=" + setAutoReplyUnicode,
                 "setErrorcheck=" + setErrorcheck,
                 "setErrorCount=" + setErrorCount.ToString(inv),
-                "setFontName=" + Escape(setFontName),
+                "setFontName=" + setFontName,
                 "setFontSize=" + setFontSize.ToString(inv),
-                "setLastSavedProjectFile=" + Escape(setLastSavedProjectFile),
+                "setLastSavedProjectFile=" + setLastSavedProjectFile,
                 "setOpenLastSavedProject=" + setOpenLastSavedProject,
                 "setLongSMS=" + setLongSMS,
                 "setUCS2=" + setUCS2,
@@ -136,26 +135,16 @@ namespace SMSGadget
                 "setRecvAfterSendingCount=" + setRecvAfterSendingCount.ToString(inv),
                 "setSMSRetry=" + setSMSRetry.ToString(inv),
                 "setPrifixcheck=" + setPrifixcheck,
-                "setPrifixCode=" + Escape(setPrifixCode),
+                "setPrifixCode=" + setPrifixCode,
                 "setProjectSaveType=" + setProjectSaveType.ToString(inv),
                 "setTryConnectionTimeout=" + setTryConnectionTimeout.ToString(inv)
             });
         }
 
-        // Strings are stored on one line: backslash, CR and LF are written as \\, \r and \n.
-        private static string Escape(string value)
-        {
-            return value.Replace("\\", "\\\\").Replace("\r", "\\r").Replace("\n", "\\n");
-        }
-
         private static string ReadString(Dictionary<string, string> values, string name, string fallback)
         {
             string text;
-            if (!values.TryGetValue(name, out text))
-            {
-                return fallback;
-            }
-            return Regex.Replace(text, @"\\(.)", m => m.Groups[1].Value == "r" ? "\r" : m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);
+            return values.TryGetValue(name, out text) ? text : fallback;
         }
 
         private static bool ReadBool(Dictionary<string, string> values, string name, bool fallback)
