@@ -269,7 +269,7 @@ namespace SMSGadget
         {
             // The extension picks the file type; the type change reloads the header itself.
             string extension = Path.GetExtension(fileTextBox.Text.Trim()).ToLowerInvariant();
-            if ((extension == ".xls" || extension == ".xlsx") && !excelRadio.Checked)
+            if (extension == ".xls" && !excelRadio.Checked)
             {
                 excelRadio.Checked = true;
             }
@@ -357,11 +357,6 @@ namespace SMSGadget
         private void OkButton_Click(object sender, EventArgs e)
         {
             string path = fileTextBox.Text.Trim();
-            if (!File.Exists(path))
-            {
-                Refuse("Choose an existing file to import.");
-                return;
-            }
             List<string> columns = new List<string>();
             foreach (ComboBox combo in mapCombos)
             {

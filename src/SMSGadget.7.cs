@@ -553,14 +553,18 @@ namespace SMSGadget
                             case 4:
                                 {
                                     // An inbox line holds the three inbox fields: from, message
-                                    // and date.
+                                    // and date. The date is parsed with Convert.ToDateTime under
+                                    // the current culture and stored as a short date string. A
+                                    // value that can't be parsed throws, which ends DoWork.
+                                    // BackgroundWorker then passes the exception to
+                                    // RunWorkerCompleted.
                                     if (strLineArr.Length >= inboxTbl.Columns.Count)
                                     {
                                         inboxTbl.Rows.Add(new object[]
 										{
 											strLineArr[0],
 											strLineArr[1],
-											strLineArr[2]
+											Convert.ToDateTime(strLineArr[2]).ToShortDateString()
 										});
                                     }
                                     break;

@@ -115,7 +115,7 @@ namespace SMSGadget
         {
             if (isProcValueSet)
             {
-                MessageBox.Show(this.Parent, "Your registration has been isProcValueSet due to refunding amount or any reason. Your software copy will not work properly." + Environment.NewLine + "Please contact support@example-software.example with your purchase information.", "Registeraton Cancelled");
+                MessageBox.Show(this.Parent, "Your registration has been canceled due to refunding amount or any reason. Your software copy will not work properly." + Environment.NewLine + "Please contact support@example-software.example with your purchase information.", "Registeraton Cancelled");
             }
         }
 

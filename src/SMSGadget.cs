@@ -402,7 +402,7 @@ namespace SMSGadget
             // 64-bit process, ToInt32 throws OverflowException when the handle value does not fit
             // in 32 bits.
             windowHandle = Handle.ToInt32();
-            initializeResult = smsWorker.Initialize(windowHandle, SMS_Gadget_File_Server());
+            initializeResult = smsWorker.Initialize(windowHandle, strGetPCID());
             workerProc = smsWorker.GetWorkerProc();
             // This drops the first 19 characters of the returned string. If GetWorkerProc returns
             // fewer than 19 characters, Substring throws ArgumentOutOfRangeException, and that
@@ -606,12 +606,6 @@ namespace SMSGadget
         {
             progressBar.Visible = false;
             statusLabel.Text = projectFilePath == "" ? "Ready" : "Project: " + projectFilePath;
-        }
-
-        //The machine identification handed to the worker library
-        private string SMS_Gadget_File_Server()
-        {
-            return strGetPCID();
         }
 
         //Restores the main window from the tray icon

@@ -88,41 +88,32 @@ namespace GsmComm.GsmCommunication
 
     public class AddressData
     {
-        public AddressData(string address, int typeOfAddress)
+        public AddressData(string address)
         {
             Address = address;
-            TypeOfAddress = typeOfAddress;
         }
 
         public string Address { get; private set; }
-
-        public int TypeOfAddress { get; private set; }
     }
 
     public class BatteryChargeInfo
     {
-        public BatteryChargeInfo(int batteryChargingStatus, int batteryChargeLevel)
+        public BatteryChargeInfo(int batteryChargeLevel)
         {
-            BatteryChargingStatus = batteryChargingStatus;
             BatteryChargeLevel = batteryChargeLevel;
         }
-
-        public int BatteryChargingStatus { get; private set; }
 
         public int BatteryChargeLevel { get; private set; }
     }
 
     public class SignalQualityInfo
     {
-        public SignalQualityInfo(int signalStrength, int bitErrorRate)
+        public SignalQualityInfo(int signalStrength)
         {
             SignalStrength = signalStrength;
-            BitErrorRate = bitErrorRate;
         }
 
         public int SignalStrength { get; private set; }
-
-        public int BitErrorRate { get; private set; }
     }
 
     public class DecodedShortMessage
@@ -168,7 +159,6 @@ namespace GsmComm.GsmCommunication
         private static readonly Dictionary<string, GsmCommMain> OpenPorts = new Dictionary<string, GsmCommMain>();
 
         private readonly string portName;
-        private readonly int baudRate;
         private readonly int timeout;
         private readonly object commandLock = new object();
         private readonly object bufferLock = new object();
@@ -185,29 +175,12 @@ namespace GsmComm.GsmCommunication
         public GsmCommMain(string port, int baudRate, int timeout)
         {
             portName = port;
-            this.baudRate = baudRate;
             this.timeout = timeout;
-        }
-
-        public string PortName
-        {
-            get { return portName; }
-        }
-
-        public int BaudRate
-        {
-            get { return baudRate; }
-        }
-
-        /// <summary>How long each answer is awaited, in milliseconds.</summary>
-        public int Timeout
-        {
-            get { return timeout; }
         }
 
         /// <summary>
         /// Opens the port's device file ("/dev/ttyUSB0"; a name without '/' is looked for in /dev).
-        /// The baud rate is kept but not applied.
+        /// The baud rate is not applied.
         /// </summary>
         public void Open()
         {
@@ -332,7 +305,7 @@ namespace GsmComm.GsmCommunication
                 address = "+" + address;
             }
 
-            return new AddressData(address, type);
+            return new AddressData(address);
         }
 
         public void SetSmscAddress(string address)
@@ -343,13 +316,13 @@ namespace GsmComm.GsmCommunication
         public BatteryChargeInfo GetBatteryCharge()
         {
             string[] fields = SplitFields(Answer(Execute("AT+CBC"), "+CBC:"));
-            return new BatteryChargeInfo(ParseInt(fields[0]), fields.Length > 1 ? ParseInt(fields[1]) : 0);
+            return new BatteryChargeInfo(fields.Length > 1 ? ParseInt(fields[1]) : 0);
         }
 
         public SignalQualityInfo GetSignalQuality()
         {
             string[] fields = SplitFields(Answer(Execute("AT+CSQ"), "+CSQ:"));
-            return new SignalQualityInfo(ParseInt(fields[0]), fields.Length > 1 ? ParseInt(fields[1]) : 99);
+            return new SignalQualityInfo(ParseInt(fields[0]));
         }
 
         public PinStatus GetPinStatus()

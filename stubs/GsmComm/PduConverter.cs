@@ -147,8 +147,7 @@ namespace GsmComm.PduConverter
             MessageReference = data[pos++];
             RecipientAddress = PduCodec.DecodeAddress(data, ref pos);
             SCTimestamp = SmsTimestamp.Decode(data, pos);
-            DischargeTime = SmsTimestamp.Decode(data, pos + 7);
-            Status = data[pos + 14];
+            // TP-DT (7 octets) and TP-ST (1 octet) follow.
             pos += 15;
 
             // Optional TP-PI: says which of TP-PID, TP-DCS and TP-UDL follow.
@@ -177,17 +176,12 @@ namespace GsmComm.PduConverter
         public string RecipientAddress { get; private set; }
 
         public SmsTimestamp SCTimestamp { get; private set; }
-
-        public SmsTimestamp DischargeTime { get; private set; }
-
-        /// <summary>TP-ST: 0 = delivered; see TS 23.040 9.2.3.15.</summary>
-        public byte Status { get; private set; }
     }
 
-    /// <summary>A TP-SCTS style time stamp (TS 23.040 9.2.3.11): local time and zone offset.</summary>
+    /// <summary>A TP-SCTS style time stamp (TS 23.040 9.2.3.11): the sender's local time.</summary>
     public class SmsTimestamp
     {
-        public SmsTimestamp(int year, int month, int day, int hour, int minute, int second, int timeZoneQuarters)
+        public SmsTimestamp(int year, int month, int day, int hour, int minute, int second)
         {
             Year = year;
             Month = month;
@@ -195,7 +189,6 @@ namespace GsmComm.PduConverter
             Hour = hour;
             Minute = minute;
             Second = second;
-            TimeZoneQuarters = timeZoneQuarters;
         }
 
         public int Year { get; private set; }
@@ -210,9 +203,6 @@ namespace GsmComm.PduConverter
 
         public int Second { get; private set; }
 
-        /// <summary>Offset from GMT in quarters of an hour, negative west of Greenwich.</summary>
-        public int TimeZoneQuarters { get; private set; }
-
         /// <summary>"yyyy-MM-dd HH:mm:ss" in the sender's local time, without the zone.</summary>
         public string ToSortableString()
         {
@@ -220,20 +210,11 @@ namespace GsmComm.PduConverter
                 Year, Month, Day, Hour, Minute, Second);
         }
 
-        public override string ToString()
-        {
-            int minutes = Math.Abs(TimeZoneQuarters) * 15;
-            return ToSortableString() + string.Format(CultureInfo.InvariantCulture, " {0}{1:00}:{2:00}",
-                TimeZoneQuarters < 0 ? "-" : "+", minutes / 60, minutes % 60);
-        }
-
         internal static SmsTimestamp Decode(byte[] data, int pos)
         {
-            byte zone = data[pos + 6];
-            int quarters = (zone & 0x07) * 10 + (zone >> 4);
+            // The seventh octet, the time zone, is not read.
             return new SmsTimestamp(2000 + Swapped(data[pos]), Swapped(data[pos + 1]), Swapped(data[pos + 2]),
-                Swapped(data[pos + 3]), Swapped(data[pos + 4]), Swapped(data[pos + 5]),
-                (zone & 0x08) != 0 ? -quarters : quarters);
+                Swapped(data[pos + 3]), Swapped(data[pos + 4]), Swapped(data[pos + 5]));
         }
 
         private static int Swapped(byte value)

@@ -38,8 +38,6 @@ namespace ModemStandIn
         private bool pinPending;
         private string smsc = "+491710760000";
         private int failSends;
-        private bool echo;
-        private bool numericErrors = true;
         private int messageReference;
 
         // Octets announced by AT+CMGS while the PDU is being typed; -1 in command mode.
@@ -150,11 +148,6 @@ namespace ModemStandIn
                 for (int i = 0; i < count; i++)
                 {
                     char c = (char)buffer[i];
-                    if (echo)
-                    {
-                        response.Append(c);
-                    }
-
                     if (pduLength >= 0)
                     {
                         if (c == '\u001a')
@@ -226,33 +219,11 @@ namespace ModemStandIn
                 case "":
                     Final("OK");
                     break;
-                case "E":
-                case "E0":
-                case "E1":
-                    echo = name == "E1";
-                    Final("OK");
-                    break;
-                case "+CMEE=":
-                    if (args[0] != "0" && args[0] != "1")
-                    {
-                        Final("ERROR");
-                        break;
-                    }
-
-                    numericErrors = args[0] == "1";
-                    Final("OK");
-                    break;
                 case "+CGMI":
                     Info("StandIn");
                     break;
                 case "+CGMM":
                     Info("GSM Modem StandIn");
-                    break;
-                case "+CGMR":
-                    Info("StandIn 1.0");
-                    break;
-                case "+CGSN":
-                    Info("356938035643809");
                     break;
                 case "+CSCA?":
                     Info("+CSCA: \"" + smsc + "\"," + (smsc.StartsWith("+", StringComparison.Ordinal) ? 145 : 129));
@@ -273,14 +244,8 @@ namespace ModemStandIn
                 case "+CPIN=":
                     EnterPin(args[0]);
                     break;
-                case "+CMGF?":
-                    Info("+CMGF: 0");
-                    break;
                 case "+CMGF=":
                     Final(args[0] == "0" ? "OK" : "ERROR");
-                    break;
-                case "+CPMS?":
-                    Info("+CPMS: " + string.Join(",", memories.Select(m => "\"" + m + "\"," + Occupancy(m))));
                     break;
                 case "+CPMS=":
                     SelectStorages(args);
@@ -296,12 +261,8 @@ namespace ModemStandIn
                     pduLength = length;
                     response.Append("\r\n> ");
                     break;
-                case "+CMGL":
                 case "+CMGL=":
-                    List(args.Length == 0 ? "0" : args[0]);
-                    break;
-                case "+CMGR=":
-                    ReadOne(args[0]);
+                    List(args[0]);
                     break;
                 case "+CMGD=":
                     Delete(args);
@@ -370,22 +331,6 @@ namespace ModemStandIn
                 }
             }
 
-            Final("OK");
-        }
-
-        private void ReadOne(string indexText)
-        {
-            int index;
-            StoredMessage message;
-            if (!int.TryParse(indexText, out index) || !storages[memories[0]].TryGetValue(index, out message))
-            {
-                CmsError(321);
-                return;
-            }
-
-            Line("+CMGR: " + message.Stat + ",," + TpduLength(message.Pdu));
-            Line(message.Pdu);
-            message.Stat = message.Stat == 0 ? 1 : message.Stat;
             Final("OK");
         }
 
@@ -470,12 +415,12 @@ namespace ModemStandIn
 
         private void CmeError(int code)
         {
-            Final(numericErrors ? "+CME ERROR: " + code : "ERROR");
+            Final("+CME ERROR: " + code);
         }
 
         private void CmsError(int code)
         {
-            Final(numericErrors ? "+CMS ERROR: " + code : "ERROR");
+            Final("+CMS ERROR: " + code);
         }
 
         private void Flush()
