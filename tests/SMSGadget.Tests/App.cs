@@ -56,6 +56,9 @@ namespace SMSGadget.Tests
     /// </summary>
     internal sealed class App : IDisposable
     {
+        // The navigation tree's nodes, each showing its panel.
+        public const int Devices = 0, Composer = 1, Contacts = 2, Groups = 3, Inbox = 4, Outbox = 5, Sent = 6;
+
         public readonly List<string> Messages = new List<string>();
         public SMSGadget Form;
         private readonly Queue<Action<Form>> answers = new Queue<Action<Form>>();
@@ -131,10 +134,62 @@ namespace SMSGadget.Tests
             Answer(dialog => Click(dialog, button));
         }
 
-        /// <summary>Calls a private handler of the form with (null, EventArgs.Empty), as a click does.</summary>
-        public void Click(string handler)
+        /// <summary>
+        /// Shows the node's panel, as the user selects it in the tree, and clicks the button, check
+        /// box or tool strip item of this text there; the form's own wiring raises the handler.
+        /// </summary>
+        public void Press(int node, string text)
         {
-            Do(() => Form.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, new object[] { null, EventArgs.Empty }));
+            Do(() =>
+            {
+                Show(node);
+                Panel panel = Field<List<Panel>>("contentPanels").Single(p => p.Visible);
+                var button = Find<ButtonBase>(panel, b => b.Text == text);
+                if (button is Button)
+                {
+                    ((Button)button).PerformClick();
+                }
+                else if (button != null)
+                {
+                    // A check box has no PerformClick: its OnClick ticks it and raises Click.
+                    typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { EventArgs.Empty });
+                }
+                else
+                {
+                    Item(Controls(panel).OfType<ToolStrip>().SelectMany(strip => strip.Items.Cast<ToolStripItem>()), text).PerformClick();
+                }
+            });
+        }
+
+        /// <summary>Selects the node in the navigation tree, which shows its panel.</summary>
+        public void Show(int node)
+        {
+            Do(() => Field<TreeView>("navigationTree").SelectedNode = Field<TreeView>("navigationTree").Nodes[node]);
+        }
+
+        /// <summary>Clicks the main menu's item of this text.</summary>
+        public void Menu(string text)
+        {
+            Do(() => Item(Field<MenuStrip>("menuStrip").Items.Cast<ToolStripItem>(), text).PerformClick());
+        }
+
+        private static ToolStripItem Item(IEnumerable<ToolStripItem> items, string text)
+        {
+            foreach (ToolStripItem item in items)
+            {
+                var dropDown = item as ToolStripDropDownItem;
+                ToolStripItem found = dropDown != null && dropDown.HasDropDownItems ? Item(dropDown.DropDownItems.Cast<ToolStripItem>(), text) : item.Text.Replace("&&", "&") == text ? item : null;
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        private static IEnumerable<Control> Controls(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Controls(child)));
         }
 
         public void Do(Action action)
@@ -203,7 +258,7 @@ namespace SMSGadget.Tests
                 Find<TextBox>(dialog, "txtPinCode").Text = pin;
                 Click(dialog, "OK");
             });
-            Click("AddDevice_Click");
+            Press(Devices, "Add Device");
         }
 
         /// <summary>The last device row of this port.</summary>
@@ -239,18 +294,18 @@ namespace SMSGadget.Tests
             Type("txtNumbers", numbers);
             Type("txtGroups", groups);
             Type("txtMessage", text);
-            Click("btn_OutBox_Add_Click");
+            Press(Composer, "Add to Outbox");
         }
 
-        /// <summary>Adds a contact through the contact form.</summary>
-        public void AddContact(string name, string phone, string field1 = "", string field2 = "", string field3 = "")
+        /// <summary>Adds a contact through the contact form, or saves the one being edited.</summary>
+        public void AddContact(string name, string phone, string field1 = "", string field2 = "", string field3 = "", string button = "Add User")
         {
             Type("dz", name);
             Type("dx", phone);
             Type("du", field1);
             Type("ds", field2);
             Type("dv", field3);
-            Click("SaveContact_Click");
+            Press(Contacts, button);
         }
 
         /// <summary>Answers the Group dialog: its name, and the contacts (by phone) moved into it.</summary>
@@ -308,11 +363,21 @@ namespace SMSGadget.Tests
             return Find<T>(parent, c => c.Name == name);
         }
 
+        /// <summary>
+        /// Waits for the send, receive or import thread the form started last (the tests tick one
+        /// device) to end: each ends with log lines through Invoke.
+        /// </summary>
+        public void WaitForThreads()
+        {
+            foreach (string thread in new[] { "workerThread", "secondaryThread" })
+            {
+                WaitFor(() => Field<Thread>(thread) == null || !Field<Thread>(thread).IsAlive, 120);
+            }
+        }
+
         public void Dispose()
         {
-            // Send and receive threads end with a log line through Invoke: let them finish first.
-            WaitFor(() => Field<int>("bq") <= 0);
-            Thread.Sleep(500);
+            WaitForThreads();
             Do(() => Form.Close());
         }
 

@@ -11,9 +11,10 @@ namespace SMSGadget.Tests
             return app.Get(() => app.Field<ToolStripLabel>("lblEncodingStatus").Text);
         }
 
+        /// <summary>A key released in the message box, as typing raises it.</summary>
         private static void Key(App app)
         {
-            app.Do(() => app.Form.GetType().GetMethod("TxtMessage_KeyUp", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(app.Form, new object[] { null, null }));
+            app.Do(() => typeof(Control).GetMethod("OnKeyUp", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(app.Field<RichTextBox>("txtMessage"), new object[] { new KeyEventArgs(Keys.X) }));
         }
 
         [Fact]
@@ -51,8 +52,8 @@ namespace SMSGadget.Tests
                     text.Text = "Dear , bye";
                     text.SelectionStart = 5;
                 });
-                app.Click("mnuFIELD1_Click");
-                app.Click("mnuFIELD3_Click");
+                app.Press(App.Composer, "<Name>");
+                app.Press(App.Composer, "<Custom Field 1>");
                 Assert.Equal("Dear <Name><Custom Field 1>, bye", app.Get(() => text.Text));
             }
         }
@@ -72,7 +73,7 @@ namespace SMSGadget.Tests
                     app.Field<ToolStripComboBox>("cboEncoding").SelectedIndex = 2;
                     app.Field<ToolStripButton>("btnNormalSMS").Checked = true;
                 });
-                app.Click("BtnStoreMessage_Click");
+                app.Press(App.Composer, "Store Draft");
                 var drafts = app.Field<ListView>("ListViewOutboxMessage");
                 Assert.Equal(new[] { "Hello", "Draft text", "01711111111", "Friends", "16-bit Unicode(UCS2)(70 character)", "Yes", "No" }, app.Get(() => drafts.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()));
                 Assert.Equal("", app.Get(() => app.Field<TextBox>("txtSubject").Text));
@@ -83,9 +84,32 @@ namespace SMSGadget.Tests
                     app.Field<ToolStripButton>("btnNormalSMS").Checked = false;
                     drafts.Items[0].Selected = true;
                 });
-                app.Click("mnuEdit_Draft_Click");
+                app.Press(App.Composer, "Edit Draft");
                 Assert.Equal(new[] { "Hello", "Draft text", "01711111111", "Friends", "16-bit Unicode(UCS2)(70 character)", "True" }, app.Get(() => new[] { app.Field<TextBox>("txtSubject").Text, app.Field<RichTextBox>("txtMessage").Text, app.Field<TextBox>("txtNumbers").Text, app.Field<TextBox>("txtGroups").Text, app.Field<ToolStripComboBox>("cboEncoding").SelectedItem.ToString(), app.Field<ToolStripButton>("btnNormalSMS").Checked.ToString() }));
                 Assert.Equal(0, app.Get(() => drafts.Items.Count));
+            }
+        }
+
+        [Fact]
+        public void SelectedDraftIsDeletedWhenConfirmed()
+        {
+            using (new Modem())
+            using (var app = new App())
+            {
+                var drafts = app.Field<ListView>("ListViewOutboxMessage");
+                foreach (string text in new[] { "First", "Second" })
+                {
+                    app.Type("txtSubject", text);
+                    app.Type("txtMessage", text);
+                    app.Press(App.Composer, "Store Draft");
+                }
+                app.Do(() => drafts.Items[0].Selected = true);
+                app.Answer("No");
+                app.Press(App.Composer, "Delete Draft");
+                Assert.Equal(2, app.Get(() => drafts.Items.Count));
+                app.Answer("Yes");
+                app.Press(App.Composer, "Delete Draft");
+                Assert.Equal(new[] { "Second" }, app.Get(() => drafts.Items.Cast<ListViewItem>().Select(item => item.SubItems[1].Text).ToArray()));
             }
         }
 
@@ -99,7 +123,7 @@ namespace SMSGadget.Tests
                 app.AddContact("Bob", "01722222222", "b1");
                 app.AddContact("Carol", "01733333333", "c1");
                 app.GroupDialog("Friends", "01722222222", "01733333333");
-                app.Click("odbGroups_Click");
+                app.Press(App.Groups, "New Group");
                 app.Do(() => app.Field<CheckBox>("chkClear").Checked = true);
                 app.QueueMessage("01711111111;01744444444;01711111111;01755555555,01766666666;01722222222", "Hi <Name> <Custom Field 1>", "Friends");
                 var rows = app.Rows("dtbOUTBOX");

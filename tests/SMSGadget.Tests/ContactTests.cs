@@ -14,41 +14,63 @@ namespace SMSGadget.Tests
         }
 
         [Fact]
-        public void ContactsAreAddedEditedAndDeleted()
+        public void ContactIsAddedAndAnEmptyPhoneIsRefused()
         {
             using (new Modem())
             using (var app = new App())
             {
                 app.AddContact("Alice", "01711111111", "a1", "a2", "a3");
-                app.AddContact("Bob", "01722222222");
                 app.AddContact("", "01733333333");
-                Assert.Equal(new[] { "Alice", "Bob", "<Contact #3>" }, Column(app, 2));
+                Assert.Equal(new[] { "Alice", "<Contact #2>" }, Column(app, 2));
                 Assert.Equal(new[] { "False", "1", "Alice", "01711111111", "", "a1", "a2", "a3", "", "0" }, app.Rows("_tblAllContacts")[0]);
-                Assert.Equal("Contact List [3]", app.Get(() => app.Field<TreeView>("navigationTree").Nodes[2].Text.Trim()));
+                Assert.Equal("Contact List [2]", app.Get(() => app.Field<TreeView>("navigationTree").Nodes[2].Text.Trim()));
 
                 app.AddContact("Nobody", " ");
                 Assert.Equal("Empty Phone Number. Please enter Name", app.Messages.Last());
-                Assert.Equal(3, Column(app, 2).Length);
+                Assert.Equal(2, Column(app, 2).Length);
+            }
+        }
 
+        [Fact]
+        public void EditedContactIsSavedInItsRowAndClearEndsTheEdit()
+        {
+            using (new Modem())
+            using (var app = new App())
+            {
+                app.AddContact("Alice", "01711111111");
+                app.AddContact("Bob", "01722222222");
                 var grid = app.Field<DataGridView>("dgvADDRESSBOOK");
                 app.Do(() => grid.CurrentCell = grid.Rows[1].Cells[2]);
-                app.Click("EditContact_Click");
+                app.Press(App.Contacts, "Edit");
                 Assert.Equal("Bob", app.Get(() => app.Field<TextBox>("dz").Text));
-                Assert.Equal("Edit User", app.Get(() => app.Field<Button>("dr").Text));
-                app.AddContact("Robert", "01722222222", "b1");
-                Assert.Equal(new[] { "Alice", "Robert", "<Contact #3>" }, Column(app, 2));
+                app.AddContact("Robert", "01722222222", "b1", button: "Edit User");
+                Assert.Equal(new[] { "Alice", "Robert" }, Column(app, 2));
                 Assert.Equal("b1", app.Rows("_tblAllContacts")[1][5]);
                 Assert.Equal("Add User", app.Get(() => app.Field<Button>("dr").Text));
 
+                app.Press(App.Contacts, "Edit");
+                app.Press(App.Contacts, "Clear");
+                Assert.Equal(new[] { "", "", "Add User" }, app.Get(() => new[] { app.Field<TextBox>("dz").Text, app.Field<TextBox>("dx").Text, app.Field<Button>("dr").Text }));
+            }
+        }
+
+        [Fact]
+        public void CheckedContactsAreDeletedAndTheirNumbersFreed()
+        {
+            using (new Modem())
+            using (var app = new App())
+            {
+                app.AddContact("Alice", "01711111111");
+                app.AddContact("Bob", "01722222222");
                 app.Do(() =>
                 {
-                    grid.ClearSelection();
+                    app.Field<DataGridView>("dgvADDRESSBOOK").ClearSelection();
                     app.Field<System.Data.DataTable>("_tblAllContacts").Rows[0]["chk"] = true;
                 });
-                app.Click("DeleteContacts_Click");
-                Assert.Equal(new[] { "Robert", "<Contact #3>" }, Column(app, 2));
+                app.Press(App.Contacts, "Delete Checked");
+                Assert.Equal(new[] { "Bob" }, Column(app, 2));
                 app.AddContact("Alice again", "01711111111");
-                Assert.Equal(3, Column(app, 2).Length);
+                Assert.Equal(new[] { "Bob", "Alice again" }, Column(app, 2));
             }
         }
 
@@ -77,8 +99,7 @@ namespace SMSGadget.Tests
                 app.Do(() => app.Field<CheckBox>("checkBox1").Checked = false);
                 Assert.Equal(new[] { "False", "False" }, Column(app, 0));
 
-                app.Do(() => app.Field<CheckBox>("ef").Checked = true);
-                app.Click("CheckAll_Click");
+                app.Press(App.Contacts, "Check All");
                 Assert.Equal(2, app.Get(() => app.Field<DataGridView>("dgvADDRESSBOOK").SelectedRows.Count));
                 Assert.Equal("Uncheck", app.Get(() => app.Field<CheckBox>("ef").Text));
             }
@@ -108,7 +129,7 @@ namespace SMSGadget.Tests
                     App.Find<TextBox>(dialog, "fileTextBox").Text = file;
                     App.Click(dialog, "OK");
                 });
-                app.Click("ImportContacts_Click");
+                app.Press(App.Contacts, "Import");
                 app.WaitFor(() => app.Messages.Contains("Contacts successfully imported."));
                 var rows = app.Rows("_tblAllContacts");
                 Assert.Equal(new[] { "False", "1", "Alice", "01711111111", "Friends", "Berlin", "a@example.org", "n1", "", "0" }, rows[0]);
@@ -131,9 +152,9 @@ namespace SMSGadget.Tests
                 app.AddContact("Alice", "01711111111", "a1");
                 app.AddContact("Bob", "01722222222");
                 app.ChooseFile(csv);
-                app.Click("btnExport_Click");
+                app.Press(App.Contacts, "Export");
                 app.ChooseFile(text);
-                app.Click("btnExport_Click");
+                app.Press(App.Contacts, "Export");
             }
             Assert.Equal(new[] { "", "chk,#,Name,Phone,Group,Custom Field1,Custom Field2,Custom Field3,Last Msg Sent,Total Sent", "False,1,Alice,01711111111,,a1,,,,0,", "False,2,Bob,01722222222,,,,,,0," }, File.ReadAllLines(csv));
             string[] lines = File.ReadAllLines(text);
@@ -150,7 +171,7 @@ namespace SMSGadget.Tests
             using (var app = new App())
             {
                 app.AddContact("Alice", "01711111111");
-                app.Click("btnExport_Click");
+                app.Press(App.Contacts, "Export");
                 Assert.Equal("Contact list is empty.", app.Messages.Last());
             }
         }
@@ -172,7 +193,7 @@ namespace SMSGadget.Tests
                     table.Rows[1]["chk"] = true;
                     table.Rows[2]["chk"] = true;
                 });
-                app.Click("AddToRecipients_Click");
+                app.Press(App.Contacts, "Add to Recipients");
                 Assert.Equal("01722222222;01733333333", app.Get(() => app.Field<TextBox>("txtNumbers").Text));
                 Assert.Equal(1, app.Get(() => app.Field<TreeView>("navigationTree").SelectedNode.Index));
             }

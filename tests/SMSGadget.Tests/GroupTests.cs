@@ -25,37 +25,57 @@ namespace SMSGadget.Tests
             app.AddContact("Carol", "01733333333");
         }
 
+        /// <summary>Makes a group of these contacts (by phone) with the New Group button.</summary>
+        private static void NewGroup(App app, string name, params string[] phones)
+        {
+            app.GroupDialog(name, phones);
+            app.Press(App.Groups, "New Group");
+        }
+
         [Fact]
-        public void GroupIsCreatedEditedSelectedAndDeleted()
+        public void NewGroupGetsTheMembersPickedInTheDialog()
         {
             using (new Modem())
             using (var app = new App())
             {
                 AddThreeContacts(app);
                 var list = app.Field<ListView>("groupListView");
-                var tree = app.Field<TreeView>("navigationTree");
-                app.GroupDialog("Friends", "01711111111", "01722222222");
-                app.Click("odbGroups_Click");
+                NewGroup(app, "Friends", "01711111111", "01722222222");
                 Assert.Equal(new[] { "Friends", "2" }, app.Get(() => new[] { list.Items[0].Text, list.Items[0].SubItems[1].Text }));
                 Assert.Equal(new[] { "Friends", "Friends", "" }, Groups(app));
-                Assert.Equal("Groups [1]", app.Get(() => tree.Nodes[3].Text.Trim()));
+                Assert.Equal("Groups [1]", app.Get(() => app.Field<TreeView>("navigationTree").Nodes[3].Text.Trim()));
                 Assert.Contains("Friends", app.Get(() => app.Field<ComboBox>("cboGroup").Items.Cast<string>().ToList()));
+            }
+        }
 
+        [Fact]
+        public void EditedGroupIsRenamedAndGetsTheAddedMembers()
+        {
+            using (new Modem())
+            using (var app = new App())
+            {
+                AddThreeContacts(app);
+                var list = app.Field<ListView>("groupListView");
+                NewGroup(app, "Friends", "01711111111", "01722222222");
                 SelectGroup(app, 0);
                 app.GroupDialog("Pals", "01733333333");
-                app.Click("odbEdit_Click");
+                app.Press(App.Groups, "Edit Group");
                 Assert.Equal(new[] { "Pals", "Pals", "Pals" }, Groups(app));
                 Assert.Equal(new[] { "Pals", "3" }, app.Get(() => new[] { list.Items[0].Text, list.Items[0].SubItems[1].Text }));
+            }
+        }
 
-                app.Click("btnRefreshGroups_Click");
-                Assert.Equal(3, app.Get(() => app.Field<DataGridView>("dgMembers").Rows.Count));
-                Assert.Equal("Group [Pals]", app.Get(() => app.Field<Label>("label1").Text));
-
-                app.Answer("Yes");
-                app.Click("odbDelete_Click");
-                Assert.Equal(new[] { "", "", "" }, Groups(app));
-                Assert.Equal(0, app.Get(() => list.Items.Count));
-                Assert.Equal("Groups [0]", app.Get(() => tree.Nodes[3].Text.Trim()));
+        [Fact]
+        public void SelectedGroupListsItsMembers()
+        {
+            using (new Modem())
+            using (var app = new App())
+            {
+                AddThreeContacts(app);
+                NewGroup(app, "Friends", "01711111111", "01722222222");
+                SelectGroup(app, 0);
+                Assert.Equal(2, app.Get(() => app.Field<DataGridView>("dgMembers").Rows.Count));
+                Assert.Equal("Group [Friends]", app.Get(() => app.Field<Label>("label1").Text));
             }
         }
 
@@ -66,15 +86,15 @@ namespace SMSGadget.Tests
             using (var app = new App())
             {
                 AddThreeContacts(app);
-                app.GroupDialog("A", "01711111111", "01722222222");
-                app.Click("odbGroups_Click");
-                app.GroupDialog("B", "01711111111");
-                app.Click("odbGroups_Click");
+                NewGroup(app, "A", "01711111111", "01722222222");
+                NewGroup(app, "B", "01711111111");
                 Assert.Equal(new[] { "A;B", "A", "" }, Groups(app));
                 SelectGroup(app, 0);
                 app.Answer("Yes");
-                app.Click("odbDelete_Click");
+                app.Press(App.Groups, "Delete Group");
                 Assert.Equal(new[] { "B", "", "" }, Groups(app));
+                Assert.Equal(new[] { "B" }, app.Get(() => app.Field<ListView>("groupListView").Items.Cast<ListViewItem>().Select(item => item.Text).ToArray()));
+                Assert.Equal("Groups [1]", app.Get(() => app.Field<TreeView>("navigationTree").Nodes[3].Text.Trim()));
             }
         }
 
@@ -84,7 +104,7 @@ namespace SMSGadget.Tests
             using (new Modem())
             using (var app = new App())
             {
-                app.Click("odbDelete_Click");
+                app.Press(App.Groups, "Delete Group");
                 Assert.Equal("Please select the group row?", app.Messages.Last());
             }
         }
@@ -96,12 +116,10 @@ namespace SMSGadget.Tests
             using (var app = new App())
             {
                 AddThreeContacts(app);
-                app.GroupDialog("A", "01711111111");
-                app.Click("odbGroups_Click");
-                app.GroupDialog("B", "01722222222");
-                app.Click("odbGroups_Click");
+                NewGroup(app, "A", "01711111111");
+                NewGroup(app, "B", "01722222222");
                 app.Do(() => app.Field<ListView>("groupListView").Items.Cast<ListViewItem>().ToList().ForEach(item => item.Checked = true));
-                app.Click("AddGroupsToRecipients_Click");
+                app.Press(App.Groups, "Add to Recipients");
                 Assert.Equal("A;B", app.Get(() => app.Field<TextBox>("txtGroups").Text));
                 Assert.Equal(1, app.Get(() => app.Field<TreeView>("navigationTree").SelectedNode.Index));
             }

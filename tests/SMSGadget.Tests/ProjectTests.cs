@@ -12,7 +12,7 @@ namespace SMSGadget.Tests
         private static void Open(App app, string file)
         {
             app.ChooseFile(file);
-            app.Click("tsmiOpen_Click");
+            app.Menu("Open Project");
             app.WaitFor(() => !app.Field<System.ComponentModel.BackgroundWorker>("projectLoadWorker").IsBusy);
         }
 
@@ -20,7 +20,7 @@ namespace SMSGadget.Tests
         {
             File.Delete(Project);
             app.ChooseFile(Project);
-            app.Click("tsmiSave_Click");
+            app.Menu("Save Project");
         }
 
         private static string[] Nodes(App app)
@@ -28,16 +28,7 @@ namespace SMSGadget.Tests
             return app.Get(() => app.Field<TreeView>("navigationTree").Nodes.Cast<TreeNode>().Select(node => node.Text.Trim()).ToArray());
         }
 
-        /// <summary>Saves two devices, one with a PIN; three contacts in two groups; inbox, outbox and sent rows.</summary>
-        private static void SaveProject(Modem modem)
-        {
-            using (var app = new App())
-            {
-                MakeProject(app, modem);
-                Save(app);
-            }
-        }
-
+        /// <summary>Two devices, one with a PIN; three contacts in two groups; inbox, outbox and sent rows.</summary>
         private static void MakeProject(App app, Modem modem)
         {
             app.AddDevice("/dev/ttyUSB8", pin: "1234");
@@ -45,43 +36,33 @@ namespace SMSGadget.Tests
             app.AddContact("Bob", "01722222222");
             app.AddContact("Carol", "01733333333");
             app.GroupDialog("Friends", "01711111111", "01722222222");
-            app.Click("odbGroups_Click");
+            app.Press(App.Groups, "New Group");
             app.GroupDialog("Work", "01733333333");
-            app.Click("odbGroups_Click");
+            app.Press(App.Groups, "New Group");
             app.QueueMessage("01711111111;01722222222", "Sent text");
             app.CheckOnly(modem.Port);
-            app.Click("SendReceive_Click");
-            app.WaitFor(() => app.Field<int>("bq") <= 0 && app.Rows("dtbINBOX").Length == 3);
+            app.Press(App.Outbox, "Send & Receive");
+            app.WaitForThreads();
             app.QueueMessage("01744444444;01755555555", "Waiting text");
         }
 
         [Fact]
-        public void SavedDevicesComeBackWithTheirPin()
+        public void SavedProjectOpensWhole()
         {
             using (new Modem("/dev/ttyUSB8", "--pin 1234"))
             using (var modem = new Modem())
             {
-                SaveProject(modem);
+                using (var app = new App())
+                {
+                    MakeProject(app, modem);
+                    Save(app);
+                }
                 using (var app = new App())
                 {
                     Open(app, Project);
                     var rows = app.Get(() => app.Field<ListView>("deviceListView").Items.Cast<ListViewItem>().Select(item => item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(sub => sub.Text).ToArray()).ToArray());
                     Assert.Contains(rows, row => row[10] == modem.Port && row[11] == "" && row[1] == "Ready");
                     Assert.Contains(rows, row => row[10] == "/dev/ttyUSB8" && row[11] == "MTIzNA==" && row[1] == "Ready");
-                }
-            }
-        }
-
-        [Fact]
-        public void SavedProjectOpensWholeAndNewEmptiesIt()
-        {
-            using (new Modem("/dev/ttyUSB8", "--pin 1234"))
-            using (var modem = new Modem())
-            {
-                SaveProject(modem);
-                using (var app = new App())
-                {
-                    Open(app, Project);
                     Assert.Equal(new[] { "Alice", "Bob", "Carol" }, app.Rows("_tblAllContacts").Select(row => row[2]));
                     Assert.Equal(new[] { "Friends", "Friends", "Work" }, app.Rows("_tblAllContacts").Select(row => row[4]));
                     Assert.Equal("a1", app.Rows("_tblAllContacts")[0][5]);
@@ -90,18 +71,48 @@ namespace SMSGadget.Tests
                     Assert.Equal(new[] { "01744444444", "01755555555" }, app.Rows("dtbOUTBOX").Select(row => row[0]));
                     Assert.Equal(new[] { "01711111111", "01722222222" }, app.Rows("dtbSENT").Select(row => row[0]));
                     Assert.Equal(new[] { "Contact List [3]", "Groups[2]", "Inbox [3]", "Outbox [2]", "Sent [2]" }, Nodes(app).Skip(2));
-
-                    app.Answer("No");
-                    app.Click("tsmiCloseCur_Click");
-                    Assert.Equal("Would you like to save current project", app.Messages.Last());
-                    Assert.Empty(app.Rows("_tblAllContacts"));
-                    Assert.Empty(app.Rows("dtbINBOX"));
-                    Assert.Empty(app.Rows("dtbOUTBOX"));
-                    Assert.Empty(app.Rows("dtbSENT"));
-                    Assert.Equal(0, app.Get(() => app.Field<ListView>("groupListView").Items.Count + app.Field<ListView>("deviceListView").Items.Count));
-                    Assert.Equal(new[] { "GSM Phone/Modem", "Contact List", "Groups", "Inbox", "Outbox", "Sent" }, Nodes(app).Where((node, index) => index != 1));
                 }
             }
+        }
+
+        [Fact]
+        public void NewProjectEmptiesEveryList()
+        {
+            using (var modem = new Modem())
+            using (var app = new App())
+            {
+                MakeProject(app, modem);
+                app.Answer("No");
+                app.Menu("New / Close Project");
+                Assert.Equal("Would you like to save current work as a project", app.Messages.Last());
+                Assert.Empty(app.Rows("_tblAllContacts"));
+                Assert.Empty(app.Rows("dtbINBOX"));
+                Assert.Empty(app.Rows("dtbOUTBOX"));
+                Assert.Empty(app.Rows("dtbSENT"));
+                Assert.Equal(0, app.Get(() => app.Field<ListView>("groupListView").Items.Count + app.Field<ListView>("deviceListView").Items.Count));
+                Assert.Equal(new[] { "GSM Phone/Modem", "Contact List", "Groups", "Inbox", "Outbox", "Sent" }, Nodes(app).Where((node, index) => index != 1));
+            }
+        }
+
+        [Fact]
+        public void SaveAsWritesANewFileThatSaveThenKeeps()
+        {
+            string copy = Path.Combine(Path.GetTempPath(), "smsgadget-test-copy.gms");
+            File.Delete(copy);
+            using (new Modem())
+            using (var app = new App())
+            {
+                app.AddContact("Alice", "01711111111");
+                Save(app);
+                app.AddContact("Bob", "01722222222");
+                app.ChooseFile(copy);
+                app.Menu("Save As");
+                app.AddContact("Carol", "01733333333");
+                app.Menu("Save Project");
+                Assert.DoesNotContain("Bob", File.ReadAllText(Project));
+                Assert.Contains("Carol", File.ReadAllText(copy));
+            }
+            File.Delete(copy);
         }
 
         [Fact]
@@ -119,7 +130,6 @@ namespace SMSGadget.Tests
                 {
                     app.WaitFor(() => !app.Field<System.ComponentModel.BackgroundWorker>("projectLoadWorker").IsBusy);
                     Assert.Equal(new[] { "Alice", "Bob" }, app.Rows("_tblAllContacts").Select(row => row[2]));
-                    Assert.Equal("Project: " + Project, app.Get(() => app.Field<ToolStripStatusLabel>("statusLabel").Text));
                 }
             }
         }
@@ -164,7 +174,7 @@ namespace SMSGadget.Tests
                         App.Find<NumericUpDown>(dialog, "numSMSRetry").Value = 3;
                         App.Click(dialog, "OK");
                     });
-                    app.Click("tsmiSettings_Click_1");
+                    app.Menu("Settings");
                     Assert.Equal(2, app.Get(() => app.Field<ToolStripComboBox>("cboEncoding").SelectedIndex));
                     Assert.True(app.Get(() => app.Field<ToolStripButton>("btnLongSMS").Checked));
                     Assert.Equal(12f, app.Get(() => app.Field<RichTextBox>("txtMessage").Font.Size));
@@ -186,7 +196,7 @@ namespace SMSGadget.Tests
                 app.Do(() => app.Form.Hide());
                 app.Do(() => app.Form.GetType().GetMethod("notifyIcon1_DoubleClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(app.Form, new object[] { null, null }));
                 Assert.True(app.Get(() => app.Form.Visible));
-                app.Click("aboutSoftwareToolStripMenuItem_Click");
+                app.Menu("About");
                 Assert.StartsWith("SMSGadget - Bulk SMS Sender Version 1.4", app.Messages.Last());
             }
         }

@@ -1,6 +1,7 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using GsmComm.GsmCommunication;
 using GsmComm.PduConverter;
 using Xunit;
 
@@ -13,14 +14,17 @@ namespace SMSGadget.Tests
             return modem.Sent.Select(line => (SmsSubmitPdu)SmsPdu.Decode(line)).ToArray();
         }
 
-        private static void Run(App app, string handler)
+        /// <summary>Ticks the test's own device only, clicks the outbox button and waits for the thread.</summary>
+        private static void Run(App app, Modem modem, string button)
         {
-            app.Click(handler);
-            app.WaitFor(() => app.Field<int>("bq") <= 0 && app.Field<ToolStripButton>("B90AA").Enabled);
+            app.CheckOnly(modem.Port);
+            app.Press(App.Outbox, button);
+            app.WaitForThreads();
         }
 
-        private static void SelectRow(App app, string grid, int index)
+        private static void SelectRow(App app, int node, string grid, int index)
         {
+            app.Show(node);
             app.Do(() =>
             {
                 app.Field<DataGridView>(grid).ClearSelection();
@@ -55,7 +59,7 @@ namespace SMSGadget.Tests
                 string longText = string.Concat(Enumerable.Repeat("0123456789", 20));
                 app.QueueMessage("01744444444", longText);
 
-                Run(app, "Send_Click");
+                Run(app, modem, "Send");
                 Assert.Contains(app.Messages, text => text.StartsWith("You are using free version"));
                 SmsSubmitPdu[] sent = Sent(modem);
                 Assert.Equal(new[] { "01711111111", "01722222222", "01733333333", "01744444444", "01744444444" }, sent.Select(pdu => pdu.DestinationAddress));
@@ -86,7 +90,7 @@ namespace SMSGadget.Tests
             using (var app = new App("setSMSRetry=" + retries))
             {
                 app.QueueMessage("01711111111", "Retry");
-                Run(app, "Send_Click");
+                Run(app, modem, "Send");
                 Assert.Equal(delivered, modem.Sent.Length);
                 Assert.Equal("Error Sending", app.Rows("dtbSENT").Single()[6]);
                 Assert.Contains(Log(app), line => line.Contains("Sending Expception") && line.Contains("ERROR: 38"));
@@ -100,7 +104,7 @@ namespace SMSGadget.Tests
             using (var app = new App("setErrorcheck=True", "setErrorCount=2"))
             {
                 app.QueueMessage("01711111111;01722222222;01733333333", "Limit");
-                Run(app, "Send_Click");
+                Run(app, modem, "Send");
                 Assert.Equal(2, app.Rows("dtbSENT").Length);
                 Assert.Equal("01733333333", app.Rows("dtbOUTBOX").Single()[0]);
                 Assert.Contains(Log(app), line => line.Contains("Stopped sending thread on reaching error count limit: [2]"));
@@ -114,10 +118,12 @@ namespace SMSGadget.Tests
             using (var app = new App("setNumberOfSMS=1", "setPauseTime=2"))
             {
                 app.QueueMessage("01711111111;01722222222;01733333333", "Stop");
-                app.Click("Send_Click");
+                app.CheckOnly(modem.Port);
+                app.Press(App.Outbox, "Send");
                 app.WaitFor(() => app.Field<System.Data.DataTable>("dtbSENT").Rows.Count >= 1);
-                app.Click("Stop_Click");
-                app.WaitFor(() => Log(app).Any(line => line.Contains("User has stopped message sending")));
+                app.Press(App.Outbox, "Stop");
+                app.WaitForThreads();
+                Assert.Contains(Log(app), line => line.Contains("User has stopped message sending"));
                 Assert.Equal(2, modem.Sent.Length);
                 Assert.Equal("01733333333", app.Rows("dtbOUTBOX").Single()[0]);
             }
@@ -129,7 +135,7 @@ namespace SMSGadget.Tests
             using (var modem = new Modem())
             using (var app = new App("setAutoDel=True", "setAutoReply=True", "setAutoReplyMsg=Thanks"))
             {
-                Run(app, "Receive_Click");
+                Run(app, modem, "Receive");
                 var rows = app.Rows("dtbINBOX");
                 Assert.Equal(new[] { "+447700900123", "01701234567", "InfoSMS" }, rows.Select(row => row[0]));
                 Assert.Equal("Hi! The meeting moved to 10:30 @ room 4. Bring 2 copies, £5 for lunch.", rows[0][1]);
@@ -140,11 +146,10 @@ namespace SMSGadget.Tests
                 SmsSubmitPdu[] replies = Sent(modem);
                 Assert.Equal(new[] { "+447700900123", "01701234567" }, replies.Take(2).Select(pdu => pdu.DestinationAddress));
                 Assert.All(replies, pdu => Assert.StartsWith("Thanks", pdu.UserDataText));
-                var comm = new GsmCommMain(modem.Port, 115200, 1000);
-                comm.Open();
-                Assert.Empty(comm.ReadMessages(PhoneMessageStatus.All, "SM"));
-                Assert.Empty(comm.ReadMessages(PhoneMessageStatus.All, "ME"));
-                comm.Close();
+
+                // Deleted from the phone: receiving again brings nothing new.
+                Run(app, modem, "Receive");
+                Assert.Equal(3, app.Rows("dtbINBOX").Length);
             }
         }
 
@@ -155,7 +160,7 @@ namespace SMSGadget.Tests
             using (var app = new App())
             {
                 app.QueueMessage("01711111111", "Both");
-                Run(app, "SendReceive_Click");
+                Run(app, modem, "Send & Receive");
                 Assert.Single(modem.Sent);
                 Assert.Single(app.Rows("dtbSENT"));
                 Assert.Equal(3, app.Rows("dtbINBOX").Length);
@@ -163,41 +168,108 @@ namespace SMSGadget.Tests
         }
 
         [Fact]
-        public void OutboxSentAndInboxRowsAreResentRepliedAndDeleted()
+        public void OutboxRowIsResentToTheComposerAndDeleted()
         {
-            using (var modem = new Modem())
+            using (new Modem())
             using (var app = new App())
             {
-                var composer = new[] { "txtSubject", "txtMessage", "txtNumbers" };
                 app.Type("txtSubject", "Subject");
                 app.Do(() => app.Field<ToolStripButton>("btnNormalSMS").Checked = true);
                 app.QueueMessage("01711111111;01722222222", "Resend me");
                 app.Do(() => app.Field<ToolStripButton>("btnNormalSMS").Checked = false);
-                SelectRow(app, "dgvOUTBOX", 0);
-                app.Click("mnuResend_Click");
+                SelectRow(app, App.Outbox, "dgvOUTBOX", 0);
+                app.Press(App.Outbox, "Resend");
                 Assert.Equal(new[] { "Subject", "Resend me", "True" }, app.Get(() => new[] { app.Field<TextBox>("txtSubject").Text, app.Field<RichTextBox>("txtMessage").Text, app.Field<ToolStripButton>("btnNormalSMS").Checked.ToString() }));
-                SelectRow(app, "dgvOUTBOX", 0);
+                SelectRow(app, App.Outbox, "dgvOUTBOX", 0);
                 app.Answer("Yes");
-                app.Click("mnuDelete_Outbox_Click");
+                app.Press(App.Outbox, "Delete");
                 Assert.Equal("01722222222", app.Rows("dtbOUTBOX").Single()[0]);
+            }
+        }
 
-                Run(app, "SendReceive_Click");
-                SelectRow(app, "dgvSENT", 0);
-                app.Type("txtMessage", "");
-                app.Click("mnuResend_Sent_Click");
+        [Fact]
+        public void SentRowIsResentToTheComposerAndDeleted()
+        {
+            using (var modem = new Modem())
+            using (var app = new App())
+            {
+                app.QueueMessage("01711111111", "Resend me");
+                Run(app, modem, "Send");
+                SelectRow(app, App.Sent, "dgvSENT", 0);
+                app.Press(App.Sent, "Resend");
                 Assert.Equal("Resend me", app.Get(() => app.Field<RichTextBox>("txtMessage").Text));
-                SelectRow(app, "dgvSENT", 0);
+                SelectRow(app, App.Sent, "dgvSENT", 0);
                 app.Answer("Yes");
-                app.Click("mnuDelete_Sent_Click");
+                app.Press(App.Sent, "Delete");
                 Assert.Empty(app.Rows("dtbSENT"));
+            }
+        }
 
-                SelectRow(app, "dgvINBOX", 1);
-                app.Click("mnuReply_Click");
+        [Fact]
+        public void InboxRowIsRepliedToAndDeleted()
+        {
+            using (var modem = new Modem())
+            using (var app = new App())
+            {
+                Run(app, modem, "Receive");
+                SelectRow(app, App.Inbox, "dgvINBOX", 1);
+                app.Press(App.Inbox, "Reply");
                 Assert.Equal(new[] { "01701234567", "Привет! Как дела? 你好 👋" }, app.Get(() => new[] { app.Field<TextBox>("txtNumbers").Text, app.Field<RichTextBox>("txtMessage").Text }));
-                SelectRow(app, "dgvINBOX", 1);
+                SelectRow(app, App.Inbox, "dgvINBOX", 1);
                 app.Answer("Yes");
-                app.Click("mnuDelete_Inbox_Click");
+                app.Press(App.Inbox, "Delete");
                 Assert.Equal(new[] { "+447700900123", "InfoSMS" }, app.Rows("dtbINBOX").Select(row => row[0]));
+            }
+        }
+
+        [Fact]
+        public void SendIsRefusedWithoutADeviceATickOrAMessageAndTheRefusalsAreLogged()
+        {
+            // The path as WriteLog makes it.
+            string logFile = AppDomain.CurrentDomain.BaseDirectory + "Logs/" + DateTime.Now.Year + DateTime.Now.Month + DateTime.Now.Day + ".log";
+            int before = File.Exists(logFile) ? File.ReadAllLines(logFile).Length : 0;
+            using (var modem = new Modem())
+            using (var app = new App())
+            {
+                var events = app.Field<ListView>("errorLogListView");
+                app.Menu("New / Close Project");
+                app.Press(App.Outbox, "Send");
+                Assert.Contains(app.Get(() => events.Items.Cast<ListViewItem>().Select(item => item.Text).ToList()), line => line.EndsWith("Not phone/Modem is attached with the system. Please attach the phone/modem to send and receive message."));
+
+                app.AddDevice(modem.Port);
+                app.CheckOnly("");
+                app.Press(App.Outbox, "Send");
+                Assert.Contains(app.Get(() => events.Items.Cast<ListViewItem>().Select(item => item.Text).ToList()), line => line.EndsWith("Please select the GSM Phone/Modem from the list you want to use to send/receive message."));
+
+                app.CheckOnly(modem.Port);
+                app.Press(App.Outbox, "Send");
+                Assert.Contains(Log(app), line => line.EndsWith("There is no message in the outbox to Send."));
+                Assert.Empty(modem.Sent);
+            }
+            string[] logged = File.ReadAllLines(logFile).Skip(before).ToArray();
+            Assert.Contains(logged, line => line.Contains("][ERROR]  Not phone/Modem is attached"));
+            Assert.Contains(logged, line => line.Contains("][WARNING]  Please select the GSM Phone/Modem"));
+            Assert.Contains(logged, line => line.Contains("][ERROR]  There is no message in the outbox to Send."));
+        }
+
+        [Fact]
+        public void NewMessageClearsTheLogOfTheVisiblePanel()
+        {
+            using (var modem = new Modem())
+            using (var app = new App())
+            {
+                var events = app.Field<ListView>("errorLogListView");
+                app.CheckOnly(modem.Port);
+                app.Press(App.Outbox, "Send");
+                Assert.NotEmpty(Log(app));
+                app.Show(App.Devices);
+                Assert.NotEqual(0, app.Get(() => events.Items.Count));
+                app.Menu("New Message (clear log)");
+                Assert.Equal(0, app.Get(() => events.Items.Count));
+                Assert.NotEmpty(Log(app));
+                app.Show(App.Outbox);
+                app.Menu("New Message (clear log)");
+                Assert.Empty(Log(app));
             }
         }
     }
