@@ -140,6 +140,27 @@ namespace SMSGadget.Tests
         }
 
         [Fact]
+        public void ImportOfAMissingFileIsRefusedByTheForm()
+        {
+            using (new Modem())
+            using (var app = new App())
+            {
+                app.Answer(dialog =>
+                {
+                    App.Find<TextBox>(dialog, "fileTextBox").Text = Path.Combine(Path.GetTempPath(), "no-such-contacts.csv");
+                    // Name and Phone typed, as no header can be read.
+                    var combos = (ComboBox[])dialog.GetType().GetField("mapCombos", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dialog);
+                    combos[0].Text = "Name";
+                    combos[2].Text = "Phone";
+                    App.Click(dialog, "OK");
+                });
+                app.Press(App.Contacts, "Import");
+                app.WaitFor(() => app.Messages.Contains("File Not Found"));
+                Assert.Empty(app.Rows("_tblAllContacts"));
+            }
+        }
+
+        [Fact]
         public void ExportWritesCsvAndText()
         {
             string csv = Path.Combine(Path.GetTempPath(), "contacts-export.csv");
