@@ -90,8 +90,8 @@ namespace SMSGadget
                         Text = ""
                     };
                     newDevice.SubItems.Add(subItem);
-                    // "115200" is only the displayed value when WMI reports no MAXBAUDRATE. This
-                    // text is what checkSensorsConnections later parses as the baud rate.
+                    // "115200" stands in when WMI reports no MAXBAUDRATE. This text is the baud rate
+                    // the test below and checkSensorsConnections later open the port at.
                     subItem = new ListViewItem.ListViewSubItem()
                     {
                         Text = maxSpeed == null ? "115200" : maxSpeed.ToString()
@@ -118,7 +118,7 @@ namespace SMSGadget
 
                     // Each port gets its own connection, which is closed again after the details
                     // are read.
-                    GsmCommMain comm = new GsmCommMain(name.ToString(), System.Convert.ToInt32(maxSpeed), System.Convert.ToInt32(settings.setTryConnectionTimeout));
+                    GsmCommMain comm = new GsmCommMain(name.ToString(), System.Convert.ToInt32(newDevice.SubItems[8].Text), System.Convert.ToInt32(settings.setTryConnectionTimeout));
                     try
                     {
                         comm.Open();
@@ -149,6 +149,7 @@ namespace SMSGadget
                     {
                         // On an exception the row keeps its WMI status and empty detail columns;
                         // only the log records the error.
+                        comm.Close();
                         writeLogMessage("Device[" + name + "[" + caption + "]]" + error.Message, LogType.ERRORMESSAGE);
                     }
                 }
@@ -255,6 +256,7 @@ namespace SMSGadget
                     }
                     catch (Exception error)
                     {
+                        oneDevice_comm.Close();
                         oneDevice.SubItems[1].Text = "Not Ready";
                         oneDevice.SubItems[2].Text = "";
                         oneDevice.SubItems[3].Text = "";
@@ -297,14 +299,15 @@ namespace SMSGadget
         /// </summary>
         private void writeLogMessage(string msg, LogType msgType = LogType.NORMALMESSAGE)
         {
-            // The lock covers both WriteLog and the synchronous Invoke. Entries from several
-            // threads therefore reach the file and the list in the same order.
+            // The lock covers both WriteLog and the posting of the list update. Entries from several
+            // threads therefore reach the file and the list in the same order, and a worker does
+            // not wait for the UI thread while it holds the lock.
             lock (this.lockObject1)
             {
                 WriteLog(msg, msgType);
                 if (errorLogListView.InvokeRequired)
                 {
-                    errorLogListView.Invoke(new MethodInvoker(delegate
+                    errorLogListView.BeginInvoke(new MethodInvoker(delegate
                     {
                         ListViewItem rslt;
                         rslt = new ListViewItem()
@@ -427,9 +430,9 @@ namespace SMSGadget
                 returnResult = "";
                 String Text = smsWorker.GetFormatedMessage(Message);
 
-                // Formatted text longer than 160 characters goes out as several linked PDUs, sent
-                // one by one. A failure partway leaves the earlier parts already sent.
-                if (Text.Length > 160)
+                // Formatted text longer than 160 characters (70 for Unicode) goes out as several
+                // linked PDUs, sent one by one. A failure partway leaves the earlier parts already sent.
+                if (Text.Length > (isUnicode ? 70 : 160))
                 {
                     SmsSubmitPdu[] parts;
                     if (!isUnicode)
@@ -728,7 +731,7 @@ namespace SMSGadget
             }
             catch (ApplicationException error)
             {
-                ReportMessage("[" + comm.IdentifyDevice().Model + "] Reading Message Exception From Phone: " + error.Message, LogType.ERRORMESSAGE);
+                ReportMessage("Reading Message Exception From Phone: " + error.Message, LogType.ERRORMESSAGE);
             }
             return true;
         }

@@ -56,9 +56,9 @@ namespace SMSGadget
                             try
                             {
                                 string text = smsWorker.GetFormatedMessage(row[1].ToString(), formatIndex);
-                                if (text.Length > 160)
+                                if (text.Length > (row[3].ToString() == "16-bit Unicode(UCS2)(70 character)" ? 70 : 160))
                                 {
-                                    // Text over 160 characters is split into concatenated parts,
+                                    // Text over 160 characters (70 for UCS2) is split into concatenated parts,
                                     // each sent and counted on its own. The Flash setting is not
                                     // applied on this path.
                                     SmsSubmitPdu[] parts = row[3].ToString() == "16-bit Unicode(UCS2)(70 character)" ? SmartMessageFactory.CreateConcatTextMessage(text, true, row[0].ToString()) : SmartMessageFactory.CreateConcatTextMessage(text, row[0].ToString());
@@ -119,9 +119,6 @@ namespace SMSGadget
                                 {
                                     errorCounter++;
                                 }
-
-                                pauseCounter--;
-                                receiveCounter--;
 
                                 ReportMessage("[" + comm.IdentifyDevice().Model + "] Sending Expception: " + sendError.Message, LogType.ERRORMESSAGE);
                             }
@@ -207,8 +204,7 @@ namespace SMSGadget
                 }
                 catch (Exception error)
                 {
-                    SetControlsEnabled((--bq <= 0));
-                    ReportMessage("[" + comm.IdentifyDevice().Model + "] Exception occurred while sending message:" + lastMessage + "Exception: [" + error.Message + "]", LogType.ERRORMESSAGE);
+                    ReportMessage("Exception occurred while sending message:" + lastMessage + "Exception: [" + error.Message + "]", LogType.ERRORMESSAGE);
                 }
 
                 // Inbox processing after the loop is skipped when the user asked to stop, but it
@@ -235,11 +231,11 @@ namespace SMSGadget
                 }
                 catch (Exception closeError)
                 {
-                    SetControlsEnabled((--bq <= 0));
-                    ReportMessage("[" + comm.IdentifyDevice().Model + "] Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
+                    comm.Close();
+                    ReportMessage("Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
                 }
 
-                SetControlsEnabled((--bq <= 0));
+                SetControlsEnabled((Interlocked.Decrement(ref bq) <= 0));
                 ReportMessage(finishMessage, completed ? LogType.HAPPYMESSAGE : LogType.ERRORMESSAGE);
             }
         }
@@ -282,7 +278,7 @@ namespace SMSGadget
                             try
                             {
                                 string text = smsWorker.GetFormatedMessage(row[1].ToString(), formatIndex);
-                                if (text.Length > 160)
+                                if (text.Length > (row[3].ToString() == "16-bit Unicode(UCS2)(70 character)" ? 70 : 160))
                                 {
                                     SmsSubmitPdu[] parts = row[3].ToString() == "16-bit Unicode(UCS2)(70 character)" ? SmartMessageFactory.CreateConcatTextMessage(text, true, row[0].ToString()) : SmartMessageFactory.CreateConcatTextMessage(text, row[0].ToString());
                                     foreach (SmsSubmitPdu part in parts)
@@ -330,8 +326,6 @@ namespace SMSGadget
                                 {
                                     errorCounter++;
                                 }
-
-                                pauseCounter--;
 
                                 ReportMessage("[" + comm.IdentifyDevice().Model + "] Sending Expception: " + sendError.Message, LogType.ERRORMESSAGE);
                             }
@@ -389,8 +383,7 @@ namespace SMSGadget
                 }
                 catch (Exception error)
                 {
-                    SetControlsEnabled((--bq <= 0));
-                    ReportMessage("[" + comm.IdentifyDevice().Model + "] Exception occurred while sending message:" + lastMessage + "Exception: [" + error.Message + "]", LogType.ERRORMESSAGE);
+                    ReportMessage("Exception occurred while sending message:" + lastMessage + "Exception: [" + error.Message + "]", LogType.ERRORMESSAGE);
                 }
 
                 bool completed = false;
@@ -406,11 +399,11 @@ namespace SMSGadget
                 }
                 catch (Exception closeError)
                 {
-                    SetControlsEnabled((--bq <= 0));
-                    ReportMessage("[" + comm.IdentifyDevice().Model + "] Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
+                    comm.Close();
+                    ReportMessage("Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
                 }
 
-                SetControlsEnabled((--bq <= 0));
+                SetControlsEnabled((Interlocked.Decrement(ref bq) <= 0));
                 ReportMessage(finishMessage, completed ? LogType.HAPPYMESSAGE : LogType.ERRORMESSAGE);
             }
         }
@@ -433,7 +426,7 @@ namespace SMSGadget
             }
             catch (Exception receiveError)
             {
-                ReportMessage("[" + comm.IdentifyDevice().Model + "] " + receiveError.Message, LogType.HAPPYMESSAGE);
+                ReportMessage(receiveError.Message, LogType.ERRORMESSAGE);
             }
 
             try
@@ -443,11 +436,11 @@ namespace SMSGadget
             }
             catch (Exception closeError)
             {
-                SetControlsEnabled((--bq <= 0));
-                ReportMessage("[" + comm.IdentifyDevice().Model + "] Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
+                comm.Close();
+                ReportMessage("Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
             }
 
-            SetControlsEnabled((--bq <= 0));
+            SetControlsEnabled((Interlocked.Decrement(ref bq) <= 0));
         }
 
         /// <summary>
@@ -490,6 +483,7 @@ namespace SMSGadget
             }
             catch (Exception connectError)
             {
+                comm.Close();
                 writeLogMessage("Connection error[" + port + "]: " + connectError.Message, LogType.ERRORMESSAGE);
             }
 
@@ -740,12 +734,13 @@ namespace SMSGadget
                 }
 
                 navigationTree.SelectedNode = navigationTree.Nodes[5];
+                // bq counts the started worker threads. It is counted before the start, so a worker
+                // that finishes at once cannot take it below zero. Each worker decrements it as it
+                // finishes, and SetControlsEnabled is passed true when it reaches zero.
+                Interlocked.Increment(ref bq);
+
                 // workerThread is overwritten on every pass, so it only refers to the thread started last.
                 workerThread.Start();
-
-                // bq counts the started worker threads. Each worker decrements it as it finishes,
-                // and SetControlsEnabled is passed true when it reaches zero.
-                bq++;
             }
             SetControlsEnabled((bq <= 0));
 

@@ -280,12 +280,12 @@ namespace SMSGadget
 			lt.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
 			{
-				Text = ""
+				Text = devices.SMSC
 			};
 			lt.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
 			{
-				Text = devices.SMSC
+				Text = ""
 			};
 			lt.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
@@ -436,6 +436,9 @@ namespace SMSGadget
 			{
 				if (_tblAllContacts.Rows[selectedRowIndex] != null)
 				{
+					object oldPhone;
+					recordDictionary.TryRemove(_tblAllContacts.Rows[selectedRowIndex][3].ToString(), out oldPhone);
+					recordDictionary.TryAdd(phone, null);
 					_tblAllContacts.Rows[selectedRowIndex][2] = name;
 					_tblAllContacts.Rows[selectedRowIndex][3] = phone;
 					_tblAllContacts.Rows[selectedRowIndex][4] = group;
@@ -609,7 +612,7 @@ namespace SMSGadget
 						{
 							mob = string.Concat("0", mob);
 						}
-						if (mob[0] != '0' && mob.Length == 11)
+						if (!mob.StartsWith("0") && mob.Length == 11)
 						{
 							AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], "", 0);
 							continue;
@@ -644,6 +647,7 @@ namespace SMSGadget
 					if (!System.IO.File.Exists(imp.filename))
 					{
 						MessageBox.Show("File Not Found");
+						Application.UseWaitCursor = false;
 						return;
 					}
 					System.Data.OleDb.OleDbConnection MyConnection;
@@ -670,6 +674,7 @@ namespace SMSGadget
 					{
 						MessageBox.Show("No Data To Import.");
 						Cursor.Current = Cursors.Default;
+						Application.UseWaitCursor = false;
 						return;
 					}
 					imp.excelList.Clear();
@@ -687,7 +692,7 @@ namespace SMSGadget
 						{
 							mob = string.Concat("0", mob);
 						}
-						if (mob[0] != '0' && mob.Length == 11)
+						if (!mob.StartsWith("0") && mob.Length == 11)
 						{
 							// Each excelList entry holds name, phone, an empty slot, group, three
 							// custom fields and a zero sent count. The final pass reads it by
@@ -713,6 +718,7 @@ namespace SMSGadget
 					{
 						MessageBox.Show("File Not Found");
 						Cursor.Current = Cursors.Default;
+						Application.UseWaitCursor = false;
 						return;
 					}
 					delimiter = (imp.commaRadio.Checked ? "," : "	");
@@ -721,6 +727,7 @@ namespace SMSGadget
 					{
 						MessageBox.Show("No Data To Import.");
 						Cursor.Current = Cursors.Default;
+						Application.UseWaitCursor = false;
 						return;
 					}
 					imp.excelList.Clear();
@@ -733,8 +740,8 @@ namespace SMSGadget
 							continue;
 						}
 						// CSV columns are taken by fixed position: name, phone, group, then custom
-						// fields from index 3.
-						string[] ar = s[i].Split(new char[] { Convert.ToChar(delimiter) });
+						// fields from index 3. Fields missing at the end of a line read as empty.
+						string[] ar = (s[i] + new string(Convert.ToChar(delimiter), 7)).Split(new char[] { Convert.ToChar(delimiter) });
 						string mob = ar[1];
 						if (mob.Length > 11 && mob.Substring(0, 3) == "639")
 						{
@@ -744,7 +751,7 @@ namespace SMSGadget
 						{
 							mob = string.Concat("0", mob);
 						}
-						if (mob[0] != '0' && mob.Length == 11)
+						if (!mob.StartsWith("0") && mob.Length == 11)
 						{
 							imp.excelList.Add(new object[] { ar[0], mob, "", ar[2], (imp.columnList[3] != "-1" ? ar[3] : ""), (imp.columnList[4] != "-1" ? ar[4] : ""), (imp.columnList[5] != "-1" ? ar[5] : ""), 0 });
 							if ((imp.columnList[6] != "-1" ? ar[6].ToLower() : "no") == "yes")
@@ -780,7 +787,7 @@ namespace SMSGadget
 							{
 								mob = string.Concat("0", mob);
 							}
-							if (mob.ToString()[0] != '0' && mob.Length == 11)
+							if (!mob.StartsWith("0") && mob.Length == 11)
 							{
 								AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), "", 0);
 								// On the last entry, the success message is shown once.
@@ -824,7 +831,7 @@ namespace SMSGadget
 					}
 					for (int i = 0; i < dgvADDRESSBOOK.Rows.Count; i++)
 					{
-						dgvADDRESSBOOK.SelectAll();
+						dgvADDRESSBOOK.ClearSelection();
 					}
 					ef.Text = "Check All";
 					ef.Checked = false;
@@ -909,7 +916,7 @@ namespace SMSGadget
 				{
 					txtGroups.Text = ch[i].SubItems[0].Text;
 				}
-				else if (txtGroups.Text.IndexOf(ch[i].SubItems[0].Text, StringComparison.Ordinal) != 0)
+				else if (!txtGroups.Text.Split(';').Contains(ch[i].SubItems[0].Text))
 				{
 					TextBox b60AA = txtGroups;
 					b60AA.Text = string.Concat(b60AA.Text, ";", ch[i].SubItems[0].Text);

@@ -231,7 +231,7 @@ namespace SMSGadget
                 DataRow[] rows = _tblAllContacts.Select("Group like '%" + EscapeFilterValue(groupname) + "%'");
                 foreach (DataRow row in rows)
                 {
-                    row[4] = row[4].ToString().Replace(groupname + ";", "").Replace(groupname, "");
+                    row[4] = string.Join(";", row[4].ToString().Split(';').Where(name => name != groupname));
                 }
 
 
@@ -324,8 +324,7 @@ namespace SMSGadget
             DataRow[] rows = _tblAllContacts.Select(filter);
             foreach (DataRow row in rows)
             {
-                string grouptext = row[4].ToString().Replace(selectedgroup + ";", "");
-                grouptext = grouptext.Replace(selectedgroup, "");
+                string grouptext = string.Join(";", row[4].ToString().Split(';').Where(name => name != selectedgroup));
                 row[4] = grouptext;
             }
            
@@ -334,6 +333,7 @@ namespace SMSGadget
             int selectedIndex = groupListView.SelectedItems[0].Index;
 
             groupListView.SelectedItems[0].Remove();
+            cboGroup.Items.Remove(selectedgroup);
 
             if (selectedIndex < groupListView.Items.Count)
             {

@@ -201,6 +201,9 @@ namespace SMSGadget
 
         private void mnuDelete_Draft_Click(object sender, EventArgs e)
         {
+            if (ListViewOutboxMessage.SelectedItems.Count <= 0)
+                return;
+
             if (MessageBox.Show("Are you sure to delete the select message in draft?", "Warning", MessageBoxButtons.YesNo,
                                 MessageBoxIcon.Warning) == DialogResult.Yes)
             {
@@ -341,10 +344,11 @@ namespace SMSGadget
         private void ReportMessage(string msg, LogType msgType = LogType.NORMALMESSAGE)
         {
             // The lock keeps log entries from several threads in one order in both the list and
-            // the file. Invoke runs the list update on the UI thread and waits for it.
+            // the file. BeginInvoke queues the list update for the UI thread without waiting, so a
+            // worker holding the lock never waits for a UI thread that waits for the lock.
             lock (lockObject4)
             {
-                statusListView.Invoke(new MethodInvoker(() =>
+                statusListView.BeginInvoke(new MethodInvoker(() =>
                 {
                     var logItem = new ListViewItem { Text = "[ " + DateTime.Now + " ] " + msg };
                     switch (msgType)
@@ -403,10 +407,11 @@ namespace SMSGadget
                                 if (contacts.Any())
                                 {
                                     // The address book stores the send count in column 9 as text
-                                    // and the last send time in column 8. A value that does not
-                                    // convert to an integer throws here, and the catch below logs
-                                    // it and returns null.
-                                    contacts[0][9] = (Convert.ToInt32(contacts[0][9]) + 1).ToString(CultureInfo.InvariantCulture);
+                                    // and the last send time in column 8. A value that is not a
+                                    // number counts as 0.
+                                    int totalSent;
+                                    int.TryParse(contacts[0][9].ToString(), out totalSent);
+                                    contacts[0][9] = (totalSent + 1).ToString(CultureInfo.InvariantCulture);
                                     contacts[0][8] = DateTime.Now.ToString(CultureInfo.InvariantCulture);
                                 }
 

@@ -129,7 +129,10 @@ namespace SMSGadget
                     this.ResizeInboxResult();
                 }));
             }
-            this.OnResize(null);
+            this.Invoke(new System.Windows.Forms.MethodInvoker(delegate
+            {
+                this.OnResize(null);
+            }));
         }
 
         /// <summary>
@@ -222,13 +225,18 @@ namespace SMSGadget
                             if (this.SaveProject(false))
                             {
                                 this.NewProject();
+                                break;
                             }
-                            break;
+                            return;
                         }
                     case DialogResult.No:
                         {
                             this.NewProject();
                             break;
+                        }
+                    default:
+                        {
+                            return;
                         }
                 }
             }
@@ -246,13 +254,18 @@ namespace SMSGadget
                                 if (this.SaveProject(false))
                                 {
                                     this.NewProject();
+                                    break;
                                 }
-                                break;
+                                return;
                             }
                         case DialogResult.No:
                             {
                                 this.NewProject();
                                 break;
+                            }
+                        default:
+                            {
+                                return;
                             }
                     }
                 }
@@ -261,8 +274,8 @@ namespace SMSGadget
                     this.NewProject();
                 }
             }
-            // The file dialog opens after the prompt whatever the answer, including Cancel or a
-            // failed save.
+            // The file dialog opens only after the current project was closed; Cancel or a failed
+            // save keeps it open and opens nothing.
             OpenFileDialog dlg = new OpenFileDialog();
             dlg.Filter = "SMS Gadject Project | *.gms;*.GMS;";
             dlg.FilterIndex = 1;
@@ -273,13 +286,12 @@ namespace SMSGadget
             {
                 return;
             }
-            // projectFilePath is set before the busy check. If a load is already running, the new path is
-            // stored but no new load starts.
-            this.projectFilePath = dlg.FileName;
+            // If a load is already running, no new load starts and projectFilePath is left as it is.
             if (this.projectLoadWorker.IsBusy)
             {
                 return;
             }
+            this.projectFilePath = dlg.FileName;
             this.projectLoadWorker.RunWorkerAsync();
         }
 
@@ -727,11 +739,16 @@ namespace SMSGadget
 
         /// <summary>
         /// This runs on the UI thread after DoWork ends, whether or not DoWork threw, so the loader
-        /// is always hidden.
+        /// is always hidden. A failed load is reported and its partly loaded project closed.
         /// </summary>
         private void bkgrdProLoader_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             this.cdLoadProgress(false);
+            if (e.Error != null)
+            {
+                MessageBox.Show("The project could not be opened: " + e.Error.Message, "Open Project", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                this.NewProject();
+            }
         }
 
         private void tsmiCloseCur_MouseEnter(object sender, EventArgs e)
@@ -843,7 +860,8 @@ namespace SMSGadget
         {
             if (!this.dttProjSaveOnQuit())
             {
-                this.Close();
+                e.Cancel = true;
+                return;
             }
             // The current file is stored as the last project only when one is set. Settings are
             // saved on every close.
@@ -882,9 +900,9 @@ namespace SMSGadget
                     // The blue part is placed using the name's width measured with the tree's own
                     // font. Both parts are drawn 11 pixels below the node's top.
                     float widthofstring = nodexe.Graphics.MeasureString(txt, font).Width;
-                    nodexe.Graphics.DrawString(txt, new Font("Segoe UI", 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0), SystemBrushes.WindowText, (float)(nodexe.Bounds.X + 2), (float)(nodexe.Bounds.Y + 11));
                     using (Font font2 = new Font("Segoe UI", 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0))
                     {
+                        nodexe.Graphics.DrawString(txt, font2, SystemBrushes.WindowText, (float)(nodexe.Bounds.X + 2), (float)(nodexe.Bounds.Y + 11));
                         using (SolidBrush blueBrush = new SolidBrush(Color.Blue))
                         {
                             nodexe.Graphics.DrawString(count, font2, blueBrush, (float)nodexe.Bounds.Left + widthofstring, (float)(nodexe.Bounds.Top + 11));
@@ -893,7 +911,10 @@ namespace SMSGadget
                 }
                 else
                 {
-                    nodexe.Graphics.DrawString(nodexe.Node.Text, new Font("Segoe UI", 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0), SystemBrushes.WindowText, (float)nodexe.Bounds.X, (float)(nodexe.Bounds.Y + 11));
+                    using (Font nodeFont = new Font("Segoe UI", 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0))
+                    {
+                        nodexe.Graphics.DrawString(nodexe.Node.Text, nodeFont, SystemBrushes.WindowText, (float)nodexe.Bounds.X, (float)(nodexe.Bounds.Y + 11));
+                    }
                 }
             }
         }
@@ -979,12 +1000,12 @@ namespace SMSGadget
         }
 
         /// <summary>
-        /// Fewer than two contact rows shows the "empty" message, so a single contact is not
-        /// exported. FileMode.Create overwrites an existing file.
+        /// An empty contact list shows the "empty" message. FileMode.Create overwrites an existing
+        /// file.
         /// </summary>
         private void dttExportContactsList(object sender, EventArgs e)
         {
-            if (this._tblAllContacts.Rows.Count >= 2)
+            if (this._tblAllContacts.Rows.Count >= 1)
             {
                 SaveFileDialog sfileDlg = new SaveFileDialog();
                 sfileDlg.Filter = "Save as csv file(.csv)|*.csv | Save as text file(.txt)|*.txt";
@@ -1086,10 +1107,11 @@ namespace SMSGadget
                     stringlength2 = 0;
                     foreach (object item2 in this._tblAllContacts.Rows[l].ItemArray)
                     {
-                        strBuild.Append(item2.ToString().Trim());
+                        string value = item2.ToString().Trim();
+                        strBuild.Append(value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\"");
                         // The counter never reaches the column count, so each row ends with a
-                        // trailing comma. Three values a, b and c give "a,b,c,". Values are
-                        // written unquoted.
+                        // trailing comma. Three values a, b and c give "a,b,c,". A value holding a
+                        // comma, quote or line break is quoted, its quotes doubled.
                         if (stringlength2++ < interruptNumb2)
                         {
                             strBuild.Append(",");

@@ -22,15 +22,15 @@ namespace SMSGadget
 			{
 				Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "Logs");
 			}
-			// Month and day are not zero-padded, so month 3 and day 5 give a name ending in
-			// "35.log". FileMode.Append creates the file if it is missing.
+			// Month and day are zero-padded, so 5 March 2025 gives "20250305.log". FileMode.Append
+			// creates the file if it is missing.
 			StreamWriter streamWriter = new StreamWriter(File.Open(string.Concat(new object[]
 			{
 				AppDomain.CurrentDomain.BaseDirectory,
 				"Logs\\",
 				DateTime.Now.Year,
-				DateTime.Now.Month,
-				DateTime.Now.Day,
+				DateTime.Now.Month.ToString("00"),
+				DateTime.Now.Day.ToString("00"),
 				".log"
 			}), FileMode.Append));
 			SMSGadget.LogType type = logType;

@@ -110,6 +110,14 @@ namespace SMSGadget.Tests
                 app.Answer("Yes");
                 app.Press(App.Composer, "Delete Draft");
                 Assert.Equal(new[] { "Second" }, app.Get(() => drafts.Items.Cast<ListViewItem>().Select(item => item.SubItems[1].Text).ToArray()));
+
+                // With no draft selected there is nothing to delete and no question.
+                app.Do(() => drafts.SelectedItems.Clear());
+                int asked = app.Messages.Count;
+                app.Answer("Yes");
+                app.Press(App.Composer, "Delete Draft");
+                Assert.Equal(asked, app.Messages.Count);
+                Assert.Equal(1, app.Get(() => drafts.Items.Count));
             }
         }
 

@@ -118,6 +118,7 @@ namespace SMSGadget.Tests
                 string.Join(separator, "Alice", "01711111111", "Friends", "Berlin", "a@example.org", "n1"),
                 "",
                 string.Join(separator, "Bob", "9171234567", "Work", "Paris", "b@example.org", "n2"),
+                "Dave",
                 string.Join(separator, "Alice twice", "01711111111", "Friends", "Rome", "c@example.org", "n3")
             });
             using (new Modem())
@@ -134,7 +135,9 @@ namespace SMSGadget.Tests
                 var rows = app.Rows("_tblAllContacts");
                 Assert.Equal(new[] { "False", "1", "Alice", "01711111111", "Friends", "Berlin", "a@example.org", "n1", "", "0" }, rows[0]);
                 Assert.Equal(new[] { "False", "2", "Bob", "09171234567", "Work", "Paris", "b@example.org", "n2", "", "0" }, rows[1]);
-                Assert.Equal(2, rows.Length);
+                // A line without its other fields reads them as empty.
+                Assert.Equal(new[] { "False", "3", "Dave", "", "", "", "", "", "", "0" }, rows[2]);
+                Assert.Equal(3, rows.Length);
             }
             File.Delete(file);
         }
@@ -172,12 +175,13 @@ namespace SMSGadget.Tests
             {
                 app.AddContact("Alice", "01711111111", "a1");
                 app.AddContact("Bob", "01722222222");
+                app.AddContact("Doe, John", "01733333333");
                 app.ChooseFile(csv);
                 app.Press(App.Contacts, "Export");
                 app.ChooseFile(text);
                 app.Press(App.Contacts, "Export");
             }
-            Assert.Equal(new[] { "", "chk,#,Name,Phone,Group,Custom Field1,Custom Field2,Custom Field3,Last Msg Sent,Total Sent", "False,1,Alice,01711111111,,a1,,,,0,", "False,2,Bob,01722222222,,,,,,0," }, File.ReadAllLines(csv));
+            Assert.Equal(new[] { "", "chk,#,Name,Phone,Group,Custom Field1,Custom Field2,Custom Field3,Last Msg Sent,Total Sent", "False,1,Alice,01711111111,,a1,,,,0,", "False,2,Bob,01722222222,,,,,,0,", "False,3,\"Doe, John\",01733333333,,,,,,0," }, File.ReadAllLines(csv));
             string[] lines = File.ReadAllLines(text);
             Assert.Equal(new[] { "#", "Name", "Phone", "Group" }, lines[1].Split('\t').Take(4).Select(s => s.Trim()));
             Assert.Equal(new[] { "1", "Alice", "01711111111", "", "a1" }, lines[2].Split('\t').Take(5).Select(s => s.Trim()));
@@ -186,12 +190,11 @@ namespace SMSGadget.Tests
         }
 
         [Fact]
-        public void ExportOfFewerThanTwoContactsSaysTheListIsEmpty()
+        public void ExportOfAnEmptyListSaysTheListIsEmpty()
         {
             using (new Modem())
             using (var app = new App())
             {
-                app.AddContact("Alice", "01711111111");
                 app.Press(App.Contacts, "Export");
                 Assert.Equal("Contact list is empty.", app.Messages.Last());
             }

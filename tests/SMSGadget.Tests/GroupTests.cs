@@ -57,10 +57,11 @@ namespace SMSGadget.Tests
                 AddThreeContacts(app);
                 var list = app.Field<ListView>("groupListView");
                 NewGroup(app, "Friends", "01711111111", "01722222222");
+                NewGroup(app, "Friends club", "01733333333");
                 SelectGroup(app, 0);
                 app.GroupDialog("Pals", "01733333333");
                 app.Press(App.Groups, "Edit Group");
-                Assert.Equal(new[] { "Pals", "Pals", "Pals" }, Groups(app));
+                Assert.Equal(new[] { "Pals", "Pals", "Friends club;Pals" }, Groups(app));
                 Assert.Equal(new[] { "Pals", "3" }, app.Get(() => new[] { list.Items[0].Text, list.Items[0].SubItems[1].Text }));
             }
         }
@@ -86,15 +87,18 @@ namespace SMSGadget.Tests
             using (var app = new App())
             {
                 AddThreeContacts(app);
-                NewGroup(app, "A", "01711111111", "01722222222");
-                NewGroup(app, "B", "01711111111");
-                Assert.Equal(new[] { "A;B", "A", "" }, Groups(app));
+                NewGroup(app, "Work", "01711111111", "01722222222");
+                NewGroup(app, "Workers", "01711111111", "01733333333");
+                NewGroup(app, "Work team", "01733333333");
+                Assert.Equal(new[] { "Work;Workers", "Work", "Workers;Work team" }, Groups(app));
                 SelectGroup(app, 0);
                 app.Answer("Yes");
                 app.Press(App.Groups, "Delete Group");
-                Assert.Equal(new[] { "B", "", "" }, Groups(app));
-                Assert.Equal(new[] { "B" }, app.Get(() => app.Field<ListView>("groupListView").Items.Cast<ListViewItem>().Select(item => item.Text).ToArray()));
-                Assert.Equal("Groups [1]", app.Get(() => app.Field<TreeView>("navigationTree").Nodes[3].Text.Trim()));
+                // Only the whole name goes: a name holding it stays.
+                Assert.Equal(new[] { "Workers", "", "Workers;Work team" }, Groups(app));
+                Assert.Equal(new[] { "Workers", "Work team" }, app.Get(() => app.Field<ListView>("groupListView").Items.Cast<ListViewItem>().Select(item => item.Text).ToArray()));
+                Assert.Equal("Groups [2]", app.Get(() => app.Field<TreeView>("navigationTree").Nodes[3].Text.Trim()));
+                Assert.Equal(new[] { "Workers", "Work team" }, app.Get(() => app.Field<ComboBox>("cboGroup").Items.Cast<string>().ToArray()));
             }
         }
 
@@ -119,6 +123,9 @@ namespace SMSGadget.Tests
                 NewGroup(app, "A", "01711111111");
                 NewGroup(app, "B", "01722222222");
                 app.Do(() => app.Field<ListView>("groupListView").Items.Cast<ListViewItem>().ToList().ForEach(item => item.Checked = true));
+                app.Press(App.Groups, "Add to Recipients");
+                Assert.Equal("A;B", app.Get(() => app.Field<TextBox>("txtGroups").Text));
+                // A group already listed, wherever it stands, is not added again.
                 app.Press(App.Groups, "Add to Recipients");
                 Assert.Equal("A;B", app.Get(() => app.Field<TextBox>("txtGroups").Text));
                 Assert.Equal(1, app.Get(() => app.Field<TreeView>("navigationTree").SelectedNode.Index));

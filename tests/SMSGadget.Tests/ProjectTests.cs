@@ -158,6 +158,51 @@ namespace SMSGadget.Tests
         }
 
         [Fact]
+        public void QuitIsCancelledWhenTheProjectIsNotSaved()
+        {
+            using (new Modem())
+            using (var app = new App("setProjectSaveType=2"))
+            {
+                app.AddContact("Alice", "01711111111");
+                // The save dialog is closed with Cancel.
+                app.Menu("Quit");
+                Assert.True(app.Get(() => app.Form.Visible && !app.Form.IsDisposed));
+                app.Do(() => app.Field<Settings>("settings").setProjectSaveType = 0);
+            }
+        }
+
+        [Fact]
+        public void CancelAtTheSavePromptOpensNoProject()
+        {
+            using (new Modem())
+            using (var app = new App())
+            {
+                app.AddContact("Alice", "01711111111");
+                Save(app);
+                app.AddContact("Bob", "01722222222");
+                app.Answer("Cancel");
+                Open(app, Project);
+                Assert.Equal(new[] { "Alice", "Bob" }, app.Rows("_tblAllContacts").Select(row => row[2]));
+            }
+        }
+
+        [Fact]
+        public void AProjectThatFailsToLoadIsReportedAndClosed()
+        {
+            string broken = Path.Combine(Path.GetTempPath(), "smsgadget-broken.gms");
+            File.WriteAllLines(broken, new[] { "***#####([Groups]***#####)", "Friends^!~2", "***#####([Inbox]***#####)", "+447700900123^!~Hello^!~no date" });
+            using (new Modem())
+            using (var app = new App())
+            {
+                Open(app, broken);
+                app.WaitFor(() => app.Messages.Any(text => text.StartsWith("The project could not be opened: ")));
+                Assert.Equal(0, app.Get(() => app.Field<ListView>("groupListView").Items.Count));
+                Assert.Equal("", app.Field<string>("projectFilePath"));
+            }
+            File.Delete(broken);
+        }
+
+        [Fact]
         public void SettingsAreChangedInTheDialogTakeEffectAndLast()
         {
             using (new Modem())

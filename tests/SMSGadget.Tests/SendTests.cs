@@ -46,9 +46,13 @@ namespace SMSGadget.Tests
                 var encoding = app.Field<ToolStripComboBox>("cboEncoding");
                 var flash = app.Field<ToolStripButton>("btnNormalSMS");
                 app.AddContact("Alice", "01711111111");
+                // A send count the user emptied in the grid counts from zero.
+                app.Do(() => app.Field<System.Data.DataTable>("_tblAllContacts").Rows[0][9] = "");
                 app.QueueMessage("01711111111", "Plain text");
                 app.Do(() => encoding.SelectedIndex = 2);
                 app.QueueMessage("01722222222", "Привет");
+                string longUnicode = new string('Ж', 60);
+                app.QueueMessage("01755555555", longUnicode);
                 app.Do(() =>
                 {
                     encoding.SelectedIndex = 0;
@@ -62,22 +66,24 @@ namespace SMSGadget.Tests
                 Run(app, modem, "Send");
                 Assert.Contains(app.Messages, text => text.StartsWith("You are using free version"));
                 SmsSubmitPdu[] sent = Sent(modem);
-                Assert.Equal(new[] { "01711111111", "01722222222", "01733333333", "01744444444", "01744444444" }, sent.Select(pdu => pdu.DestinationAddress));
-                Assert.Equal(new byte[] { 0, 8, 0x10, 0, 0 }, sent.Select(pdu => pdu.DataCodingScheme));
+                Assert.Equal(new[] { "01711111111", "01722222222", "01755555555", "01755555555", "01733333333", "01744444444", "01744444444" }, sent.Select(pdu => pdu.DestinationAddress));
+                Assert.Equal(new byte[] { 0, 8, 8, 8, 0x10, 0, 0 }, sent.Select(pdu => pdu.DataCodingScheme));
                 Assert.StartsWith("Plain text", sent[0].UserDataText);
                 Assert.StartsWith("Привет", sent[1].UserDataText);
-                Assert.StartsWith(longText, sent[3].UserDataText + sent[4].UserDataText);
-                Assert.All(new[] { sent[0], sent[1], sent[2], sent[4] }, pdu => Assert.EndsWith("Sent by SMSGadget", pdu.UserDataText));
+                // UCS2 text over 70 characters goes in parts.
+                Assert.Equal(longUnicode + Environment.NewLine + "Sent by SMSGadget", sent[2].UserDataText + sent[3].UserDataText);
+                Assert.StartsWith(longText, sent[5].UserDataText + sent[6].UserDataText);
+                Assert.All(new[] { sent[0], sent[1], sent[4], sent[6] }, pdu => Assert.EndsWith("Sent by SMSGadget", pdu.UserDataText));
 
                 Assert.Empty(app.Rows("dtbOUTBOX"));
                 var rows = app.Rows("dtbSENT");
-                Assert.Equal(new[] { "01711111111", "01722222222", "01733333333", "01744444444" }, rows.Select(row => row[0]));
+                Assert.Equal(new[] { "01711111111", "01722222222", "01755555555", "01733333333", "01744444444" }, rows.Select(row => row[0]));
                 Assert.All(rows, row => Assert.Equal("Sent", row[6]));
                 Assert.Equal("1", app.Rows("_tblAllContacts")[0][9]);
                 Assert.NotEqual("", app.Rows("_tblAllContacts")[0][8]);
                 Assert.Equal(100, app.Get(() => app.Field<ToolStripProgressBar>("progressBar").Value));
                 Assert.False(app.Get(() => app.Field<ToolStripButton>("stopTransmissionButton").Enabled));
-                Assert.Equal("Sent [4]", app.Get(() => app.Field<TreeView>("navigationTree").Nodes[6].Text.Trim()));
+                Assert.Equal("Sent [5]", app.Get(() => app.Field<TreeView>("navigationTree").Nodes[6].Text.Trim()));
             }
         }
 
@@ -129,11 +135,14 @@ namespace SMSGadget.Tests
             }
         }
 
-        [Fact]
-        public void ReceiveFillsTheInboxThenDeletesAndRepliesAsSet()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ReceiveFillsTheInboxThenDeletesAndRepliesAsSet(bool unicode)
         {
+            string reply = unicode ? new string('Ж', 60) : "Thanks";
             using (var modem = new Modem())
-            using (var app = new App("setAutoDel=True", "setAutoReply=True", "setAutoReplyMsg=Thanks"))
+            using (var app = new App("setAutoDel=True", "setAutoReply=True", "setAutoReplyMsg=" + reply, "setAutoReplyUnicode=" + unicode))
             {
                 Run(app, modem, "Receive");
                 var rows = app.Rows("dtbINBOX");
@@ -144,12 +153,47 @@ namespace SMSGadget.Tests
                 Assert.Equal("Inbox [3]", app.Get(() => app.Field<TreeView>("navigationTree").Nodes[4].Text.Trim()));
 
                 SmsSubmitPdu[] replies = Sent(modem);
-                Assert.Equal(new[] { "+447700900123", "01701234567" }, replies.Take(2).Select(pdu => pdu.DestinationAddress));
-                Assert.All(replies, pdu => Assert.StartsWith("Thanks", pdu.UserDataText));
+                if (unicode)
+                {
+                    // A UCS2 reply over 70 characters goes in parts.
+                    Assert.Equal(new[] { "+447700900123", "+447700900123", "01701234567", "01701234567" }, replies.Take(4).Select(pdu => pdu.DestinationAddress));
+                    Assert.Equal(reply + Environment.NewLine + "Sent by SMSGadget", replies[0].UserDataText + replies[1].UserDataText);
+                    Assert.All(replies, pdu => Assert.Equal(8, pdu.DataCodingScheme));
+                }
+                else
+                {
+                    Assert.Equal(new[] { "+447700900123", "01701234567" }, replies.Take(2).Select(pdu => pdu.DestinationAddress));
+                    Assert.All(replies, pdu => Assert.StartsWith("Thanks", pdu.UserDataText));
+                }
 
                 // Deleted from the phone: receiving again brings nothing new.
                 Run(app, modem, "Receive");
                 Assert.Equal(3, app.Rows("dtbINBOX").Length);
+            }
+        }
+
+        [Theory]
+        [InlineData("Send")]
+        [InlineData("Send & Receive")]
+        public void ADeviceLostWhileSendingEndsItsOwnThreadOnly(string button)
+        {
+            using (var lost = new Modem())
+            using (var other = new Modem("/dev/ttyUSB8"))
+            using (var app = new App("setNumberOfSMS=1", "setPauseTime=2"))
+            {
+                app.QueueMessage("01711111111;01722222222;01733333333;01744444444;01755555555;01766666666", "Lost");
+                app.Do(() => app.Field<ListView>("deviceListView").Items.Cast<ListViewItem>().ToList().ForEach(item => item.Checked = item.SubItems[10].Text == lost.Port || item.SubItems[10].Text == other.Port));
+                app.Press(App.Outbox, button);
+                app.WaitFor(() => lost.Sent.Length > 0);
+                lost.Dispose();
+                app.WaitFor(() => Log(app).Any(line => line.Contains("Exception occurred while sending message")));
+                System.Threading.Thread.Sleep(500);
+                // The other device still sends, so sending is not shown as finished.
+                Assert.True(app.Get(() => app.Field<ToolStripButton>("stopTransmissionButton").Enabled));
+                Assert.NotEmpty(app.Rows("dtbOUTBOX"));
+                app.WaitFor(() => app.Rows("dtbOUTBOX").Length == 0, 60);
+                app.WaitFor(() => !app.Field<ToolStripButton>("stopTransmissionButton").Enabled);
+                Assert.Equal(6, app.Rows("dtbSENT").Length);
             }
         }
 
@@ -226,7 +270,7 @@ namespace SMSGadget.Tests
         public void SendIsRefusedWithoutADeviceATickOrAMessageAndTheRefusalsAreLogged()
         {
             // The path as WriteLog makes it.
-            string logFile = AppDomain.CurrentDomain.BaseDirectory + "Logs/" + DateTime.Now.Year + DateTime.Now.Month + DateTime.Now.Day + ".log";
+            string logFile = AppDomain.CurrentDomain.BaseDirectory + "Logs/" + DateTime.Now.ToString("yyyyMMdd") + ".log";
             int before = File.Exists(logFile) ? File.ReadAllLines(logFile).Length : 0;
             using (var modem = new Modem())
             using (var app = new App())
