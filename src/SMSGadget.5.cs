@@ -183,10 +183,10 @@ namespace SMSGadget
                 // The old name is kept before the dialog, because the list item text is
                 // overwritten with the new name after it.
                 string groupname = groupListView.SelectedItems[0].SubItems[0].Text; 
-                // LIKE '%name%' is a substring match on the joined group list, not a match on
-                // whole entries.
-                dvGroupMembers.RowFilter = "Group like '%" + EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text) + "%'";
-                dvNonGroupMembers.RowFilter = "Group not like '%" + EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text) + "%'";
+                // The joined group list is wrapped in ';' so that LIKE '%;name;%' matches whole
+                // entries only, and "Friends" does not match "Old Friends".
+                dvGroupMembers.RowFilter = "(';' + Group + ';') like '%;" + EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text) + ";%'";
+                dvNonGroupMembers.RowFilter = "NOT ((';' + Group + ';') like '%;" + EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text) + ";%')";
 
                 // Each table is left null when its view is empty, because CopyToDataTable throws
                 // on an empty row set.
@@ -364,7 +364,7 @@ namespace SMSGadget
             Cursor.Current = Cursors.WaitCursor;
 
             //Get group members rows
-            string filter = "Group like '%" + EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text) + "%'";
+            string filter = "(';' + Group + ';') like '%;" + EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text) + ";%'";
             DataRow[] rows = _tblAllContacts.Select(filter);
 
             if (rows.Any())

@@ -107,9 +107,9 @@ namespace SMSGadget
                             // quote is doubled, and [ ] * % are wrapped in brackets so they match
                             // literally. For example, O'Neil*A becomes O''Neil[*]A.
                             string grpName = Regex.Replace(this.groupListView.Items[jjindex].SubItems[0].Text.Replace("'", "''"), @"[\[\]\*%]", "[$0]");
-                            // Counts the contact rows whose Group column contains the escaped name
-                            // anywhere. The result goes into the group's second column.
-                            this.groupListView.Items[jjindex].SubItems[1].Text = this._tblAllContacts.Select("Group like '%" + grpName + "%'").Count<DataRow>().ToString(CultureInfo.InvariantCulture);
+                            // Counts the contact rows whose ';'-joined Group list holds the name as
+                            // a whole entry. The result goes into the group's second column.
+                            this.groupListView.Items[jjindex].SubItems[1].Text = this._tblAllContacts.Select("(';' + Group + ';') like '%;" + grpName + ";%'").Count<DataRow>().ToString(CultureInfo.InvariantCulture);
                         }
                     };
                 }

@@ -130,7 +130,11 @@ namespace SMSGadget.Tests
                 app.AddContact("Alice", "01711111111", "a1");
                 app.AddContact("Bob", "01722222222", "b1");
                 app.AddContact("Carol", "01733333333", "c1");
+                app.AddContact("Dave", "01777777777", "d1");
                 app.GroupDialog("Friends", "01722222222", "01733333333");
+                app.Press(App.Groups, "New Group");
+                // A group whose name holds "Friends" is not picked with it.
+                app.GroupDialog("Old Friends", "01777777777");
                 app.Press(App.Groups, "New Group");
                 app.Do(() => app.Field<CheckBox>("chkClear").Checked = true);
                 app.QueueMessage("01711111111;01744444444;01711111111;01755555555,01766666666;01722222222", "Hi <Name> <Custom Field 1>", "Friends");

@@ -56,13 +56,14 @@ namespace SMSGadget.Tests
             {
                 AddThreeContacts(app);
                 var list = app.Field<ListView>("groupListView");
-                NewGroup(app, "Friends", "01711111111", "01722222222");
+                NewGroup(app, "Friends", "01711111111");
                 NewGroup(app, "Friends club", "01733333333");
                 SelectGroup(app, 0);
-                app.GroupDialog("Pals", "01733333333");
+                app.GroupDialog("Pals", "01722222222");
                 app.Press(App.Groups, "Edit Group");
-                Assert.Equal(new[] { "Pals", "Pals", "Friends club;Pals" }, Groups(app));
-                Assert.Equal(new[] { "Pals", "3" }, app.Get(() => new[] { list.Items[0].Text, list.Items[0].SubItems[1].Text }));
+                // The contact of "Friends club" is neither a member nor changed.
+                Assert.Equal(new[] { "Pals", "Pals", "Friends club" }, Groups(app));
+                Assert.Equal(new[] { "Pals", "2" }, app.Get(() => new[] { list.Items[0].Text, list.Items[0].SubItems[1].Text }));
             }
         }
 
@@ -74,6 +75,7 @@ namespace SMSGadget.Tests
             {
                 AddThreeContacts(app);
                 NewGroup(app, "Friends", "01711111111", "01722222222");
+                NewGroup(app, "Friends club", "01733333333");
                 SelectGroup(app, 0);
                 Assert.Equal(2, app.Get(() => app.Field<DataGridView>("dgMembers").Rows.Count));
                 Assert.Equal("Group [Friends]", app.Get(() => app.Field<Label>("label1").Text));

@@ -196,8 +196,8 @@ namespace SMSGadget.Tests
             {
                 Open(app, broken);
                 app.WaitFor(() => app.Messages.Any(text => text.StartsWith("The project could not be opened: ")));
-                Assert.Equal(0, app.Get(() => app.Field<ListView>("groupListView").Items.Count));
-                Assert.Equal("", app.Field<string>("projectFilePath"));
+                // Closed once the message is answered.
+                app.WaitFor(() => app.Field<ListView>("groupListView").Items.Count == 0 && app.Field<string>("projectFilePath") == "");
             }
             File.Delete(broken);
         }
