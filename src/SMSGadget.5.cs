@@ -48,6 +48,16 @@ namespace SMSGadget
         {
             return value == null ? "" : value.Replace("'", "''");
         }
+
+        /// <summary>
+        /// Filter for the contacts in a group: the ';'-joined Group list is wrapped in ';' so that
+        /// LIKE matches whole entries only, and "Friends" does not match "Old Friends". The name
+        /// comes escaped for the filter.
+        /// </summary>
+        private static string GroupMemberFilter(string escapedName)
+        {
+            return "(';' + Group + ';') like '%;" + escapedName + ";%'";
+        }
         
         private void odbGroups_Click(object sender, EventArgs e)
         {
@@ -183,10 +193,8 @@ namespace SMSGadget
                 // The old name is kept before the dialog, because the list item text is
                 // overwritten with the new name after it.
                 string groupname = groupListView.SelectedItems[0].SubItems[0].Text; 
-                // The joined group list is wrapped in ';' so that LIKE '%;name;%' matches whole
-                // entries only, and "Friends" does not match "Old Friends".
-                dvGroupMembers.RowFilter = "(';' + Group + ';') like '%;" + EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text) + ";%'";
-                dvNonGroupMembers.RowFilter = "NOT ((';' + Group + ';') like '%;" + EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text) + ";%')";
+                dvGroupMembers.RowFilter = GroupMemberFilter(EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text));
+                dvNonGroupMembers.RowFilter = "NOT (" + GroupMemberFilter(EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text)) + ")";
 
                 // Each table is left null when its view is empty, because CopyToDataTable throws
                 // on an empty row set.
@@ -364,7 +372,7 @@ namespace SMSGadget
             Cursor.Current = Cursors.WaitCursor;
 
             //Get group members rows
-            string filter = "(';' + Group + ';') like '%;" + EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text) + ";%'";
+            string filter = GroupMemberFilter(EscapeFilterValue(groupListView.SelectedItems[0].SubItems[0].Text));
             DataRow[] rows = _tblAllContacts.Select(filter);
 
             if (rows.Any())

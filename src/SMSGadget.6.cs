@@ -95,9 +95,8 @@ namespace SMSGadget
 
             // ADD TO LIST BY SELECTION OF GROUPS
             arrCont = txtGroups.Text.Trim().Split(new char[] { ';' });
-            // The filter grows as "(';' + Group + ';') like '%;A;%' Or ...". The ';' around the
-            // joined group list make LIKE match whole entries, so group "Sales" does not pick
-            // contacts of "PreSales".
+            // The filter grows as one GroupMemberFilter per group joined by " Or ", so group
+            // "Sales" does not pick contacts of "PreSales".
             string g = "";
             // Typed group names are compared untrimmed against trimmed list names. Only the first
             // list entry with that name is used.
@@ -107,11 +106,11 @@ namespace SMSGadget
                     {
                         if (g != "")
                         {
-                            g = g + " Or (';' + Group + ';') like '%;" + groupListView.Items[i].SubItems[0].Text.Replace("'", "''") + ";%'";
+                            g = g + " Or " + GroupMemberFilter(groupListView.Items[i].SubItems[0].Text.Replace("'", "''"));
                             break;
                         }
 
-                        g = "(';' + Group + ';') like '%;" + groupListView.Items[i].SubItems[0].Text.Replace("'", "''") + ";%'";
+                        g = GroupMemberFilter(groupListView.Items[i].SubItems[0].Text.Replace("'", "''"));
                         break;
                     }
 

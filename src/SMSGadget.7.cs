@@ -109,7 +109,7 @@ namespace SMSGadget
                             string grpName = Regex.Replace(this.groupListView.Items[jjindex].SubItems[0].Text.Replace("'", "''"), @"[\[\]\*%]", "[$0]");
                             // Counts the contact rows whose ';'-joined Group list holds the name as
                             // a whole entry. The result goes into the group's second column.
-                            this.groupListView.Items[jjindex].SubItems[1].Text = this._tblAllContacts.Select("(';' + Group + ';') like '%;" + grpName + ";%'").Count<DataRow>().ToString(CultureInfo.InvariantCulture);
+                            this.groupListView.Items[jjindex].SubItems[1].Text = this._tblAllContacts.Select(GroupMemberFilter(grpName)).Count<DataRow>().ToString(CultureInfo.InvariantCulture);
                         }
                     };
                 }
