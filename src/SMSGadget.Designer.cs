@@ -14,9 +14,9 @@ namespace SMSGadget
         private DataTable dtbIMPORT = new DataTable();
 
         // Running send threads, stop asked, window closing.
-        private int bq;
-        private bool bp;
-        private bool CGAA1;
+        private int runningThreadCount;
+        private bool stopRequested;
+        private bool isClosing;
 
         private DataGridView dgvADDRESSBOOK;
         private DataGridView dgvOUTBOX;
@@ -26,33 +26,33 @@ namespace SMSGadget
         // Contact form: name, phone, group text, custom fields 1 to 3, save button, title.
         private TextBox dz;
         private TextBox dx;
-        private TextBox dm;
+        private TextBox txtContactGroup;
         private TextBox du;
         private TextBox ds;
         private TextBox dv;
         private Button dr;
-        private Label dp;
+        private Label lblContactTitle;
         private CheckBox ef;
         private CheckBox chkClear;
 
         // Outbox tool strip and its send buttons.
-        private ToolStrip cb;
-        private ToolStripButton B90AA;
-        private ToolStripButton cc;
-        private ToolStripButton gk;
-        private ToolStripButton gl;
+        private ToolStrip outboxToolStrip;
+        private ToolStripButton sendButton;
+        private ToolStripButton sendReceiveButton;
+        private ToolStripButton receiveButton;
+        private ToolStripButton deleteOutboxButton;
 
         // Tool strips of the device, contact, group, composer, inbox and sent panels.
-        private ToolStrip cs;
-        private ToolStrip dj;
-        private ToolStrip dl;
-        private ToolStrip B40AA;
-        private ToolStrip ge;
-        private ToolStrip gt;
+        private ToolStrip deviceToolStrip;
+        private ToolStrip contactToolStrip;
+        private ToolStrip groupToolStrip;
+        private ToolStrip composerToolStrip;
+        private ToolStrip inboxToolStrip;
+        private ToolStrip sentToolStrip;
 
-        private ToolStripMenuItem BC0AA;
-        private ToolStripMenuItem hp;
-        private ToolStripMenuItem CE0A1;
+        private ToolStripMenuItem openMenuItem;
+        private ToolStripMenuItem saveMenuItem;
+        private ToolStripMenuItem settingsMenuItem;
         private NotifyIcon notifyIcon1;
 
         private void InitializeComponent()
@@ -60,10 +60,10 @@ namespace SMSGadget
             this.components = new Container();
             this.menuStrip = new MenuStrip();
             this.closeMenuItem = new ToolStripMenuItem();
-            this.BC0AA = new ToolStripMenuItem();
-            this.hp = new ToolStripMenuItem();
+            this.openMenuItem = new ToolStripMenuItem();
+            this.saveMenuItem = new ToolStripMenuItem();
             this.toolStripMenuItem6 = new ToolStripMenuItem();
-            this.CE0A1 = new ToolStripMenuItem();
+            this.settingsMenuItem = new ToolStripMenuItem();
             this.toolStripMenuItem7 = new ToolStripMenuItem();
             this.toolStripMenuItem8 = new ToolStripMenuItem();
             this.toolStripMenuItem9 = new ToolStripMenuItem();
@@ -94,7 +94,7 @@ namespace SMSGadget
             this.procValueWorker = new BackgroundWorker();
 
             this.devicePanel = new Panel();
-            this.cs = new ToolStrip();
+            this.deviceToolStrip = new ToolStrip();
             this.toolStripButton1 = new ToolStripButton();
             this.toolStripButton2 = new ToolStripButton();
             this.toolStripButton3 = new ToolStripButton();
@@ -104,7 +104,7 @@ namespace SMSGadget
             this.errorLogListView = new ListView();
 
             this.composerPanel = new Panel();
-            this.B40AA = new ToolStrip();
+            this.composerToolStrip = new ToolStrip();
             this.toolStripButton5 = new ToolStripButton();
             this.btnStoreMessage = new ToolStripButton();
             this.toolStripButton6 = new ToolStripButton();
@@ -135,7 +135,7 @@ namespace SMSGadget
             this.ListViewOutboxMessage = new ListView();
 
             this.contactListPanel = new Panel();
-            this.dj = new ToolStrip();
+            this.contactToolStrip = new ToolStrip();
             this.toolStripButton8 = new ToolStripButton();
             this.toolStripButton9 = new ToolStripButton();
             this.toolStripButton10 = new ToolStripButton();
@@ -143,14 +143,14 @@ namespace SMSGadget
             this.toolStripButton12 = new ToolStripButton();
             this.toolStripButton13 = new ToolStripButton();
             this.panel7 = new Panel();
-            this.dp = new Label();
+            this.lblContactTitle = new Label();
             this.label6 = new Label();
             this.dz = new TextBox();
             this.label7 = new Label();
             this.dx = new TextBox();
             this.label8 = new Label();
             this.cboGroup = new ComboBox();
-            this.dm = new TextBox();
+            this.txtContactGroup = new TextBox();
             this.label9 = new Label();
             this.du = new TextBox();
             this.label10 = new Label();
@@ -164,7 +164,7 @@ namespace SMSGadget
             this.dgvADDRESSBOOK = new DataGridView();
 
             this.groupsPanel = new Panel();
-            this.dl = new ToolStrip();
+            this.groupToolStrip = new ToolStrip();
             this.toolStripButton14 = new ToolStripButton();
             this.toolStripButton15 = new ToolStripButton();
             this.toolStripButton16 = new ToolStripButton();
@@ -177,21 +177,21 @@ namespace SMSGadget
             this.GridViewNonGroupMembers = new DataGridView();
 
             this.inboxPanel = new Panel();
-            this.ge = new ToolStrip();
+            this.inboxToolStrip = new ToolStrip();
             this.toolStripButton19 = new ToolStripButton();
             this.toolStripButton20 = new ToolStripButton();
             this.toolStripButton21 = new ToolStripButton();
             this.dgvINBOX = new DataGridView();
 
             this.outboxPanel = new Panel();
-            this.cb = new ToolStrip();
-            this.B90AA = new ToolStripButton();
-            this.cc = new ToolStripButton();
-            this.gk = new ToolStripButton();
+            this.outboxToolStrip = new ToolStrip();
+            this.sendButton = new ToolStripButton();
+            this.sendReceiveButton = new ToolStripButton();
+            this.receiveButton = new ToolStripButton();
             this.stopTransmissionButton = new ToolStripButton();
             this.toolStripSeparator2 = new ToolStripSeparator();
             this.toolStripButton22 = new ToolStripButton();
-            this.gl = new ToolStripButton();
+            this.deleteOutboxButton = new ToolStripButton();
             this.toolStripButton23 = new ToolStripButton();
             this.driverSeparator = new ToolStripSeparator();
             this.driverButton = new ToolStripButton();
@@ -200,7 +200,7 @@ namespace SMSGadget
             this.statusListView = new ListView();
 
             this.sentPanel = new Panel();
-            this.gt = new ToolStrip();
+            this.sentToolStrip = new ToolStrip();
             this.toolStripButton24 = new ToolStripButton();
             this.toolStripButton25 = new ToolStripButton();
             this.toolStripButton26 = new ToolStripButton();
@@ -210,30 +210,30 @@ namespace SMSGadget
 
             // Menu: project items on the dark bar, then the views and help.
             this.menuStrip.BackColor = Color.FromArgb(45, 45, 48);
-            this.menuStrip.Items.AddRange(new ToolStripItem[] { this.closeMenuItem, this.BC0AA, this.hp, this.toolStripMenuItem6, this.CE0A1, this.toolStripMenuItem7, this.toolStripMenuItem8, this.toolStripMenuItem9 });
+            this.menuStrip.Items.AddRange(new ToolStripItem[] { this.closeMenuItem, this.openMenuItem, this.saveMenuItem, this.toolStripMenuItem6, this.settingsMenuItem, this.toolStripMenuItem7, this.toolStripMenuItem8, this.toolStripMenuItem9 });
             this.closeMenuItem.Text = "New / Close Project";
             this.closeMenuItem.ForeColor = Color.White;
             this.closeMenuItem.Click += this.tsmiCloseCur_Click;
             this.closeMenuItem.MouseEnter += this.tsmiCloseCur_MouseEnter;
             this.closeMenuItem.MouseLeave += this.tsmiCloseCur_MouseLeave;
-            this.BC0AA.Text = "Open Project";
-            this.BC0AA.ForeColor = Color.White;
-            this.BC0AA.Click += this.tsmiOpen_Click;
-            this.BC0AA.MouseEnter += this.tsmiOpen_MouseEnter;
-            this.BC0AA.MouseLeave += this.tsmiOpen_MouseLeave;
-            this.hp.Text = "Save Project";
-            this.hp.ForeColor = Color.White;
-            this.hp.Click += this.tsmiSave_Click;
-            this.hp.MouseEnter += this.tsmiSave_MouseEnter;
-            this.hp.MouseLeave += this.tsmiSave_MouseLeave;
+            this.openMenuItem.Text = "Open Project";
+            this.openMenuItem.ForeColor = Color.White;
+            this.openMenuItem.Click += this.tsmiOpen_Click;
+            this.openMenuItem.MouseEnter += this.tsmiOpen_MouseEnter;
+            this.openMenuItem.MouseLeave += this.tsmiOpen_MouseLeave;
+            this.saveMenuItem.Text = "Save Project";
+            this.saveMenuItem.ForeColor = Color.White;
+            this.saveMenuItem.Click += this.tsmiSave_Click;
+            this.saveMenuItem.MouseEnter += this.tsmiSave_MouseEnter;
+            this.saveMenuItem.MouseLeave += this.tsmiSave_MouseLeave;
             this.toolStripMenuItem6.Text = "Save As";
             this.toolStripMenuItem6.ForeColor = Color.White;
             this.toolStripMenuItem6.Click += this.tsmiSettings_Click;
-            this.CE0A1.Text = "Settings";
-            this.CE0A1.ForeColor = Color.White;
-            this.CE0A1.Click += this.tsmiSettings_Click_1;
-            this.CE0A1.MouseEnter += this.tsmiSettings_MouseEnter;
-            this.CE0A1.MouseLeave += this.tsmiSettings_MouseLeave;
+            this.settingsMenuItem.Text = "Settings";
+            this.settingsMenuItem.ForeColor = Color.White;
+            this.settingsMenuItem.Click += this.tsmiSettings_Click_1;
+            this.settingsMenuItem.MouseEnter += this.tsmiSettings_MouseEnter;
+            this.settingsMenuItem.MouseLeave += this.tsmiSettings_MouseLeave;
             this.toolStripMenuItem7.Text = "View";
             this.toolStripMenuItem7.ForeColor = Color.White;
             this.toolStripMenuItem7.DropDownItems.AddRange(new ToolStripItem[] { this.toolStripMenuItem10, this.toolStripMenuItem11, this.toolStripMenuItem12, this.toolStripMenuItem13, this.toolStripMenuItem14, this.toolStripMenuItem15, this.toolStripMenuItem16, this.toolStripMenuItem17 });
@@ -303,7 +303,7 @@ namespace SMSGadget
             this.procValueWorker.RunWorkerCompleted += this.bw_RunWorkerCompleted;
 
             // Device panel: scan, add, edit, test; devices above, events below.
-            this.cs.Items.AddRange(new ToolStripItem[] { this.toolStripButton1, this.toolStripButton2, this.toolStripButton3, this.toolStripButton4 });
+            this.deviceToolStrip.Items.AddRange(new ToolStripItem[] { this.toolStripButton1, this.toolStripButton2, this.toolStripButton3, this.toolStripButton4 });
             this.toolStripButton1.Text = "Scan Ports";
             this.toolStripButton1.Click += this.On_Click_gsmContiniousProcessorStart;
             this.toolStripButton2.Text = "Add Device";
@@ -323,10 +323,10 @@ namespace SMSGadget
             this.splitContainer4.Panel1.Controls.Add(this.deviceListView);
             this.splitContainer4.Panel2.Controls.Add(this.errorLogListView);
             this.devicePanel.Controls.Add(this.splitContainer4);
-            this.devicePanel.Controls.Add(this.cs);
+            this.devicePanel.Controls.Add(this.deviceToolStrip);
 
             // Composer panel: outbox and draft buttons, encoding, flash, long SMS, fields.
-            this.B40AA.Items.AddRange(new ToolStripItem[] { this.toolStripButton5, this.btnStoreMessage, this.toolStripButton6, this.toolStripButton7, this.toolStripSeparator1, this.cboEncoding, this.btnNormalSMS, this.btnLongSMS, this.toolStripDropDownButton1, this.lblEncodingStatus });
+            this.composerToolStrip.Items.AddRange(new ToolStripItem[] { this.toolStripButton5, this.btnStoreMessage, this.toolStripButton6, this.toolStripButton7, this.toolStripSeparator1, this.cboEncoding, this.btnNormalSMS, this.btnLongSMS, this.toolStripDropDownButton1, this.lblEncodingStatus });
             this.toolStripButton5.Text = "Add to Outbox";
             this.toolStripButton5.Click += this.btn_OutBox_Add_Click;
             this.btnStoreMessage.Text = "Store Draft";
@@ -385,10 +385,10 @@ namespace SMSGadget
             this.panel9.Controls.AddRange(new Control[] { this.label2, this.txtSubject, this.label3, this.txtNumbers, this.button1, this.label4, this.txtGroups, this.button2, this.label5, this.txtMessage, this.chkClear });
             this.composerPanel.Controls.Add(this.panel9);
             this.composerPanel.Controls.Add(this.ListViewOutboxMessage);
-            this.composerPanel.Controls.Add(this.B40AA);
+            this.composerPanel.Controls.Add(this.composerToolStrip);
 
             // Contact list panel: buttons, the contact form, the grid.
-            this.dj.Items.AddRange(new ToolStripItem[] { this.toolStripButton8, this.toolStripButton9, this.toolStripButton10, this.toolStripButton11, this.toolStripButton12, this.toolStripButton13 });
+            this.contactToolStrip.Items.AddRange(new ToolStripItem[] { this.toolStripButton8, this.toolStripButton9, this.toolStripButton10, this.toolStripButton11, this.toolStripButton12, this.toolStripButton13 });
             this.toolStripButton8.Text = "Edit";
             this.toolStripButton8.Click += this.EditContact_Click;
             this.toolStripButton9.Text = "Delete Checked";
@@ -403,9 +403,9 @@ namespace SMSGadget
             this.toolStripButton13.Click += this.btnRefreshContact_Click;
             this.panel7.Dock = DockStyle.Top;
             this.panel7.Height = 120;
-            this.dp.Text = "Add New Contact";
-            this.dp.Font = new Font(this.Font, FontStyle.Bold);
-            this.dp.SetBounds(10, 6, 200, 20);
+            this.lblContactTitle.Text = "Add New Contact";
+            this.lblContactTitle.Font = new Font(this.Font, FontStyle.Bold);
+            this.lblContactTitle.SetBounds(10, 6, 200, 20);
             this.label6.Text = "Name";
             this.label6.SetBounds(10, 34, 60, 20);
             this.dz.SetBounds(70, 32, 180, 22);
@@ -417,8 +417,8 @@ namespace SMSGadget
             this.label8.SetBounds(490, 34, 50, 20);
             this.cboGroup.DropDownStyle = ComboBoxStyle.DropDownList;
             this.cboGroup.SetBounds(540, 32, 150, 22);
-            this.dm.ReadOnly = true;
-            this.dm.SetBounds(700, 32, 150, 22);
+            this.txtContactGroup.ReadOnly = true;
+            this.txtContactGroup.SetBounds(700, 32, 150, 22);
             this.label9.Text = "Custom 1";
             this.label9.SetBounds(10, 64, 60, 20);
             this.du.SetBounds(70, 62, 180, 22);
@@ -437,17 +437,17 @@ namespace SMSGadget
             this.ef.Text = "Check All";
             this.ef.SetBounds(320, 92, 120, 22);
             this.ef.Click += this.CheckAll_Click;
-            this.panel7.Controls.AddRange(new Control[] { this.dp, this.label6, this.dz, this.label7, this.dx, this.label8, this.cboGroup, this.dm, this.label9, this.du, this.label10, this.ds, this.label11, this.dv, this.dr, this.button3, this.ef });
+            this.panel7.Controls.AddRange(new Control[] { this.lblContactTitle, this.label6, this.dz, this.label7, this.dx, this.label8, this.cboGroup, this.txtContactGroup, this.label9, this.du, this.label10, this.ds, this.label11, this.dv, this.dr, this.button3, this.ef });
             this.panel8.Dock = DockStyle.Fill;
             this.dgvADDRESSBOOK.Dock = DockStyle.Fill;
             this.dgvADDRESSBOOK.AllowUserToAddRows = false;
             this.panel8.Controls.Add(this.dgvADDRESSBOOK);
             this.contactListPanel.Controls.Add(this.panel8);
             this.contactListPanel.Controls.Add(this.panel7);
-            this.contactListPanel.Controls.Add(this.dj);
+            this.contactListPanel.Controls.Add(this.contactToolStrip);
 
             // Groups panel: groups on the left, the selected group's members on the right.
-            this.dl.Items.AddRange(new ToolStripItem[] { this.toolStripButton14, this.toolStripButton15, this.toolStripButton16, this.toolStripButton17, this.toolStripButton18 });
+            this.groupToolStrip.Items.AddRange(new ToolStripItem[] { this.toolStripButton14, this.toolStripButton15, this.toolStripButton16, this.toolStripButton17, this.toolStripButton18 });
             this.toolStripButton14.Text = "New Group";
             this.toolStripButton14.Click += this.odbGroups_Click;
             this.toolStripButton15.Text = "Edit Group";
@@ -475,10 +475,10 @@ namespace SMSGadget
             this.splitContainer1.Panel2.Controls.Add(this.dgMembers);
             this.splitContainer1.Panel2.Controls.Add(this.label1);
             this.groupsPanel.Controls.Add(this.splitContainer1);
-            this.groupsPanel.Controls.Add(this.dl);
+            this.groupsPanel.Controls.Add(this.groupToolStrip);
 
             // Inbox panel.
-            this.ge.Items.AddRange(new ToolStripItem[] { this.toolStripButton19, this.toolStripButton20, this.toolStripButton21 });
+            this.inboxToolStrip.Items.AddRange(new ToolStripItem[] { this.toolStripButton19, this.toolStripButton20, this.toolStripButton21 });
             this.toolStripButton19.Text = "Reply";
             this.toolStripButton19.Click += this.mnuReply_Click;
             this.toolStripButton20.Text = "Delete";
@@ -487,23 +487,23 @@ namespace SMSGadget
             this.toolStripButton21.Click += this.btnRefreshInbox_Click;
             this.InitializeMessageGrid(this.dgvINBOX);
             this.inboxPanel.Controls.Add(this.dgvINBOX);
-            this.inboxPanel.Controls.Add(this.ge);
+            this.inboxPanel.Controls.Add(this.inboxToolStrip);
 
             // Outbox panel: send, receive, stop, register; messages above, send log below.
-            this.cb.Items.AddRange(new ToolStripItem[] { this.B90AA, this.cc, this.gk, this.stopTransmissionButton, this.toolStripSeparator2, this.toolStripButton22, this.gl, this.toolStripButton23, this.driverSeparator, this.driverButton });
-            this.B90AA.Text = "Send";
-            this.B90AA.Click += this.Send_Click;
-            this.cc.Text = "Send && Receive";
-            this.cc.Click += this.SendReceive_Click;
-            this.gk.Text = "Receive";
-            this.gk.Click += this.Receive_Click;
+            this.outboxToolStrip.Items.AddRange(new ToolStripItem[] { this.sendButton, this.sendReceiveButton, this.receiveButton, this.stopTransmissionButton, this.toolStripSeparator2, this.toolStripButton22, this.deleteOutboxButton, this.toolStripButton23, this.driverSeparator, this.driverButton });
+            this.sendButton.Text = "Send";
+            this.sendButton.Click += this.Send_Click;
+            this.sendReceiveButton.Text = "Send && Receive";
+            this.sendReceiveButton.Click += this.SendReceive_Click;
+            this.receiveButton.Text = "Receive";
+            this.receiveButton.Click += this.Receive_Click;
             this.stopTransmissionButton.Text = "Stop";
             this.stopTransmissionButton.Enabled = false;
             this.stopTransmissionButton.Click += this.Stop_Click;
             this.toolStripButton22.Text = "Resend";
             this.toolStripButton22.Click += this.mnuResend_Click;
-            this.gl.Text = "Delete";
-            this.gl.Click += this.mnuDelete_Outbox_Click;
+            this.deleteOutboxButton.Text = "Delete";
+            this.deleteOutboxButton.Click += this.mnuDelete_Outbox_Click;
             this.toolStripButton23.Text = "Refresh";
             this.toolStripButton23.Click += this.btnRefreshOutbox_Click;
             this.driverButton.Text = "Register";
@@ -516,10 +516,10 @@ namespace SMSGadget
             this.splitContainer3.Panel1.Controls.Add(this.dgvOUTBOX);
             this.splitContainer3.Panel2.Controls.Add(this.statusListView);
             this.outboxPanel.Controls.Add(this.splitContainer3);
-            this.outboxPanel.Controls.Add(this.cb);
+            this.outboxPanel.Controls.Add(this.outboxToolStrip);
 
             // Sent panel.
-            this.gt.Items.AddRange(new ToolStripItem[] { this.toolStripButton24, this.toolStripButton25, this.toolStripButton26 });
+            this.sentToolStrip.Items.AddRange(new ToolStripItem[] { this.toolStripButton24, this.toolStripButton25, this.toolStripButton26 });
             this.toolStripButton24.Text = "Resend";
             this.toolStripButton24.Click += this.mnuResend_Sent_Click;
             this.toolStripButton25.Text = "Delete";
@@ -528,7 +528,7 @@ namespace SMSGadget
             this.toolStripButton26.Click += this.btnRefreshSent_Click;
             this.InitializeMessageGrid(this.dgvSENT);
             this.sentPanel.Controls.Add(this.dgvSENT);
-            this.sentPanel.Controls.Add(this.gt);
+            this.sentPanel.Controls.Add(this.sentToolStrip);
 
             // Content area: the header, the loader and the seven panels (docked by InitializeInterface).
             this.panel1.Dock = DockStyle.Fill;

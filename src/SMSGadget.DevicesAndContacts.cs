@@ -34,104 +34,104 @@ namespace SMSGadget
 				isEnabled = enabled;
 				// cdLoadProgress gets the opposite of the enabled flag.
 				cdLoadProgress(!isEnabled);
-				if (dj.InvokeRequired)
+				if (contactToolStrip.InvokeRequired)
 				{
-					dj.Invoke((MethodInvoker)delegate
+					contactToolStrip.Invoke((MethodInvoker)delegate
 					{
-						dj.Enabled = isEnabled;
+						contactToolStrip.Enabled = isEnabled;
 					});
 				}
 				else
 				{
-					dj.Enabled = isEnabled;
+					contactToolStrip.Enabled = isEnabled;
 				}
-				if (cs.InvokeRequired)
+				if (deviceToolStrip.InvokeRequired)
 				{
-					cs.Invoke((MethodInvoker)delegate
+					deviceToolStrip.Invoke((MethodInvoker)delegate
 					{
-						cs.Enabled = isEnabled;
+						deviceToolStrip.Enabled = isEnabled;
 					});
 				}
 				else
 				{
-					cs.Enabled = isEnabled;
+					deviceToolStrip.Enabled = isEnabled;
 				}
-				if (dl.InvokeRequired)
+				if (groupToolStrip.InvokeRequired)
 				{
-					dl.Invoke((MethodInvoker)delegate
+					groupToolStrip.Invoke((MethodInvoker)delegate
 					{
-						dl.Enabled = isEnabled;
+						groupToolStrip.Enabled = isEnabled;
 					});
 				}
 				else
 				{
-					dl.Enabled = isEnabled;
+					groupToolStrip.Enabled = isEnabled;
 				}
-				if (dm.InvokeRequired)
+				if (txtContactGroup.InvokeRequired)
 				{
-					dm.Invoke((MethodInvoker)delegate
+					txtContactGroup.Invoke((MethodInvoker)delegate
 					{
-						dm.Enabled = isEnabled;
+						txtContactGroup.Enabled = isEnabled;
 					});
 				}
 				else
 				{
-					dm.Enabled = isEnabled;
+					txtContactGroup.Enabled = isEnabled;
 				}
-				if (B40AA.InvokeRequired)
+				if (composerToolStrip.InvokeRequired)
 				{
-					B40AA.Invoke((MethodInvoker)delegate
+					composerToolStrip.Invoke((MethodInvoker)delegate
 					{
-						B40AA.Enabled = isEnabled;
+						composerToolStrip.Enabled = isEnabled;
 					});
 				}
 				else
 				{
-					B40AA.Enabled = isEnabled;
+					composerToolStrip.Enabled = isEnabled;
 				}
-				if (ge.InvokeRequired)
+				if (inboxToolStrip.InvokeRequired)
 				{
-					ge.Invoke((MethodInvoker)delegate
+					inboxToolStrip.Invoke((MethodInvoker)delegate
 					{
-						ge.Enabled = isEnabled;
+						inboxToolStrip.Enabled = isEnabled;
 					});
 				}
 				else
 				{
-					ge.Enabled = isEnabled;
+					inboxToolStrip.Enabled = isEnabled;
 				}
-				if (gt.InvokeRequired)
+				if (sentToolStrip.InvokeRequired)
 				{
-					ge.Invoke((MethodInvoker)delegate
+					sentToolStrip.Invoke((MethodInvoker)delegate
 					{
-						gt.Enabled = isEnabled;
+						sentToolStrip.Enabled = isEnabled;
 					});
 				}
 				else
 				{
-					gt.Enabled = isEnabled;
+					sentToolStrip.Enabled = isEnabled;
 				}
 				// stopTransmissionButton is always set opposite to the other buttons in this group. While disabled,
 				// the grid is also read-only and the header checkbox is off.
 				if (isEnabled)
 				{
-					if (cb.InvokeRequired)
+					if (outboxToolStrip.InvokeRequired)
 					{
-						cb.Invoke((MethodInvoker)delegate
+						outboxToolStrip.Invoke((MethodInvoker)delegate
 						{
-							B90AA.Enabled = true;
-							cc.Enabled = true;
-							gk.Enabled = true;
-							gl.Enabled = true;
+							sendButton.Enabled = true;
+							sendReceiveButton.Enabled = true;
+							receiveButton.Enabled = true;
+							deleteOutboxButton.Enabled = true;
 							stopTransmissionButton.Enabled = false;
 						});
 					}
 					else
 					{
-						B90AA.Enabled = true;
-						cc.Enabled = true;
-						gk.Enabled = true;
-						gl.Enabled = true;
+						sendButton.Enabled = true;
+						sendReceiveButton.Enabled = true;
+						receiveButton.Enabled = true;
+						deleteOutboxButton.Enabled = true;
 						stopTransmissionButton.Enabled = false;
 					}
 					if (checkBox1.InvokeRequired)
@@ -159,23 +159,23 @@ namespace SMSGadget
 				}
 				else
 				{
-					if (cb.InvokeRequired)
+					if (outboxToolStrip.InvokeRequired)
 					{
-						cb.Invoke((MethodInvoker)delegate
+						outboxToolStrip.Invoke((MethodInvoker)delegate
 						{
-							B90AA.Enabled = false;
-							cc.Enabled = false;
-							gk.Enabled = false;
-							gl.Enabled = false;
+							sendButton.Enabled = false;
+							sendReceiveButton.Enabled = false;
+							receiveButton.Enabled = false;
+							deleteOutboxButton.Enabled = false;
 							stopTransmissionButton.Enabled = true;
 						});
 					}
 					else
 					{
-						B90AA.Enabled = false;
-						cc.Enabled = false;
-						gk.Enabled = false;
-						gl.Enabled = false;
+						sendButton.Enabled = false;
+						sendReceiveButton.Enabled = false;
+						receiveButton.Enabled = false;
+						deleteOutboxButton.Enabled = false;
 						stopTransmissionButton.Enabled = true;
 					}
 					if (checkBox1.InvokeRequired)
@@ -201,10 +201,10 @@ namespace SMSGadget
 						dgvADDRESSBOOK.ReadOnly = true;
 					}
 				}
-				// bq is reset only when the controls are enabled again.
+				// runningThreadCount is reset only when the controls are enabled again.
 				if (isEnabled)
 				{
-					bq = 0;
+					runningThreadCount = 0;
 				}
 			}
 		}
@@ -471,12 +471,12 @@ namespace SMSGadget
 			{
 				dz.Text = "";
 				dx.Text = "";
-				dm.Text = "";
+				txtContactGroup.Text = "";
 				du.Text = "";
 				ds.Text = "";
 				dv.Text = "";
 				dr.Text = "Add User";
-				dp.Text = "Add New Contact";
+				lblContactTitle.Text = "Add New Contact";
 			}
 			else
 			{
@@ -489,12 +489,12 @@ namespace SMSGadget
 			selectedRowIndex = -1;
 			dz.Text = "";
 			dx.Text = "";
-			dm.Text = "";
+			txtContactGroup.Text = "";
 			du.Text = "";
 			ds.Text = "";
 			dv.Text = "";
 			dr.Text = "Add User";
-			dp.Text = "Add New Contact";
+			lblContactTitle.Text = "Add New Contact";
 		}
 
 		private void NumericOnly_KeyPress(object sender, KeyPressEventArgs e)
@@ -516,12 +516,12 @@ namespace SMSGadget
 				selectedRowIndex = dgvADDRESSBOOK.CurrentRow.Index;
 				dz.Text = dgvADDRESSBOOK.CurrentRow.Cells[2].Value.ToString();
 				dx.Text = dgvADDRESSBOOK.CurrentRow.Cells[3].Value.ToString();
-				dm.Text = dgvADDRESSBOOK.CurrentRow.Cells[4].Value.ToString();
+				txtContactGroup.Text = dgvADDRESSBOOK.CurrentRow.Cells[4].Value.ToString();
 				du.Text = dgvADDRESSBOOK.CurrentRow.Cells[5].Value.ToString();
 				ds.Text = dgvADDRESSBOOK.CurrentRow.Cells[6].Value.ToString();
 				dv.Text = dgvADDRESSBOOK.CurrentRow.Cells[7].Value.ToString();
 				dr.Text = "Edit User";
-				dp.Text = "Edit Contact";
+				lblContactTitle.Text = "Edit Contact";
 				return;
 			}
 			MessageBox.Show("Please Select row you want to edit.");

@@ -199,12 +199,12 @@ namespace SMSGadget
 
         private void tsmiOpen_MouseEnter(object sender, EventArgs e)
         {
-            this.BC0AA.ForeColor = Color.Black;
+            this.openMenuItem.ForeColor = Color.Black;
         }
 
         private void tsmiOpen_MouseLeave(object sender, EventArgs e)
         {
-            this.BC0AA.ForeColor = Color.White;
+            this.openMenuItem.ForeColor = Color.White;
         }
 
         /// <summary>
@@ -763,22 +763,22 @@ namespace SMSGadget
 
         private void tsmiSave_MouseEnter(object sender, EventArgs e)
         {
-            this.hp.ForeColor = Color.Black;
+            this.saveMenuItem.ForeColor = Color.Black;
         }
 
         private void tsmiSave_MouseLeave(object sender, EventArgs e)
         {
-            this.hp.ForeColor = Color.White;
+            this.saveMenuItem.ForeColor = Color.White;
         }
 
         private void tsmiSettings_MouseEnter(object sender, EventArgs e)
         {
-            this.CE0A1.ForeColor = Color.Black;
+            this.settingsMenuItem.ForeColor = Color.Black;
         }
 
         private void tsmiSettings_MouseLeave(object sender, EventArgs e)
         {
-            this.CE0A1.ForeColor = Color.White;
+            this.settingsMenuItem.ForeColor = Color.White;
         }
 
         /// <summary>
@@ -870,7 +870,7 @@ namespace SMSGadget
                 this.settings.setLastSavedProjectFile = this.projectFilePath;
             }
             this.settings.SaveSettings();
-            this.CGAA1 = true;
+            this.isClosing = true;
             this.smsWorker.Stop();
         }
 

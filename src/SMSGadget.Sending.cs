@@ -42,10 +42,10 @@ namespace SMSGadget
 
                     while (row != null)
                     {
-                        // Returning here also skips the final receive, comm.Close and the bq
+                        // Returning here also skips the final receive, comm.Close and the runningThreadCount
                         // decrement below. SendMessages breaks out of its loop at this point
                         // instead.
-                        if (CGAA1)
+                        if (isClosing)
                         {
                             return;
                         }
@@ -235,7 +235,7 @@ namespace SMSGadget
                     ReportMessage("Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
                 }
 
-                SetControlsEnabled((Interlocked.Decrement(ref bq) <= 0));
+                SetControlsEnabled((Interlocked.Decrement(ref runningThreadCount) <= 0));
                 ReportMessage(finishMessage, completed ? LogType.HAPPYMESSAGE : LogType.ERRORMESSAGE);
             }
         }
@@ -267,7 +267,7 @@ namespace SMSGadget
 
                     while (row != null)
                     {
-                        if (CGAA1)
+                        if (isClosing)
                         {
                             break;
                         }
@@ -403,7 +403,7 @@ namespace SMSGadget
                     ReportMessage("Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
                 }
 
-                SetControlsEnabled((Interlocked.Decrement(ref bq) <= 0));
+                SetControlsEnabled((Interlocked.Decrement(ref runningThreadCount) <= 0));
                 ReportMessage(finishMessage, completed ? LogType.HAPPYMESSAGE : LogType.ERRORMESSAGE);
             }
         }
@@ -416,7 +416,7 @@ namespace SMSGadget
         {
             try
             {
-                if (CGAA1)
+                if (isClosing)
                 {
                     return;
                 }
@@ -440,7 +440,7 @@ namespace SMSGadget
                 ReportMessage("Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
             }
 
-            SetControlsEnabled((Interlocked.Decrement(ref bq) <= 0));
+            SetControlsEnabled((Interlocked.Decrement(ref runningThreadCount) <= 0));
         }
 
         /// <summary>
@@ -505,10 +505,10 @@ namespace SMSGadget
             {
                 if (requestStop)
                 {
-                    bp = true;
+                    stopRequested = true;
                 }
 
-                return bp;
+                return stopRequested;
             }
         }
 
@@ -660,10 +660,10 @@ namespace SMSGadget
             }
 
             // Set Message Vaiables
-            bq = 0;
-            // bp is reset here without taking lock lockObject3. This is done before any worker thread is
+            runningThreadCount = 0;
+            // stopRequested is reset here without taking lock lockObject3. This is done before any worker thread is
             // started.
-            bp = false;
+            stopRequested = false;
             totalCount = dtbOUTBOX.Rows.Count;
             UpdateProgDisplay(totalCount);
 
@@ -699,7 +699,7 @@ namespace SMSGadget
                     else
                     {
                         MessageBox.Show("Password/PIN code is required for: " + item.SubItems[0].Text);
-                        // The device is skipped without starting a thread or counting it in bq;
+                        // The device is skipped without starting a thread or counting it in runningThreadCount;
                         // its port is closed so that it can be opened again.
                         comm.Close();
                         continue;
@@ -734,19 +734,19 @@ namespace SMSGadget
                 }
 
                 navigationTree.SelectedNode = navigationTree.Nodes[5];
-                // bq counts the started worker threads. It is counted before the start, so a worker
+                // runningThreadCount counts the started worker threads. It is counted before the start, so a worker
                 // that finishes at once cannot take it below zero. Each worker decrements it as it
                 // finishes, and SetControlsEnabled is passed true when it reaches zero.
-                Interlocked.Increment(ref bq);
+                Interlocked.Increment(ref runningThreadCount);
 
                 // workerThread is overwritten on every pass, so it only refers to the thread started last.
                 workerThread.Start();
             }
-            SetControlsEnabled((bq <= 0));
+            SetControlsEnabled((runningThreadCount <= 0));
 
             // Reached when every checked device failed to connect or was skipped for a missing
             // PIN.
-            if (bq == 0)
+            if (runningThreadCount == 0)
             {
                 MessageBox.Show("No GSM Phone / Modem Connected", "Information", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 navigationTree.SelectedNode = navigationTree.Nodes[0];
