@@ -228,19 +228,19 @@ namespace SMSGadget
             this.saveMenuItem.MouseLeave += this.tsmiSave_MouseLeave;
             this.toolStripMenuItem6.Text = "Save As";
             this.toolStripMenuItem6.ForeColor = Color.White;
-            this.toolStripMenuItem6.Click += this.tsmiSettings_Click;
+            this.toolStripMenuItem6.Click += this.tsmiSaveAs_Click;
             this.settingsMenuItem.Text = "Settings";
             this.settingsMenuItem.ForeColor = Color.White;
-            this.settingsMenuItem.Click += this.tsmiSettings_Click_1;
+            this.settingsMenuItem.Click += this.tsmiSettings_Click;
             this.settingsMenuItem.MouseEnter += this.tsmiSettings_MouseEnter;
             this.settingsMenuItem.MouseLeave += this.tsmiSettings_MouseLeave;
             this.toolStripMenuItem7.Text = "View";
             this.toolStripMenuItem7.ForeColor = Color.White;
             this.toolStripMenuItem7.DropDownItems.AddRange(new ToolStripItem[] { this.toolStripMenuItem10, this.toolStripMenuItem11, this.toolStripMenuItem12, this.toolStripMenuItem13, this.toolStripMenuItem14, this.toolStripMenuItem15, this.toolStripMenuItem16, this.toolStripMenuItem17 });
             this.toolStripMenuItem10.Text = "GSM Phone/Modem";
-            this.toolStripMenuItem10.Click += this.cntcntlistToolStripMenuItem_Click;
+            this.toolStripMenuItem10.Click += this.devicesToolStripMenuItem_Click;
             this.toolStripMenuItem11.Text = "SMS Composer";
-            this.toolStripMenuItem11.Click += this.mirgroupsToolStripMenuItem_Click;
+            this.toolStripMenuItem11.Click += this.composerToolStripMenuItem_Click;
             this.toolStripMenuItem12.Text = "Contact List";
             this.toolStripMenuItem12.Click += this.contactListToolStripMenuItem_Click;
             this.toolStripMenuItem13.Text = "Groups";
@@ -252,7 +252,7 @@ namespace SMSGadget
             this.toolStripMenuItem16.Text = "Sent";
             this.toolStripMenuItem16.Click += this.sentToolStripMenuItem_Click;
             this.toolStripMenuItem17.Text = "New Message (clear log)";
-            this.toolStripMenuItem17.Click += this.newMessageToolStripMenuItem_Click;
+            this.toolStripMenuItem17.Click += this.clearLogToolStripMenuItem_Click;
             this.toolStripMenuItem8.Text = "Help";
             this.toolStripMenuItem8.ForeColor = Color.White;
             this.toolStripMenuItem8.DropDownItems.AddRange(new ToolStripItem[] { this.toolStripMenuItem18, this.toolStripMenuItem19, this.toolStripMenuItem20 });
@@ -276,8 +276,8 @@ namespace SMSGadget
             this.navigationTree.ShowLines = false;
             this.navigationTree.ShowRootLines = false;
             this.navigationTree.Nodes.AddRange(new TreeNode[] { new TreeNode("GSM Phone/Modem"), new TreeNode("SMS Composer"), new TreeNode("Contact List"), new TreeNode("Groups"), new TreeNode("Inbox"), new TreeNode("Outbox"), new TreeNode("Sent") });
-            this.navigationTree.DrawNode += this.trvView_DrawNode;
-            this.navigationTree.MouseDown += this.trvView_MouseDown;
+            this.navigationTree.DrawNode += this.navigationTree_DrawNode;
+            this.navigationTree.MouseDown += this.navigationTree_MouseDown;
             this.navigationTree.AfterSelect += this.navigationTree_AfterSelect;
 
             // Status strip.
@@ -297,15 +297,15 @@ namespace SMSGadget
             this.notifyIcon1.Text = "SMSGadget";
             this.notifyIcon1.Visible = true;
             this.notifyIcon1.MouseDoubleClick += this.notifyIcon1_DoubleClick;
-            this.projectLoadWorker.DoWork += this.bkgrdProLoader_DoWork;
-            this.projectLoadWorker.RunWorkerCompleted += this.bkgrdProLoader_RunWorkerCompleted;
+            this.projectLoadWorker.DoWork += this.projectLoadWorker_DoWork;
+            this.projectLoadWorker.RunWorkerCompleted += this.projectLoadWorker_RunWorkerCompleted;
             this.procValueWorker.DoWork += this.bw_DoWork;
             this.procValueWorker.RunWorkerCompleted += this.bw_RunWorkerCompleted;
 
             // Device panel: scan, add, edit, test; devices above, events below.
             this.deviceToolStrip.Items.AddRange(new ToolStripItem[] { this.toolStripButton1, this.toolStripButton2, this.toolStripButton3, this.toolStripButton4 });
             this.toolStripButton1.Text = "Scan Ports";
-            this.toolStripButton1.Click += this.On_Click_gsmContiniousProcessorStart;
+            this.toolStripButton1.Click += this.On_Click_ScanPorts;
             this.toolStripButton2.Text = "Add Device";
             this.toolStripButton2.Click += this.AddDevice_Click;
             this.toolStripButton3.Text = "Edit Device";
@@ -342,7 +342,7 @@ namespace SMSGadget
             this.btnNormalSMS.CheckOnClick = true;
             this.btnLongSMS.Text = "Long SMS";
             this.btnLongSMS.CheckOnClick = true;
-            this.btnLongSMS.CheckedChanged += this.nudLenghtCheck_ValueChanged;
+            this.btnLongSMS.CheckedChanged += this.btnLongSMS_CheckedChanged;
             this.toolStripDropDownButton1.Text = "Insert Field";
             this.toolStripDropDownButton1.DropDownItems.AddRange(new ToolStripItem[] { this.toolStripMenuItem1, this.toolStripMenuItem2, this.toolStripMenuItem3, this.toolStripMenuItem4, this.toolStripMenuItem5 });
             this.toolStripMenuItem1.Text = "<Name>";
@@ -449,11 +449,11 @@ namespace SMSGadget
             // Groups panel: groups on the left, the selected group's members on the right.
             this.groupToolStrip.Items.AddRange(new ToolStripItem[] { this.toolStripButton14, this.toolStripButton15, this.toolStripButton16, this.toolStripButton17, this.toolStripButton18 });
             this.toolStripButton14.Text = "New Group";
-            this.toolStripButton14.Click += this.odbGroups_Click;
+            this.toolStripButton14.Click += this.NewGroup_Click;
             this.toolStripButton15.Text = "Edit Group";
-            this.toolStripButton15.Click += this.odbEdit_Click;
+            this.toolStripButton15.Click += this.EditGroup_Click;
             this.toolStripButton16.Text = "Delete Group";
-            this.toolStripButton16.Click += this.odbDelete_Click;
+            this.toolStripButton16.Click += this.DeleteGroup_Click;
             this.toolStripButton17.Text = "Add to Recipients";
             this.toolStripButton17.Click += this.AddGroupsToRecipients_Click;
             this.toolStripButton18.Text = "Refresh";
@@ -464,7 +464,7 @@ namespace SMSGadget
             this.groupListView.CheckBoxes = true;
             this.groupListView.HideSelection = false;
             this.groupListView.MultiSelect = false;
-            this.groupListView.SelectedIndexChanged += this.lstGroup_SelectedIndexChanged;
+            this.groupListView.SelectedIndexChanged += this.groupListView_SelectedIndexChanged;
             this.label1.Text = "Group Contact List";
             this.label1.Dock = DockStyle.Top;
             this.dgMembers.Dock = DockStyle.Fill;

@@ -32,8 +32,8 @@ namespace SMSGadget
 			{
 				bool isEnabled;
 				isEnabled = enabled;
-				// cdLoadProgress gets the opposite of the enabled flag.
-				cdLoadProgress(!isEnabled);
+				// ShowLoadProgress gets the opposite of the enabled flag.
+				ShowLoadProgress(!isEnabled);
 				if (contactToolStrip.InvokeRequired)
 				{
 					contactToolStrip.Invoke((MethodInvoker)delegate
@@ -247,7 +247,7 @@ namespace SMSGadget
 			lt.SubItems[4].Text = devices.SMSC;
 			b64pincode = devices.pinCode.Length > 0 ? Convert.ToBase64String(Encoding.UTF8.GetBytes(devices.pinCode)) : "";
 			lt.SubItems[11].Text = b64pincode;
-			if (checkSensorsConnections(lt.Index, devices.SMSC))
+			if (checkDeviceConnection(lt.Index, devices.SMSC))
 				MessageBox.Show("Added COM Port GSM Phone/Modem is working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 			else
 				MessageBox.Show("Added COM Port GSM Phone/Modem is not working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Hand);
@@ -323,7 +323,7 @@ namespace SMSGadget
 			};
 			lt.SubItems.Add(item);
 			ListViewItem k = deviceListView.Items.Add(lt);
-			if (checkSensorsConnections(k.Index, devices.SMSC))
+			if (checkDeviceConnection(k.Index, devices.SMSC))
 				MessageBox.Show("Added COM Port GSM Phone/Modem is working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 			else
 				MessageBox.Show("Added COM Port GSM Phone/Modem is not working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Hand);
@@ -818,7 +818,7 @@ namespace SMSGadget
 
 		private void CheckAll_Click(object sender, EventArgs e)
 		{
-			cdLoadProgress(true);
+			ShowLoadProgress(true);
 			if (dgvADDRESSBOOK.InvokeRequired || !dgvADDRESSBOOK.InvokeRequired)
 			{
 				dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
@@ -837,7 +837,7 @@ namespace SMSGadget
 					ef.Checked = false;
 				});
 			}
-			cdLoadProgress(false);
+			ShowLoadProgress(false);
 		}
 
 		private void AddToRecipients_Click(object sender, EventArgs e)

@@ -18,7 +18,7 @@ namespace SMSGadget
         #region Main Utility functions
         //============== Global application connections ==================
 
-        private bool redDevicesConnectoinTest()
+        private bool DevicesConnectionTest()
         {
             // Rebuilds the device list from scratch and opens each port once to fill in its
             // details. It also picks the start menu node unless a saved project is being opened.
@@ -52,7 +52,7 @@ namespace SMSGadget
 
                     // The sub-item order defines the columns: 1 status, 2 model, 3 maker, 4
                     // service centre, 5 battery, 6 signal, 7 result, 8 baud rate, 9 timeout, 10
-                    // port name, 11 empty. checkSensorsConnections reads 8, 9 and 10 by index, so
+                    // port name, 11 empty. checkDeviceConnection reads 8, 9 and 10 by index, so
                     // this order must not change.
                     ListViewItem.ListViewSubItem subItem;
                     subItem = new ListViewItem.ListViewSubItem()
@@ -91,7 +91,7 @@ namespace SMSGadget
                     };
                     newDevice.SubItems.Add(subItem);
                     // "115200" stands in when WMI reports no MAXBAUDRATE. This text is the baud rate
-                    // the test below and checkSensorsConnections later open the port at.
+                    // the test below and checkDeviceConnection later open the port at.
                     subItem = new ListViewItem.ListViewSubItem()
                     {
                         Text = maxSpeed == null ? "115200" : maxSpeed.ToString()
@@ -175,11 +175,11 @@ namespace SMSGadget
         {
         }
 
-        private void On_Click_gsmContiniousProcessorStart(object sender, EventArgs e)
+        private void On_Click_ScanPorts(object sender, EventArgs e)
         {
             // Rescans and retests every port before the services are checked, so ports added or
             // removed since the last scan are reflected.
-            redDevicesConnectoinTest();
+            DevicesConnectionTest();
             GetWorkingDeviceCount();
 
         }
@@ -189,7 +189,7 @@ namespace SMSGadget
         /// Reconnects the row at index num, optionally writes a new service centre, refreshes the
         /// row and returns whether the device answered.
         /// </summary>
-        private bool checkSensorsConnections(int num, string SMSC = "")
+        private bool checkDeviceConnection(int num, string SMSC = "")
         {
             bool working = false;
             // Both sides of this test are the same, so the body always runs through Invoke on the
@@ -200,7 +200,7 @@ namespace SMSGadget
                 deviceListView.Invoke(new MethodInvoker(delegate
                 {
                     ListViewItem oneDevice = deviceListView.Items[num];
-                    // These column positions come from the scan in redDevicesConnectoinTest: 10 is
+                    // These column positions come from the scan in DevicesConnectionTest: 10 is
                     // the port name, 8 the baud rate and 9 the timeout. Reordering the sub-items
                     // there breaks every reconnect here.
                     GsmCommMain oneDevice_comm = new GsmCommMain(oneDevice.SubItems[10].Text, System.Convert.ToInt32(oneDevice.SubItems[8].Text),
@@ -283,7 +283,7 @@ namespace SMSGadget
                 return;
             }
             // Only the first selected row is retested.
-            if (checkSensorsConnections(deviceListView.SelectedItems[0].Index))  //connected
+            if (checkDeviceConnection(deviceListView.SelectedItems[0].Index))  //connected
                 MessageBox.Show("Selected GSM Phone/Modem is working.", "Informatoion", MessageBoxButtons.OK,
                     MessageBoxIcon.Information);
             else //not connected

@@ -17,7 +17,7 @@ namespace SMSGadget
         /// <summary>
         /// Per-part character limit for the selected encoding: 160, 140 or 70.
         /// </summary>
-        private int _subNameLength;
+        private int _partLength;
         private TreeView treeView;
         private ComboBox cboGroup;
         private ListView lstGroup;
@@ -59,7 +59,7 @@ namespace SMSGadget
             return "(';' + Group + ';') like '%;" + escapedName + ";%'";
         }
         
-        private void odbGroups_Click(object sender, EventArgs e)
+        private void NewGroup_Click(object sender, EventArgs e)
         {
             //show new group user control:
             try
@@ -88,7 +88,7 @@ namespace SMSGadget
                 groupListView.Items.Add(Items_1);
                 groupListView.Focus();
 
-                // If lstGroup_SelectedIndexChanged is wired to this list, selecting here runs it
+                // If groupListView_SelectedIndexChanged is wired to this list, selecting here runs it
                 // before column 4 of _tblAllContacts holds the new name, so it finds no rows,
                 // shows "0" and clears dgMembers; the count and grid are set again below for that
                 // reason.
@@ -177,7 +177,7 @@ namespace SMSGadget
             
         }
 
-        private void odbEdit_Click(object sender, EventArgs e)
+        private void EditGroup_Click(object sender, EventArgs e)
         {
             try
             {
@@ -313,7 +313,7 @@ namespace SMSGadget
         
         }
 
-        private void odbDelete_Click(object sender, EventArgs e)
+        private void DeleteGroup_Click(object sender, EventArgs e)
         {
             if (groupListView.SelectedItems.Count <= 0)
             {
@@ -363,7 +363,7 @@ namespace SMSGadget
             
         }
 
-        private void lstGroup_SelectedIndexChanged(object sender, EventArgs e)
+        private void groupListView_SelectedIndexChanged(object sender, EventArgs e)
         {
             // Also raised when the selection is cleared, with no item selected.
             if (groupListView.SelectedItems.Count == 0)
@@ -408,7 +408,7 @@ namespace SMSGadget
             cboEncoding.Items.Add("16-bit Unicode(UCS2)(70 character)");
             cboEncoding.SelectedIndex = 0;
             // The starting limit matches index 0.
-            _subNameLength = txtMessage.MaxLength = 160;
+            _partLength = txtMessage.MaxLength = 160;
             lblEncodingStatus.Text = "0/160 (160 left)";
 
             // The column order must match the sub-item order in BtnStoreMessage_Click.
@@ -452,20 +452,20 @@ namespace SMSGadget
                 txtMessage.MaxLength = 1000000;
                 // Parts are rounded up: 161 characters at 160 per part gives 2, 320 gives 2, and 0
                 // gives 0.
-                int noOfSMSCount = (txtMessage.TextLength / _subNameLength);
-                noOfSMSCount += ((txtMessage.TextLength % _subNameLength) > 0) ? 1 : 0;
+                int noOfSMSCount = (txtMessage.TextLength / _partLength);
+                noOfSMSCount += ((txtMessage.TextLength % _partLength) > 0) ? 1 : 0;
 
                 lblEncodingStatus.Text = "Total SMS: " + noOfSMSCount;
             }
             else
             {
-                txtMessage.MaxLength = _subNameLength;
+                txtMessage.MaxLength = _partLength;
                 if (!btnLongSMS.Checked)
                     if (txtMessage.TextLength > txtMessage.MaxLength)
                         txtMessage.Text = txtMessage.Text.Substring(0, txtMessage.MaxLength);
 
-                lblEncodingStatus.Text = txtMessage.TextLength + "/" + _subNameLength + "(" +
-                                         (_subNameLength - txtMessage.TextLength) + " left)";
+                lblEncodingStatus.Text = txtMessage.TextLength + "/" + _partLength + "(" +
+                                         (_partLength - txtMessage.TextLength) + " left)";
             }
         }
 
@@ -476,13 +476,13 @@ namespace SMSGadget
             switch (cboEncoding.SelectedIndex)
             {
                 case 0:
-                    _subNameLength = 160;
+                    _partLength = 160;
                     break;
                 case 1:
-                    _subNameLength = 140;
+                    _partLength = 140;
                     break;
                 case 2:
-                    _subNameLength = 70;
+                    _partLength = 70;
                     break;
             }
 

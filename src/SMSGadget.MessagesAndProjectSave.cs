@@ -145,13 +145,13 @@ namespace SMSGadget
             navigationTree.Nodes[5].Text = ("Outbox [" + dtbOUTBOX.Rows.Count + "]").PadRight(35);
         }
 
-        private void nudLenghtCheck_ValueChanged(object sender, EventArgs e)
+        private void btnLongSMS_CheckedChanged(object sender, EventArgs e)
         {
             // With btnLongSMS checked the text box allows 100 times the default length.
             if (btnLongSMS.Checked)
-                txtMessage.MaxLength = _subNameLength * 100;
+                txtMessage.MaxLength = _partLength * 100;
             else
-                txtMessage.MaxLength = _subNameLength;
+                txtMessage.MaxLength = _partLength;
             CalculateMessageLength();
         }
 

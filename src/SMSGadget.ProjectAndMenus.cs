@@ -27,7 +27,7 @@ namespace SMSGadget
         /// the inbox grid. It is called from the project loader's DoWork, so every UI step goes
         /// through Invoke.
         /// </summary>
-        private void ddLoadDeviceContactGrp()
+        private void LoadDeviceContactGroups()
         {
             System.Windows.Forms.MethodInvoker run = null;
             System.Windows.Forms.MethodInvoker mi = null;
@@ -45,7 +45,7 @@ namespace SMSGadget
                         int i;
                         for (i = 0; i < this.deviceListView.Items.Count; i++)
                         {
-                            this.checkSensorsConnections(i, "");
+                            this.checkDeviceConnection(i, "");
                         }
                         // Node 0 is selected when no device is connected, otherwise node 1.
                         // Because this delegate already runs on the UI thread, the nested Invoke
@@ -81,7 +81,7 @@ namespace SMSGadget
                     mi = delegate()
                     {
                         // Node indexes are fixed: 2 contacts, 3 groups, 4 inbox, 5 outbox, 6 sent.
-                        // trvView_DrawNode splits each caption at the first '[' to draw the count
+                        // navigationTree_DrawNode splits each caption at the first '[' to draw the count
                         // in blue. So "Inbox [3]" draws "Inbox " in the normal colour and "[3]"
                         // plus padding in blue.
                         this.navigationTree.Nodes[2].Text = ("Contact List [" + this._tblAllContacts.Rows.Count + "]").PadRight(35);
@@ -338,7 +338,7 @@ namespace SMSGadget
             return cleaner.Replace(boardSerial + processorId, "");
         }
 
-        private void tsmiSettings_Click(object sender, EventArgs e)
+        private void tsmiSaveAs_Click(object sender, EventArgs e)
         {
             this.SaveProject(true);
         }
@@ -347,14 +347,14 @@ namespace SMSGadget
         /// Runs on the BackgroundWorker thread. It reads the project file named by projectFilePath, which the
         /// caller sets before starting the worker.
         /// </summary>
-        private void bkgrdProLoader_DoWork(object sender, DoWorkEventArgs e)
+        private void projectLoadWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             System.Windows.Forms.MethodInvoker run = null;
             System.Windows.Forms.MethodInvoker run0 = null;
             System.Windows.Forms.MethodInvoker run1 = null;
             System.Windows.Forms.MethodInvoker run2 = null;
             System.Windows.Forms.Application.UseWaitCursor = false;
-            this.cdLoadProgress(true);
+            this.ShowLoadProgress(true);
             // ReadLines reads the file lazily, one line at a time. The file stays open until the
             // enumerator is disposed at the end of the using block.
             IEnumerable<string> proCtnt = File.ReadLines(this.projectFilePath);
@@ -696,11 +696,11 @@ namespace SMSGadget
             }
             // This must follow the table swaps, because the node captions and group counts are
             // read from _tblAllContacts, dtbINBOX, dtbOUTBOX and dtbSENT.
-            this.ddLoadDeviceContactGrp();
+            this.LoadDeviceContactGroups();
             System.Windows.Forms.Application.UseWaitCursor = false;
         }
 
-        private void bkgrdProLoader_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        private void projectLoadWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
         }
 
@@ -710,7 +710,7 @@ namespace SMSGadget
         /// touching it from the worker would create it on that thread.
         /// Hiding the loader also resets the cursor to the default.
         /// </summary>
-        private void cdLoadProgress(bool showLoader = true)
+        private void ShowLoadProgress(bool showLoader = true)
         {
             System.Windows.Forms.MethodInvoker run = null;
             bool show = showLoader;
@@ -741,9 +741,9 @@ namespace SMSGadget
         /// This runs on the UI thread after DoWork ends, whether or not DoWork threw, so the loader
         /// is always hidden. A failed load is reported and its partly loaded project closed.
         /// </summary>
-        private void bkgrdProLoader_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void projectLoadWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            this.cdLoadProgress(false);
+            this.ShowLoadProgress(false);
             if (e.Error != null)
             {
                 MessageBox.Show("The project could not be opened: " + e.Error.Message, "Open Project", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -786,7 +786,7 @@ namespace SMSGadget
         /// long-SMS option. The encoding list is set to index 2 for UCS2 and 0 otherwise; index 1
         /// is never chosen here.
         /// </summary>
-        private void ddLoadSettingsAndFonts()
+        private void LoadSettingsAndFonts()
         {
             this.txtMessage.Font = new Font(this.settings.setFontName, (float)this.settings.setFontSize, FontStyle.Regular, GraphicsUnit.Point, 0);
             this.cboEncoding.SelectedIndex = (!this.settings.setUCS2) ? 0 : 2;
@@ -794,13 +794,13 @@ namespace SMSGadget
             this.RefreshStatusBar();
         }
 
-        private void tsmiSettings_Click_1(object sender, EventArgs e)
+        private void tsmiSettings_Click(object sender, EventArgs e)
         {
             if (this.settings.ShowDialog() != DialogResult.OK)
             {
                 return;
             }
-            this.ddLoadSettingsAndFonts();
+            this.LoadSettingsAndFonts();
         }
 
         private void btnRefreshContact_Click(object sender, EventArgs e)
@@ -810,7 +810,7 @@ namespace SMSGadget
 
         private void btnRefreshGroups_Click(object sender, EventArgs e)
         {
-            this.lstGroup_SelectedIndexChanged(null, null);
+            this.groupListView_SelectedIndexChanged(null, null);
         }
 
         private void btnRefreshInbox_Click(object sender, EventArgs e)
@@ -832,7 +832,7 @@ namespace SMSGadget
         /// setProjectSaveType 0 never saves, 1 asks, and 2 always saves. This returns false only
         /// when a save is attempted and fails. Any other value returns true.
         /// </summary>
-        private bool dttProjSaveOnQuit()
+        private bool SaveProjectOnQuit()
         {
             switch (this.settings.setProjectSaveType)
             {
@@ -858,7 +858,7 @@ namespace SMSGadget
 
         private void SMSGadget_FormClosing(object sender, FormClosingEventArgs e)
         {
-            if (!this.dttProjSaveOnQuit())
+            if (!this.SaveProjectOnQuit())
             {
                 e.Cancel = true;
                 return;
@@ -883,7 +883,7 @@ namespace SMSGadget
         /// Text up to the first '[' is drawn in the window text colour. The part from that '[' up
         /// to the next '[' is drawn in blue right after it. An empty caption draws nothing.
         /// </summary>
-        private void trvView_DrawNode(object sender, DrawTreeNodeEventArgs nodexe)
+        private void navigationTree_DrawNode(object sender, DrawTreeNodeEventArgs nodexe)
         {
             string nodeTxt = nodexe.Node.Text;
             if (nodeTxt != "")
@@ -923,7 +923,7 @@ namespace SMSGadget
         /// A node is selected only when the click lands inside its widened text bounds, not
         /// anywhere on its row.
         /// </summary>
-        private void trvView_MouseDown(object sender, MouseEventArgs e)
+        private void navigationTree_MouseDown(object sender, MouseEventArgs e)
         {
             TreeNode node = this.navigationTree.GetNodeAt(e.X, e.Y);
             if (node == null)
@@ -959,12 +959,12 @@ namespace SMSGadget
         /// <summary>
         /// These menu items select tree nodes by their fixed indexes, 0 to 6.
         /// </summary>
-        private void cntcntlistToolStripMenuItem_Click(object sender, EventArgs e)
+        private void devicesToolStripMenuItem_Click(object sender, EventArgs e)
         {
             this.navigationTree.SelectedNode = this.navigationTree.Nodes[0];
         }
 
-        private void mirgroupsToolStripMenuItem_Click(object sender, EventArgs e)
+        private void composerToolStripMenuItem_Click(object sender, EventArgs e)
         {
             this.navigationTree.SelectedNode = this.navigationTree.Nodes[1];
         }
@@ -996,14 +996,14 @@ namespace SMSGadget
 
         private void btnExport_Click(object sender, EventArgs e)
         {
-            this.dttExportContactsList(null, null);
+            this.ExportContactsList(null, null);
         }
 
         /// <summary>
         /// An empty contact list shows the "empty" message. FileMode.Create overwrites an existing
         /// file.
         /// </summary>
-        private void dttExportContactsList(object sender, EventArgs e)
+        private void ExportContactsList(object sender, EventArgs e)
         {
             if (this._tblAllContacts.Rows.Count >= 1)
             {
@@ -1136,7 +1136,7 @@ namespace SMSGadget
         /// <summary>
         /// Only one list is cleared: errorLogListView when devicePanel is visible, otherwise statusListView when outboxPanel is visible.
         /// </summary>
-        private void newMessageToolStripMenuItem_Click(object sender, EventArgs e)
+        private void clearLogToolStripMenuItem_Click(object sender, EventArgs e)
         {
             if (this.devicePanel.Visible)
             {

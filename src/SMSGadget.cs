@@ -538,9 +538,9 @@ namespace SMSGadget
             {
                 // Without a saved project, devices are listed synchronously on the UI thread, with
                 // the busy state set around the call.
-                cdLoadProgress(true);
-                redDevicesConnectoinTest();
-                cdLoadProgress(false);
+                ShowLoadProgress(true);
+                DevicesConnectionTest();
+                ShowLoadProgress(false);
             }
             RefreshStatusBar();
         }
