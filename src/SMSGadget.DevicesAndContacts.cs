@@ -232,22 +232,22 @@ namespace SMSGadget
 				return;
 			}
 			devices = new Devices();
-			ListViewItem lt = deviceListView.SelectedItems[0];
+			ListViewItem deviceItem = deviceListView.SelectedItems[0];
 			// The PIN is stored in column 11 as Base64 of its UTF-8 bytes, for example "1234" as
 			// "MTIzNA==". An empty cell means no PIN.
-			string b64pincode = lt.SubItems[11].Text.Length > 0 ? Encoding.UTF8.GetString(Convert.FromBase64String(lt.SubItems[11].Text)) : "";
-			devices.EditData(lt.SubItems[10].Text, lt.SubItems[8].Text, lt.SubItems[9].Text, lt.SubItems[4].Text, b64pincode);
+			string b64pincode = deviceItem.SubItems[11].Text.Length > 0 ? Encoding.UTF8.GetString(Convert.FromBase64String(deviceItem.SubItems[11].Text)) : "";
+			devices.EditData(deviceItem.SubItems[10].Text, deviceItem.SubItems[8].Text, deviceItem.SubItems[9].Text, deviceItem.SubItems[4].Text, b64pincode);
 			if (devices.ShowDialog() != DialogResult.OK)
 				return;
 			// Port is kept in both column 0 and column 10.
-			lt.SubItems[0].Text = devices.Port;
-			lt.SubItems[10].Text = devices.Port;
-			lt.SubItems[8].Text = devices.Baud;
-			lt.SubItems[9].Text = devices.Time;
-			lt.SubItems[4].Text = devices.SMSC;
+			deviceItem.SubItems[0].Text = devices.Port;
+			deviceItem.SubItems[10].Text = devices.Port;
+			deviceItem.SubItems[8].Text = devices.Baud;
+			deviceItem.SubItems[9].Text = devices.Time;
+			deviceItem.SubItems[4].Text = devices.SMSC;
 			b64pincode = devices.pinCode.Length > 0 ? Convert.ToBase64String(Encoding.UTF8.GetBytes(devices.pinCode)) : "";
-			lt.SubItems[11].Text = b64pincode;
-			if (checkDeviceConnection(lt.Index, devices.SMSC))
+			deviceItem.SubItems[11].Text = b64pincode;
+			if (checkDeviceConnection(deviceItem.Index, devices.SMSC))
 				MessageBox.Show("Added COM Port GSM Phone/Modem is working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 			else
 				MessageBox.Show("Added COM Port GSM Phone/Modem is not working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Hand);
@@ -259,7 +259,7 @@ namespace SMSGadget
 			devices = new Devices();
 			if (devices.ShowDialog() != DialogResult.OK)
 				return;
-			ListViewItem lt = new ListViewItem()
+			ListViewItem deviceItem = new ListViewItem()
 			{
 				Text = devices.Port
 			};
@@ -267,63 +267,63 @@ namespace SMSGadget
 			{
 				Text = ""
 			};
-			lt.SubItems.Add(item);
+			deviceItem.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
 			{
 				Text = ""
 			};
-			lt.SubItems.Add(item);
+			deviceItem.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
 			{
 				Text = ""
 			};
-			lt.SubItems.Add(item);
+			deviceItem.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
 			{
 				Text = devices.SMSC
 			};
-			lt.SubItems.Add(item);
+			deviceItem.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
 			{
 				Text = ""
 			};
-			lt.SubItems.Add(item);
+			deviceItem.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
 			{
 				Text = ""
 			};
-			lt.SubItems.Add(item);
+			deviceItem.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
 			{
 				Text = ""
 			};
-			lt.SubItems.Add(item);
+			deviceItem.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
 			{
 				Text = devices.Baud
 			};
-			lt.SubItems.Add(item);
+			deviceItem.SubItems.Add(item);
 			item = new ListViewItem.ListViewSubItem()
 			{
 				Text = devices.Time
 			};
-			lt.SubItems.Add(item);
+			deviceItem.SubItems.Add(item);
 			// The order of these subitems sets the column indexes EditDevice_Click reads: baud at
 			// 8, time at 9, port at 10, encoded PIN at 11.
 			item = new ListViewItem.ListViewSubItem()
 			{
 				Text = devices.Port
 			};
-			lt.SubItems.Add(item);
+			deviceItem.SubItems.Add(item);
 			string b64pincode;
 			b64pincode = devices.pinCode.Length > 0 ? Convert.ToBase64String(Encoding.UTF8.GetBytes(devices.pinCode)) : "";
 			item = new ListViewItem.ListViewSubItem()
 			{
 				Text = b64pincode
 			};
-			lt.SubItems.Add(item);
-			ListViewItem k = deviceListView.Items.Add(lt);
-			if (checkDeviceConnection(k.Index, devices.SMSC))
+			deviceItem.SubItems.Add(item);
+			ListViewItem addedDevice = deviceListView.Items.Add(deviceItem);
+			if (checkDeviceConnection(addedDevice.Index, devices.SMSC))
 				MessageBox.Show("Added COM Port GSM Phone/Modem is working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 			else
 				MessageBox.Show("Added COM Port GSM Phone/Modem is not working.", "Informatoion", MessageBoxButtons.OK, MessageBoxIcon.Hand);
@@ -392,29 +392,29 @@ namespace SMSGadget
 			// to 9 copied. _tblAllContacts then refers to a new table, so any older reference to it becomes
 			// stale.
 			Cursor.Current = Cursors.WaitCursor;
-			DataTable bbb;
-			bbb = new DataTable();
-			AddContactColumns(bbb);
+			DataTable checkedTable;
+			checkedTable = new DataTable();
+			AddContactColumns(checkedTable);
 			DataRow[] allRows = _tblAllContacts.Select();
 			if (((CheckBox)sender).Checked && _tblAllContacts.Rows.Count > 0)
 			{
 				foreach (DataRow row in allRows)
 				{
-					bbb.Rows.Add(new object[] { true, row[1], row[2], row[3], row[4], row[5], row[6], row[7], row[8], row[9] });
+					checkedTable.Rows.Add(new object[] { true, row[1], row[2], row[3], row[4], row[5], row[6], row[7], row[8], row[9] });
 				}
 			}
 			else
 			{
 				foreach (DataRow row in allRows)
 				{
-					bbb.Rows.Add(new object[] { false, row[1], row[2], row[3], row[4], row[5], row[6], row[7], row[8], row[9] });
+					checkedTable.Rows.Add(new object[] { false, row[1], row[2], row[3], row[4], row[5], row[6], row[7], row[8], row[9] });
 				}
 				// Unticking the header, or ticking it with no rows, leaves every row unchecked.
 				checkBox1.Checked = false;
 			}
 			_tblAllContacts.Clear();
 			_tblAllContacts.AcceptChanges();
-			_tblAllContacts = bbb.Copy();
+			_tblAllContacts = checkedTable.Copy();
 			dgvADDRESSBOOK.DataSource = _tblAllContacts;
 			Cursor.Current = Cursors.Default;
 		}
@@ -545,14 +545,14 @@ namespace SMSGadget
 				}
 				else
 				{
-					DataView dv = new DataView(_tblAllContacts)
+					DataView uncheckedView = new DataView(_tblAllContacts)
 					{
 						RowFilter = "chk=false"
 					};
 					// When fewer rows survive than are deleted, the survivors are copied and the
 					// table is rebuilt. For example, with 1000 rows and 900 checked, 100 rows are
 					// copied instead of 900 being removed one by one.
-					if (dv.Count < allRows.Count())
+					if (uncheckedView.Count < allRows.Count())
 					{
 						foreach (DataRow row in allRows)
 						{
@@ -561,10 +561,10 @@ namespace SMSGadget
 							// later.
 							recordDictionary.TryRemove(row[3].ToString(), out obj);
 						}
-						DataTable dtt = dv.ToTable();
+						DataTable uncheckedTable = uncheckedView.ToTable();
 						_tblAllContacts.Clear();
 						_tblAllContacts.AcceptChanges();
-						_tblAllContacts.Merge(dtt);
+						_tblAllContacts.Merge(uncheckedTable);
 					}
 					else
 					{
@@ -844,10 +844,10 @@ namespace SMSGadget
 		{
 			try
 			{
-				var d = _tblAllContacts.Select("chk=true");
+				var checkedContacts = _tblAllContacts.Select("chk=true");
 				// More than 3000 checked contacts are refused here; groups are meant for larger
 				// sends.
-				if (d.Count() > 3000)
+				if (checkedContacts.Count() > 3000)
 				{
 					MessageBox.Show("Please note that you cannot select more than 3000 numbers. Please use groups if you want to send more more than 3000 numbers.");
 					return;
@@ -862,15 +862,15 @@ namespace SMSGadget
 				{
 					sendListDic.TryAdd(s, null);
 				}
-				foreach (var r in d.Where(row => sendListDic.TryAdd((string)row[3], null)))
+				foreach (var contact in checkedContacts.Where(row => sendListDic.TryAdd((string)row[3], null)))
 				{
 					if (first)
 					{
 						first = false;
-						stringBuilder.Append(r[3]);
+						stringBuilder.Append(contact[3]);
 						continue;
 					}
-					stringBuilder.Append(";" + r[3]);
+					stringBuilder.Append(";" + contact[3]);
 				}
 				// The highlighted grid row is added as well, even if it is not checked, unless its
 				// number is already listed.
@@ -909,17 +909,17 @@ namespace SMSGadget
 
 		private void AddGroupsToRecipients_Click(object sender, EventArgs e)
 		{
-			ListView.CheckedListViewItemCollection ch = groupListView.CheckedItems;
-			for (int i = 0; i < ch.Count; i++)
+			ListView.CheckedListViewItemCollection checkedGroups = groupListView.CheckedItems;
+			for (int i = 0; i < checkedGroups.Count; i++)
 			{
 				if (txtGroups.Text == "")
 				{
-					txtGroups.Text = ch[i].SubItems[0].Text;
+					txtGroups.Text = checkedGroups[i].SubItems[0].Text;
 				}
-				else if (!txtGroups.Text.Split(';').Contains(ch[i].SubItems[0].Text))
+				else if (!txtGroups.Text.Split(';').Contains(checkedGroups[i].SubItems[0].Text))
 				{
 					TextBox b60AA = txtGroups;
-					b60AA.Text = string.Concat(b60AA.Text, ";", ch[i].SubItems[0].Text);
+					b60AA.Text = string.Concat(b60AA.Text, ";", checkedGroups[i].SubItems[0].Text);
 				}
 			}
 			navigationTree.SelectedNode = navigationTree.Nodes[1];

@@ -186,10 +186,10 @@ namespace SMSGadget
 
 
         /// <summary>
-        /// Reconnects the row at index num, optionally writes a new service centre, refreshes the
+        /// Reconnects the row at index rowIndex, optionally writes a new service centre, refreshes the
         /// row and returns whether the device answered.
         /// </summary>
-        private bool checkDeviceConnection(int num, string SMSC = "")
+        private bool checkDeviceConnection(int rowIndex, string SMSC = "")
         {
             bool working = false;
             // Both sides of this test are the same, so the body always runs through Invoke on the
@@ -199,7 +199,7 @@ namespace SMSGadget
             {
                 deviceListView.Invoke(new MethodInvoker(delegate
                 {
-                    ListViewItem oneDevice = deviceListView.Items[num];
+                    ListViewItem oneDevice = deviceListView.Items[rowIndex];
                     // These column positions come from the scan in DevicesConnectionTest: 10 is
                     // the port name, 8 the baud rate and 9 the timeout. Reordering the sub-items
                     // there breaks every reconnect here.
@@ -302,7 +302,7 @@ namespace SMSGadget
             // The lock covers both WriteLog and the posting of the list update. Entries from several
             // threads therefore reach the file and the list in the same order, and a worker does
             // not wait for the UI thread while it holds the lock.
-            lock (this.lockObject1)
+            lock (this.eventLogLock)
             {
                 WriteLog(msg, msgType);
                 if (errorLogListView.InvokeRequired)
@@ -382,7 +382,7 @@ namespace SMSGadget
 
         private void fillTreeNodesRowNumber(int node)
         {
-            lock (this.lockObject2)
+            lock (this.treeNodeLock)
             {
                 // Always marshals, and does so through dgvOUTBOX rather than through the tree
                 // itself.

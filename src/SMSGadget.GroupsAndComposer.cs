@@ -66,10 +66,10 @@ namespace SMSGadget
             {
                 Cursor.Current = Cursors.WaitCursor;
                 Group newGroup = new Group();
-                DataView dv = new DataView(_tblAllContacts);
+                DataView contactsView = new DataView(_tblAllContacts);
 
                 // Projects only chk, Name and Phone; false keeps duplicate rows.
-                newGroup._tblNonGroupMembers = dv.ToTable(false, "chk", "Name", "Phone");
+                newGroup._tblNonGroupMembers = contactsView.ToTable(false, "chk", "Name", "Phone");
                 newGroup.LoadMembers(GetGroupList());
                 
                 Cursor.Current = Cursors.Default;
@@ -78,14 +78,14 @@ namespace SMSGadget
 
                 Cursor.Current = Cursors.WaitCursor;
                 
-                ListViewItem Items_1 = new ListViewItem { Text = newGroup.txtGroupName.Text };
+                ListViewItem groupItem = new ListViewItem { Text = newGroup.txtGroupName.Text };
                
                 ListViewItem.ListViewSubItem subItem = new ListViewItem.ListViewSubItem
                 {
                     Text = newGroup._tblGroupMembers.Rows.Count.ToString(CultureInfo.InvariantCulture)
                 };
-                Items_1.SubItems.Add(subItem);
-                groupListView.Items.Add(Items_1);
+                groupItem.SubItems.Add(subItem);
+                groupListView.Items.Add(groupItem);
                 groupListView.Focus();
 
                 // If groupListView_SelectedIndexChanged is wired to this list, selecting here runs it

@@ -131,12 +131,12 @@ namespace SMSGadget
 				dataTable.Columns.Add("Custom Field3", typeof(string));
 				dataTable.Columns.Add("Last Msg Sent", typeof(string));
 				dataTable.Columns.Add("Total Sent", typeof(string));
-				int num = 0;
-				int num2 = 0;
-				int num3 = 0;
-				int num4 = 0;
-				int num5 = 0;
-				int num6 = 0;
+				int nameColumn = 0;
+				int phoneColumn = 0;
+				int groupColumn = 0;
+				int field1Column = 0;
+				int field2Column = 0;
+				int field3Column = 0;
 				// Maps each source column to its field by where the user dragged it: display
 				// position 0 is the name, 1 the phone, 2 the group, 3 to 5 the custom fields. A
 				// position left unused keeps index 0.
@@ -145,22 +145,22 @@ namespace SMSGadget
 					switch (this.imp.gridViewContacts.Columns[i].DisplayIndex)
 					{
 					case 0:
-						num = i;
+						nameColumn = i;
 						break;
 					case 1:
-						num2 = i;
+						phoneColumn = i;
 						break;
 					case 2:
-						num3 = i;
+						groupColumn = i;
 						break;
 					case 3:
-						num4 = i;
+						field1Column = i;
 						break;
 					case 4:
-						num5 = i;
+						field2Column = i;
 						break;
 					case 5:
-						num6 = i;
+						field3Column = i;
 						break;
 					}
 				}
@@ -169,7 +169,7 @@ namespace SMSGadget
 				// The last two grid rows are never imported.
 				for (int j = 0; j < this.imp.gridViewContacts.Rows.Count - 2; j++)
 				{
-					string phoneNo = this.imp.gridViewContacts.Rows[j].Cells[num2].Value.ToString();
+					string phoneNo = this.imp.gridViewContacts.Rows[j].Cells[phoneColumn].Value.ToString();
 					// Rows with an empty phone cell are skipped.
 					if (phoneNo.Length >= 1)
 					{
@@ -203,7 +203,7 @@ namespace SMSGadget
 						}
 						// Duplicates are detected on the raw cell text, not the cleaned number. A
 						// number already in recordDictionary is skipped.
-						if (this.owner.selectedRowIndex == -1 && this.owner.recordDictionary.TryAdd(this.imp.gridViewContacts.Rows[j].Cells[num2].Value.ToString(), null))
+						if (this.owner.selectedRowIndex == -1 && this.owner.recordDictionary.TryAdd(this.imp.gridViewContacts.Rows[j].Cells[phoneColumn].Value.ToString(), null))
 						{
 							// "#" continues after the existing list and the rows staged so far. A
 							// blank name becomes "<Contact #n>" with that same number.
@@ -211,12 +211,12 @@ namespace SMSGadget
 							{
 								false,
 								this.owner._tblAllContacts.Rows.Count + 1 + dataTable.Rows.Count,
-								(this.imp.gridViewContacts.Rows[j].Cells[num].Value.ToString() != "") ? this.imp.gridViewContacts.Rows[j].Cells[num].Value.ToString() : ("<Contact #" + (this.owner._tblAllContacts.Rows.Count + 1 + dataTable.Rows.Count) + ">"),
+								(this.imp.gridViewContacts.Rows[j].Cells[nameColumn].Value.ToString() != "") ? this.imp.gridViewContacts.Rows[j].Cells[nameColumn].Value.ToString() : ("<Contact #" + (this.owner._tblAllContacts.Rows.Count + 1 + dataTable.Rows.Count) + ">"),
 								phoneNo,
-								this.imp.gridViewContacts.Rows[j].Cells[num3].Value.ToString(),
-								this.imp.gridViewContacts.Rows[j].Cells[num4].Value.ToString(),
-								this.imp.gridViewContacts.Rows[j].Cells[num5].Value.ToString(),
-								this.imp.gridViewContacts.Rows[j].Cells[num6].Value.ToString(),
+								this.imp.gridViewContacts.Rows[j].Cells[groupColumn].Value.ToString(),
+								this.imp.gridViewContacts.Rows[j].Cells[field1Column].Value.ToString(),
+								this.imp.gridViewContacts.Rows[j].Cells[field2Column].Value.ToString(),
+								this.imp.gridViewContacts.Rows[j].Cells[field3Column].Value.ToString(),
 								"",
 								0
 							});

@@ -345,7 +345,7 @@ namespace SMSGadget
             // The lock keeps log entries from several threads in one order in both the list and
             // the file. BeginInvoke queues the list update for the UI thread without waiting, so a
             // worker holding the lock never waits for a UI thread that waits for the lock.
-            lock (lockObject4)
+            lock (statusLogLock)
             {
                 statusListView.BeginInvoke(new MethodInvoker(() =>
                 {
@@ -383,7 +383,7 @@ namespace SMSGadget
             DataRow row = null;
             try
             {
-                lock (lockObject5)
+                lock (outboxLock)
                 {
                     dgvOUTBOX.Invoke(new MethodInvoker(() =>
                     {
@@ -425,7 +425,7 @@ namespace SMSGadget
                         }
 
                         // Picking mode claims the first row whose status does not contain
-                        // "Sending...". Because this runs on the UI thread under lockObject5, two
+                        // "Sending...". Because this runs on the UI thread under outboxLock, two
                         // senders cannot claim the same row. The result is null when every row is
                         // already being sent, the outbox is empty, or an exception was logged.
                         for (int i = 0; i < dtbOUTBOX.Rows.Count; i++)
@@ -547,7 +547,7 @@ namespace SMSGadget
 
         private void InsertToInbox(List<string> row)
         {
-            lock (lockObject6)
+            lock (inboxLock)
             {
                 // The values must be ordered From, Message, Sent Date to match the Inbox columns.
                 dgvINBOX.Invoke(new MethodInvoker(() => dtbINBOX.Rows.Add(row.ToArray())));
@@ -594,7 +594,7 @@ namespace SMSGadget
         /// </summary>
         private void UpdateProgDisplay(int remaining)
         {
-            lock (lockObject7)
+            lock (progressLock)
             {
                 // A total of zero would divide by zero. With 40 queued and 10 remaining the bar
                 // shows 75%.

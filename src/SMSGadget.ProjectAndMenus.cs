@@ -100,16 +100,16 @@ namespace SMSGadget
                 {
                     run0 = delegate()
                     {
-                        int jjindex;
-                        for (jjindex = 0; jjindex < this.groupListView.Items.Count; jjindex++)
+                        int groupIndex;
+                        for (groupIndex = 0; groupIndex < this.groupListView.Items.Count; groupIndex++)
                         {
                             // Escapes the group name for a DataTable.Select LIKE pattern. A single
                             // quote is doubled, and [ ] * % are wrapped in brackets so they match
                             // literally. For example, O'Neil*A becomes O''Neil[*]A.
-                            string grpName = Regex.Replace(this.groupListView.Items[jjindex].SubItems[0].Text.Replace("'", "''"), @"[\[\]\*%]", "[$0]");
+                            string grpName = Regex.Replace(this.groupListView.Items[groupIndex].SubItems[0].Text.Replace("'", "''"), @"[\[\]\*%]", "[$0]");
                             // Counts the contact rows whose ';'-joined Group list holds the name as
                             // a whole entry. The result goes into the group's second column.
-                            this.groupListView.Items[jjindex].SubItems[1].Text = this._tblAllContacts.Select(GroupMemberFilter(grpName)).Count<DataRow>().ToString(CultureInfo.InvariantCulture);
+                            this.groupListView.Items[groupIndex].SubItems[1].Text = this._tblAllContacts.Select(GroupMemberFilter(grpName)).Count<DataRow>().ToString(CultureInfo.InvariantCulture);
                         }
                     };
                 }
@@ -1039,15 +1039,15 @@ namespace SMSGadget
                     strBuild.AppendLine("");
                     strWrtr.Write(strBuild);
                     strBuild.Clear();
-                    int interruptNumb = 0;
-                    int stringlength = 0;
+                    int textColumnCount = 0;
+                    int textValueIndex = 0;
                     if (this._tblAllContacts.Rows.Count > 0)
                     {
-                        interruptNumb = Enumerable.Count<object>(this._tblAllContacts.Rows[0].ItemArray);
+                        textColumnCount = Enumerable.Count<object>(this._tblAllContacts.Rows[0].ItemArray);
                     }
                     for (int j = 0; j < this._tblAllContacts.Rows.Count; j++)
                     {
-                        stringlength = 0;
+                        textValueIndex = 0;
                         int itmNumb = 0;
                         foreach (object item in this._tblAllContacts.Rows[j].ItemArray)
                         {
@@ -1058,10 +1058,10 @@ namespace SMSGadget
                             else
                             {
                                 strBuild.Append(item.ToString().Trim().PadRight(20));
-                                // interruptNumb is the full column count, and the counter only
+                                // textColumnCount is the full column count, and the counter only
                                 // reaches count minus 2. So every value, the last included, is
                                 // followed by a tab.
-                                if (stringlength++ < interruptNumb)
+                                if (textValueIndex++ < textColumnCount)
                                 {
                                     strBuild.Append("\t");
                                 }
@@ -1083,8 +1083,8 @@ namespace SMSGadget
                 }
                 StreamWriter sw = new StreamWriter(File.Open(sfileDlg.FileName, FileMode.Create), Encoding.UTF8);
                 strBuild.AppendLine("");
-                int interruptNumb2 = 0;
-                int stringlength2 = 0;
+                int csvColumnCount = 0;
+                int csvValueIndex = 0;
                 for (int k = 0; k < this._tblAllContacts.Columns.Count; k++)
                 {
                     strBuild.Append(this._tblAllContacts.Columns[k].ColumnName);
@@ -1096,15 +1096,15 @@ namespace SMSGadget
                 strBuild.AppendLine("");
                 sw.Write(strBuild);
                 strBuild.Clear();
-                interruptNumb2 = 0;
-                stringlength2 = 0;
+                csvColumnCount = 0;
+                csvValueIndex = 0;
                 if (this._tblAllContacts.Rows.Count > 0)
                 {
-                    interruptNumb2 = Enumerable.Count<object>(this._tblAllContacts.Rows[0].ItemArray);
+                    csvColumnCount = Enumerable.Count<object>(this._tblAllContacts.Rows[0].ItemArray);
                 }
                 for (int l = 0; l < this._tblAllContacts.Rows.Count; l++)
                 {
-                    stringlength2 = 0;
+                    csvValueIndex = 0;
                     foreach (object item2 in this._tblAllContacts.Rows[l].ItemArray)
                     {
                         string value = item2.ToString().Trim();
@@ -1112,7 +1112,7 @@ namespace SMSGadget
                         // The counter never reaches the column count, so each row ends with a
                         // trailing comma. Three values a, b and c give "a,b,c,". A value holding a
                         // comma, quote or line break is quoted, its quotes doubled.
-                        if (stringlength2++ < interruptNumb2)
+                        if (csvValueIndex++ < csvColumnCount)
                         {
                             strBuild.Append(",");
                         }

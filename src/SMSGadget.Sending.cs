@@ -496,12 +496,12 @@ namespace SMSGadget
         }
 
         /// <summary>
-        /// Reads the shared stop flag under lock lockObject3, and sets it first when requestStop is true.
+        /// Reads the shared stop flag under lock stopLock, and sets it first when requestStop is true.
         /// Nothing here clears it; StartProcessing resets it before new threads start.
         /// </summary>
         private bool IsStopRequested(bool requestStop = false)
         {
-            lock (lockObject3)
+            lock (stopLock)
             {
                 if (requestStop)
                 {
@@ -661,7 +661,7 @@ namespace SMSGadget
 
             // Set Message Vaiables
             runningThreadCount = 0;
-            // stopRequested is reset here without taking lock lockObject3. This is done before any worker thread is
+            // stopRequested is reset here without taking lock stopLock. This is done before any worker thread is
             // started.
             stopRequested = false;
             totalCount = dtbOUTBOX.Rows.Count;
