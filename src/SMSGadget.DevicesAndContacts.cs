@@ -29,183 +29,179 @@ namespace SMSGadget
 		/// </summary>
 		private void SetControlsEnabled(bool enabled = true)
 		{
+			// ShowLoadProgress gets the opposite of the enabled flag.
+			ShowLoadProgress(!enabled);
+			if (contactToolStrip.InvokeRequired)
 			{
-				bool isEnabled;
-				isEnabled = enabled;
-				// ShowLoadProgress gets the opposite of the enabled flag.
-				ShowLoadProgress(!isEnabled);
-				if (contactToolStrip.InvokeRequired)
+				contactToolStrip.Invoke((MethodInvoker)delegate
 				{
-					contactToolStrip.Invoke((MethodInvoker)delegate
-					{
-						contactToolStrip.Enabled = isEnabled;
-					});
-				}
-				else
+					contactToolStrip.Enabled = enabled;
+				});
+			}
+			else
+			{
+				contactToolStrip.Enabled = enabled;
+			}
+			if (deviceToolStrip.InvokeRequired)
+			{
+				deviceToolStrip.Invoke((MethodInvoker)delegate
 				{
-					contactToolStrip.Enabled = isEnabled;
-				}
-				if (deviceToolStrip.InvokeRequired)
+					deviceToolStrip.Enabled = enabled;
+				});
+			}
+			else
+			{
+				deviceToolStrip.Enabled = enabled;
+			}
+			if (groupToolStrip.InvokeRequired)
+			{
+				groupToolStrip.Invoke((MethodInvoker)delegate
 				{
-					deviceToolStrip.Invoke((MethodInvoker)delegate
-					{
-						deviceToolStrip.Enabled = isEnabled;
-					});
-				}
-				else
+					groupToolStrip.Enabled = enabled;
+				});
+			}
+			else
+			{
+				groupToolStrip.Enabled = enabled;
+			}
+			if (txtContactGroup.InvokeRequired)
+			{
+				txtContactGroup.Invoke((MethodInvoker)delegate
 				{
-					deviceToolStrip.Enabled = isEnabled;
-				}
-				if (groupToolStrip.InvokeRequired)
+					txtContactGroup.Enabled = enabled;
+				});
+			}
+			else
+			{
+				txtContactGroup.Enabled = enabled;
+			}
+			if (composerToolStrip.InvokeRequired)
+			{
+				composerToolStrip.Invoke((MethodInvoker)delegate
 				{
-					groupToolStrip.Invoke((MethodInvoker)delegate
-					{
-						groupToolStrip.Enabled = isEnabled;
-					});
-				}
-				else
+					composerToolStrip.Enabled = enabled;
+				});
+			}
+			else
+			{
+				composerToolStrip.Enabled = enabled;
+			}
+			if (inboxToolStrip.InvokeRequired)
+			{
+				inboxToolStrip.Invoke((MethodInvoker)delegate
 				{
-					groupToolStrip.Enabled = isEnabled;
-				}
-				if (txtContactGroup.InvokeRequired)
+					inboxToolStrip.Enabled = enabled;
+				});
+			}
+			else
+			{
+				inboxToolStrip.Enabled = enabled;
+			}
+			if (sentToolStrip.InvokeRequired)
+			{
+				sentToolStrip.Invoke((MethodInvoker)delegate
 				{
-					txtContactGroup.Invoke((MethodInvoker)delegate
-					{
-						txtContactGroup.Enabled = isEnabled;
-					});
-				}
-				else
+					sentToolStrip.Enabled = enabled;
+				});
+			}
+			else
+			{
+				sentToolStrip.Enabled = enabled;
+			}
+			// stopTransmissionButton is always set opposite to the other buttons in this group. While disabled,
+			// the grid is also read-only and the header checkbox is off.
+			if (enabled)
+			{
+				if (outboxToolStrip.InvokeRequired)
 				{
-					txtContactGroup.Enabled = isEnabled;
-				}
-				if (composerToolStrip.InvokeRequired)
-				{
-					composerToolStrip.Invoke((MethodInvoker)delegate
-					{
-						composerToolStrip.Enabled = isEnabled;
-					});
-				}
-				else
-				{
-					composerToolStrip.Enabled = isEnabled;
-				}
-				if (inboxToolStrip.InvokeRequired)
-				{
-					inboxToolStrip.Invoke((MethodInvoker)delegate
-					{
-						inboxToolStrip.Enabled = isEnabled;
-					});
-				}
-				else
-				{
-					inboxToolStrip.Enabled = isEnabled;
-				}
-				if (sentToolStrip.InvokeRequired)
-				{
-					sentToolStrip.Invoke((MethodInvoker)delegate
-					{
-						sentToolStrip.Enabled = isEnabled;
-					});
-				}
-				else
-				{
-					sentToolStrip.Enabled = isEnabled;
-				}
-				// stopTransmissionButton is always set opposite to the other buttons in this group. While disabled,
-				// the grid is also read-only and the header checkbox is off.
-				if (isEnabled)
-				{
-					if (outboxToolStrip.InvokeRequired)
-					{
-						outboxToolStrip.Invoke((MethodInvoker)delegate
-						{
-							sendButton.Enabled = true;
-							sendReceiveButton.Enabled = true;
-							receiveButton.Enabled = true;
-							deleteOutboxButton.Enabled = true;
-							stopTransmissionButton.Enabled = false;
-						});
-					}
-					else
+					outboxToolStrip.Invoke((MethodInvoker)delegate
 					{
 						sendButton.Enabled = true;
 						sendReceiveButton.Enabled = true;
 						receiveButton.Enabled = true;
 						deleteOutboxButton.Enabled = true;
 						stopTransmissionButton.Enabled = false;
-					}
-					if (checkBox1.InvokeRequired)
-					{
-						checkBox1.Invoke((MethodInvoker)delegate
-						{
-							checkBox1.Enabled = true;
-						});
-					}
-					else
-					{
-						checkBox1.Enabled = true;
-					}
-					if (dgvADDRESSBOOK.InvokeRequired)
-					{
-						dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
-						{
-							dgvADDRESSBOOK.ReadOnly = false;
-						});
-					}
-					else
-					{
-						dgvADDRESSBOOK.ReadOnly = false;
-					}
+					});
 				}
 				else
 				{
-					if (outboxToolStrip.InvokeRequired)
+					sendButton.Enabled = true;
+					sendReceiveButton.Enabled = true;
+					receiveButton.Enabled = true;
+					deleteOutboxButton.Enabled = true;
+					stopTransmissionButton.Enabled = false;
+				}
+				if (checkBox1.InvokeRequired)
+				{
+					checkBox1.Invoke((MethodInvoker)delegate
 					{
-						outboxToolStrip.Invoke((MethodInvoker)delegate
-						{
-							sendButton.Enabled = false;
-							sendReceiveButton.Enabled = false;
-							receiveButton.Enabled = false;
-							deleteOutboxButton.Enabled = false;
-							stopTransmissionButton.Enabled = true;
-						});
-					}
-					else
+						checkBox1.Enabled = true;
+					});
+				}
+				else
+				{
+					checkBox1.Enabled = true;
+				}
+				if (dgvADDRESSBOOK.InvokeRequired)
+				{
+					dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
+					{
+						dgvADDRESSBOOK.ReadOnly = false;
+					});
+				}
+				else
+				{
+					dgvADDRESSBOOK.ReadOnly = false;
+				}
+			}
+			else
+			{
+				if (outboxToolStrip.InvokeRequired)
+				{
+					outboxToolStrip.Invoke((MethodInvoker)delegate
 					{
 						sendButton.Enabled = false;
 						sendReceiveButton.Enabled = false;
 						receiveButton.Enabled = false;
 						deleteOutboxButton.Enabled = false;
 						stopTransmissionButton.Enabled = true;
-					}
-					if (checkBox1.InvokeRequired)
-					{
-						checkBox1.Invoke((MethodInvoker)delegate
-						{
-							checkBox1.Enabled = false;
-						});
-					}
-					else
+					});
+				}
+				else
+				{
+					sendButton.Enabled = false;
+					sendReceiveButton.Enabled = false;
+					receiveButton.Enabled = false;
+					deleteOutboxButton.Enabled = false;
+					stopTransmissionButton.Enabled = true;
+				}
+				if (checkBox1.InvokeRequired)
+				{
+					checkBox1.Invoke((MethodInvoker)delegate
 					{
 						checkBox1.Enabled = false;
-					}
-					if (dgvADDRESSBOOK.InvokeRequired)
-					{
-						dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
-						{
-							dgvADDRESSBOOK.ReadOnly = true;
-						});
-					}
-					else
+					});
+				}
+				else
+				{
+					checkBox1.Enabled = false;
+				}
+				if (dgvADDRESSBOOK.InvokeRequired)
+				{
+					dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
 					{
 						dgvADDRESSBOOK.ReadOnly = true;
-					}
+					});
 				}
-				// runningThreadCount is reset only when the controls are enabled again.
-				if (isEnabled)
+				else
 				{
-					runningThreadCount = 0;
+					dgvADDRESSBOOK.ReadOnly = true;
 				}
+			}
+			// runningThreadCount is reset only when the controls are enabled again.
+			if (enabled)
+			{
+				runningThreadCount = 0;
 			}
 		}
 
@@ -371,14 +367,12 @@ namespace SMSGadget
 			Rectangle c = dgvADDRESSBOOK.GetCellDisplayRectangle(0, -1, true);
 			c.X = c.Location.X + c.Width / 4 + 45;
 			c.Y = c.Y + 2;
-			SMSGadget SMSGadget = this;
-			CheckBox checkBox = new CheckBox()
+			checkBox1 = new CheckBox()
 			{
 				Name = "checkboxHeader",
 				Size = new Size(18, 18),
 				Location = c.Location
 			};
-			SMSGadget.checkBox1 = checkBox;
 			checkBox1.CheckedChanged += new EventHandler(checkboxHeader_CheckedChanged);
 			// The checkbox is a child of the grid, placed over the header of column 0 so it can
 			// act as a header checkbox.
@@ -392,8 +386,7 @@ namespace SMSGadget
 			// to 9 copied. _tblAllContacts then refers to a new table, so any older reference to it becomes
 			// stale.
 			Cursor.Current = Cursors.WaitCursor;
-			DataTable checkedTable;
-			checkedTable = new DataTable();
+			DataTable checkedTable = new DataTable();
 			AddContactColumns(checkedTable);
 			DataRow[] allRows = _tblAllContacts.Select();
 			if (((CheckBox)sender).Checked && _tblAllContacts.Rows.Count > 0)
@@ -429,7 +422,7 @@ namespace SMSGadget
 				// Both uses of _tblAllContacts.Rows.Count are read before the row is added, so the number and
 				// the default name agree: with 4 rows, an unnamed contact becomes row 5, "<Contact
 				// #5>".
-				_tblAllContacts.Rows.Add(new object[] { false, _tblAllContacts.Rows.Count + 1, (!(name != "") ? string.Concat("<Contact #", (_tblAllContacts.Rows.Count + 1), ">") : name), phone, group, field1, field2, field3, lastMessageSent, totalSent });
+				_tblAllContacts.Rows.Add(new object[] { false, _tblAllContacts.Rows.Count + 1, (name == "" ? string.Concat("<Contact #", (_tblAllContacts.Rows.Count + 1), ">") : name), phone, group, field1, field2, field3, lastMessageSent, totalSent });
 				navigationTree.Nodes[2].Text = string.Concat("Contact List [", _tblAllContacts.Rows.Count, "]").PadRight(35);
 			}
 			else if (selectedRowIndex != -1)
@@ -592,40 +585,36 @@ namespace SMSGadget
 
 		private void ImportSubscriptions(Import import)
 		{
-			// The condition is always true, so the loop always runs through Invoke on the grid's
-			// thread.
-			if (dgvADDRESSBOOK.InvokeRequired || !dgvADDRESSBOOK.InvokeRequired)
+			// The loop always runs through Invoke on the grid's thread.
+			dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
 			{
-				dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
+				for (int i = 0; i < import.Subscriptions.Count(); i++)
 				{
-					for (int i = 0; i < import.Subscriptions.Count(); i++)
+					// Phone normalisation: anything longer than 11 characters that starts with
+					// "639" keeps its last 11 characters, and a 10-digit number starting with
+					// 9 gets a leading 0, so "9171234567" becomes "09171234567".
+					string mob = import.Subscriptions[i][import.CustomColumns["MOBILE"]];
+					if (mob.Length > 11 && mob.Substring(0, 3) == "639")
 					{
-						// Phone normalisation: anything longer than 11 characters that starts with
-						// "639" keeps its last 11 characters, and a 10-digit number starting with
-						// 9 gets a leading 0, so "9171234567" becomes "09171234567".
-						string mob = import.Subscriptions[i][import.CustomColumns["MOBILE"]];
-						if (mob.Length > 11 && mob.Substring(0, 3) == "639")
-						{
-							mob = mob.Substring(mob.Length - 11, 11);
-						}
-						if (mob.Length == 10 && mob.Substring(0, 1) == "9")
-						{
-							mob = string.Concat("0", mob);
-						}
-						if (!mob.StartsWith("0") && mob.Length == 11)
-						{
-							AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], "", 0);
-							continue;
-						}
-						if (AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], "", 0))
-						{
-							continue;
-						}
-						// This message shows only when AddOrUpdateContact returns false.
-						MessageBox.Show(string.Concat("Invalid Phone Number ", mob));
+						mob = mob.Substring(mob.Length - 11, 11);
 					}
-				});
-			}
+					if (mob.Length == 10 && mob.Substring(0, 1) == "9")
+					{
+						mob = string.Concat("0", mob);
+					}
+					if (!mob.StartsWith("0") && mob.Length == 11)
+					{
+						AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], "", 0);
+						continue;
+					}
+					if (AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], "", 0))
+					{
+						continue;
+					}
+					// This message shows only when AddOrUpdateContact returns false.
+					MessageBox.Show(string.Concat("Invalid Phone Number ", mob));
+				}
+			});
 			Application.UseWaitCursor = false;
 		}
 
@@ -668,8 +657,7 @@ namespace SMSGadget
 					DtSet = new DataSet();
 					MyCommand.Fill(DtSet);
 					MyConnection.Close();
-					DataTable Dt = new DataTable();
-					Dt = DtSet.Tables[0];
+					DataTable Dt = DtSet.Tables[0];
 					if (Dt.Rows.Count <= 0)
 					{
 						MessageBox.Show("No Data To Import.");
@@ -765,52 +753,49 @@ namespace SMSGadget
 						}
 					}
 				}
-				if (dgvADDRESSBOOK.InvokeRequired || !dgvADDRESSBOOK.InvokeRequired)
+				dgvADDRESSBOOK.Invoke((MethodInvoker)delegate()
 				{
-					dgvADDRESSBOOK.Invoke((MethodInvoker)delegate()
+					for (int i = 0; i < imp.excelList.Count; i++)
 					{
-						for (int i = 0; i < imp.excelList.ToArray().Count(); i++)
+						string mob = imp.excelList[i][1].ToString();
+						string group = imp.excelList[i][3].ToString();
+						if (group == "(none)")
 						{
-							string mob = imp.excelList[i][1].ToString();
-							string group = imp.excelList[i][3].ToString();
-							if (group == "(none)")
+							group = "";
+						}
+						// Running the same normalisation a second time changes nothing,
+						// because its output already passes the checks unchanged.
+						if (mob.Length > 11 && mob.Substring(0, 3) == "639")
+						{
+							mob = mob.Substring(mob.Length - 11, 11);
+						}
+						if (mob.Length == 10 && mob.Substring(0, 1) == "9")
+						{
+							mob = string.Concat("0", mob);
+						}
+						if (!mob.StartsWith("0") && mob.Length == 11)
+						{
+							AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), "", 0);
+							// On the last entry, the success message is shown once.
+							if (i == imp.excelList.Count - 1)
 							{
-								group = "";
-							}
-							// Running the same normalisation a second time changes nothing,
-							// because its output already passes the checks unchanged.
-							if (mob.Length > 11 && mob.Substring(0, 3) == "639")
-							{
-								mob = mob.Substring(mob.Length - 11, 11);
-							}
-							if (mob.Length == 10 && mob.Substring(0, 1) == "9")
-							{
-								mob = string.Concat("0", mob);
-							}
-							if (!mob.StartsWith("0") && mob.Length == 11)
-							{
-								AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), "", 0);
-								// On the last entry, the success message is shown once.
-								if (i == imp.excelList.ToArray().Count() - 1)
-								{
-									MessageBox.Show("Contacts successfully imported.");
-									return;
-								}
-							}
-							else if (AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), "", 0))
-							{
-								if (i == imp.excelList.ToArray().Count() - 1)
-								{
-									MessageBox.Show("Contacts successfully imported.");
-								}
-							}
-							else
-							{
-								MessageBox.Show(string.Concat("Invalid Phone Number ", mob));
+								MessageBox.Show("Contacts successfully imported.");
+								return;
 							}
 						}
-					});
-				}
+						else if (AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), "", 0))
+						{
+							if (i == imp.excelList.Count - 1)
+							{
+								MessageBox.Show("Contacts successfully imported.");
+							}
+						}
+						else
+						{
+							MessageBox.Show(string.Concat("Invalid Phone Number ", mob));
+						}
+					}
+				});
 				Application.UseWaitCursor = false;
 			});
 			secondaryThread.Start();
@@ -819,24 +804,21 @@ namespace SMSGadget
 		private void CheckAll_Click(object sender, EventArgs e)
 		{
 			ShowLoadProgress(true);
-			if (dgvADDRESSBOOK.InvokeRequired || !dgvADDRESSBOOK.InvokeRequired)
+			dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
 			{
-				dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
+				if (ef.Checked && dgvADDRESSBOOK.Rows.Count > 0)
 				{
-					if (ef.Checked && dgvADDRESSBOOK.Rows.Count > 0)
-					{
-						dgvADDRESSBOOK.SelectAll();
-						ef.Text = "Uncheck";
-						return;
-					}
-					for (int i = 0; i < dgvADDRESSBOOK.Rows.Count; i++)
-					{
-						dgvADDRESSBOOK.ClearSelection();
-					}
-					ef.Text = "Check All";
-					ef.Checked = false;
-				});
-			}
+					dgvADDRESSBOOK.SelectAll();
+					ef.Text = "Uncheck";
+					return;
+				}
+				for (int i = 0; i < dgvADDRESSBOOK.Rows.Count; i++)
+				{
+					dgvADDRESSBOOK.ClearSelection();
+				}
+				ef.Text = "Check All";
+				ef.Checked = false;
+			});
 			ShowLoadProgress(false);
 		}
 
@@ -918,8 +900,7 @@ namespace SMSGadget
 				}
 				else if (!txtGroups.Text.Split(';').Contains(checkedGroups[i].SubItems[0].Text))
 				{
-					TextBox b60AA = txtGroups;
-					b60AA.Text = string.Concat(b60AA.Text, ";", checkedGroups[i].SubItems[0].Text);
+					txtGroups.Text = string.Concat(txtGroups.Text, ";", checkedGroups[i].SubItems[0].Text);
 				}
 			}
 			navigationTree.SelectedNode = navigationTree.Nodes[1];

@@ -118,7 +118,7 @@ namespace SMSGadget
 
                     // Each port gets its own connection, which is closed again after the details
                     // are read.
-                    GsmCommMain comm = new GsmCommMain(name.ToString(), System.Convert.ToInt32(newDevice.SubItems[8].Text), System.Convert.ToInt32(settings.setTryConnectionTimeout));
+                    GsmCommMain comm = new GsmCommMain(name.ToString(), System.Convert.ToInt32(newDevice.SubItems[8].Text), settings.setTryConnectionTimeout);
                     try
                     {
                         comm.Open();
@@ -192,71 +192,52 @@ namespace SMSGadget
         private bool checkDeviceConnection(int rowIndex, string SMSC = "")
         {
             bool working = false;
-            // Both sides of this test are the same, so the body always runs through Invoke on the
-            // list's UI thread. Invoke waits for the delegate to finish, which is why working
-            // holds the final result when it is returned.
-            if (deviceListView.InvokeRequired || !deviceListView.InvokeRequired)
+            // The body always runs through Invoke on the list's UI thread. Invoke waits for the
+            // delegate to finish, which is why working holds the final result when it is returned.
+            deviceListView.Invoke(new MethodInvoker(delegate
             {
-                deviceListView.Invoke(new MethodInvoker(delegate
+                ListViewItem oneDevice = deviceListView.Items[rowIndex];
+                // These column positions come from the scan in DevicesConnectionTest: 10 is
+                // the port name, 8 the baud rate and 9 the timeout. Reordering the sub-items
+                // there breaks every reconnect here.
+                GsmCommMain oneDevice_comm = new GsmCommMain(oneDevice.SubItems[10].Text, System.Convert.ToInt32(oneDevice.SubItems[8].Text),
+                    System.Convert.ToInt32(oneDevice.SubItems[9].Text));
+                try
                 {
-                    ListViewItem oneDevice = deviceListView.Items[rowIndex];
-                    // These column positions come from the scan in DevicesConnectionTest: 10 is
-                    // the port name, 8 the baud rate and 9 the timeout. Reordering the sub-items
-                    // there breaks every reconnect here.
-                    GsmCommMain oneDevice_comm = new GsmCommMain(oneDevice.SubItems[10].Text, System.Convert.ToInt32(oneDevice.SubItems[8].Text),
-                        System.Convert.ToInt32(oneDevice.SubItems[9].Text));
-                    try
+                    oneDevice_comm.Open();
+                    if (oneDevice_comm.IsConnected())
                     {
-                        oneDevice_comm.Open();
-                        if (oneDevice_comm.IsConnected())
+
+                        //check if SMSC
+                        if (SMSC.Trim().Length > 0)
                         {
-
-                            //check if SMSC
-                            if (SMSC.Trim().Length > 0)
-                            {
-                                // The new service centre is written before GetSmscAddress below,
-                                // so column 4 shows the value just set.
-                                SetSmscAddress(oneDevice_comm, SMSC);
-                            }
-
-
-                            // Appends the model only while the caption has no '[' yet. "COM3"
-                            // becomes "COM3[model]" once, and later refreshes add no further
-                            // brackets.
-                            if (oneDevice.SubItems[0].Text.Split('[').Count() < 2)
-                                oneDevice.SubItems[0].Text = oneDevice.SubItems[0].Text + "[" + oneDevice_comm.IdentifyDevice().Model + "]";
-                            oneDevice.SubItems[1].Text = "Ready";
-                            oneDevice.SubItems[2].Text = oneDevice_comm.IdentifyDevice().Model;
-                            oneDevice.SubItems[3].Text = oneDevice_comm.IdentifyDevice().Manufacturer;
-                            oneDevice.SubItems[4].Text = oneDevice_comm.GetSmscAddress().Address;
-
-                            oneDevice.SubItems[5].Text = oneDevice_comm.GetBatteryCharge().BatteryChargeLevel.ToString();
-                            oneDevice.SubItems[6].Text = oneDevice_comm.GetSignalQuality().SignalStrength.ToString(CultureInfo.InvariantCulture);
-                            oneDevice.SubItems[7].Text = "Connection was OK";
-                            oneDevice.ForeColor = Color.Blue;
-                            writeLogMessage("Device[" + oneDevice.SubItems[0].Text + "] connected and working", LogType.HAPPYMESSAGE);
-                            oneDevice.Checked = true;
-                            oneDevice_comm.Close();
-                            working = true;
+                            // The new service centre is written before GetSmscAddress below,
+                            // so column 4 shows the value just set.
+                            SetSmscAddress(oneDevice_comm, SMSC);
                         }
-                        else
-                        {
-                            oneDevice.SubItems[1].Text = "Not Ready";
-                            oneDevice.SubItems[2].Text = "";
-                            oneDevice.SubItems[3].Text = "";
-                            oneDevice.SubItems[4].Text = "";
-                            oneDevice.SubItems[5].Text = "";
-                            oneDevice.SubItems[6].Text = "";
-                            oneDevice.SubItems[1].Text = "Not Ready";
-                            oneDevice.SubItems[7].Text = "Modem/Phone not found.";
-                            oneDevice.ForeColor = Color.Red;
-                            writeLogMessage("Device[" + oneDevice.SubItems[0].Text + "] not connected", LogType.ERRORMESSAGE);
-                            oneDevice_comm.Close();
-                        }
-                    }
-                    catch (Exception error)
-                    {
+
+
+                        // Appends the model only while the caption has no '[' yet. "COM3"
+                        // becomes "COM3[model]" once, and later refreshes add no further
+                        // brackets.
+                        if (oneDevice.SubItems[0].Text.Split('[').Count() < 2)
+                            oneDevice.SubItems[0].Text = oneDevice.SubItems[0].Text + "[" + oneDevice_comm.IdentifyDevice().Model + "]";
+                        oneDevice.SubItems[1].Text = "Ready";
+                        oneDevice.SubItems[2].Text = oneDevice_comm.IdentifyDevice().Model;
+                        oneDevice.SubItems[3].Text = oneDevice_comm.IdentifyDevice().Manufacturer;
+                        oneDevice.SubItems[4].Text = oneDevice_comm.GetSmscAddress().Address;
+
+                        oneDevice.SubItems[5].Text = oneDevice_comm.GetBatteryCharge().BatteryChargeLevel.ToString();
+                        oneDevice.SubItems[6].Text = oneDevice_comm.GetSignalQuality().SignalStrength.ToString(CultureInfo.InvariantCulture);
+                        oneDevice.SubItems[7].Text = "Connection was OK";
+                        oneDevice.ForeColor = Color.Blue;
+                        writeLogMessage("Device[" + oneDevice.SubItems[0].Text + "] connected and working", LogType.HAPPYMESSAGE);
+                        oneDevice.Checked = true;
                         oneDevice_comm.Close();
+                        working = true;
+                    }
+                    else
+                    {
                         oneDevice.SubItems[1].Text = "Not Ready";
                         oneDevice.SubItems[2].Text = "";
                         oneDevice.SubItems[3].Text = "";
@@ -266,10 +247,25 @@ namespace SMSGadget
                         oneDevice.SubItems[1].Text = "Not Ready";
                         oneDevice.SubItems[7].Text = "Modem/Phone not found.";
                         oneDevice.ForeColor = Color.Red;
-                        writeLogMessage("Device[" + oneDevice.SubItems[0].Text + "] Modem/Phone not found. Exception: " + error.Message, LogType.ERRORMESSAGE);
+                        writeLogMessage("Device[" + oneDevice.SubItems[0].Text + "] not connected", LogType.ERRORMESSAGE);
+                        oneDevice_comm.Close();
                     }
-                }));
-            }
+                }
+                catch (Exception error)
+                {
+                    oneDevice_comm.Close();
+                    oneDevice.SubItems[1].Text = "Not Ready";
+                    oneDevice.SubItems[2].Text = "";
+                    oneDevice.SubItems[3].Text = "";
+                    oneDevice.SubItems[4].Text = "";
+                    oneDevice.SubItems[5].Text = "";
+                    oneDevice.SubItems[6].Text = "";
+                    oneDevice.SubItems[1].Text = "Not Ready";
+                    oneDevice.SubItems[7].Text = "Modem/Phone not found.";
+                    oneDevice.ForeColor = Color.Red;
+                    writeLogMessage("Device[" + oneDevice.SubItems[0].Text + "] Modem/Phone not found. Exception: " + error.Message, LogType.ERRORMESSAGE);
+                }
+            }));
             return working;
         }
 
@@ -386,29 +382,26 @@ namespace SMSGadget
             {
                 // Always marshals, and does so through dgvOUTBOX rather than through the tree
                 // itself.
-                if (navigationTree.InvokeRequired || !navigationTree.InvokeRequired)
+                dgvOUTBOX.Invoke(new MethodInvoker(delegate
                 {
-                    dgvOUTBOX.Invoke(new MethodInvoker(delegate
+                    // Only node 5 (outbox) and node 6 (sent) show counts; any other value is
+                    // ignored.
+                    switch (node)
                     {
-                        // Only node 5 (outbox) and node 6 (sent) show counts; any other value is
-                        // ignored.
-                        switch (node)
-                        {
-                            case 5:
-                                {
-                                    // Padding to 35 keeps node text the same width: "Outbox [12]"
-                                    // is 11 characters followed by 24 spaces.
-                                    navigationTree.Nodes[node].Text = ("Outbox [" + dtbOUTBOX.Rows.Count + "]").PadRight(35);
-                                    break;
-                                }
-                            case 6:
-                                {
-                                    navigationTree.Nodes[node].Text = ("Sent [" + dtbSENT.Rows.Count + "]").PadRight(35);
-                                    break;
-                                }
-                        }
-                    }));
-                }
+                        case 5:
+                            {
+                                // Padding to 35 keeps node text the same width: "Outbox [12]"
+                                // is 11 characters followed by 24 spaces.
+                                navigationTree.Nodes[node].Text = ("Outbox [" + dtbOUTBOX.Rows.Count + "]").PadRight(35);
+                                break;
+                            }
+                        case 6:
+                            {
+                                navigationTree.Nodes[node].Text = ("Sent [" + dtbSENT.Rows.Count + "]").PadRight(35);
+                                break;
+                            }
+                    }
+                }));
             }
         }
 
@@ -461,7 +454,7 @@ namespace SMSGadget
                     {
                         // Data coding scheme 8 selects UCS2, so the text is sent as 16-bit
                         // characters.
-                        byte dataCodingScheme = (byte)8; //UCS2 data
+                        byte dataCodingScheme = 8;
                         pdu = new SmsSubmitPdu(Text, SimNumber, dataCodingScheme);
                     }
 

@@ -12,11 +12,9 @@ using System.Windows.Forms;
 
 namespace SMSGadget
 {
-	// Token: 0x0200000F RID: 15
 	public partial class SMSGadget : Form
 	{
-		// Token: 0x0600006D RID: 109 RVA: 0x0021FB50 File Offset: 0x0021FB50
-		private static void WriteLog(string message, SMSGadget.LogType logType)
+		private static void WriteLog(string message, LogType logType)
 		{
 			if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "Logs"))
 			{
@@ -33,11 +31,10 @@ namespace SMSGadget
 				DateTime.Now.Day.ToString("00"),
 				".log"
 			}), FileMode.Append));
-			SMSGadget.LogType type = logType;
 			// NORMALMESSAGE has no case, so it opens the file but writes nothing.
-			switch (type)
+			switch (logType)
 			{
-			case SMSGadget.LogType.ERRORMESSAGE:
+			case LogType.ERRORMESSAGE:
 				streamWriter.Write(string.Concat(new object[]
 				{
 					"[ ",
@@ -47,7 +44,7 @@ namespace SMSGadget
 					Environment.NewLine
 				}));
 				break;
-			case SMSGadget.LogType.WARNING:
+			case LogType.WARNING:
 				streamWriter.Write(string.Concat(new object[]
 				{
 					"[ ",
@@ -58,34 +55,29 @@ namespace SMSGadget
 				}));
 				break;
 			// HAPPYMESSAGE is accepted but never written to the log.
-			case SMSGadget.LogType.HAPPYMESSAGE:
+			case LogType.HAPPYMESSAGE:
 				break;
 			}
 			streamWriter.Close();
 		}
 
-		// Token: 0x0600006E RID: 110 RVA: 0x000FFDF1 File Offset: 0x000FFDF1
 		private static bool IsNotBlank(string s)
 		{
 			return s.Trim().Length > 0;
 		}
 
-		// Token: 0x0600006F RID: 111 RVA: 0x000FFE04 File Offset: 0x000FFE04
 		private static bool HasPhoneNumber(DataRow row)
 		{
 			// Column 3 is "Phone" in the contact table schema built by ImportContacts.
 			return row[3].ToString().Trim().Length > 0;
 		}
 
-		// Token: 0x02000115 RID: 277
 		private sealed class DeviceCounter
 		{
-			// Token: 0x06000397 RID: 919 RVA: 0x0000220A File Offset: 0x0000220A
 			public DeviceCounter()
 			{
 			}
 
-			// Token: 0x06000398 RID: 920 RVA: 0x003198FC File Offset: 0x003198FC
 			public void UpdateDeviceNode()
 			{
 				for (int i = 0; i < this.owner.deviceListView.Items.Count; i++)
@@ -100,22 +92,17 @@ namespace SMSGadget
 				this.owner.navigationTree.Nodes[0].Text = ("GSM Phone/Modem [" + this.workingDevices.ToString(CultureInfo.InvariantCulture) + "/" + this.owner.deviceListView.Items.Count.ToString(CultureInfo.InvariantCulture) + "]").PadRight(35);
 			}
 
-			// Token: 0x0400019C RID: 412
 			public int workingDevices;
 
-			// Token: 0x0400019D RID: 413
 			public SMSGadget owner;
 		}
 
-		// Token: 0x02000119 RID: 281
 		private sealed class ContactImporter
 		{
-			// Token: 0x0600039C RID: 924 RVA: 0x0000220A File Offset: 0x0000220A
 			public ContactImporter()
 			{
 			}
 
-			// Token: 0x0600039D RID: 925 RVA: 0x00319EFC File Offset: 0x00319EFC
 			public void ImportContacts()
 			{
 				// These columns match the contact list in _tblAllContacts, so the Merge below lines up by
@@ -227,43 +214,33 @@ namespace SMSGadget
 				this.owner.navigationTree.Nodes[2].Text = ("Contact List [" + this.owner._tblAllContacts.Rows.Count + "]").PadRight(35);
 			}
 
-			// Token: 0x0400019F RID: 415
 			public SMSGadget owner;
 
-			// Token: 0x040001A0 RID: 416
 			public Import imp;
 		}
 
-		// Token: 0x0200011A RID: 282
 		private sealed class ImportRunner
 		{
-			// Token: 0x0600039F RID: 927 RVA: 0x0000220A File Offset: 0x0000220A
 			public ImportRunner()
 			{
 			}
 
-			// Token: 0x060003A0 RID: 928 RVA: 0x00032546 File Offset: 0x00032546
 			public void Run()
 			{
 				this.owner.ImportSubscriptions(this.imp);
 			}
 
-			// Token: 0x040001A2 RID: 418
 			public Import imp;
 
-			// Token: 0x040001A3 RID: 419
 			public SMSGadget owner;
 		}
 
-		// Token: 0x0200011B RID: 283
 		private sealed class SendListRowFilter
 		{
-			// Token: 0x060003A2 RID: 930 RVA: 0x0000220A File Offset: 0x0000220A
 			public SendListRowFilter()
 			{
 			}
 
-			// Token: 0x060003A3 RID: 931 RVA: 0x00031B98 File Offset: 0x00031B98
 			public bool AddNumber(DataRow number)
 			{
 				// Returns false for a phone number already seen, so it can act as a filter that
@@ -271,44 +248,33 @@ namespace SMSGadget
 				return this.sendListDic.TryAdd(number[3].ToString(), null);
 			}
 
-			// Token: 0x040001A4 RID: 420
 			public ConcurrentDictionary<string, object> sendListDic;
 		}
 
-		// Token: 0x0200011C RID: 284
 		private sealed class SendListFilter
 		{
-			// Token: 0x060003A5 RID: 933 RVA: 0x0000220A File Offset: 0x0000220A
 			public SendListFilter()
 			{
 			}
 
-			// Token: 0x060003A6 RID: 934 RVA: 0x00031B98 File Offset: 0x00031B98
 			public bool AddNumber(string s)
 			{
 				return this.sendListDic.TryAdd(s, null);
 			}
 
-			// Token: 0x060003A7 RID: 935 RVA: 0x00031B98 File Offset: 0x00031B98
 			public bool AddRow(DataRow row)
 			{
 				return this.sendListDic.TryAdd(row[3].ToString(), null);
 			}
 
-			// Token: 0x040001A5 RID: 421
 			public ConcurrentDictionary<string, object> sendListDic;
 		}
 
-		// Token: 0x02000114 RID: 276
 		private enum LogType
 		{
-			// Token: 0x04000198 RID: 408
 			NORMALMESSAGE,
-			// Token: 0x04000199 RID: 409
 			HAPPYMESSAGE,
-			// Token: 0x0400019A RID: 410
 			WARNING,
-			// Token: 0x0400019B RID: 411
 			ERRORMESSAGE
 		}
 	}

@@ -29,107 +29,69 @@ namespace SMSGadget
         /// </summary>
         private void LoadDeviceContactGroups()
         {
-            System.Windows.Forms.MethodInvoker run = null;
-            System.Windows.Forms.MethodInvoker mi = null;
-            System.Windows.Forms.MethodInvoker run0 = null;
-            // This condition is always true, so the block always runs through Invoke. Invoke
-            // blocks until the delegate finishes on the UI thread, which keeps these steps in
-            // order.
-            if (this.deviceListView.InvokeRequired || !this.deviceListView.InvokeRequired)
+            // Invoke blocks until the delegate finishes on the UI thread, which keeps these steps
+            // in order.
+            this.deviceListView.Invoke(new MethodInvoker(delegate
             {
-                System.Windows.Forms.ListView obj = this.deviceListView;
-                if (run == null)
+                int i;
+                for (i = 0; i < this.deviceListView.Items.Count; i++)
                 {
-                    run = delegate()
-                    {
-                        int i;
-                        for (i = 0; i < this.deviceListView.Items.Count; i++)
-                        {
-                            this.checkDeviceConnection(i, "");
-                        }
-                        // Node 0 is selected when no device is connected, otherwise node 1.
-                        // Because this delegate already runs on the UI thread, the nested Invoke
-                        // runs at once.
-                        if (this.GetWorkingDeviceCount() == 0)
-                        {
-                            System.Windows.Forms.MessageBox.Show("No device is connected or working. Please check...", "Information", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
-                            System.Windows.Forms.ListView _lv = this.groupListView;
-                            System.Windows.Forms.MethodInvoker del = delegate()
-                            {
-                                this.navigationTree.SelectedNode = this.navigationTree.Nodes[0];
-                            };
-                            _lv.Invoke(del);
-                        }
-                        else
-                        {
-                            System.Windows.Forms.ListView _lv2 = this.groupListView;
-                            System.Windows.Forms.MethodInvoker del2 = delegate()
-                            {
-                                this.navigationTree.SelectedNode = this.navigationTree.Nodes[1];
-                            };
-                            _lv2.Invoke(del2);
-                        }
-                    };
+                    this.checkDeviceConnection(i, "");
                 }
-                obj.Invoke(run);
-            }
-            if (this.groupListView.InvokeRequired || !this.groupListView.InvokeRequired)
-            {
-                System.Windows.Forms.ListView _lv = this.groupListView;
-                if (mi == null)
+                // Node 0 is selected when no device is connected, otherwise node 1.
+                // Because this delegate already runs on the UI thread, the nested Invoke
+                // runs at once.
+                if (this.GetWorkingDeviceCount() == 0)
                 {
-                    mi = delegate()
+                    MessageBox.Show("No device is connected or working. Please check...", "Information", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    this.groupListView.Invoke(new MethodInvoker(delegate
                     {
-                        // Node indexes are fixed: 2 contacts, 3 groups, 4 inbox, 5 outbox, 6 sent.
-                        // navigationTree_DrawNode splits each caption at the first '[' to draw the count
-                        // in blue. So "Inbox [3]" draws "Inbox " in the normal colour and "[3]"
-                        // plus padding in blue.
-                        this.navigationTree.Nodes[2].Text = ("Contact List [" + this._tblAllContacts.Rows.Count + "]").PadRight(35);
-                        this.navigationTree.Nodes[3].Text = ("Groups[" + this.groupListView.Items.Count + "]").PadRight(35);
-                        this.navigationTree.Nodes[4].Text = ("Inbox [" + this.dtbINBOX.Rows.Count + "]").PadRight(35);
-                        this.navigationTree.Nodes[5].Text = ("Outbox [" + this.dtbOUTBOX.Rows.Count + "]").PadRight(35);
-                        this.navigationTree.Nodes[6].Text = ("Sent [" + this.dtbSENT.Rows.Count + "]").PadRight(35);
-                    };
+                        this.navigationTree.SelectedNode = this.navigationTree.Nodes[0];
+                    }));
                 }
-                _lv.Invoke(mi);
-            }
-            if (this.groupListView.InvokeRequired || !this.groupListView.InvokeRequired)
-            {
-                System.Windows.Forms.ListView _lv = this.groupListView;
-                if (run0 == null)
+                else
                 {
-                    run0 = delegate()
+                    this.groupListView.Invoke(new MethodInvoker(delegate
                     {
-                        int groupIndex;
-                        for (groupIndex = 0; groupIndex < this.groupListView.Items.Count; groupIndex++)
-                        {
-                            // Escapes the group name for a DataTable.Select LIKE pattern. A single
-                            // quote is doubled, and [ ] * % are wrapped in brackets so they match
-                            // literally. For example, O'Neil*A becomes O''Neil[*]A.
-                            string grpName = Regex.Replace(this.groupListView.Items[groupIndex].SubItems[0].Text.Replace("'", "''"), @"[\[\]\*%]", "[$0]");
-                            // Counts the contact rows whose ';'-joined Group list holds the name as
-                            // a whole entry. The result goes into the group's second column.
-                            this.groupListView.Items[groupIndex].SubItems[1].Text = this._tblAllContacts.Select(GroupMemberFilter(grpName)).Count<DataRow>().ToString(CultureInfo.InvariantCulture);
-                        }
-                    };
+                        this.navigationTree.SelectedNode = this.navigationTree.Nodes[1];
+                    }));
                 }
-                _lv.Invoke(run0);
-            }
-            if (this.dgvOUTBOX.InvokeRequired || !this.dgvOUTBOX.InvokeRequired)
+            }));
+            this.groupListView.Invoke(new MethodInvoker(delegate
             {
-                this.dgvOUTBOX.Invoke(new System.Windows.Forms.MethodInvoker(delegate
-                {
-                    this.RefreshContactList();
-                }));
-            }
-            if (this.dgvINBOX.InvokeRequired || !this.dgvINBOX.InvokeRequired)
+                // Node indexes are fixed: 2 contacts, 3 groups, 4 inbox, 5 outbox, 6 sent.
+                // navigationTree_DrawNode splits each caption at the first '[' to draw the count
+                // in blue. So "Inbox [3]" draws "Inbox " in the normal colour and "[3]"
+                // plus padding in blue.
+                this.navigationTree.Nodes[2].Text = ("Contact List [" + this._tblAllContacts.Rows.Count + "]").PadRight(35);
+                this.navigationTree.Nodes[3].Text = ("Groups[" + this.groupListView.Items.Count + "]").PadRight(35);
+                this.navigationTree.Nodes[4].Text = ("Inbox [" + this.dtbINBOX.Rows.Count + "]").PadRight(35);
+                this.navigationTree.Nodes[5].Text = ("Outbox [" + this.dtbOUTBOX.Rows.Count + "]").PadRight(35);
+                this.navigationTree.Nodes[6].Text = ("Sent [" + this.dtbSENT.Rows.Count + "]").PadRight(35);
+            }));
+            this.groupListView.Invoke(new MethodInvoker(delegate
             {
-                this.dgvINBOX.Invoke(new System.Windows.Forms.MethodInvoker(delegate
+                int groupIndex;
+                for (groupIndex = 0; groupIndex < this.groupListView.Items.Count; groupIndex++)
                 {
-                    this.ResizeInboxResult();
-                }));
-            }
-            this.Invoke(new System.Windows.Forms.MethodInvoker(delegate
+                    // Escapes the group name for a DataTable.Select LIKE pattern. A single
+                    // quote is doubled, and [ ] * % are wrapped in brackets so they match
+                    // literally. For example, O'Neil*A becomes O''Neil[*]A.
+                    string grpName = Regex.Replace(this.groupListView.Items[groupIndex].SubItems[0].Text.Replace("'", "''"), @"[\[\]\*%]", "[$0]");
+                    // Counts the contact rows whose ';'-joined Group list holds the name as
+                    // a whole entry. The result goes into the group's second column.
+                    this.groupListView.Items[groupIndex].SubItems[1].Text = this._tblAllContacts.Select(GroupMemberFilter(grpName)).Length.ToString(CultureInfo.InvariantCulture);
+                }
+            }));
+            this.dgvOUTBOX.Invoke(new MethodInvoker(delegate
+            {
+                this.RefreshContactList();
+            }));
+            this.dgvINBOX.Invoke(new MethodInvoker(delegate
+            {
+                this.ResizeInboxResult();
+            }));
+            this.Invoke(new MethodInvoker(delegate
             {
                 this.OnResize(null);
             }));
@@ -145,9 +107,7 @@ namespace SMSGadget
             if (this.projectFilePath != "")
             {
                 dialogResult = MessageBox.Show("Would you like to save current project", "Save Current Project", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-                DialogResult dialogResult2 = dialogResult;
-                DialogResult dialogResult3 = dialogResult2;
-                switch (dialogResult3)
+                switch (dialogResult)
                 {
                     case DialogResult.Yes:
                         {
@@ -171,9 +131,7 @@ namespace SMSGadget
                 if (this._tblAllContacts.Rows.Count > 0 || this.groupListView.Items.Count > 0 || this.dtbINBOX.Rows.Count > 0 || this.dtbOUTBOX.Rows.Count > 0 || this.dtbSENT.Rows.Count > 0)
                 {
                     dialogResult = MessageBox.Show("Would you like to save current work as a project", "Save Project", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-                    DialogResult dialogResult2 = dialogResult;
-                    DialogResult dialogResult3 = dialogResult2;
-                    switch (dialogResult3)
+                    switch (dialogResult)
                     {
                         case DialogResult.Yes:
                             {
@@ -216,9 +174,7 @@ namespace SMSGadget
             if (this.projectFilePath != "")
             {
                 dialogResult = MessageBox.Show("Would you like to save current project", "Save Current Project", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-                DialogResult dialogResult2 = dialogResult;
-                DialogResult dialogResult3 = dialogResult2;
-                switch (dialogResult3)
+                switch (dialogResult)
                 {
                     case DialogResult.Yes:
                         {
@@ -245,9 +201,7 @@ namespace SMSGadget
                 if (this._tblAllContacts.Rows.Count > 0 || this.groupListView.Items.Count > 0 || this.dtbINBOX.Rows.Count > 0 || this.dtbOUTBOX.Rows.Count > 0 || this.dtbSENT.Rows.Count > 0)
                 {
                     dialogResult = MessageBox.Show("Would you like to save current work as a project", "Save Project", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-                    DialogResult dialogResult2 = dialogResult;
-                    DialogResult dialogResult3 = dialogResult2;
-                    switch (dialogResult3)
+                    switch (dialogResult)
                     {
                         case DialogResult.Yes:
                             {
@@ -349,11 +303,7 @@ namespace SMSGadget
         /// </summary>
         private void projectLoadWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            System.Windows.Forms.MethodInvoker run = null;
-            System.Windows.Forms.MethodInvoker run0 = null;
-            System.Windows.Forms.MethodInvoker run1 = null;
-            System.Windows.Forms.MethodInvoker run2 = null;
-            System.Windows.Forms.Application.UseWaitCursor = false;
+            Application.UseWaitCursor = false;
             this.ShowLoadProgress(true);
             // ReadLines reads the file lazily, one line at a time. The file stays open until the
             // enumerator is disposed at the end of the using block.
@@ -365,13 +315,13 @@ namespace SMSGadget
 			{
 				"^!~"
 			};
-            System.Data.DataTable loadedTbl = new System.Data.DataTable();
+            DataTable loadedTbl = new DataTable();
             AddContactColumns(loadedTbl);
-            System.Data.DataTable outboxTbl = new System.Data.DataTable();
+            DataTable outboxTbl = new DataTable();
             IntializeOutbox(outboxTbl);
-            System.Data.DataTable inboxTbl = new System.Data.DataTable();
+            DataTable inboxTbl = new DataTable();
             IntializeInbox(inboxTbl);
-            System.Data.DataTable sentTbl = new System.Data.DataTable();
+            DataTable sentTbl = new DataTable();
             IntializeSent(sentTbl);
             // Any line that contains a section marker switches the current section and is not
             // parsed as data. Every later line is parsed under that section until the next marker.
@@ -380,8 +330,6 @@ namespace SMSGadget
                 while (enumerator.MoveNext())
                 {
                     string iniLine = enumerator.Current;
-                    System.Windows.Forms.MethodInvoker run3 = null;
-                    System.Windows.Forms.MethodInvoker run4 = null;
                     bool isDataLine = true;
                     if (!iniLine.Contains("***#####([Devices]***#####)"))
                     {
@@ -435,28 +383,23 @@ namespace SMSGadget
                     // StringSplitOptions.None keeps empty fields, so field positions stay fixed.
                     // In "a^!~^!~c", the third field is still at index 2.
                     string[] strLineArr = iniLine.Split(delimiter, StringSplitOptions.None);
-                    if (Enumerable.Any<string>(strLineArr))
+                    if (strLineArr.Any())
                     {
                         switch (grpType)
                         {
                             case 0:
                                 {
-                                    if (this.deviceListView.InvokeRequired || !this.deviceListView.InvokeRequired)
+                                    this.deviceListView.Invoke(new MethodInvoker(delegate
                                     {
-                                        System.Windows.Forms.ListView _liv = this.deviceListView;
-                                        if (run3 == null)
+                                        // A device line is added only if it has at least as
+                                        // many fields as deviceListView has columns. Fields 0 to 11 are
+                                        // then read.
+                                        if (strLineArr.Length >= this.deviceListView.Columns.Count)
                                         {
-                                            run3 = delegate()
+                                            this.deviceListView.Items.Add(new ListViewItem
                                             {
-                                                // A device line is added only if it has at least as
-                                                // many fields as deviceListView has columns. Fields 0 to 11 are
-                                                // then read.
-                                                if (Enumerable.Count<string>(strLineArr) >= this.deviceListView.Columns.Count)
-                                                {
-                                                    this.deviceListView.Items.Add(new ListViewItem
-                                                    {
-                                                        Text = strLineArr[0],
-                                                        SubItems = 
+                                                Text = strLineArr[0],
+                                                SubItems = 
 														{
 															new ListViewItem.ListViewSubItem
 															{
@@ -503,12 +446,9 @@ namespace SMSGadget
 																Text = strLineArr[11]
 															}
 														}
-                                                    });
-                                                }
-                                            };
+                                            });
                                         }
-                                        _liv.Invoke(run3);
-                                    }
+                                    }));
                                     break;
                                 }
                             case 2:
@@ -536,30 +476,22 @@ namespace SMSGadget
                                 }
                             case 3:
                                 {
-                                    if (this.groupListView.InvokeRequired || !this.groupListView.InvokeRequired)
+                                    this.groupListView.Invoke(new MethodInvoker(delegate
                                     {
-                                        System.Windows.Forms.ListView _livgrp = this.groupListView;
-                                        if (run4 == null)
+                                        // No field count is checked here; a group line is
+                                        // expected to hold a name and a second field.
+                                        this.groupListView.Items.Add(new ListViewItem
                                         {
-                                            run4 = delegate()
-                                            {
-                                                // No field count is checked here; a group line is
-                                                // expected to hold a name and a second field.
-                                                this.groupListView.Items.Add(new ListViewItem
-                                                {
-                                                    Text = strLineArr[0],
-                                                    SubItems = 
+                                            Text = strLineArr[0],
+                                            SubItems = 
 													{
 														new ListViewItem.ListViewSubItem
 														{
 															Text = strLineArr[1]
 														}
 													}
-                                                });
-                                            };
-                                        }
-                                        _livgrp.Invoke(run4);
-                                    }
+                                        });
+                                    }));
                                     break;
                                 }
                             case 4:
@@ -621,83 +553,51 @@ namespace SMSGadget
             }
             // Rows are collected in local tables first, then swapped into the shared tables on the
             // UI thread, because the grids are bound to those tables.
-            if (this.dgvADDRESSBOOK.InvokeRequired || !this.dgvADDRESSBOOK.InvokeRequired)
+            this.dgvADDRESSBOOK.Invoke(new MethodInvoker(delegate
             {
-                System.Windows.Forms.DataGridView obj = this.dgvADDRESSBOOK;
-                if (run == null)
-                {
-                    run = delegate()
-                    {
-                        // The old table is cleared and then replaced by a copy. Any code still
-                        // holding the previous _tblAllContacts reference sees the emptied table. Rebinding
-                        // DataSource makes the grid show the new one.
-                        this._tblAllContacts.Clear();
-                        this._tblAllContacts.AcceptChanges();
-                        this._tblAllContacts = loadedTbl.Copy();
-                        // Copy returns an independent table, so clearing the local one leaves _tblAllContacts
-                        // untouched.
-                        loadedTbl.Clear();
-                        this.dgvADDRESSBOOK.DataSource = this._tblAllContacts;
-                        this.dgvADDRESSBOOK.ScrollBars = System.Windows.Forms.ScrollBars.Both;
-                    };
-                }
-                obj.Invoke(run);
-            }
-            if (this.dgvINBOX.InvokeRequired || !this.dgvINBOX.InvokeRequired)
+                // The old table is cleared and then replaced by a copy. Any code still
+                // holding the previous _tblAllContacts reference sees the emptied table. Rebinding
+                // DataSource makes the grid show the new one.
+                this._tblAllContacts.Clear();
+                this._tblAllContacts.AcceptChanges();
+                this._tblAllContacts = loadedTbl.Copy();
+                // Copy returns an independent table, so clearing the local one leaves _tblAllContacts
+                // untouched.
+                loadedTbl.Clear();
+                this.dgvADDRESSBOOK.DataSource = this._tblAllContacts;
+                this.dgvADDRESSBOOK.ScrollBars = ScrollBars.Both;
+            }));
+            this.dgvINBOX.Invoke(new MethodInvoker(delegate
             {
-                System.Windows.Forms.DataGridView obj2 = this.dgvINBOX;
-                if (run0 == null)
-                {
-                    run0 = delegate()
-                    {
-                        this.dtbINBOX.Clear();
-                        this.dtbINBOX.AcceptChanges();
-                        this.dtbINBOX = inboxTbl.Copy();
-                        inboxTbl.Clear();
-                        this.dgvINBOX.DataSource = this.dtbINBOX;
-                        this.dgvINBOX.ScrollBars = System.Windows.Forms.ScrollBars.Both;
-                    };
-                }
-                obj2.Invoke(run0);
-            }
-            if (this.dgvOUTBOX.InvokeRequired || !this.dgvOUTBOX.InvokeRequired)
+                this.dtbINBOX.Clear();
+                this.dtbINBOX.AcceptChanges();
+                this.dtbINBOX = inboxTbl.Copy();
+                inboxTbl.Clear();
+                this.dgvINBOX.DataSource = this.dtbINBOX;
+                this.dgvINBOX.ScrollBars = ScrollBars.Both;
+            }));
+            this.dgvOUTBOX.Invoke(new MethodInvoker(delegate
             {
-                System.Windows.Forms.DataGridView obj3 = this.dgvOUTBOX;
-                if (run1 == null)
-                {
-                    run1 = delegate()
-                    {
-                        this.dtbOUTBOX.Clear();
-                        this.dtbOUTBOX.AcceptChanges();
-                        this.dtbOUTBOX = outboxTbl.Copy();
-                        outboxTbl.Clear();
-                        this.dgvOUTBOX.DataSource = this.dtbOUTBOX;
-                        this.dgvOUTBOX.ScrollBars = System.Windows.Forms.ScrollBars.Both;
-                    };
-                }
-                obj3.Invoke(run1);
-            }
-            if (this.dgvSENT.InvokeRequired || !this.dgvSENT.InvokeRequired)
+                this.dtbOUTBOX.Clear();
+                this.dtbOUTBOX.AcceptChanges();
+                this.dtbOUTBOX = outboxTbl.Copy();
+                outboxTbl.Clear();
+                this.dgvOUTBOX.DataSource = this.dtbOUTBOX;
+                this.dgvOUTBOX.ScrollBars = ScrollBars.Both;
+            }));
+            this.dgvSENT.Invoke(new MethodInvoker(delegate
             {
-                System.Windows.Forms.DataGridView obj4 = this.dgvSENT;
-                if (run2 == null)
-                {
-                    run2 = delegate()
-                    {
-                        this.dtbSENT.Clear();
-                        this.dtbSENT.AcceptChanges();
-                        this.dtbSENT = sentTbl.Copy();
-                        sentTbl.Clear();
-                        this.dgvSENT.DataSource = this.dtbSENT;
-                        this.dgvSENT.ScrollBars = System.Windows.Forms.ScrollBars.Both;
-                    };
-                }
-                obj4.Invoke(run2);
-            }
+                this.dtbSENT.Clear();
+                this.dtbSENT.AcceptChanges();
+                this.dtbSENT = sentTbl.Copy();
+                sentTbl.Clear();
+                this.dgvSENT.DataSource = this.dtbSENT;
+                this.dgvSENT.ScrollBars = ScrollBars.Both;
+            }));
             // This must follow the table swaps, because the node captions and group counts are
             // read from _tblAllContacts, dtbINBOX, dtbOUTBOX and dtbSENT.
             this.LoadDeviceContactGroups();
-            System.Windows.Forms.Application.UseWaitCursor = false;
+            Application.UseWaitCursor = false;
         }
 
         private void projectLoadWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -712,25 +612,18 @@ namespace SMSGadget
         /// </summary>
         private void ShowLoadProgress(bool showLoader = true)
         {
-            System.Windows.Forms.MethodInvoker run = null;
-            bool show = showLoader;
             if (this.InvokeRequired)
             {
-                System.Windows.Forms.PictureBox _pic = this.pictureBox1;
-                if (run == null)
+                this.pictureBox1.Invoke(new MethodInvoker(delegate
                 {
-                    run = delegate()
-                    {
-                        this.pictureBox1.Visible = show;
-                    };
-                }
-                _pic.Invoke(run);
+                    this.pictureBox1.Visible = showLoader;
+                }));
             }
             else
             {
-                this.pictureBox1.Visible = show;
+                this.pictureBox1.Visible = showLoader;
             }
-            if (show)
+            if (showLoader)
             {
                 return;
             }
@@ -902,10 +795,10 @@ namespace SMSGadget
                     float widthofstring = nodexe.Graphics.MeasureString(txt, font).Width;
                     using (Font font2 = new Font("Segoe UI", 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0))
                     {
-                        nodexe.Graphics.DrawString(txt, font2, SystemBrushes.WindowText, (float)(nodexe.Bounds.X + 2), (float)(nodexe.Bounds.Y + 11));
+                        nodexe.Graphics.DrawString(txt, font2, SystemBrushes.WindowText, nodexe.Bounds.X + 2, nodexe.Bounds.Y + 11);
                         using (SolidBrush blueBrush = new SolidBrush(Color.Blue))
                         {
-                            nodexe.Graphics.DrawString(count, font2, blueBrush, (float)nodexe.Bounds.Left + widthofstring, (float)(nodexe.Bounds.Top + 11));
+                            nodexe.Graphics.DrawString(count, font2, blueBrush, nodexe.Bounds.Left + widthofstring, nodexe.Bounds.Top + 11);
                         }
                     }
                 }
@@ -913,7 +806,7 @@ namespace SMSGadget
                 {
                     using (Font nodeFont = new Font("Segoe UI", 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0))
                     {
-                        nodexe.Graphics.DrawString(nodexe.Node.Text, nodeFont, SystemBrushes.WindowText, (float)nodexe.Bounds.X, (float)(nodexe.Bounds.Y + 11));
+                        nodexe.Graphics.DrawString(nodexe.Node.Text, nodeFont, SystemBrushes.WindowText, nodexe.Bounds.X, nodexe.Bounds.Y + 11);
                     }
                 }
             }
@@ -1043,7 +936,7 @@ namespace SMSGadget
                     int textValueIndex = 0;
                     if (this._tblAllContacts.Rows.Count > 0)
                     {
-                        textColumnCount = Enumerable.Count<object>(this._tblAllContacts.Rows[0].ItemArray);
+                        textColumnCount = this._tblAllContacts.Rows[0].ItemArray.Length;
                     }
                     for (int j = 0; j < this._tblAllContacts.Rows.Count; j++)
                     {
@@ -1096,11 +989,9 @@ namespace SMSGadget
                 strBuild.AppendLine("");
                 sw.Write(strBuild);
                 strBuild.Clear();
-                csvColumnCount = 0;
-                csvValueIndex = 0;
                 if (this._tblAllContacts.Rows.Count > 0)
                 {
-                    csvColumnCount = Enumerable.Count<object>(this._tblAllContacts.Rows[0].ItemArray);
+                    csvColumnCount = this._tblAllContacts.Rows[0].ItemArray.Length;
                 }
                 for (int l = 0; l < this._tblAllContacts.Rows.Count; l++)
                 {
@@ -1126,7 +1017,6 @@ namespace SMSGadget
                 }
                 sw.Write(strBuild);
                 strBuild.Clear();
-                sw.Write(strBuild);
                 sw.Close();
                 return;
             }

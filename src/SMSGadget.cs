@@ -575,22 +575,13 @@ namespace SMSGadget
         //Get the number of working devices
         private int GetWorkingDeviceCount()
         {
-            MethodInvoker methodInvoker = null;
             DeviceCounter counter = new DeviceCounter();
             counter.owner = this;
             counter.workingDevices = 0;
             // The counting always goes through Invoke. Invoke blocks until UpdateDeviceNode has
             // finished, so workingDevices is complete when it is read below. Invoke requires the
             // list view's handle to exist.
-            if (deviceListView.InvokeRequired || !deviceListView.InvokeRequired)
-            {
-                ListView listView = deviceListView;
-                if (methodInvoker == null)
-                {
-                    methodInvoker = new MethodInvoker(counter.UpdateDeviceNode);
-                }
-                listView.Invoke(methodInvoker);
-            }
+            deviceListView.Invoke(new MethodInvoker(counter.UpdateDeviceNode));
             return counter.workingDevices;
         }
 
