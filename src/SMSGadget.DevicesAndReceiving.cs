@@ -305,8 +305,8 @@ namespace SMSGadget
                 {
                     errorLogListView.BeginInvoke(new MethodInvoker(delegate
                     {
-                        ListViewItem rslt;
-                        rslt = new ListViewItem()
+                        ListViewItem logItem;
+                        logItem = new ListViewItem()
                         {
                             Text = "[ " + System.DateTime.Now + " ] " + msg,
                         };
@@ -314,21 +314,21 @@ namespace SMSGadget
                         {
                             case LogType.ERRORMESSAGE:
                                 {
-                                    rslt.ForeColor = Color.Red;
+                                    logItem.ForeColor = Color.Red;
                                     break;
                                 }
                             case LogType.HAPPYMESSAGE:
                                 {
-                                    rslt.ForeColor = Color.DarkGreen;
+                                    logItem.ForeColor = Color.DarkGreen;
                                     break;
                                 }
                             case LogType.WARNING:
                                 {
-                                    rslt.ForeColor = Color.BlueViolet;
+                                    logItem.ForeColor = Color.BlueViolet;
                                     break;
                                 }
                         }
-                        errorLogListView.Items.Add(rslt);
+                        errorLogListView.Items.Add(logItem);
                         // Scrolls to the newest entry once there are more than two.
                         if (errorLogListView.Items.Count > 2)
                             errorLogListView.EnsureVisible(errorLogListView.Items.Count - 1);
@@ -342,9 +342,9 @@ namespace SMSGadget
                 else
                 {
                     //in case of this is a function or something else!
-                    ListViewItem rslt;
+                    ListViewItem logItem;
                     // Same rendering as the Invoke branch; keep both colour mappings in step.
-                    rslt = new ListViewItem()
+                    logItem = new ListViewItem()
                     {
                         Text = "[ " + System.DateTime.Now + " ] " + msg,
                     };
@@ -352,22 +352,22 @@ namespace SMSGadget
                     {
                         case LogType.ERRORMESSAGE:
                             {
-                                rslt.ForeColor = Color.Red;
+                                logItem.ForeColor = Color.Red;
                                 break;
                             }
                         case LogType.HAPPYMESSAGE:
                             {
-                                rslt.ForeColor = Color.DarkGreen;
+                                logItem.ForeColor = Color.DarkGreen;
                                 break;
                             }
                         case LogType.WARNING:
                             {
-                                rslt.ForeColor = Color.BlueViolet;
+                                logItem.ForeColor = Color.BlueViolet;
                                 break;
                             }
 
                     }
-                    errorLogListView.Items.Add(rslt);
+                    errorLogListView.Items.Add(logItem);
                     if (errorLogListView.Items.Count > 2)
                         errorLogListView.EnsureVisible(errorLogListView.Items.Count - 1);
                     if (errorLogListView.Items.Count > 500)

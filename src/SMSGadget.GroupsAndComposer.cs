@@ -18,9 +18,7 @@ namespace SMSGadget
         /// Per-part character limit for the selected encoding: 160, 140 or 70.
         /// </summary>
         private int _partLength;
-        private TreeView treeView;
         private ComboBox cboGroup;
-        private ListView lstGroup;
         private DataGridView dgMembers;
         private DataGridView GridViewNonGroupMembers;
         private Label label1;
@@ -412,26 +410,26 @@ namespace SMSGadget
             lblEncodingStatus.Text = "0/160 (160 left)";
 
             // The column order must match the sub-item order in BtnStoreMessage_Click.
-            ColumnHeader Col1 = new ColumnHeader { Text = "Subject" };
-            ListViewOutboxMessage.Columns.AddRange(new[] { Col1 });
+            ColumnHeader subjectColumn = new ColumnHeader { Text = "Subject" };
+            ListViewOutboxMessage.Columns.AddRange(new[] { subjectColumn });
 
-            ColumnHeader Col3 = new ColumnHeader { Text = "SMS Message" };
-            ListViewOutboxMessage.Columns.AddRange(new[] { Col3 });
+            ColumnHeader messageColumn = new ColumnHeader { Text = "SMS Message" };
+            ListViewOutboxMessage.Columns.AddRange(new[] { messageColumn });
 
-            ColumnHeader Col2 = new ColumnHeader { Text = "To Numbers" };
-            ListViewOutboxMessage.Columns.AddRange(new[] { Col2 });
+            ColumnHeader numbersColumn = new ColumnHeader { Text = "To Numbers" };
+            ListViewOutboxMessage.Columns.AddRange(new[] { numbersColumn });
 
-            ColumnHeader Col2B = new ColumnHeader { Text = "To Groups" };
-            ListViewOutboxMessage.Columns.AddRange(new[] { Col2B });
+            ColumnHeader groupsColumn = new ColumnHeader { Text = "To Groups" };
+            ListViewOutboxMessage.Columns.AddRange(new[] { groupsColumn });
 
-            ColumnHeader Col4 = new ColumnHeader { Text = "Encoding" };
-            ListViewOutboxMessage.Columns.AddRange(new[] { Col4 });
+            ColumnHeader encodingColumn = new ColumnHeader { Text = "Encoding" };
+            ListViewOutboxMessage.Columns.AddRange(new[] { encodingColumn });
 
-            ColumnHeader Col5 = new ColumnHeader { Text = "Flash SMS" };
-            ListViewOutboxMessage.Columns.AddRange(new[] { Col5 });
+            ColumnHeader flashColumn = new ColumnHeader { Text = "Flash SMS" };
+            ListViewOutboxMessage.Columns.AddRange(new[] { flashColumn });
 
-            ColumnHeader Col6 = new ColumnHeader { Text = "Long SMS" };
-            ListViewOutboxMessage.Columns.AddRange(new[] { Col6 });
+            ColumnHeader longSmsColumn = new ColumnHeader { Text = "Long SMS" };
+            ListViewOutboxMessage.Columns.AddRange(new[] { longSmsColumn });
 
             ListViewOutboxMessage.View = View.Details;
             ListViewOutboxMessage.GridLines = true;
@@ -460,9 +458,8 @@ namespace SMSGadget
             else
             {
                 txtMessage.MaxLength = _partLength;
-                if (!btnLongSMS.Checked)
-                    if (txtMessage.TextLength > txtMessage.MaxLength)
-                        txtMessage.Text = txtMessage.Text.Substring(0, txtMessage.MaxLength);
+                if (txtMessage.TextLength > txtMessage.MaxLength)
+                    txtMessage.Text = txtMessage.Text.Substring(0, txtMessage.MaxLength);
 
                 lblEncodingStatus.Text = txtMessage.TextLength + "/" + _partLength + "(" +
                                          (_partLength - txtMessage.TextLength) + " left)";

@@ -151,8 +151,8 @@ namespace SMSGadget
 						break;
 					}
 				}
-				List<string> list = new List<string>();
-				list.Add("0");
+				List<string> zeroPrefixes = new List<string>();
+				zeroPrefixes.Add("0");
 				// The last two grid rows are never imported.
 				for (int j = 0; j < this.imp.gridViewContacts.Rows.Count - 2; j++)
 				{
@@ -172,13 +172,13 @@ namespace SMSGadget
 						{
 							if (addLeadingZero == 2)
 							{
-								if (list.Any((string filter) => phoneNo.StartsWith(filter)))
+								if (zeroPrefixes.Any((string filter) => phoneNo.StartsWith(filter)))
 								{
 									phoneNo = phoneNo.Substring(1, phoneNo.Length - 1);
 								}
 							}
 						}
-						else if (!list.Any((string filter) => phoneNo.StartsWith(filter)))
+						else if (!zeroPrefixes.Any((string filter) => phoneNo.StartsWith(filter)))
 						{
 							phoneNo = "0" + phoneNo;
 						}

@@ -40,11 +40,11 @@ namespace SMSGadget
             // ADD TO LIST BY ENTERING MOBILE NUMBER
             arrCont = txtNumbers.Text.Trim().Split(new char[] { ';' });
 
-            DataTable tbl1 = new DataTable();
-            IntializeOutbox(tbl1);
+            DataTable numberRows = new DataTable();
+            IntializeOutbox(numberRows);
 
-            DataTable tbl = new DataTable();
-            IntializeOutbox(tbl);
+            DataTable groupRows = new DataTable();
+            IntializeOutbox(groupRows);
 
             string sendSubject = txtSubject.Text.Trim();
             string sendMsgType = btnNormalSMS.Checked ? "Flash" : "Message";
@@ -74,7 +74,7 @@ namespace SMSGadget
 
                             // The prefix is added after the address book lookup, so contacts are
                             // matched on the number as typed.
-                            tbl1.Rows.Add(settings.setPrifixcheck ? settings.setPrifixCode + mobileNum.Trim() : mobileNum.Trim(), strRow, sendMsgType, sendEncoding,
+                            numberRows.Rows.Add(settings.setPrifixcheck ? settings.setPrifixCode + mobileNum.Trim() : mobileNum.Trim(), strRow, sendMsgType, sendEncoding,
                                         sendSubject, DateTime.Now.ToString(CultureInfo.InvariantCulture), "Waiting for Dispatch");
                         }
                     }
@@ -85,7 +85,7 @@ namespace SMSGadget
                     DataRow[] rows = _tblAllContacts.Select("Phone='" + cont.Trim().Replace("'", "''") + "'");
                     string strRow = rows.Length > 0 ? sendText.Replace("<Name>", rows[0][2].ToString()).Replace("<Phone>", rows[0][3].ToString()).Replace("<Custom Field 1>", rows[0][5].ToString()).Replace("<Custom Field 2>", rows[0][6].ToString()).Replace("<Custom Field 3>", rows[0][7].ToString()) : sendText;
 
-                    tbl1.Rows.Add(settings.setPrifixcheck ? settings.setPrifixCode + cont.Trim() : cont.Trim(), strRow, sendMsgType, sendEncoding,
+                    numberRows.Rows.Add(settings.setPrifixcheck ? settings.setPrifixCode + cont.Trim() : cont.Trim(), strRow, sendMsgType, sendEncoding,
                                 sendSubject, DateTime.Now.ToString(CultureInfo.InvariantCulture), "Waiting for Dispatch");
                 }
             }
@@ -97,26 +97,26 @@ namespace SMSGadget
             arrCont = txtGroups.Text.Trim().Split(new char[] { ';' });
             // The filter grows as one GroupMemberFilter per group joined by " Or ", so group
             // "Sales" does not pick contacts of "PreSales".
-            string g = "";
+            string groupFilter = "";
             // Typed group names are compared untrimmed against trimmed list names. Only the first
             // list entry with that name is used.
             foreach (var item in arrCont)
                 for (int i = 0; i < groupListView.Items.Count; i++)
                     if (item == groupListView.Items[i].SubItems[0].Text.Trim())
                     {
-                        if (g != "")
+                        if (groupFilter != "")
                         {
-                            g = g + " Or " + GroupMemberFilter(groupListView.Items[i].SubItems[0].Text.Replace("'", "''"));
+                            groupFilter = groupFilter + " Or " + GroupMemberFilter(groupListView.Items[i].SubItems[0].Text.Replace("'", "''"));
                             break;
                         }
 
-                        g = GroupMemberFilter(groupListView.Items[i].SubItems[0].Text.Replace("'", "''"));
+                        groupFilter = GroupMemberFilter(groupListView.Items[i].SubItems[0].Text.Replace("'", "''"));
                         break;
                     }
 
-            if (g != "")
+            if (groupFilter != "")
             {
-                DataRow[] rows = _tblAllContacts.Select(g);
+                DataRow[] rows = _tblAllContacts.Select(groupFilter);
                 // Group contacts are deduplicated by their column 3 value, the phone. A contact is
                 // queued only if the phone is non-empty.
                 foreach (var row in rows.Where(s => sendListDic.TryAdd(s[3].ToString(), null)).Where(c => c[3].ToString().Length > 0))
@@ -124,7 +124,7 @@ namespace SMSGadget
                     if (row[3].ToString().Length > 0)
                     {
                         string strRow = sendText.Replace("<Name>", row[2].ToString()).Replace("<Phone>", row[3].ToString()).Replace("<Custom Field 1>", row[5].ToString()).Replace("<Custom Field 2>", row[6].ToString()).Replace("<Custom Field 3>", row[7].ToString());
-                        tbl.Rows.Add(settings.setPrifixcheck ? settings.setPrifixCode + row[3].ToString().Trim() : row[3].ToString().Trim(), strRow, sendMsgType, sendEncoding,
+                        groupRows.Rows.Add(settings.setPrifixcheck ? settings.setPrifixCode + row[3].ToString().Trim() : row[3].ToString().Trim(), strRow, sendMsgType, sendEncoding,
                             sendSubject, DateTime.Now.ToString(CultureInfo.InvariantCulture), "Waiting for Dispatch");
                     }
                 }
@@ -134,8 +134,8 @@ namespace SMSGadget
 
             // Neither table has a primary key, so Merge appends rows. Group rows come first, then
             // typed numbers, and both are added after the existing outbox rows.
-            tbl.Merge(tbl1);
-            dtbOUTBOX.Merge(tbl);
+            groupRows.Merge(numberRows);
+            dtbOUTBOX.Merge(groupRows);
             sendListDic.Clear();
 
             // CLEAR CONTROLS

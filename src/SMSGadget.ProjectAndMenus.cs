@@ -307,10 +307,10 @@ namespace SMSGadget
             this.ShowLoadProgress(true);
             // ReadLines reads the file lazily, one line at a time. The file stays open until the
             // enumerator is disposed at the end of the using block.
-            IEnumerable<string> proCtnt = File.ReadLines(this.projectFilePath);
-            // grpType stays -1 until the first section marker is read. Data lines before any
+            IEnumerable<string> projectLines = File.ReadLines(this.projectFilePath);
+            // section stays -1 until the first section marker is read. Data lines before any
             // marker match no case and are dropped. No marker sets the value 1.
-            int grpType = -1;
+            int section = -1;
             string[] delimiter = new string[]
 			{
 				"^!~"
@@ -325,7 +325,7 @@ namespace SMSGadget
             IntializeSent(sentTbl);
             // Any line that contains a section marker switches the current section and is not
             // parsed as data. Every later line is parsed under that section until the next marker.
-            using (IEnumerator<string> enumerator = proCtnt.GetEnumerator())
+            using (IEnumerator<string> enumerator = projectLines.GetEnumerator())
             {
                 while (enumerator.MoveNext())
                 {
@@ -344,37 +344,37 @@ namespace SMSGadget
                                         if (iniLine.Contains("***#####([Sent]***#####)"))
                                         {
                                             isDataLine = false;
-                                            grpType = 6;
+                                            section = 6;
                                         }
                                     }
                                     else
                                     {
                                         isDataLine = false;
-                                        grpType = 5;
+                                        section = 5;
                                     }
                                 }
                                 else
                                 {
                                     isDataLine = false;
-                                    grpType = 4;
+                                    section = 4;
                                 }
                             }
                             else
                             {
                                 isDataLine = false;
-                                grpType = 3;
+                                section = 3;
                             }
                         }
                         else
                         {
                             isDataLine = false;
-                            grpType = 2;
+                            section = 2;
                         }
                     }
                     else
                     {
                         isDataLine = false;
-                        grpType = 0;
+                        section = 0;
                     }
                     if (!isDataLine)
                     {
@@ -385,7 +385,7 @@ namespace SMSGadget
                     string[] strLineArr = iniLine.Split(delimiter, StringSplitOptions.None);
                     if (strLineArr.Any())
                     {
-                        switch (grpType)
+                        switch (section)
                         {
                             case 0:
                                 {
@@ -776,9 +776,9 @@ namespace SMSGadget
         /// Text up to the first '[' is drawn in the window text colour. The part from that '[' up
         /// to the next '[' is drawn in blue right after it. An empty caption draws nothing.
         /// </summary>
-        private void navigationTree_DrawNode(object sender, DrawTreeNodeEventArgs nodexe)
+        private void navigationTree_DrawNode(object sender, DrawTreeNodeEventArgs e)
         {
-            string nodeTxt = nodexe.Node.Text;
+            string nodeTxt = e.Node.Text;
             if (nodeTxt != "")
             {
                 string[] actTxt = nodeTxt.Split(new char[]
@@ -789,16 +789,16 @@ namespace SMSGadget
                 {
                     string txt = actTxt[0];
                     string count = "[" + actTxt[1];
-                    Font font = nodexe.Node.TreeView.Font;
+                    Font font = e.Node.TreeView.Font;
                     // The blue part is placed using the name's width measured with the tree's own
                     // font. Both parts are drawn 11 pixels below the node's top.
-                    float widthofstring = nodexe.Graphics.MeasureString(txt, font).Width;
+                    float widthofstring = e.Graphics.MeasureString(txt, font).Width;
                     using (Font font2 = new Font("Segoe UI", 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0))
                     {
-                        nodexe.Graphics.DrawString(txt, font2, SystemBrushes.WindowText, nodexe.Bounds.X + 2, nodexe.Bounds.Y + 11);
+                        e.Graphics.DrawString(txt, font2, SystemBrushes.WindowText, e.Bounds.X + 2, e.Bounds.Y + 11);
                         using (SolidBrush blueBrush = new SolidBrush(Color.Blue))
                         {
-                            nodexe.Graphics.DrawString(count, font2, blueBrush, nodexe.Bounds.Left + widthofstring, nodexe.Bounds.Top + 11);
+                            e.Graphics.DrawString(count, font2, blueBrush, e.Bounds.Left + widthofstring, e.Bounds.Top + 11);
                         }
                     }
                 }
@@ -806,7 +806,7 @@ namespace SMSGadget
                 {
                     using (Font nodeFont = new Font("Segoe UI", 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0))
                     {
-                        nodexe.Graphics.DrawString(nodexe.Node.Text, nodeFont, SystemBrushes.WindowText, nodexe.Bounds.X, nodexe.Bounds.Y + 11);
+                        e.Graphics.DrawString(e.Node.Text, nodeFont, SystemBrushes.WindowText, e.Bounds.X, e.Bounds.Y + 11);
                     }
                 }
             }

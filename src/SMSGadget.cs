@@ -357,10 +357,9 @@ namespace SMSGadget
                     // The message includes the exact command that was attempted, so the user can
                     // run it by hand from an elevated prompt.
                     MessageBox.Show(dllName + " is not registered. Please register the dll." + Environment.NewLine + "To Register the dll; open command prompt with administrator rights and execute the command:" + Environment.NewLine + command);
-                    Process processex = Process.GetCurrentProcess();
                     // Kill ends the process at once. No FormClosing handlers or other cleanup run
                     // after this point.
-                    processex.Kill();
+                    Process.GetCurrentProcess().Kill();
                 }
             }
         }
@@ -435,15 +434,15 @@ namespace SMSGadget
         {
             // Exactly one panel from contentPanels ends up visible. If the argument is not in the
             // list, every content panel is hidden.
-            foreach (Panel panel2 in contentPanels)
+            foreach (Panel contentPanel in contentPanels)
             {
-                if (panel2 == panel)
+                if (contentPanel == panel)
                 {
-                    panel2.Visible = true;
+                    contentPanel.Visible = true;
                 }
                 else
                 {
-                    panel2.Visible = false;
+                    contentPanel.Visible = false;
                 }
             }
         }
