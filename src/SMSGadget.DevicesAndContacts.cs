@@ -633,13 +633,13 @@ namespace SMSGadget
 			{
 				if (imp.excelRadio.Checked)
 				{
-					if (!System.IO.File.Exists(imp.filename))
+					if (!File.Exists(imp.filename))
 					{
 						MessageBox.Show("File Not Found");
 						Application.UseWaitCursor = false;
 						return;
 					}
-					System.Data.OleDb.OleDbConnection MyConnection;
+					OleDbConnection MyConnection;
 					DataSet DtSet;
 					OleDbDataAdapter MyCommand;
 					OleDbConnectionStringBuilder connectionBuilder = new OleDbConnectionStringBuilder()
@@ -702,7 +702,7 @@ namespace SMSGadget
 				if (imp.csvRadio.Checked)
 				{
 					string delimiter;
-					if (!System.IO.File.Exists(imp.filename))
+					if (!File.Exists(imp.filename))
 					{
 						MessageBox.Show("File Not Found");
 						Cursor.Current = Cursors.Default;

@@ -118,7 +118,7 @@ namespace SMSGadget
 
                     // Each port gets its own connection, which is closed again after the details
                     // are read.
-                    GsmCommMain comm = new GsmCommMain(name.ToString(), System.Convert.ToInt32(newDevice.SubItems[8].Text), settings.setTryConnectionTimeout);
+                    GsmCommMain comm = new GsmCommMain(name.ToString(), Convert.ToInt32(newDevice.SubItems[8].Text), settings.setTryConnectionTimeout);
                     try
                     {
                         comm.Open();
@@ -200,8 +200,8 @@ namespace SMSGadget
                 // These column positions come from the scan in DevicesConnectionTest: 10 is
                 // the port name, 8 the baud rate and 9 the timeout. Reordering the sub-items
                 // there breaks every reconnect here.
-                GsmCommMain oneDevice_comm = new GsmCommMain(oneDevice.SubItems[10].Text, System.Convert.ToInt32(oneDevice.SubItems[8].Text),
-                    System.Convert.ToInt32(oneDevice.SubItems[9].Text));
+                GsmCommMain oneDevice_comm = new GsmCommMain(oneDevice.SubItems[10].Text, Convert.ToInt32(oneDevice.SubItems[8].Text),
+                    Convert.ToInt32(oneDevice.SubItems[9].Text));
                 try
                 {
                     oneDevice_comm.Open();
@@ -308,7 +308,7 @@ namespace SMSGadget
                         ListViewItem logItem;
                         logItem = new ListViewItem()
                         {
-                            Text = "[ " + System.DateTime.Now + " ] " + msg,
+                            Text = "[ " + DateTime.Now + " ] " + msg,
                         };
                         switch (msgType)
                         {
@@ -346,7 +346,7 @@ namespace SMSGadget
                     // Same rendering as the Invoke branch; keep both colour mappings in step.
                     logItem = new ListViewItem()
                     {
-                        Text = "[ " + System.DateTime.Now + " ] " + msg,
+                        Text = "[ " + DateTime.Now + " ] " + msg,
                     };
                     switch (msgType)
                     {
@@ -541,7 +541,7 @@ namespace SMSGadget
                     item.Add(submitPdu.UserDataText);
                     // A submitted message has no service centre timestamp, so the local time of
                     // reading is used.
-                    item.Add(System.DateTime.Now.ToString(CultureInfo.InvariantCulture));
+                    item.Add(DateTime.Now.ToString(CultureInfo.InvariantCulture));
 
                     InsertToInbox(item);
                 }

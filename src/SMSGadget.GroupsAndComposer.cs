@@ -36,7 +36,7 @@ namespace SMSGadget
         /// Contact table: column 3 is the phone used for membership matching, column 4 is the
         /// ';'-joined group list, and rows are copied as columns 0 to 9.
         /// </summary>
-        private System.Data.DataTable _tblAllContacts = new System.Data.DataTable();
+        private DataTable _tblAllContacts = new DataTable();
 
         /// <summary>
         /// Doubles single quotes so a value can sit inside a quoted DataTable filter expression;

@@ -9,7 +9,7 @@ using GsmComm.PduConverter.SmartMessaging;
 
 namespace SMSGadget
 {
-    public partial class SMSGadget : System.Windows.Forms.Form
+    public partial class SMSGadget : Form
     {
         /// <summary>
         /// Sends the queued rows through one device and, every receiveAfterCount sent parts and
@@ -486,7 +486,7 @@ namespace SMSGadget
             return null;
         }
 
-        private void SendReceive_Click(object sender, System.EventArgs e)
+        private void SendReceive_Click(object sender, EventArgs e)
         {
             StartProcessing(0);
         }
@@ -508,7 +508,7 @@ namespace SMSGadget
             }
         }
 
-        private void Send_Click(object sender, System.EventArgs e)
+        private void Send_Click(object sender, EventArgs e)
         {
             StartProcessing(1);
         }
@@ -518,71 +518,71 @@ namespace SMSGadget
         /// whatever kind of code the device is asking for. Ready and any status not listed return
         /// false.
         /// </summary>
-        private bool IsPinRequired(GsmComm.GsmCommunication.PinStatus status)
+        private bool IsPinRequired(PinStatus status)
         {
             switch (status)
             {
-                case GsmComm.GsmCommunication.PinStatus.Ready:
+                case PinStatus.Ready:
                     ReportMessage("Phone does not wait for any password", LogType.NORMALMESSAGE);
                     return false;
 
-                case GsmComm.GsmCommunication.PinStatus.SimPin:
+                case PinStatus.SimPin:
                     ReportMessage("Phone is waiting for SIM PIN to be given", LogType.NORMALMESSAGE);
                     return true;
 
-                case GsmComm.GsmCommunication.PinStatus.SimPuk:
+                case PinStatus.SimPuk:
                     ReportMessage("Phone is waiting for SIM PUK to be given ", LogType.NORMALMESSAGE);
                     return true;
 
-                case GsmComm.GsmCommunication.PinStatus.PhSimPin:
+                case PinStatus.PhSimPin:
                     ReportMessage("Phone is waiting for phone to SIM card password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
-                case GsmComm.GsmCommunication.PinStatus.PhFSimPin:
+                case PinStatus.PhFSimPin:
                     ReportMessage("Phone is waiting for phone-to-very first SIM card password to be given", LogType.NORMALMESSAGE);
                     return true;
 
-                case GsmComm.GsmCommunication.PinStatus.PhFSimPuk:
+                case PinStatus.PhFSimPuk:
                     ReportMessage("Phone is waiting for phone-to-very first SIM card unblocking password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
-                case GsmComm.GsmCommunication.PinStatus.SimPin2:
+                case PinStatus.SimPin2:
                     ReportMessage("Phone is waiting for SIM PIN2 to be given (this status should be expected to be returned by phones only when the last executed command resulted in PIN2 authentication failure (i.e. device error 17); if PIN2 is not entered right after the failure, the phone should be expected not to block its operation)  ", LogType.NORMALMESSAGE);
                     return true;
 
-                case GsmComm.GsmCommunication.PinStatus.SimPuk2:
+                case PinStatus.SimPuk2:
                     ReportMessage("Phone is waiting for SIM PUK2 to be given (this status should be expected to be returned by phones only when the last executed command resulted in PUK2 authentication failure (i.e. device error 18); if PUK2 is not entered right after the failure, the phone should be expected not to block its operation)  ", LogType.NORMALMESSAGE);
                     return true;
 
-                case GsmComm.GsmCommunication.PinStatus.PhNetPin:
+                case PinStatus.PhNetPin:
                     ReportMessage("Phone is waiting for network personalization password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
-                case GsmComm.GsmCommunication.PinStatus.PhNetPuk:
+                case PinStatus.PhNetPuk:
                     ReportMessage("Phone is waiting for network personalization unblocking password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
-                case GsmComm.GsmCommunication.PinStatus.PhNetSubPin:
+                case PinStatus.PhNetSubPin:
                     ReportMessage("Phone is waiting for network subset personalization password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
-                case GsmComm.GsmCommunication.PinStatus.PhNetSubPuk:
+                case PinStatus.PhNetSubPuk:
                     ReportMessage("Phone is waiting for network subset personalization unblocking password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
-                case GsmComm.GsmCommunication.PinStatus.PhSPPin:
+                case PinStatus.PhSPPin:
                     ReportMessage("Phone is waiting for service provider personalization password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
-                case GsmComm.GsmCommunication.PinStatus.PhSPPuk:
+                case PinStatus.PhSPPuk:
                     ReportMessage("Phone is waiting for service provider personalization unblocking password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
-                case GsmComm.GsmCommunication.PinStatus.PhCorpPin:
+                case PinStatus.PhCorpPin:
                     ReportMessage("Phone is waiting for corporate personalization password to be given ", LogType.NORMALMESSAGE);
                     return true;
 
-                case GsmComm.GsmCommunication.PinStatus.PhCorpPuk:
+                case PinStatus.PhCorpPuk:
                     ReportMessage("Phone is waiting for corporate personalization unblocking password to be given ", LogType.NORMALMESSAGE);
                     return true;
             }
@@ -687,7 +687,7 @@ namespace SMSGadget
                 {
                     // The stored PIN is Base64 of its UTF-8 bytes and is decoded here. An empty
                     // cell means no PIN is stored.
-                    string pin = item.SubItems[11].Text.Length > 0 ? System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(item.SubItems[11].Text)) : "";
+                    string pin = item.SubItems[11].Text.Length > 0 ? Encoding.UTF8.GetString(Convert.FromBase64String(item.SubItems[11].Text)) : "";
                     if (pin.Length > 0)
                     {
                         comm.EnterPin(pin);
@@ -749,12 +749,12 @@ namespace SMSGadget
             }
         }
 
-        private void Receive_Click(object sender, System.EventArgs e)
+        private void Receive_Click(object sender, EventArgs e)
         {
             StartProcessing(2);
         }
 
-        private void Register_Click(object sender, System.EventArgs e)
+        private void Register_Click(object sender, EventArgs e)
         {
             if (smsWorker.Activate() != smsWorker.IsRegistrationOK())
             {
@@ -774,13 +774,13 @@ namespace SMSGadget
         /// Only raises the shared stop flag. Running send threads see it after their current row; a
         /// receive thread does not check it.
         /// </summary>
-        private void Stop_Click(object sender, System.EventArgs e)
+        private void Stop_Click(object sender, EventArgs e)
         {
             IsStopRequested(true);
             SetControlsEnabled(true);
         }
 
-        private void Comm_MessageError(object sender, GsmComm.GsmCommunication.MessageErrorEventArgs e)
+        private void Comm_MessageError(object sender, MessageErrorEventArgs e)
         {
         }
     }
