@@ -665,7 +665,7 @@ namespace SMSGadget
 						Application.UseWaitCursor = false;
 						return;
 					}
-					imp.excelList.Clear();
+					imp.importedRows.Clear();
 					for (int i = 0; i < Dt.Rows.Count; i++)
 					{
 						// columnList maps fields to source columns: 0 name, 1 group, 2 phone, 3 to
@@ -682,10 +682,10 @@ namespace SMSGadget
 						}
 						if (!mob.StartsWith("0") && mob.Length == 11)
 						{
-							// Each excelList entry holds name, phone, an empty slot, group, three
+							// Each importedRows entry holds name, phone, an empty slot, group, three
 							// custom fields and a zero sent count. The final pass reads it by
 							// these positions.
-							imp.excelList.Add(new object[] { Dt.Rows[i][imp.columnList[0]], mob, "", Dt.Rows[i][imp.columnList[1]], (imp.columnList[3] != "-1" ? Dt.Rows[i][imp.columnList[3]] : ""), (imp.columnList[4] != "-1" ? Dt.Rows[i][imp.columnList[4]] : ""), (imp.columnList[5] != "-1" ? Dt.Rows[i][imp.columnList[5]] : ""), 0 });
+							imp.importedRows.Add(new object[] { Dt.Rows[i][imp.columnList[0]], mob, "", Dt.Rows[i][imp.columnList[1]], (imp.columnList[3] != "-1" ? Dt.Rows[i][imp.columnList[3]] : ""), (imp.columnList[4] != "-1" ? Dt.Rows[i][imp.columnList[4]] : ""), (imp.columnList[5] != "-1" ? Dt.Rows[i][imp.columnList[5]] : ""), 0 });
 							// A row is also recorded as a subscription when its flag column reads
 							// "yes" in any letter case.
 							if ((imp.columnList[6] != "-1" ? Dt.Rows[i][imp.columnList[6]].ToString().ToLower() : "no") == "yes")
@@ -695,7 +695,7 @@ namespace SMSGadget
 						}
 						else
 						{
-							imp.excelList.Add(new object[] { Dt.Rows[i][imp.columnList[0]], mob, "", Dt.Rows[i][imp.columnList[1]], (imp.columnList[3] != "-1" ? Dt.Rows[i][imp.columnList[3]] : ""), (imp.columnList[4] != "-1" ? Dt.Rows[i][imp.columnList[4]] : ""), (imp.columnList[5] != "-1" ? Dt.Rows[i][imp.columnList[5]] : ""), 0 });
+							imp.importedRows.Add(new object[] { Dt.Rows[i][imp.columnList[0]], mob, "", Dt.Rows[i][imp.columnList[1]], (imp.columnList[3] != "-1" ? Dt.Rows[i][imp.columnList[3]] : ""), (imp.columnList[4] != "-1" ? Dt.Rows[i][imp.columnList[4]] : ""), (imp.columnList[5] != "-1" ? Dt.Rows[i][imp.columnList[5]] : ""), 0 });
 						}
 					}
 				}
@@ -718,7 +718,7 @@ namespace SMSGadget
 						Application.UseWaitCursor = false;
 						return;
 					}
-					imp.excelList.Clear();
+					imp.importedRows.Clear();
 					// The loop starts at 1, so the first line is treated as a header. Blank lines
 					// are skipped.
 					for (int i = 1; i < s.Count(); i++)
@@ -741,7 +741,7 @@ namespace SMSGadget
 						}
 						if (!mob.StartsWith("0") && mob.Length == 11)
 						{
-							imp.excelList.Add(new object[] { ar[0], mob, "", ar[2], (imp.columnList[3] != "-1" ? ar[3] : ""), (imp.columnList[4] != "-1" ? ar[4] : ""), (imp.columnList[5] != "-1" ? ar[5] : ""), 0 });
+							imp.importedRows.Add(new object[] { ar[0], mob, "", ar[2], (imp.columnList[3] != "-1" ? ar[3] : ""), (imp.columnList[4] != "-1" ? ar[4] : ""), (imp.columnList[5] != "-1" ? ar[5] : ""), 0 });
 							if ((imp.columnList[6] != "-1" ? ar[6].ToLower() : "no") == "yes")
 							{
 								imp.subscriptionList.Add(new object[] { ar[0].ToString().Trim(), mob, ar[2].ToString().Trim(), (imp.columnList[3] != "-1" ? ar[3].ToString().Trim() : ""), (imp.columnList[4] != "-1" ? ar[4].ToString().Trim() : ""), (imp.columnList[5] != "-1" ? ar[5].ToString().Trim() : ""), (imp.columnList[6] != "-1" ? ar[6].ToString().Trim() : ""), (imp.columnList[7] != "-1" ? ar[7].ToString().Trim() : "") });
@@ -749,16 +749,16 @@ namespace SMSGadget
 						}
 						else
 						{
-							imp.excelList.Add(new object[] { ar[0], mob, "", ar[2], (imp.columnList[3] != "-1" ? ar[3] : ""), (imp.columnList[4] != "-1" ? ar[4] : ""), (imp.columnList[5] != "-1" ? ar[5] : ""), 0 });
+							imp.importedRows.Add(new object[] { ar[0], mob, "", ar[2], (imp.columnList[3] != "-1" ? ar[3] : ""), (imp.columnList[4] != "-1" ? ar[4] : ""), (imp.columnList[5] != "-1" ? ar[5] : ""), 0 });
 						}
 					}
 				}
 				dgvADDRESSBOOK.Invoke((MethodInvoker)delegate()
 				{
-					for (int i = 0; i < imp.excelList.Count; i++)
+					for (int i = 0; i < imp.importedRows.Count; i++)
 					{
-						string mob = imp.excelList[i][1].ToString();
-						string group = imp.excelList[i][3].ToString();
+						string mob = imp.importedRows[i][1].ToString();
+						string group = imp.importedRows[i][3].ToString();
 						if (group == "(none)")
 						{
 							group = "";
@@ -775,17 +775,17 @@ namespace SMSGadget
 						}
 						if (!mob.StartsWith("0") && mob.Length == 11)
 						{
-							AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), "", 0);
+							AddOrUpdateContact(imp.importedRows[i][0].ToString(), mob, group, imp.importedRows[i][4].ToString(), imp.importedRows[i][5].ToString(), imp.importedRows[i][6].ToString(), "", 0);
 							// On the last entry, the success message is shown once.
-							if (i == imp.excelList.Count - 1)
+							if (i == imp.importedRows.Count - 1)
 							{
 								MessageBox.Show("Contacts successfully imported.");
 								return;
 							}
 						}
-						else if (AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), "", 0))
+						else if (AddOrUpdateContact(imp.importedRows[i][0].ToString(), mob, group, imp.importedRows[i][4].ToString(), imp.importedRows[i][5].ToString(), imp.importedRows[i][6].ToString(), "", 0))
 						{
-							if (i == imp.excelList.Count - 1)
+							if (i == imp.importedRows.Count - 1)
 							{
 								MessageBox.Show("Contacts successfully imported.");
 							}
