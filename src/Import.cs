@@ -28,7 +28,7 @@ namespace SMSGadget
         public List<string> columnList = new List<string> { "-1", "-1", "-1", "-1", "-1", "-1", "-1", "-1" };
 
         // Filled by the caller.
-        public List<object[]> importedRows = new List<object[]>();
+        public List<object[]> excelList = new List<object[]>();
         public List<object[]> subscriptionList = new List<object[]>();
 
         // Read by the grid and subscription import paths of the main form; set by whoever

@@ -585,36 +585,40 @@ namespace SMSGadget
 
 		private void ImportSubscriptions(Import import)
 		{
-			// The loop always runs through Invoke on the grid's thread.
-			dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
+			// The condition is always true, so the loop always runs through Invoke on the grid's
+			// thread.
+			if (dgvADDRESSBOOK.InvokeRequired || !dgvADDRESSBOOK.InvokeRequired)
 			{
-				for (int i = 0; i < import.Subscriptions.Count(); i++)
+				dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
 				{
-					// Phone normalisation: anything longer than 11 characters that starts with
-					// "639" keeps its last 11 characters, and a 10-digit number starting with
-					// 9 gets a leading 0, so "9171234567" becomes "09171234567".
-					string mob = import.Subscriptions[i][import.CustomColumns["MOBILE"]];
-					if (mob.Length > 11 && mob.Substring(0, 3) == "639")
+					for (int i = 0; i < import.Subscriptions.Count(); i++)
 					{
-						mob = mob.Substring(mob.Length - 11, 11);
+						// Phone normalisation: anything longer than 11 characters that starts with
+						// "639" keeps its last 11 characters, and a 10-digit number starting with
+						// 9 gets a leading 0, so "9171234567" becomes "09171234567".
+						string mob = import.Subscriptions[i][import.CustomColumns["MOBILE"]];
+						if (mob.Length > 11 && mob.Substring(0, 3) == "639")
+						{
+							mob = mob.Substring(mob.Length - 11, 11);
+						}
+						if (mob.Length == 10 && mob.Substring(0, 1) == "9")
+						{
+							mob = string.Concat("0", mob);
+						}
+						if (!mob.StartsWith("0") && mob.Length == 11)
+						{
+							AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], "", 0);
+							continue;
+						}
+						if (AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], "", 0))
+						{
+							continue;
+						}
+						// This message shows only when AddOrUpdateContact returns false.
+						MessageBox.Show(string.Concat("Invalid Phone Number ", mob));
 					}
-					if (mob.Length == 10 && mob.Substring(0, 1) == "9")
-					{
-						mob = string.Concat("0", mob);
-					}
-					if (!mob.StartsWith("0") && mob.Length == 11)
-					{
-						AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], "", 0);
-						continue;
-					}
-					if (AddOrUpdateContact(import.Subscriptions[i][import.CustomColumns["NAME"]], mob, import.Subscriptions[i][import.CustomColumns["GROUP"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD1"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD2"]], import.Subscriptions[i][import.CustomColumns["CUSTOM FIELD3"]], "", 0))
-					{
-						continue;
-					}
-					// This message shows only when AddOrUpdateContact returns false.
-					MessageBox.Show(string.Concat("Invalid Phone Number ", mob));
-				}
-			});
+				});
+			}
 			Application.UseWaitCursor = false;
 		}
 
@@ -665,7 +669,7 @@ namespace SMSGadget
 						Application.UseWaitCursor = false;
 						return;
 					}
-					imp.importedRows.Clear();
+					imp.excelList.Clear();
 					for (int i = 0; i < Dt.Rows.Count; i++)
 					{
 						// columnList maps fields to source columns: 0 name, 1 group, 2 phone, 3 to
@@ -682,10 +686,10 @@ namespace SMSGadget
 						}
 						if (!mob.StartsWith("0") && mob.Length == 11)
 						{
-							// Each importedRows entry holds name, phone, an empty slot, group, three
+							// Each excelList entry holds name, phone, an empty slot, group, three
 							// custom fields and a zero sent count. The final pass reads it by
 							// these positions.
-							imp.importedRows.Add(new object[] { Dt.Rows[i][imp.columnList[0]], mob, "", Dt.Rows[i][imp.columnList[1]], (imp.columnList[3] != "-1" ? Dt.Rows[i][imp.columnList[3]] : ""), (imp.columnList[4] != "-1" ? Dt.Rows[i][imp.columnList[4]] : ""), (imp.columnList[5] != "-1" ? Dt.Rows[i][imp.columnList[5]] : ""), 0 });
+							imp.excelList.Add(new object[] { Dt.Rows[i][imp.columnList[0]], mob, "", Dt.Rows[i][imp.columnList[1]], (imp.columnList[3] != "-1" ? Dt.Rows[i][imp.columnList[3]] : ""), (imp.columnList[4] != "-1" ? Dt.Rows[i][imp.columnList[4]] : ""), (imp.columnList[5] != "-1" ? Dt.Rows[i][imp.columnList[5]] : ""), 0 });
 							// A row is also recorded as a subscription when its flag column reads
 							// "yes" in any letter case.
 							if ((imp.columnList[6] != "-1" ? Dt.Rows[i][imp.columnList[6]].ToString().ToLower() : "no") == "yes")
@@ -695,7 +699,7 @@ namespace SMSGadget
 						}
 						else
 						{
-							imp.importedRows.Add(new object[] { Dt.Rows[i][imp.columnList[0]], mob, "", Dt.Rows[i][imp.columnList[1]], (imp.columnList[3] != "-1" ? Dt.Rows[i][imp.columnList[3]] : ""), (imp.columnList[4] != "-1" ? Dt.Rows[i][imp.columnList[4]] : ""), (imp.columnList[5] != "-1" ? Dt.Rows[i][imp.columnList[5]] : ""), 0 });
+							imp.excelList.Add(new object[] { Dt.Rows[i][imp.columnList[0]], mob, "", Dt.Rows[i][imp.columnList[1]], (imp.columnList[3] != "-1" ? Dt.Rows[i][imp.columnList[3]] : ""), (imp.columnList[4] != "-1" ? Dt.Rows[i][imp.columnList[4]] : ""), (imp.columnList[5] != "-1" ? Dt.Rows[i][imp.columnList[5]] : ""), 0 });
 						}
 					}
 				}
@@ -718,7 +722,7 @@ namespace SMSGadget
 						Application.UseWaitCursor = false;
 						return;
 					}
-					imp.importedRows.Clear();
+					imp.excelList.Clear();
 					// The loop starts at 1, so the first line is treated as a header. Blank lines
 					// are skipped.
 					for (int i = 1; i < s.Count(); i++)
@@ -741,7 +745,7 @@ namespace SMSGadget
 						}
 						if (!mob.StartsWith("0") && mob.Length == 11)
 						{
-							imp.importedRows.Add(new object[] { ar[0], mob, "", ar[2], (imp.columnList[3] != "-1" ? ar[3] : ""), (imp.columnList[4] != "-1" ? ar[4] : ""), (imp.columnList[5] != "-1" ? ar[5] : ""), 0 });
+							imp.excelList.Add(new object[] { ar[0], mob, "", ar[2], (imp.columnList[3] != "-1" ? ar[3] : ""), (imp.columnList[4] != "-1" ? ar[4] : ""), (imp.columnList[5] != "-1" ? ar[5] : ""), 0 });
 							if ((imp.columnList[6] != "-1" ? ar[6].ToLower() : "no") == "yes")
 							{
 								imp.subscriptionList.Add(new object[] { ar[0].ToString().Trim(), mob, ar[2].ToString().Trim(), (imp.columnList[3] != "-1" ? ar[3].ToString().Trim() : ""), (imp.columnList[4] != "-1" ? ar[4].ToString().Trim() : ""), (imp.columnList[5] != "-1" ? ar[5].ToString().Trim() : ""), (imp.columnList[6] != "-1" ? ar[6].ToString().Trim() : ""), (imp.columnList[7] != "-1" ? ar[7].ToString().Trim() : "") });
@@ -749,53 +753,56 @@ namespace SMSGadget
 						}
 						else
 						{
-							imp.importedRows.Add(new object[] { ar[0], mob, "", ar[2], (imp.columnList[3] != "-1" ? ar[3] : ""), (imp.columnList[4] != "-1" ? ar[4] : ""), (imp.columnList[5] != "-1" ? ar[5] : ""), 0 });
+							imp.excelList.Add(new object[] { ar[0], mob, "", ar[2], (imp.columnList[3] != "-1" ? ar[3] : ""), (imp.columnList[4] != "-1" ? ar[4] : ""), (imp.columnList[5] != "-1" ? ar[5] : ""), 0 });
 						}
 					}
 				}
-				dgvADDRESSBOOK.Invoke((MethodInvoker)delegate()
+				if (dgvADDRESSBOOK.InvokeRequired || !dgvADDRESSBOOK.InvokeRequired)
 				{
-					for (int i = 0; i < imp.importedRows.Count; i++)
+					dgvADDRESSBOOK.Invoke((MethodInvoker)delegate()
 					{
-						string mob = imp.importedRows[i][1].ToString();
-						string group = imp.importedRows[i][3].ToString();
-						if (group == "(none)")
+						for (int i = 0; i < imp.excelList.ToArray().Count(); i++)
 						{
-							group = "";
-						}
-						// Running the same normalisation a second time changes nothing,
-						// because its output already passes the checks unchanged.
-						if (mob.Length > 11 && mob.Substring(0, 3) == "639")
-						{
-							mob = mob.Substring(mob.Length - 11, 11);
-						}
-						if (mob.Length == 10 && mob.Substring(0, 1) == "9")
-						{
-							mob = string.Concat("0", mob);
-						}
-						if (!mob.StartsWith("0") && mob.Length == 11)
-						{
-							AddOrUpdateContact(imp.importedRows[i][0].ToString(), mob, group, imp.importedRows[i][4].ToString(), imp.importedRows[i][5].ToString(), imp.importedRows[i][6].ToString(), "", 0);
-							// On the last entry, the success message is shown once.
-							if (i == imp.importedRows.Count - 1)
+							string mob = imp.excelList[i][1].ToString();
+							string group = imp.excelList[i][3].ToString();
+							if (group == "(none)")
 							{
-								MessageBox.Show("Contacts successfully imported.");
-								return;
+								group = "";
+							}
+							// Running the same normalisation a second time changes nothing,
+							// because its output already passes the checks unchanged.
+							if (mob.Length > 11 && mob.Substring(0, 3) == "639")
+							{
+								mob = mob.Substring(mob.Length - 11, 11);
+							}
+							if (mob.Length == 10 && mob.Substring(0, 1) == "9")
+							{
+								mob = string.Concat("0", mob);
+							}
+							if (!mob.StartsWith("0") && mob.Length == 11)
+							{
+								AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), "", 0);
+								// On the last entry, the success message is shown once.
+								if (i == imp.excelList.ToArray().Count() - 1)
+								{
+									MessageBox.Show("Contacts successfully imported.");
+									return;
+								}
+							}
+							else if (AddOrUpdateContact(imp.excelList[i][0].ToString(), mob, group, imp.excelList[i][4].ToString(), imp.excelList[i][5].ToString(), imp.excelList[i][6].ToString(), "", 0))
+							{
+								if (i == imp.excelList.ToArray().Count() - 1)
+								{
+									MessageBox.Show("Contacts successfully imported.");
+								}
+							}
+							else
+							{
+								MessageBox.Show(string.Concat("Invalid Phone Number ", mob));
 							}
 						}
-						else if (AddOrUpdateContact(imp.importedRows[i][0].ToString(), mob, group, imp.importedRows[i][4].ToString(), imp.importedRows[i][5].ToString(), imp.importedRows[i][6].ToString(), "", 0))
-						{
-							if (i == imp.importedRows.Count - 1)
-							{
-								MessageBox.Show("Contacts successfully imported.");
-							}
-						}
-						else
-						{
-							MessageBox.Show(string.Concat("Invalid Phone Number ", mob));
-						}
-					}
-				});
+					});
+				}
 				Application.UseWaitCursor = false;
 			});
 			secondaryThread.Start();
@@ -804,21 +811,24 @@ namespace SMSGadget
 		private void CheckAll_Click(object sender, EventArgs e)
 		{
 			ShowLoadProgress(true);
-			dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
+			if (dgvADDRESSBOOK.InvokeRequired || !dgvADDRESSBOOK.InvokeRequired)
 			{
-				if (ef.Checked && dgvADDRESSBOOK.Rows.Count > 0)
+				dgvADDRESSBOOK.Invoke((MethodInvoker)delegate
 				{
-					dgvADDRESSBOOK.SelectAll();
-					ef.Text = "Uncheck";
-					return;
-				}
-				for (int i = 0; i < dgvADDRESSBOOK.Rows.Count; i++)
-				{
-					dgvADDRESSBOOK.ClearSelection();
-				}
-				ef.Text = "Check All";
-				ef.Checked = false;
-			});
+					if (ef.Checked && dgvADDRESSBOOK.Rows.Count > 0)
+					{
+						dgvADDRESSBOOK.SelectAll();
+						ef.Text = "Uncheck";
+						return;
+					}
+					for (int i = 0; i < dgvADDRESSBOOK.Rows.Count; i++)
+					{
+						dgvADDRESSBOOK.ClearSelection();
+					}
+					ef.Text = "Check All";
+					ef.Checked = false;
+				});
+			}
 			ShowLoadProgress(false);
 		}
 

@@ -27,215 +27,217 @@ namespace SMSGadget
             int formatIndex;
             bool completed;
 
-            lastMessage = "";
-            finishMessage = "";
-            pauseCounter = 0;
-            receiveCounter = 0;
-            retryCounter = 0;
-            errorCounter = 0;
-            formatIndex = 0;
-
-            try
             {
-                DataRow row = GetOutboxRow(null, false);
+                lastMessage = "";
+                finishMessage = "";
+                pauseCounter = 0;
+                receiveCounter = 0;
+                retryCounter = 0;
+                errorCounter = 0;
+                formatIndex = 0;
 
-                while (row != null)
+                try
                 {
-                    // Returning here also skips the final receive, comm.Close and the runningThreadCount
-                    // decrement below. SendMessages breaks out of its loop at this point
-                    // instead.
-                    if (isClosing)
-                    {
-                        return;
-                    }
+                    DataRow row = GetOutboxRow(null, false);
 
-                    bool failed = false;
-                    if (row[0].ToString().Trim().Length > 0 && row[1].ToString().Trim().Length > 0)
+                    while (row != null)
                     {
-                        try
+                        // Returning here also skips the final receive, comm.Close and the runningThreadCount
+                        // decrement below. SendMessages breaks out of its loop at this point
+                        // instead.
+                        if (isClosing)
                         {
-                            string text = smsWorker.GetFormatedMessage(row[1].ToString(), formatIndex);
-                            if (text.Length > (row[3].ToString() == "16-bit Unicode(UCS2)(70 character)" ? 70 : 160))
+                            return;
+                        }
+
+                        bool failed = false;
+                        if (row[0].ToString().Trim().Length > 0 && row[1].ToString().Trim().Length > 0)
+                        {
+                            try
                             {
-                                // Text over 160 characters (70 for UCS2) is split into concatenated parts,
-                                // each sent and counted on its own. The Flash setting is not
-                                // applied on this path.
-                                SmsSubmitPdu[] parts = row[3].ToString() == "16-bit Unicode(UCS2)(70 character)" ? SmartMessageFactory.CreateConcatTextMessage(text, true, row[0].ToString()) : SmartMessageFactory.CreateConcatTextMessage(text, row[0].ToString());
-                                foreach (SmsSubmitPdu part in parts)
+                                string text = smsWorker.GetFormatedMessage(row[1].ToString(), formatIndex);
+                                if (text.Length > (row[3].ToString() == "16-bit Unicode(UCS2)(70 character)" ? 70 : 160))
                                 {
-                                    comm.SendMessage(part);
+                                    // Text over 160 characters (70 for UCS2) is split into concatenated parts,
+                                    // each sent and counted on its own. The Flash setting is not
+                                    // applied on this path.
+                                    SmsSubmitPdu[] parts = row[3].ToString() == "16-bit Unicode(UCS2)(70 character)" ? SmartMessageFactory.CreateConcatTextMessage(text, true, row[0].ToString()) : SmartMessageFactory.CreateConcatTextMessage(text, row[0].ToString());
+                                    foreach (SmsSubmitPdu part in parts)
+                                    {
+                                        comm.SendMessage(part);
+                                        pauseCounter++;
+                                        receiveCounter++;
+                                    }
+
+                                    lastMessage = "[" + comm.IdentifyDevice().Model + "] Sent Mgs to Number: " + row[0] + " Message: \"" + row[1] + "\"";
+                                }
+                                else
+                                {
+                                    SmsSubmitPdu pdu;
+                                    if (row[3].ToString() != "16-bit Unicode(UCS2)(70 character)")
+                                    {
+                                        pdu = new SmsSubmitPdu(text, row[0].ToString());
+                                    }
+                                    else
+                                    {
+                                        // A data coding scheme of 8 (0x08) selects UCS2 with no
+                                        // message class. Only the single-part path sets it this
+                                        // way.
+                                        byte dataCodingScheme = 8;
+                                        pdu = new SmsSubmitPdu(text, row[0].ToString(), dataCodingScheme);
+                                    }
+
+                                    if (row[2].ToString() == "Flash")
+                                    {
+                                        // Bit 4 (0x10) of the data coding scheme marks the low two
+                                        // bits as the message class, and class 0 is shown as a
+                                        // flash message. Example: 0 becomes 0x10 for 7-bit text
+                                        // and 8 becomes 0x18 for UCS2.
+                                        pdu.DataCodingScheme |= 16;
+                                    }
+
+                                    // This is built before the send so that the outer catch can
+                                    // name this row if SendMessage throws something other than an
+                                    // ApplicationException.
+                                    lastMessage = "[" + comm.IdentifyDevice().Model + "] Sent Mgs to Number: " + row[0] + " Message: \"" + row[1] + "\"";
+
+                                    comm.SendMessage(pdu);
                                     pauseCounter++;
                                     receiveCounter++;
                                 }
 
-                                lastMessage = "[" + comm.IdentifyDevice().Model + "] Sent Mgs to Number: " + row[0] + " Message: \"" + row[1] + "\"";
+                                ReportMessage(lastMessage, LogType.NORMALMESSAGE);
                             }
-                            else
+                            catch (ApplicationException sendError)
                             {
-                                SmsSubmitPdu pdu;
-                                if (row[3].ToString() != "16-bit Unicode(UCS2)(70 character)")
+                                row[6] = "Error Sending";
+                                row.SetColumnError(6, "Error");
+                                failed = true;
+
+                                retryCounter++;
+                                if (checkErrors)
                                 {
-                                    pdu = new SmsSubmitPdu(text, row[0].ToString());
-                                }
-                                else
-                                {
-                                    // A data coding scheme of 8 (0x08) selects UCS2 with no
-                                    // message class. Only the single-part path sets it this
-                                    // way.
-                                    byte dataCodingScheme = 8;
-                                    pdu = new SmsSubmitPdu(text, row[0].ToString(), dataCodingScheme);
+                                    errorCounter++;
                                 }
 
-                                if (row[2].ToString() == "Flash")
-                                {
-                                    // Bit 4 (0x10) of the data coding scheme marks the low two
-                                    // bits as the message class, and class 0 is shown as a
-                                    // flash message. Example: 0 becomes 0x10 for 7-bit text
-                                    // and 8 becomes 0x18 for UCS2.
-                                    pdu.DataCodingScheme |= 16;
-                                }
-
-                                // This is built before the send so that the outer catch can
-                                // name this row if SendMessage throws something other than an
-                                // ApplicationException.
-                                lastMessage = "[" + comm.IdentifyDevice().Model + "] Sent Mgs to Number: " + row[0] + " Message: \"" + row[1] + "\"";
-
-                                comm.SendMessage(pdu);
-                                pauseCounter++;
-                                receiveCounter++;
+                                ReportMessage("[" + comm.IdentifyDevice().Model + "] Sending Expception: " + sendError.Message, LogType.ERRORMESSAGE);
                             }
-
-                            ReportMessage(lastMessage, LogType.NORMALMESSAGE);
                         }
-                        catch (ApplicationException sendError)
+                        else
                         {
-                            row[6] = "Error Sending";
-                            row.SetColumnError(6, "Error");
-                            failed = true;
-
-                            retryCounter++;
-                            if (checkErrors)
-                            {
-                                errorCounter++;
-                            }
-
-                            ReportMessage("[" + comm.IdentifyDevice().Model + "] Sending Expception: " + sendError.Message, LogType.ERRORMESSAGE);
+                            ReportMessage("Message cannot be sent with empty message or phone number", LogType.ERRORMESSAGE);
                         }
-                    }
-                    else
-                    {
-                        ReportMessage("Message cannot be sent with empty message or phone number", LogType.ERRORMESSAGE);
-                    }
 
-                    // A row with an empty number or text reaches here with failed still false.
-                    // It is passed to GetOutboxRow(row, true) like a sent row, and the loop moves past
-                    // it without a retry.
-                    if (!failed)
-                    {
-                        GetOutboxRow(row, true);
-                        retryCounter = 0;
-                    }
-                    else
-                    {
-                        // A failed row is given up on once retryCounter reaches retryCount.
-                        // Example: with retryCount 3 a row is attempted up to three times;
-                        // with 1 it is attempted once and never resent.
-                        if (retryCounter == retryCount)
+                        // A row with an empty number or text reaches here with failed still false.
+                        // It is passed to GetOutboxRow(row, true) like a sent row, and the loop moves past
+                        // it without a retry.
+                        if (!failed)
                         {
                             GetOutboxRow(row, true);
-
                             retryCounter = 0;
-                            failed = false;
                         }
-                    }
-
-                    // Equality is tested, so the loop stops on exactly the errorLimit-th
-                    // failed attempt. Retries of the same row count toward the limit, and
-                    // failures are only counted when checkErrors is true.
-                    if (checkErrors && errorCounter == errorLimit)
-                    {
-                        ReportMessage("[" + comm.IdentifyDevice().Model + "] Stopped sending thread on reaching error count limit: [" + errorLimit + "]", LogType.ERRORMESSAGE);
-                        break;
-                    }
-
-                    // The stop flag is read once per row, after that row's send and retry
-                    // handling, so a request takes effect only after the current send
-                    // finishes.
-                    if (IsStopRequested())
-                    {
-                        finishMessage = "[" + comm.IdentifyDevice().Model + "] User has stopped message sending for device" + comm.IdentifyDevice().Manufacturer;
-                        break;
-                    }
-
-                    // This counter counts sent parts, not rows. Example: with
-                    // receiveAfterCount 100, a 3-part message adds 3.
-                    if (receiveCounter >= receiveAfterCount)
-                    {
-                        ReportMessage("[" + comm.IdentifyDevice().Model + "] Receiving Messages after sending " + receiveCounter + " message.", LogType.NORMALMESSAGE);
-                        readSimStorage(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
-                        readPhoneStorage(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
-                        receiveCounter = 0;
-                    }
-
-                    // pauseTime is in milliseconds; StartProcessing passes the setting
-                    // multiplied by 1000. Example: a setting of 2 sleeps 2000 ms after every
-                    // messagesPerPause parts.
-                    if (pauseCounter >= messagesPerPause)
-                    {
-                        Thread.Sleep(pauseTime);
-                        pauseCounter = 0;
-                    }
-
-                    // A failed row stays current, so the same row and formatIndex are used on
-                    // the next pass. The next row is only requested, and the format only
-                    // advances, once a row counts as done.
-                    if (!failed)
-                    {
-                        row = GetOutboxRow(null, false);
-                        formatIndex++;
-
-                        if (formatIndex == 3)
+                        else
                         {
-                            formatIndex = 0;
+                            // A failed row is given up on once retryCounter reaches retryCount.
+                            // Example: with retryCount 3 a row is attempted up to three times;
+                            // with 1 it is attempted once and never resent.
+                            if (retryCounter == retryCount)
+                            {
+                                GetOutboxRow(row, true);
+
+                                retryCounter = 0;
+                                failed = false;
+                            }
+                        }
+
+                        // Equality is tested, so the loop stops on exactly the errorLimit-th
+                        // failed attempt. Retries of the same row count toward the limit, and
+                        // failures are only counted when checkErrors is true.
+                        if (checkErrors && errorCounter == errorLimit)
+                        {
+                            ReportMessage("[" + comm.IdentifyDevice().Model + "] Stopped sending thread on reaching error count limit: [" + errorLimit + "]", LogType.ERRORMESSAGE);
+                            break;
+                        }
+
+                        // The stop flag is read once per row, after that row's send and retry
+                        // handling, so a request takes effect only after the current send
+                        // finishes.
+                        if (IsStopRequested())
+                        {
+                            finishMessage = "[" + comm.IdentifyDevice().Model + "] User has stopped message sending for device" + comm.IdentifyDevice().Manufacturer;
+                            break;
+                        }
+
+                        // This counter counts sent parts, not rows. Example: with
+                        // receiveAfterCount 100, a 3-part message adds 3.
+                        if (receiveCounter >= receiveAfterCount)
+                        {
+                            ReportMessage("[" + comm.IdentifyDevice().Model + "] Receiving Messages after sending " + receiveCounter + " message.", LogType.NORMALMESSAGE);
+                            readSimStorage(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
+                            readPhoneStorage(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
+                            receiveCounter = 0;
+                        }
+
+                        // pauseTime is in milliseconds; StartProcessing passes the setting
+                        // multiplied by 1000. Example: a setting of 2 sleeps 2000 ms after every
+                        // messagesPerPause parts.
+                        if (pauseCounter >= messagesPerPause)
+                        {
+                            Thread.Sleep(pauseTime);
+                            pauseCounter = 0;
+                        }
+
+                        // A failed row stays current, so the same row and formatIndex are used on
+                        // the next pass. The next row is only requested, and the format only
+                        // advances, once a row counts as done.
+                        if (!failed)
+                        {
+                            row = GetOutboxRow(null, false);
+                            formatIndex++;
+
+                            if (formatIndex == 3)
+                            {
+                                formatIndex = 0;
+                            }
                         }
                     }
                 }
-            }
-            catch (Exception error)
-            {
-                ReportMessage("Exception occurred while sending message:" + lastMessage + "Exception: [" + error.Message + "]", LogType.ERRORMESSAGE);
-            }
-
-            // Inbox processing after the loop is skipped when the user asked to stop, but it
-            // still runs after an error-limit stop or an exception.
-            if (!IsStopRequested())
-            {
-                readSimStorage(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
-                readPhoneStorage(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
-            }
-
-            completed = false;
-            try
-            {
-                // The run is reported as completed only when no stop message was set and the
-                // last row did not leave a retry pending. If neither holds, finishMessage is
-                // logged as an error.
-                if (finishMessage == "" && retryCounter == 0)
+                catch (Exception error)
                 {
-                    finishMessage = "[" + comm.IdentifyDevice().Model + "] All messages are sent and thread is completed";
-                    completed = true;
+                    ReportMessage("Exception occurred while sending message:" + lastMessage + "Exception: [" + error.Message + "]", LogType.ERRORMESSAGE);
                 }
 
-                comm.Close();
-            }
-            catch (Exception closeError)
-            {
-                comm.Close();
-                ReportMessage("Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
-            }
+                // Inbox processing after the loop is skipped when the user asked to stop, but it
+                // still runs after an error-limit stop or an exception.
+                if (!IsStopRequested())
+                {
+                    readSimStorage(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
+                    readPhoneStorage(comm, autoDelete, autoReply, autoReplyUnicode, autoReplyMessage);
+                }
 
-            SetControlsEnabled(Interlocked.Decrement(ref runningThreadCount) <= 0);
-            ReportMessage(finishMessage, completed ? LogType.HAPPYMESSAGE : LogType.ERRORMESSAGE);
+                completed = false;
+                try
+                {
+                    // The run is reported as completed only when no stop message was set and the
+                    // last row did not leave a retry pending. If neither holds, finishMessage is
+                    // logged as an error.
+                    if (finishMessage == "" && retryCounter == 0)
+                    {
+                        finishMessage = "[" + comm.IdentifyDevice().Model + "] All messages are sent and thread is completed";
+                        completed = true;
+                    }
+
+                    comm.Close();
+                }
+                catch (Exception closeError)
+                {
+                    comm.Close();
+                    ReportMessage("Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
+                }
+
+                SetControlsEnabled(Interlocked.Decrement(ref runningThreadCount) <= 0);
+                ReportMessage(finishMessage, completed ? LogType.HAPPYMESSAGE : LogType.ERRORMESSAGE);
+            }
         }
 
         /// <summary>
@@ -251,157 +253,159 @@ namespace SMSGadget
             int retryCounter;
             int formatIndex;
 
-            lastMessage = "";
-            finishMessage = "";
-            pauseCounter = 0;
-            errorCounter = 0;
-            retryCounter = 0;
-            formatIndex = 0;
-
-            try
             {
-                DataRow row = GetOutboxRow(null, false);
+                lastMessage = "";
+                finishMessage = "";
+                pauseCounter = 0;
+                errorCounter = 0;
+                retryCounter = 0;
+                formatIndex = 0;
 
-                while (row != null)
+                try
                 {
-                    if (isClosing)
-                    {
-                        break;
-                    }
+                    DataRow row = GetOutboxRow(null, false);
 
-                    bool failed = false;
-                    if (row[0].ToString().Trim().Length > 0 && row[1].ToString().Trim().Length > 0)
+                    while (row != null)
                     {
-                        try
+                        if (isClosing)
                         {
-                            string text = smsWorker.GetFormatedMessage(row[1].ToString(), formatIndex);
-                            if (text.Length > (row[3].ToString() == "16-bit Unicode(UCS2)(70 character)" ? 70 : 160))
-                            {
-                                SmsSubmitPdu[] parts = row[3].ToString() == "16-bit Unicode(UCS2)(70 character)" ? SmartMessageFactory.CreateConcatTextMessage(text, true, row[0].ToString()) : SmartMessageFactory.CreateConcatTextMessage(text, row[0].ToString());
-                                foreach (SmsSubmitPdu part in parts)
-                                {
-                                    comm.SendMessage(part);
-                                    pauseCounter++;
-                                }
+                            break;
+                        }
 
-                                lastMessage = "[" + comm.IdentifyDevice().Model + "] Sent Mgs to Number: " + row[0] + " Message: \"" + row[1] + "\"";
-                            }
-                            else
+                        bool failed = false;
+                        if (row[0].ToString().Trim().Length > 0 && row[1].ToString().Trim().Length > 0)
+                        {
+                            try
                             {
-                                SmsSubmitPdu pdu;
-                                if (row[3].ToString() != "16-bit Unicode(UCS2)(70 character)")
+                                string text = smsWorker.GetFormatedMessage(row[1].ToString(), formatIndex);
+                                if (text.Length > (row[3].ToString() == "16-bit Unicode(UCS2)(70 character)" ? 70 : 160))
                                 {
-                                    pdu = new SmsSubmitPdu(text, row[0].ToString());
+                                    SmsSubmitPdu[] parts = row[3].ToString() == "16-bit Unicode(UCS2)(70 character)" ? SmartMessageFactory.CreateConcatTextMessage(text, true, row[0].ToString()) : SmartMessageFactory.CreateConcatTextMessage(text, row[0].ToString());
+                                    foreach (SmsSubmitPdu part in parts)
+                                    {
+                                        comm.SendMessage(part);
+                                        pauseCounter++;
+                                    }
+
+                                    lastMessage = "[" + comm.IdentifyDevice().Model + "] Sent Mgs to Number: " + row[0] + " Message: \"" + row[1] + "\"";
                                 }
                                 else
                                 {
-                                    byte dataCodingScheme = 8;
-                                    pdu = new SmsSubmitPdu(text, row[0].ToString(), dataCodingScheme);
+                                    SmsSubmitPdu pdu;
+                                    if (row[3].ToString() != "16-bit Unicode(UCS2)(70 character)")
+                                    {
+                                        pdu = new SmsSubmitPdu(text, row[0].ToString());
+                                    }
+                                    else
+                                    {
+                                        byte dataCodingScheme = 8;
+                                        pdu = new SmsSubmitPdu(text, row[0].ToString(), dataCodingScheme);
+                                    }
+
+                                    if (row[2].ToString() == "Flash")
+                                    {
+                                        pdu.DataCodingScheme |= 16;
+                                    }
+
+                                    lastMessage = "[" + comm.IdentifyDevice().Model + "] Sent Mgs to Number: " + row[0] + " Message: \"" + row[1] + "\"";
+
+                                    comm.SendMessage(pdu);
+                                    pauseCounter++;
                                 }
 
-                                if (row[2].ToString() == "Flash")
-                                {
-                                    pdu.DataCodingScheme |= 16;
-                                }
-
-                                lastMessage = "[" + comm.IdentifyDevice().Model + "] Sent Mgs to Number: " + row[0] + " Message: \"" + row[1] + "\"";
-
-                                comm.SendMessage(pdu);
-                                pauseCounter++;
+                                ReportMessage(lastMessage, LogType.NORMALMESSAGE);
                             }
-
-                            ReportMessage(lastMessage, LogType.NORMALMESSAGE);
-                        }
-                        catch (ApplicationException sendError)
-                        {
-                            row[6] = "Error Sending";
-                            row.SetColumnError(6, "Error");
-                            failed = true;
-
-                            retryCounter++;
-                            if (checkErrors)
+                            catch (ApplicationException sendError)
                             {
-                                errorCounter++;
+                                row[6] = "Error Sending";
+                                row.SetColumnError(6, "Error");
+                                failed = true;
+
+                                retryCounter++;
+                                if (checkErrors)
+                                {
+                                    errorCounter++;
+                                }
+
+                                ReportMessage("[" + comm.IdentifyDevice().Model + "] Sending Expception: " + sendError.Message, LogType.ERRORMESSAGE);
                             }
-
-                            ReportMessage("[" + comm.IdentifyDevice().Model + "] Sending Expception: " + sendError.Message, LogType.ERRORMESSAGE);
                         }
-                    }
-                    else
-                    {
-                        ReportMessage("Message cannot be sent with empty message or phone number", LogType.ERRORMESSAGE);
-                    }
+                        else
+                        {
+                            ReportMessage("Message cannot be sent with empty message or phone number", LogType.ERRORMESSAGE);
+                        }
 
-                    if (!failed)
-                    {
-                        GetOutboxRow(row, true);
-                        retryCounter = 0;
-                    }
-                    else
-                    {
-                        if (retryCounter == retryCount)
+                        if (!failed)
                         {
                             GetOutboxRow(row, true);
-
                             retryCounter = 0;
-                            failed = false;
                         }
-                    }
-
-                    if (checkErrors && errorCounter == errorLimit)
-                    {
-                        ReportMessage("[" + comm.IdentifyDevice().Model + "] Stopped sending thread on reaching error count limit: [" + errorLimit + "]", LogType.ERRORMESSAGE);
-                        break;
-                    }
-
-                    if (IsStopRequested())
-                    {
-                        finishMessage = "[" + comm.IdentifyDevice().Model + "] User has stopped message sending for device" + comm.IdentifyDevice().Manufacturer;
-                        break;
-                    }
-
-                    if (pauseCounter >= messagesPerPause)
-                    {
-                        Thread.Sleep(pauseTime);
-                        pauseCounter = 0;
-                    }
-
-                    if (!failed)
-                    {
-                        row = GetOutboxRow(null, false);
-                        formatIndex++;
-
-                        if (formatIndex == 3)
+                        else
                         {
-                            formatIndex = 0;
+                            if (retryCounter == retryCount)
+                            {
+                                GetOutboxRow(row, true);
+
+                                retryCounter = 0;
+                                failed = false;
+                            }
+                        }
+
+                        if (checkErrors && errorCounter == errorLimit)
+                        {
+                            ReportMessage("[" + comm.IdentifyDevice().Model + "] Stopped sending thread on reaching error count limit: [" + errorLimit + "]", LogType.ERRORMESSAGE);
+                            break;
+                        }
+
+                        if (IsStopRequested())
+                        {
+                            finishMessage = "[" + comm.IdentifyDevice().Model + "] User has stopped message sending for device" + comm.IdentifyDevice().Manufacturer;
+                            break;
+                        }
+
+                        if (pauseCounter >= messagesPerPause)
+                        {
+                            Thread.Sleep(pauseTime);
+                            pauseCounter = 0;
+                        }
+
+                        if (!failed)
+                        {
+                            row = GetOutboxRow(null, false);
+                            formatIndex++;
+
+                            if (formatIndex == 3)
+                            {
+                                formatIndex = 0;
+                            }
                         }
                     }
                 }
-            }
-            catch (Exception error)
-            {
-                ReportMessage("Exception occurred while sending message:" + lastMessage + "Exception: [" + error.Message + "]", LogType.ERRORMESSAGE);
-            }
-
-            bool completed = false;
-            try
-            {
-                if (finishMessage == "" && retryCounter == 0)
+                catch (Exception error)
                 {
-                    finishMessage = "[" + comm.IdentifyDevice().Model + "] All messages are sent and thread is completed";
-                    completed = true;
+                    ReportMessage("Exception occurred while sending message:" + lastMessage + "Exception: [" + error.Message + "]", LogType.ERRORMESSAGE);
                 }
 
-                comm.Close();
-            }
-            catch (Exception closeError)
-            {
-                comm.Close();
-                ReportMessage("Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
-            }
+                bool completed = false;
+                try
+                {
+                    if (finishMessage == "" && retryCounter == 0)
+                    {
+                        finishMessage = "[" + comm.IdentifyDevice().Model + "] All messages are sent and thread is completed";
+                        completed = true;
+                    }
 
-            SetControlsEnabled(Interlocked.Decrement(ref runningThreadCount) <= 0);
-            ReportMessage(finishMessage, completed ? LogType.HAPPYMESSAGE : LogType.ERRORMESSAGE);
+                    comm.Close();
+                }
+                catch (Exception closeError)
+                {
+                    comm.Close();
+                    ReportMessage("Exception: [" + closeError.Message + "]", LogType.ERRORMESSAGE);
+                }
+
+                SetControlsEnabled(Interlocked.Decrement(ref runningThreadCount) <= 0);
+                ReportMessage(finishMessage, completed ? LogType.HAPPYMESSAGE : LogType.ERRORMESSAGE);
+            }
         }
 
         /// <summary>
