@@ -395,6 +395,19 @@ namespace SMSGadget.Tests
             while (!done.WaitOne(50));
         }
 
+        private static void Close(Form dialog)
+        {
+            Button close = Find<Button>(dialog, b => new[] { "OK", "No", "Cancel" }.Contains(b.Text.Replace("&", "")));
+            if (close != null)
+            {
+                close.PerformClick();
+            }
+            else
+            {
+                dialog.Close();
+            }
+        }
+
         private void AnswerDialogs()
         {
             foreach (Form dialog in Application.OpenForms.Cast<Form>().ToList())
@@ -408,21 +421,16 @@ namespace SMSGadget.Tests
                 {
                     Messages.Add((string)text.GetValue(dialog));
                 }
-                if (answers.Count > 0)
+                Action<Form> answer = answers.Count > 0 ? answers.Dequeue() : Close;
+                // A message box that a worker thread shows is answered on that thread: Mono's X11
+                // driver is not safe for two threads working one window.
+                if (dialog.InvokeRequired)
                 {
-                    answers.Dequeue()(dialog);
+                    dialog.Invoke((MethodInvoker)delegate { answer(dialog); });
                 }
                 else
                 {
-                    Button close = Find<Button>(dialog, b => new[] { "OK", "No", "Cancel" }.Contains(b.Text.Replace("&", "")));
-                    if (close != null)
-                    {
-                        close.PerformClick();
-                    }
-                    else
-                    {
-                        dialog.Close();
-                    }
+                    answer(dialog);
                 }
                 return;
             }
